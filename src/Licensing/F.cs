@@ -52,7 +52,7 @@ namespace Licensing
                 MaxWidth = 340, SizeToContent = SizeToContent.Height, MinHeight = 150,
                 MaxHeight = 520, WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 Owner = owner, ResizeMode = ResizeMode.NoResize, FontSize = 13 };
-            WindowStyler.A(win);
+            WindowStyler.Apply(win);
             var panel = new StackPanel { Margin = new Thickness(12, 10, 12, 8) };
 
             panel.Children.Add(new TextBlock { Text = "请选择输出图片分辨率：", FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8) });
@@ -207,7 +207,7 @@ namespace Licensing
                 MaxWidth = 340, SizeToContent = SizeToContent.Height, MinHeight = 150,
                 MaxHeight = 420, WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 Owner = owner, ResizeMode = ResizeMode.NoResize, FontSize = 13 };
-            WindowStyler.A(win);
+            WindowStyler.Apply(win);
             var panel = new StackPanel { Margin = new Thickness(12, 10, 12, 8) };
 
             panel.Children.Add(new TextBlock { Text = withSecurity ? "请选择输出 PDF 的尺寸缩放比例：" : "请选择输出图片的尺寸缩放比例：", FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8) });

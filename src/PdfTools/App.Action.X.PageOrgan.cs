@@ -88,7 +88,7 @@ namespace PdfTools
             base.MinHeight = 460.0;
             base.ResizeMode = ResizeMode.CanResize;
             base.Background = new SolidColorBrush(ThemeBrushes.SurfaceAlt);
-            WindowStyler.A(this);
+            WindowStyler.Apply(this);
             base.FontSize = 13.0;
             base.WindowStartupLocation = WindowStartupLocation.CenterOwner;
             base.ShowInTaskbar = false;

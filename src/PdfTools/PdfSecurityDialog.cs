@@ -87,7 +87,7 @@ namespace PdfTools
 
             Title = "PDF 安全与签名";
             Background = PageBack;
-            WindowStyler.A(this);
+            WindowStyler.Apply(this);
             FontSize = 13;
             Width = 600; MinWidth = 600; MaxWidth = 600;
             // The width is fixed and the height follows the content up to MaxHeight. Past that

@@ -220,7 +220,7 @@ namespace TelraNia
                 ShowInTaskbar = false,
                 Background = new SolidColorBrush(Color.FromRgb(250, 250, 250))
             };
-            TelraNia.Widgets.WindowStyler.A(win);
+            TelraNia.Widgets.WindowStyler.Apply(win);
             // An owner is set only when the application has a main window other than this dialog.
             if (Application.Current is not null && Application.Current.MainWindow is not null && Application.Current.MainWindow != win)
             {

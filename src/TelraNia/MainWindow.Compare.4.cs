@@ -266,7 +266,7 @@ namespace TelraNia
                 // 窗口统一字号基线
                 FontSize = 13
             };
-            WindowStyler.A(win);   // 统一窗口外观；跨格式换标题
+            WindowStyler.Apply(win);   // 统一窗口外观；跨格式换标题
             // The cross-format title replaces both the DXF and PDF titles.
             if (cross) win.Title = "跨格式对比";
             win.Content = ui.Root;

@@ -406,7 +406,7 @@ namespace TelraNia
                 {
                     Width = Math.Max(1, b.Width),
                     Height = Math.Max(1, b.Height),
-                    Fill = new SolidColorBrush(ThemeBrushes.A(102, ThemeBrushes.Accent)),
+                    Fill = new SolidColorBrush(ThemeBrushes.WithAlpha(102, ThemeBrushes.Accent)),
                     IsHitTestVisible = false
                 };
                 Canvas.SetLeft(r, b.Left);

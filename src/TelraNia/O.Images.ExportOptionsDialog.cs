@@ -33,7 +33,7 @@ namespace TelraNia
             _boxes = new List<CheckBox>();
             Title = string.IsNullOrEmpty(title) ? "导出选项" : title;
             Background = ThemeBrushes.BrushSurfaceAlt;
-            WindowStyler.A(this);
+            WindowStyler.Apply(this);
             FontSize = 13;
             Width = 420;
             SizeToContent = SizeToContent.Height;

@@ -63,7 +63,7 @@ namespace TelraNia
             _bgTimer.Tick += delegate { _bgTimer.Stop(); RefreshPreview(); };
             Title = title;
             Background = ThemeBrushes.BrushSurfaceAlt;
-            WindowStyler.ApplyTo(this);
+            WindowStyler.Apply(this);
             SizeToContent = SizeToContent.WidthAndHeight;
             ResizeMode = ResizeMode.NoResize;
             WindowStartupLocation = WindowStartupLocation.CenterOwner;

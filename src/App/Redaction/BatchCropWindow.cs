@@ -37,7 +37,7 @@ namespace App.Redaction
             Title = Localizer.T("批量打印用裁剪"); Width = WindowWidth; MinWidth = WindowWidth; MaxWidth = WindowWidth;
             // The height follows the content but is capped by FrameCapHeight.
             SizeToContent = SizeToContent.Height; MaxHeight = UiMessageBox.FrameCapHeight(); ResizeMode = ResizeMode.NoResize;
-            Background = ThemeBrushes.BrushSurfaceAlt; WindowStyler.Attach(this); FontSize = 13; WindowStartupLocation = WindowStartupLocation.CenterOwner; ShowInTaskbar = false;
+            Background = ThemeBrushes.BrushSurfaceAlt; WindowStyler.Apply(this); FontSize = 13; WindowStartupLocation = WindowStartupLocation.CenterOwner; ShowInTaskbar = false;
             // WPF rejects an owner window that has not been shown, so Owner is set only for a
             // visible window.
             if (owner != null && owner.IsVisible) Owner = owner;

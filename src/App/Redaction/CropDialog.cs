@@ -56,7 +56,7 @@ namespace App.Redaction
             MaxHeight = UiMessageBox.FrameCapHeight();
             ResizeMode = ResizeMode.NoResize;
             Background = ThemeBrushes.BrushSurfaceAlt;
-            WindowStyler.A(this);
+            WindowStyler.Apply(this);
             FontSize = 13;
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
             ShowInTaskbar = false;

@@ -64,7 +64,7 @@ namespace App.Redaction {
             Backup = backup; HidePaths = hidePaths; NoSidecar = batch && noSidecar;
             Title = Localizer.T("复核脱敏命中");
             Background = new SolidColorBrush(ThemeBrushes.SurfaceAlt);
-            WindowStyler.A(this);
+            WindowStyler.Apply(this);
             Width = 1180; Height = 720; MinWidth = 900; MinHeight = 560;
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
             ShowInTaskbar = false;

@@ -36,7 +36,7 @@ namespace App.Redaction
             _docPath = docPath ?? "";
             Title = Localizer.T("脱敏规则");
             Background = new SolidColorBrush(ThemeBrushes.SurfaceAlt);
-            WindowStyler.A(this);
+            WindowStyler.Apply(this);
             Width = 720; Height = 520; MinWidth = 620; MinHeight = 420;
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
             ShowInTaskbar = false;
