@@ -40,6 +40,9 @@ namespace TelraNia
             DispatcherUnhandledException += App_DispatcherUnhandledException;
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
             System.Threading.Tasks.TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
+            // Code page 936 (DXF text, GBK exports) is served by the code-pages provider, which
+            // .NET does not register by itself; this also covers the batch path below.
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
 
             // Place this fork's private pdfium next to TelraNia.exe. Setting the
             // DLL directory here is deterministic; ordinary App Paths is not.

@@ -1,6 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Licensing;
 using Xunit;
 
@@ -150,6 +155,85 @@ namespace TelraNia.Tests
             Assert.EndsWith("0-2047", masked);
             Assert.DoesNotContain("ALICE", masked);
             Assert.Equal("AB-CD", FeatureGate.NormalizeCode(" AB-\r\n CD "));
+        }
+
+        // ----- update check -----
+
+        /// <summary>Serves <paramref name="body"/> as the answer to one HTTP request on 127.0.0.1; returns the address.</summary>
+        private static string ServeOnce(string body, out Task served)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            served = Task.Run(() =>
+            {
+                try
+                {
+                    using (var client = listener.AcceptTcpClient())
+                    using (var stream = client.GetStream())
+                    {
+                        var reader = new StreamReader(stream, Encoding.ASCII);
+                        string line;
+                        while (!string.IsNullOrEmpty(line = reader.ReadLine())) { }
+                        byte[] payload = Encoding.UTF8.GetBytes(body);
+                        byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: "
+                            + payload.Length + "\r\nConnection: close\r\n\r\n");
+                        stream.Write(head, 0, head.Length);
+                        stream.Write(payload, 0, payload.Length);
+                    }
+                }
+                finally { listener.Stop(); }
+            });
+            return "http://127.0.0.1:" + port + "/version.json";
+        }
+
+        private static UpdateInfo CheckViaSetting(string body, out string error)
+        {
+            Task served;
+            string url = ServeOnce(body, out served);
+            string err;
+            Assert.True(AppSettings.Mutate(s => s[AppSettings.KeyUpdateUrl] = url, out err), err);
+            UpdateInfo got = null;
+            string gotErr = null;
+            using (var done = new ManualResetEventSlim())
+            {
+                UpdateChecker.CheckAsync(AppSettings.Get(AppSettings.Load(), AppSettings.KeyUpdateUrl, null),
+                    (info, e) => { got = info; gotErr = e; done.Set(); });
+                Assert.True(done.Wait(TimeSpan.FromSeconds(20)), "no callback");
+            }
+            served.Wait(TimeSpan.FromSeconds(5));
+            error = gotErr;
+            return got;
+        }
+
+        [Fact]
+        public void UpdateCheckReportsNewerAndOlderVersion()
+        {
+            string err;
+            var newer = CheckViaSetting("{\"version\": \"v99.0.1\", \"url\": \"https://example.invalid/dl\", \"sha256\": \"ab\", \"notes\": \"修复\\n\\u202e新增\"}", out err);
+            Assert.Null(err);
+            Assert.True(AppVersion.IsNewer(newer.Version));
+            Assert.Contains("发现新版本 v99.0.1", UpdateChecker.DescribeStatus(newer, true));
+            Assert.Equal("https://example.invalid/dl", newer.Url);
+            Assert.Equal("修复\n新增", UpdateChecker.NotesForUi(newer));
+
+            var older = CheckViaSetting("{\"version\": \"0.9\"}", out err);
+            Assert.Null(err);
+            Assert.False(AppVersion.IsNewer(older.Version));
+            Assert.StartsWith("已是最新版本", UpdateChecker.DescribeStatus(older, false));
+        }
+
+        [Fact]
+        public void UpdateCheckWithoutUsableVersionReportsAnError()
+        {
+            string err;
+            Assert.Null(CheckViaSetting("{\"version\": \"soon\"}", out err));
+            Assert.False(string.IsNullOrEmpty(err));
+            Assert.Null(CheckViaSetting("<html>", out err));
+            Assert.False(string.IsNullOrEmpty(err));
+            Assert.Equal("", UpdateChecker.NormalizeUrl("ftp://127.0.0.1/v.json"));
+            Assert.True(UpdateChecker.IsPlainHttp("http://127.0.0.1/v.json"));
+            Assert.False(UpdateChecker.IsPlainHttp("127.0.0.1/v.json"));
         }
     }
 }
