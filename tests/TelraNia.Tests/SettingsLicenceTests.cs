@@ -235,5 +235,39 @@ namespace TelraNia.Tests
             Assert.True(UpdateChecker.IsPlainHttp("http://127.0.0.1/v.json"));
             Assert.False(UpdateChecker.IsPlainHttp("127.0.0.1/v.json"));
         }
+
+        // ----- small shared helpers -----
+
+        [Fact]
+        public void BrandingBackupIsRestoredAndANewFileIsRemovedOnRollback()
+        {
+            string logo = BrandingFiles.GetBrandingPath("report_logo.png");
+            Assert.StartsWith(Path.Combine(_dir, "branding"), logo);
+            string backup;
+            // No file yet: nothing to back up, and a rollback removes what the apply wrote.
+            Assert.True(BrandingFiles.TryBackupFile(logo, out backup));
+            Assert.Null(backup);
+            Directory.CreateDirectory(Path.GetDirectoryName(logo));
+            File.WriteAllText(logo, "new");
+            BrandingFiles.RestoreFile(logo, backup);
+            Assert.False(File.Exists(logo));
+            // An existing file comes back as it was.
+            File.WriteAllText(logo, "old");
+            Assert.True(BrandingFiles.TryBackupFile(logo, out backup));
+            File.WriteAllText(logo, "new");
+            BrandingFiles.RestoreFile(logo, backup);
+            Assert.Equal("old", File.ReadAllText(logo));
+        }
+
+        [Fact]
+        public void NumberTextReadsInvariantFiniteNumbersOnly()
+        {
+            double v;
+            Assert.True(Licensing.NumberText.TryParseFinite(" -1.25e2 ", out v));
+            Assert.Equal(-125, v);
+            foreach (string bad in new[] { "", "1,5", "NaN", "Infinity", "1e999", "12px" })
+                Assert.False(Licensing.NumberText.TryParseFinite(bad, out v), bad);
+            Assert.Equal("0.5", Licensing.NumberText.FormatInvariant(0.5, "0.##"));
+        }
     }
 }
