@@ -45,6 +45,7 @@ namespace PdfTools
             ok.Click += OnOkClick;
             Loaded += OnLoaded;
             UiDialogChrome.Attach(this);
+            Localizer.Attach(this);
         }
 
         private void OnOkClick(object sender, RoutedEventArgs e)

@@ -120,6 +120,7 @@ namespace TelraNia
                 else box.SelectAll();
             };
             UiDialogChrome.Attach(win);
+            Localizer.Attach(win);
             return win.ShowDialog() == true ? result : null;
         }
     }

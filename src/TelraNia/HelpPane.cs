@@ -38,7 +38,7 @@ namespace TelraNia
                 var dot = new TextBlock { Text = "•", Foreground = ThemeBrushes.BrushAccent, Margin = new Thickness(0, 0, 8, 0) };
                 DockPanel.SetDock(dot, Dock.Left);
                 row.Children.Add(dot);
-                row.Children.Add(new TextBlock { Text = Localizer.Fit(line), TextWrapping = TextWrapping.Wrap, Foreground = ThemeBrushes.BrushText });
+                row.Children.Add(new TextBlock { Text = line, TextWrapping = TextWrapping.Wrap, Foreground = ThemeBrushes.BrushText });
                 list.Children.Add(row);
             }
 
@@ -60,6 +60,7 @@ namespace TelraNia
             root.Children.Add(new ScrollViewer { Content = list, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
             win.Content = root;
             UiDialogChrome.Attach(win);
+            Localizer.Attach(win);
             win.ShowDialog();
         }
     }

@@ -42,6 +42,7 @@ namespace TelraNia
             };
             win.Loaded += (_, __) => { box.Focus(); box.SelectAll(); };
             UiDialogChrome.Attach(win);
+            Localizer.Attach(win);
             return win.ShowDialog() == true ? value : null;
         }
     }

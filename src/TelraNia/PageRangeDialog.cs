@@ -65,6 +65,7 @@ namespace TelraNia
                 win.DialogResult = true;
             };
             UiDialogChrome.Attach(win);
+            Localizer.Attach(win);
             return win.ShowDialog() == true ? result : null;
         }
     }

@@ -31,6 +31,7 @@ namespace TelraNia
             win.Closed += (_, __) => box.Clear();
             win.Loaded += (_, __) => { box.Focus(); box.SelectAll(); };
             UiDialogChrome.Attach(win);
+            Localizer.Attach(win);
             return win.ShowDialog() == true ? result : null;
         }
     }
