@@ -75,7 +75,7 @@ namespace TelraNia
             Margin = new Thickness(0);
 
             var st = AppSettings.Load();
-            string url  = AppSettings.Get(st, "update_url", @"https://homepage.example/version.json");
+            string url  = AppSettings.Get(st, "update_url", AppSettings.DefaultUpdateUrl);
             bool auto   = AppSettings.GetBool(st, "auto_check", true);
 
             var col = new StackPanel();
