@@ -4,8 +4,8 @@ using System.Threading.Tasks;
 namespace TelraNia.Diagnostics
 {
     /// <summary>
-    /// Times awaited I/O on the UI path and leaves a trace line for any that takes long enough to
-    /// make the window look hung, so a slow disk or network share shows up in a trace listener.
+    /// Times awaited I/O on the UI path and writes a line to error.log for any that takes long
+    /// enough to make the window look hung, so a slow disk or network share shows up in a report.
     /// </summary>
     public static class HangDiagnostics
     {
@@ -24,7 +24,7 @@ namespace TelraNia.Diagnostics
             {
                 sw.Stop();
                 if (sw.ElapsedMilliseconds >= SlowMs)
-                    Trace.WriteLine("[hang] " + operation + " took " + sw.ElapsedMilliseconds + " ms");
+                    App.TryWriteLogLine("慢 I/O：" + operation + " 用了 " + sw.ElapsedMilliseconds + " ms");
             }
         }
     }
