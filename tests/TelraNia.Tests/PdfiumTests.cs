@@ -1,0 +1,157 @@
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Text;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.Advanced;
+using PdfSharp.Pdf.IO;
+using PdfTools;
+using Xunit;
+
+namespace TelraNia.Tests
+{
+    /// <summary>Opens, reads and saves PDFs through pdfium (libpdfium.so from bblanchon.PDFium.Linux).</summary>
+    public class PdfiumTests
+    {
+        static PdfiumTests() => PdfNativeApi.FPDF_InitLibrary();
+
+        /// <summary>A PDF with one page per text, each drawn in Helvetica (no font files needed).</summary>
+        internal static byte[] MakePdf(string userPassword, params string[] pageTexts)
+        {
+            var doc = new PdfDocument();
+            var font = new PdfDictionary(doc);
+            font.Elements.SetName("/Type", "/Font");
+            font.Elements.SetName("/Subtype", "/Type1");
+            font.Elements.SetName("/BaseFont", "/Helvetica");
+            font.Elements.SetName("/Encoding", "/WinAnsiEncoding");
+            doc.Internals.AddObject(font);
+            foreach (string text in pageTexts)
+            {
+                PdfPage page = doc.AddPage();
+                page.Width = PdfSharp.Drawing.XUnit.FromPoint(300);
+                page.Height = PdfSharp.Drawing.XUnit.FromPoint(200);
+                var fonts = new PdfDictionary(doc);
+                fonts.Elements["/F1"] = font.Reference;
+                page.Resources.Elements["/Font"] = fonts;
+                string ops = "BT /F1 12 Tf 20 150 Td (" + text + ") Tj ET 0 0 1 RG 2 w 20 40 m 280 40 l S";
+                page.Contents.AppendContent().CreateStream(Encoding.ASCII.GetBytes(ops));
+            }
+            if (userPassword != null)
+            {
+                doc.SecuritySettings.UserPassword = userPassword;
+                doc.SecuritySettings.OwnerPassword = userPassword + "-owner";
+            }
+            using (var ms = new MemoryStream())
+            {
+                doc.Save(ms, false);
+                return ms.ToArray();
+            }
+        }
+
+        /// <summary>A pdfium document over pinned bytes, closed with the pin.</summary>
+        private sealed class NativeDoc : IDisposable
+        {
+            private GCHandle _pin;
+            public IntPtr Handle;
+            public uint Error;
+
+            public NativeDoc(byte[] bytes, string password)
+            {
+                _pin = GCHandle.Alloc(bytes, GCHandleType.Pinned);
+                Handle = PdfNativeApi.FPDF_LoadMemDocument_Ptr(_pin.AddrOfPinnedObject(), bytes.Length, password);
+                if (Handle == IntPtr.Zero) Error = PdfNativeApi.FPDF_GetLastError();
+            }
+
+            public string PageText(int index)
+            {
+                IntPtr page = PdfNativeApi.FPDF_LoadPage(Handle, index);
+                IntPtr tp = PdfNativeApi.FPDFText_LoadPage(page);
+                try
+                {
+                    int n = PdfNativeApi.FPDFText_CountChars(tp);
+                    var sb = new StringBuilder();
+                    for (int i = 0; i < n; i++) sb.Append((char)PdfNativeApi.FPDFText_GetUnicode(tp, (uint)i));
+                    return sb.ToString();
+                }
+                finally
+                {
+                    PdfNativeApi.FPDFText_ClosePage(tp);
+                    PdfNativeApi.FPDF_ClosePage(page);
+                }
+            }
+
+            public void Dispose()
+            {
+                if (Handle != IntPtr.Zero) PdfNativeApi.FPDF_CloseDocument(Handle);
+                Handle = IntPtr.Zero;
+                if (_pin.IsAllocated) _pin.Free();
+            }
+        }
+
+        [Fact]
+        public void ATwoPagePdfOpensWithItsPageCountAndText()
+        {
+            byte[] pdf = MakePdf(null, "First page text", "Second page text");
+            using (var doc = new NativeDoc(pdf, null))
+            {
+                Assert.NotEqual(IntPtr.Zero, doc.Handle);
+                Assert.Equal(2, PdfNativeApi.FPDF_GetPageCount(doc.Handle));
+                Assert.Equal("First page text", doc.PageText(0));
+                Assert.Equal("Second page text", doc.PageText(1));
+            }
+        }
+
+        [Fact]
+        public void AWrongPasswordGivesThePasswordError()
+        {
+            byte[] pdf = MakePdf("secret", "Locked");
+            using (var wrong = new NativeDoc(pdf, "guess"))
+            {
+                Assert.Equal(IntPtr.Zero, wrong.Handle);
+                Assert.Equal(PdfNativeApi.FPDF_ERR_PASSWORD, wrong.Error);
+            }
+            using (var right = new NativeDoc(pdf, "secret"))
+                Assert.Equal("Locked", right.PageText(0));
+        }
+
+        [Fact]
+        public void AnEditedPageRoundTripsThroughSaveToBytes()
+        {
+            byte[] pdf = MakePdf(null, "Old words", "Page two");
+            byte[] saved;
+            using (var doc = new NativeDoc(pdf, null))
+            {
+                IntPtr page = PdfNativeApi.FPDF_LoadPage(doc.Handle, 0);
+                try
+                {
+                    IntPtr text = IntPtr.Zero;
+                    for (int i = 0; i < PdfNativeApi.FPDFPage_CountObjects(page); i++)
+                    {
+                        IntPtr o = PdfNativeApi.FPDFPage_GetObject(page, i);
+                        if (PdfNativeApi.FPDFPageObj_GetType(o) == PdfNativeApi.FPDF_PAGEOBJ_TEXT) text = o;
+                    }
+                    Assert.True(PdfNativeApi.FPDFText_SetText(text, "New words"));
+                    Assert.True(PdfNativeApi.FPDFPage_GenerateContent(page));
+                }
+                finally { PdfNativeApi.FPDF_ClosePage(page); }
+                saved = PdfNativeApi.SaveToBytes(doc.Handle);
+            }
+            Assert.NotNull(saved);
+            Assert.Null(PdfNativeApi.LastSaveError);
+            using (var reread = PdfReader.Open(new MemoryStream(saved), PdfDocumentOpenMode.Import))
+                Assert.Equal(2, reread.PageCount);
+            using (var again = new NativeDoc(saved, null))
+            {
+                Assert.Equal("New words", again.PageText(0));
+                Assert.Equal("Page two", again.PageText(1));
+            }
+        }
+
+        [Fact]
+        public void SavingAClosedDocumentReportsWhy()
+        {
+            Assert.Null(PdfNativeApi.SaveToBytes(IntPtr.Zero));
+            Assert.NotNull(PdfNativeApi.LastSaveError);
+        }
+    }
+}
