@@ -178,7 +178,7 @@ namespace TelraNia
         [DllImport(Lib)] public static extern bool FPDFText_SetText(IntPtr textObject, [MarshalAs(UnmanagedType.LPWStr)] string text);
         [DllImport(Lib, EntryPoint = "FPDFText_SetPositions")] private static extern bool FPDFText_SetPositionsNative(IntPtr textObject, float[] positions, nuint count);
         [DllImport(Lib)] public static extern IntPtr FPDFTextObj_GetRenderedBitmap(IntPtr document, IntPtr page, IntPtr textObject, float scale);
-        [DllImport(Lib)] private static extern CULong FPDFTextObj_GetText(IntPtr textObject, IntPtr textPage, [Out] char[] buffer, CULong length);
+        [DllImport(Lib)] private static extern CULong FPDFTextObj_GetText(IntPtr textObject, IntPtr textPage, byte[] buffer, CULong length);
 
         // ---- 文字页 ----
         [DllImport(Lib)] public static extern IntPtr FPDFText_LoadPage(IntPtr page);
