@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
@@ -55,8 +56,10 @@ namespace TelraNia.Tests
             public IntPtr Handle;
             public uint Error;
 
+            /// <summary>Opens the way PdfElementManager.Load does: PdfProcessor.CompactPdf first, then pdfium.</summary>
             public NativeDoc(byte[] bytes, string password)
             {
+                bytes = PdfProcessor.CompactPdf(bytes, password) ?? bytes;
                 _pin = GCHandle.Alloc(bytes, GCHandleType.Pinned);
                 Handle = PdfNativeApi.FPDF_LoadMemDocument_Ptr(_pin.AddrOfPinnedObject(), bytes.Length, password);
                 if (Handle == IntPtr.Zero) Error = PdfNativeApi.FPDF_GetLastError();
@@ -145,6 +148,66 @@ namespace TelraNia.Tests
                 Assert.Equal("New words", again.PageText(0));
                 Assert.Equal("Page two", again.PageText(1));
             }
+        }
+
+        /// <summary>Appends a real incremental update that gives the document a new /Info title.</summary>
+        private static byte[] WithIncrementalUpdate(byte[] pdf, string title)
+        {
+            string text = Encoding.Latin1.GetString(pdf);
+            int prev = int.Parse(Regex.Match(text, @"startxref\s+(\d+)\s+%%EOF\s*$").Groups[1].Value);
+            string root = Regex.Match(text, @"/Root (\d+ \d+ R)").Groups[1].Value;
+            int size = int.Parse(Regex.Match(text, @"/Size (\d+)").Groups[1].Value);
+            var sb = new StringBuilder(text);
+            int objAt = sb.Length;
+            sb.Append(size + " 0 obj\n<</Title(" + title + ")>>\nendobj\n");
+            int xrefAt = sb.Length;
+            sb.Append("xref\n" + size + " 1\n" + objAt.ToString("D10") + " 00000 n \n");
+            sb.Append("trailer\n<</Size " + (size + 1) + "/Root " + root + "/Info " + size + " 0 R/Prev " + prev + ">>\n");
+            sb.Append("startxref\n" + xrefAt + "\n%%EOF\n");
+            return Encoding.Latin1.GetBytes(sb.ToString());
+        }
+
+        private static int CountOf(byte[] data, string token)
+        {
+            return Encoding.Latin1.GetString(data).Split(token).Length - 1;
+        }
+
+        [Fact]
+        public void IncrementalUpdatesAreMergedIntoOneRevisionBeforeOpening()
+        {
+            byte[] updated = WithIncrementalUpdate(MakePdf(null, "Body"), "Second revision");
+            Assert.Equal(2, CountOf(updated, "%%EOF"));
+            byte[] merged = PdfProcessor.CompactPdf(updated, null);
+            Assert.NotNull(merged);
+            Assert.Equal(1, CountOf(merged, "%%EOF"));
+            using (var doc = PdfReader.Open(new MemoryStream(merged), PdfDocumentOpenMode.Import))
+                Assert.Equal("Second revision", doc.Info.Title);
+            // A plain single-revision file is left as it is.
+            Assert.Null(PdfProcessor.CompactPdf(MakePdf(null, "Body"), null));
+        }
+
+        [Fact]
+        public void BytesAroundThePdfAreTrimmedButEncryptedFilesAreNotRewritten()
+        {
+            byte[] pdf = MakePdf(null, "Body");
+            byte[] padded = new byte[pdf.Length + 12];
+            Encoding.ASCII.GetBytes("junk\n").CopyTo(padded, 0);
+            pdf.CopyTo(padded, 5);
+            Assert.Equal(pdf, PdfProcessor.CompactPdf(padded, null));
+            byte[] locked = WithIncrementalUpdate(MakePdf("pw", "Body"), "x");
+            Assert.Null(PdfProcessor.CompactPdf(locked, "pw"));
+        }
+
+        [Fact]
+        public void ASignatureIsFoundByItsByteRange()
+        {
+            byte[] pdf = MakePdf(null, "Body");
+            Assert.False(PdfProcessor.HasSignature(pdf));
+            byte[] signed = WithIncrementalUpdate(pdf, "x");
+            string s = Encoding.Latin1.GetString(signed).Replace("<</Title(x)>>", "<</Type/Sig/ByteRange [0 10 20 30]/Contents<00>>>");
+            Assert.True(PdfProcessor.HasSignature(Encoding.Latin1.GetBytes(s)));
+            // The key alone (e.g. in a text string) is not a signature.
+            Assert.False(PdfProcessor.HasSignature(Encoding.ASCII.GetBytes("%PDF-1.7 (/ByteRange) %%EOF")));
         }
 
         [Fact]
