@@ -651,7 +651,7 @@ namespace TelraNia
             // 按对象类型分类
             var pdfElems = _selection.OfType<PdfElementVisual>().Where(p => !p.HideFromPdf).ToList();
             var annotations = _selection.Where(b => !(b is PdfElementVisual)).ToList();
-            var textElems = pdfElems.Where(p => p.ElemType == PdfElemType.Text && p.PdfHandle != IntPtr.Zero).ToList();
+            var textElems = pdfElems.Where(p => p.Type == 1 && p.Handle != IntPtr.Zero).ToList();
 
             // 选中的全是 PDF 文字对象：优先按文本复制
             if (textElems.Count > 0 && textElems.Count == _selection.Count
@@ -722,8 +722,8 @@ namespace TelraNia
             // PDF 对象：非图片对象进内部剪贴板，纯图片对象按图片复制
             if (pdfElems.Count > 0)
             {
-                var imageElems = pdfElems.Where(p => p.ElemType == PdfElemType.Image).ToList();
-                var otherElems = pdfElems.Where(p => p.ElemType != PdfElemType.Image).ToList();
+                var imageElems = pdfElems.Where(p => p.Type == 3).ToList();
+                var otherElems = pdfElems.Where(p => p.Type != 3).ToList();
 
                 // Non-image elements take priority. In a mixed selection the images are not
                 // copied, and image copy runs only when all visible elements are images.

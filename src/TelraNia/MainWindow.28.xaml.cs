@@ -469,7 +469,7 @@ namespace TelraNia
                 _pdfColorBeforeSnapshots = selected.Select(v => (v,
                     v.ColorChanged ? v.NewStrokeColor : v.OrigStrokeColor,
                     v.ColorChanged ? v.NewFillColor : v.OrigFillColor,
-                    v.GetEffectiveStrokeWidthPt(),
+                    v.StrokeWidthPt,
                     v.ColorChanged, v.IsSelected)).ToList();
                 _pdfColorCaptureGeneration = _pdfManager?.Generation ?? 0;
                 _pdfColorCapturePage = _currentPage;
