@@ -192,7 +192,7 @@ namespace TelraNia
 
             internal void RenderBackground()
             {
-                owner._bgRender.RenderBackground(true);
+                owner._bgRender.A(true);
             }
 
             internal void RejudgePdfEditIfActive()
