@@ -58,8 +58,8 @@ namespace TelraNia
         // ---- 细线 ----
 
         private static readonly object ThinLock = new object();
-        // 每页（文档 + 页序）“有没有可改细的描边”的判断；页面内容改过后由 InvalidateThinLineDecisions 清掉。
-        private static readonly Dictionary<(IntPtr, int), bool> ThinDecisions = new Dictionary<(IntPtr, int), bool>();
+        // 每页（文档 + 页序）“有没有描边路径”的判断，连同判断时的对象数；页面内容改过后由 InvalidateThinLineDecisions 清掉。
+        private static readonly Dictionary<(IntPtr, int), (int count, bool any)> ThinDecisions = new Dictionary<(IntPtr, int), (int, bool)>();
 
         /// <summary>页面对象改过之后调用：丢掉各页的细线判断。</summary>
         public static void InvalidateThinLineDecisions()
@@ -82,10 +82,11 @@ namespace TelraNia
             if (Stable || target <= 0f || page == IntPtr.Zero || width <= 0 || height <= 0) return new Scope(null);
             var key = (document, pageIndex);
             bool keyed = document != IntPtr.Zero && pageIndex >= 0;
+            int n = FPDFPage_CountObjects(page);
             if (keyed)
             {
                 lock (ThinLock)
-                    if (ThinDecisions.TryGetValue(key, out bool any) && !any) return new Scope(null);
+                    if (ThinDecisions.TryGetValue(key, out var known) && known.count == n && !known.any) return new Scope(null);
             }
             double pw = FPDF_GetPageWidth(page), ph = FPDF_GetPageHeight(page);
             if (pw <= 0 || ph <= 0) return new Scope(null);
@@ -94,10 +95,10 @@ namespace TelraNia
             float diagK = Math.Clamp(ThinLineDiagonalOpacity, 0f, 1f);
             var changed = new List<StrokeBackup>();
             var ident = new PdfMatrix { a = 1, d = 1 };
-            int n = FPDFPage_CountObjects(page);
+            bool anyStroke = false;
             for (int i = 0; i < n; i++)
-                ThinObject(FPDFPage_GetObject(page, i), ident, pxPerPt, target, alphaK, diagK, changed, 0);
-            if (keyed) lock (ThinLock) ThinDecisions[key] = changed.Count > 0;
+                ThinObject(FPDFPage_GetObject(page, i), ident, pxPerPt, target, alphaK, diagK, changed, 0, ref anyStroke);
+            if (keyed) lock (ThinLock) ThinDecisions[key] = (n, anyStroke);
             if (changed.Count == 0) return new Scope(null);
             return new Scope(() =>
             {
@@ -123,7 +124,7 @@ namespace TelraNia
             };
         }
 
-        private static void ThinObject(IntPtr obj, PdfMatrix outer, double pxPerPt, float target, float alphaK, float diagK, List<StrokeBackup> changed, int depth)
+        private static void ThinObject(IntPtr obj, PdfMatrix outer, double pxPerPt, float target, float alphaK, float diagK, List<StrokeBackup> changed, int depth, ref bool anyStroke)
         {
             if (obj == IntPtr.Zero) return;
             int type = FPDFPageObj_GetType(obj);
@@ -132,11 +133,12 @@ namespace TelraNia
                 if (depth >= 8) return;
                 var fm = FPDFPageObj_GetMatrix(obj, out PdfMatrix own) ? Multiply(own, outer) : outer;
                 int cn = FPDFFormObj_CountObjects(obj);
-                for (int j = 0; j < cn; j++) ThinObject(FPDFFormObj_GetObject(obj, j), fm, pxPerPt, target, alphaK, diagK, changed, depth + 1);
+                for (int j = 0; j < cn; j++) ThinObject(FPDFFormObj_GetObject(obj, j), fm, pxPerPt, target, alphaK, diagK, changed, depth + 1, ref anyStroke);
                 return;
             }
             if (type != FPDF_PAGEOBJ_PATH) return;
             if (!FPDFPath_GetDrawMode(obj, out _, out int stroke) || stroke == 0) return;
+            anyStroke = true;
             if (!FPDFPageObj_GetStrokeWidth(obj, out float w)) return;
             if (!FPDFPageObj_GetStrokeColor(obj, out uint r, out uint g, out uint b, out uint a)) return;
             var m = FPDFPageObj_GetMatrix(obj, out PdfMatrix pm) ? Multiply(pm, outer) : outer;
