@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -47,6 +48,55 @@ namespace TelraNia.Tests
                 doc.Save(ms, false);
                 return ms.ToArray();
             }
+        }
+
+        /// <summary>One 300×300 page: a 2×2 RGB image, a horizontal and a diagonal stroked line and two square annotations.</summary>
+        private static byte[] MakeImageAndAnnotPdf()
+        {
+            var doc = new PdfDocument();
+            var img = new PdfDictionary(doc);
+            img.Elements.SetName("/Type", "/XObject");
+            img.Elements.SetName("/Subtype", "/Image");
+            img.Elements.SetInteger("/Width", 2);
+            img.Elements.SetInteger("/Height", 2);
+            img.Elements.SetName("/ColorSpace", "/DeviceRGB");
+            img.Elements.SetInteger("/BitsPerComponent", 8);
+            img.CreateStream(new byte[] { 255, 0, 0, 0, 255, 0, 0, 0, 255, 255, 255, 255 });
+            doc.Internals.AddObject(img);
+            PdfPage page = doc.AddPage();
+            page.Width = PdfSharp.Drawing.XUnit.FromPoint(300);
+            page.Height = PdfSharp.Drawing.XUnit.FromPoint(300);
+            var xo = new PdfDictionary(doc);
+            xo.Elements["/Im1"] = img.Reference;
+            page.Resources.Elements["/XObject"] = xo;
+            page.Contents.AppendContent().CreateStream(Encoding.ASCII.GetBytes(
+                "q 50 0 0 50 100 200 cm /Im1 Do Q 0 0 1 RG 2 w 20 40 m 280 40 l S 10 250 m 100 290 l S"));
+            var annots = new PdfArray(doc);
+            foreach (var r in new[] { new[] { 50.0, 60, 10, 10 }, new[] { 100.0, 100, 120, 130 } })
+            {
+                var annot = new PdfDictionary(doc);
+                annot.Elements.SetName("/Type", "/Annot");
+                annot.Elements.SetName("/Subtype", "/Square");
+                annot.Elements["/Rect"] = new PdfArray(doc, new PdfReal(r[0]), new PdfReal(r[1]), new PdfReal(r[2]), new PdfReal(r[3]));
+                doc.Internals.AddObject(annot);
+                annots.Elements.Add(annot.Reference);
+            }
+            page.Elements["/Annots"] = annots;
+            using (var ms = new MemoryStream())
+            {
+                doc.Save(ms, false);
+                return ms.ToArray();
+            }
+        }
+
+        private static IntPtr FirstOfType(IntPtr page, int type, int skip = 0)
+        {
+            for (int i = 0; i < PdfNativeApi.FPDFPage_CountObjects(page); i++)
+            {
+                IntPtr o = PdfNativeApi.FPDFPage_GetObject(page, i);
+                if (PdfNativeApi.FPDFPageObj_GetType(o) == type && skip-- == 0) return o;
+            }
+            return IntPtr.Zero;
         }
 
         /// <summary>A pdfium document over pinned bytes, closed with the pin.</summary>
@@ -208,6 +258,100 @@ namespace TelraNia.Tests
             Assert.True(PdfProcessor.HasSignature(Encoding.Latin1.GetBytes(s)));
             // The key alone (e.g. in a text string) is not a signature.
             Assert.False(PdfProcessor.HasSignature(Encoding.ASCII.GetBytes("%PDF-1.7 (/ByteRange) %%EOF")));
+        }
+
+        [Fact]
+        public void ErasedImagePixelsAreWrittenBackAndSaved()
+        {
+            byte[] saved;
+            using (var doc = new NativeDoc(MakeImageAndAnnotPdf(), null))
+            {
+                IntPtr page = PdfNativeApi.FPDF_LoadPage(doc.Handle, 0);
+                IntPtr image = FirstOfType(page, PdfNativeApi.FPDF_PAGEOBJ_IMAGE);
+                Assert.True(PdfNativeApi.TryGetImagePixels(image, out int w, out int h, out int format, out byte[] px));
+                Assert.Equal((2, 2, PdfNativeApi.FPDFBitmap_BGR), (w, h, format));
+                Assert.Equal(new byte[] { 0, 0, 255, 0, 255, 0 }, px[..6]);   // BGR rows padded to 4 bytes
+                Assert.True(PdfNativeApi.TryGetImageRawFingerprint(image, out string before));
+                px[0] = px[1] = px[2] = 255;                                    // paint the red pixel white
+                Assert.True(PdfNativeApi.SetImageObjectBitmap(new[] { page }, image, w, h, px, format));
+                Assert.True(PdfNativeApi.TryGetImageRawFingerprint(image, out string after));
+                Assert.NotEqual(before, after);
+                Assert.True(PdfNativeApi.FPDFPage_GenerateContent(page));
+                PdfNativeApi.FPDF_ClosePage(page);
+                saved = PdfNativeApi.SaveToBytes(doc.Handle);
+            }
+            using (var doc = new NativeDoc(saved, null))
+            {
+                IntPtr page = PdfNativeApi.FPDF_LoadPage(doc.Handle, 0);
+                Assert.True(PdfNativeApi.TryGetImagePixels(FirstOfType(page, PdfNativeApi.FPDF_PAGEOBJ_IMAGE), out _, out _, out _, out byte[] px));
+                Assert.Equal(new byte[] { 255, 255, 255, 0, 255, 0 }, px[..6]);
+                PdfNativeApi.FPDF_ClosePage(page);
+            }
+        }
+
+        [Fact]
+        public void ConvertedAnnotationsAreRemovedOnceEachAndStayRemoved()
+        {
+            byte[] saved;
+            using (var doc = new NativeDoc(MakeImageAndAnnotPdf(), null))
+            {
+                IntPtr page = PdfNativeApi.FPDF_LoadPage(doc.Handle, 0);
+                Assert.Equal(2, PdfNativeApi.TryGetAnnotCount(page));
+                // The rect comes back ordered even when the file gives it upside down.
+                Assert.True(PdfNativeApi.TryGetAnnotRect(page, 0, out float l, out float b, out float r, out float t));
+                Assert.Equal((10f, 10f, 50f, 60f), (l, b, r, t));
+                Assert.Equal(5, PdfNativeApi.TryGetAnnotSubtype(page, 1));
+                Assert.Equal(2, PdfNativeApi.RemoveAnnots(page, new List<int> { 0, 1, 1 }));
+                Assert.Equal(0, PdfNativeApi.TryGetAnnotCount(page));
+                PdfNativeApi.FPDF_ClosePage(page);
+                saved = PdfNativeApi.SaveToBytes(doc.Handle);
+            }
+            using (var doc = new NativeDoc(saved, null))
+            {
+                IntPtr page = PdfNativeApi.FPDF_LoadPage(doc.Handle, 0);
+                Assert.Equal(0, PdfNativeApi.TryGetAnnotCount(page));
+                PdfNativeApi.FPDF_ClosePage(page);
+            }
+        }
+
+        [Fact]
+        public void ThinLineRenderingNarrowsStrokesOnlyWhileItLasts()
+        {
+            using (var doc = new NativeDoc(MakeImageAndAnnotPdf(), null))
+            {
+                IntPtr page = PdfNativeApi.FPDF_LoadPage(doc.Handle, 0);
+                IntPtr flat = FirstOfType(page, PdfNativeApi.FPDF_PAGEOBJ_PATH, 0);
+                IntPtr diagonal = FirstOfType(page, PdfNativeApi.FPDF_PAGEOBJ_PATH, 1);
+                float oldWidth = PdfNativeApi.ThinLineWidth, oldDiag = PdfNativeApi.ThinLineDiagonalOpacity;
+                try
+                {
+                    PdfNativeApi.ThinLineWidth = 1f;
+                    PdfNativeApi.ThinLineDiagonalOpacity = 0.5f;
+                    // 300 pt drawn as 600 px: a 2 pt stroke is 4 px, drawn 1 px wide = 0.5 pt.
+                    using (PdfNativeApi.BeginThinLineRender(page, 600, 600, doc.Handle, 0))
+                    {
+                        Assert.True(PdfNativeApi.FPDFPageObj_GetStrokeWidth(flat, out float w));
+                        Assert.Equal(0.5f, w, 3);
+                        PdfNativeApi.FPDFPageObj_GetStrokeColor(flat, out _, out _, out _, out uint flatAlpha);
+                        PdfNativeApi.FPDFPageObj_GetStrokeColor(diagonal, out _, out _, out _, out uint diagAlpha);
+                        Assert.Equal((255u, 128u), (flatAlpha, diagAlpha));
+                        // A stable (compare) render ignores the display setting, at any zoom.
+                        using (PdfNativeApi.StableRenderScope())
+                        using (PdfNativeApi.BeginThinLineRender(page, 6000, 6000))
+                            Assert.True(PdfNativeApi.FPDFPageObj_GetStrokeWidth(flat, out w) && w == 0.5f);
+                    }
+                    Assert.True(PdfNativeApi.FPDFPageObj_GetStrokeWidth(flat, out float restored));
+                    Assert.Equal(2f, restored);
+                    PdfNativeApi.FPDFPageObj_GetStrokeColor(diagonal, out _, out _, out _, out uint alpha);
+                    Assert.Equal(255u, alpha);
+                }
+                finally
+                {
+                    PdfNativeApi.ThinLineWidth = oldWidth;
+                    PdfNativeApi.ThinLineDiagonalOpacity = oldDiag;
+                    PdfNativeApi.FPDF_ClosePage(page);
+                }
+            }
         }
 
         [Fact]
