@@ -507,6 +507,8 @@ namespace Rendering
             internal Rect Box;          // pre-inflate union；Clamp 阶段替换为 pad+clamp 结果
             internal bool WholePage;    // 整页云
             internal List<int> Items = new List<int>();
+            /// <summary>云线内的差异条数。</summary>
+            internal int ChangeCount => Items.Count;
             // --- 聚类内部字段 ---
             internal int Seq;
             internal bool Dead;

@@ -397,7 +397,7 @@ namespace TelraNia
             // The busy flag blocks a second lookup while this one runs on the thread pool.
             _versionLookupBusy = true;
 
-            _ = Task.Run(() => global::App.Redaction.A.A(path));
+            _ = Task.Run(new VersionCompareState { path0 = path, Window = this }.LookupPreviousVersion);
         }
 
         /// <summary>

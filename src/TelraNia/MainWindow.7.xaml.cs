@@ -137,6 +137,13 @@ namespace TelraNia
             return brush;
         }
 
+        /// <summary>差异体的着色：A 面用「A 独有」色，B 面用「B 独有」色。</summary>
+        private Brush BodyBrush(bool sideA)
+        {
+            EnsureCompareBrushes();
+            return _fill[sideA ? 0 : 1];
+        }
+
         /// <summary>
         /// Differ items belong to both faces, so they show under either toggle.
         /// </summary>

@@ -489,7 +489,7 @@ namespace TelraNia
                         {
                             // Erase regions use the match rects as given, while the overlay
                             // visuals need canvas coordinates, hence the conversion.
-                            Rect canvasRect = ToCanvasRect(group.Key, rect);
+                            Rect canvasRect = KeywordHighlightToCanvas(group.Key, rect);
                             state.visuals.Add(new KeyValuePair<int, EraseVisual>(group.Key, new EraseVisual
                             {
                                 StartPoint = canvasRect.TopLeft,

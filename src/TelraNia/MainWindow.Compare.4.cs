@@ -223,7 +223,7 @@ namespace TelraNia
             if (failed.Count == 0) return "";
             string sep = Localizer.IsEnglish ? ", " : "、";
             return failed.Count <= 3
-                ? Localizer.Tf("{0}未能对比", string.Join(sep, failed.Select(p => Localizer.Tf("第 {0} 页", p))))
+                ? Localizer.Tf("{0}未能对比", string.Join(sep, failed.Select(p => Localizer.Tf("第 {0} 页", p + 1))))
                 : Localizer.Tf("{0} 页未能对比", failed.Count);
         }
 

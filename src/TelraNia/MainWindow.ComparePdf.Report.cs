@@ -441,7 +441,9 @@ namespace TelraNia
                     {
                         // fullTried, fullA and fullB live across all items of this section.
                         // CropRegion returns null for a missing full page.
-                        RenderCrossPair(ref fullTried, ref fullA, ref fullB);
+                        var cc = new CropContext3 { fullTried = fullTried, fullA = fullA, fullB = fullB, WidthA = wa, HeightA = ha, PageIndex = pi };
+                        RenderCrossPair(ref cc);
+                        fullTried = cc.fullTried; fullA = cc.fullA; fullB = cc.fullB;
                         try { if (cropA == null) cropA = CropRegion(fullA, boxA, wa, ha, marginPt); }
                         catch { }
                         try { if (cropB == null) cropB = CropRegion(fullB, boxB, wa, ha, marginPt); }
@@ -631,6 +633,11 @@ namespace TelraNia
                 // Differ and any other value fall through to this name.
                 default: return Localizer.T("都有但不同");
             }
+        }
+        // 报告里的条目编号（导出时按 _cmpItems 顺序从 1 编起）；不在编号表里的为 0，不出号。
+        private int ReportNo(DiffItem it)
+        {
+            return it != null && _cmpReportNo != null && _cmpReportNo.TryGetValue(it, out int no) ? no : 0;
         }
         // 框色分量（取自比较选项）
         private byte optColorA_R() { return (_cmpOpt ?? CompareOptions.Default).ColorOnlyInA.R; }

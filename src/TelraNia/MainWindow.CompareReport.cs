@@ -34,6 +34,16 @@ namespace TelraNia
                     ? coverLay.SignBox.Value.Y - 26
                     : cover.Height.Point - 48 - MdFlowBasePx;
                 bool clipped = false;
+                // 封面正文逐行排（PdfMain 里带 ref 状态的那份），排不下的记进 clipped。
+                double DrawWrappedText(string text, XFont font, XBrush brush, double yy, double lineH, int maxLines = 0)
+                {
+                    var cs = new CoverState { Layout = coverLay };
+                    var cd = new CoverDrawing { Graphics = g };
+                    var cl = new ClipState { clipped = clipped, contentBottom = contentBottom };
+                    yy = MainWindow.DrawWrappedText(text, font, brush, yy, lineH, maxLines, ref cs, ref cd, ref cl);
+                    clipped = cl.clipped;
+                    return yy;
+                }
                 double rcy = 64;
                 g.DrawString(Localizer.T("文档对比报告"), RptFont(20, true), RptHead, new XPoint(48, rcy));
                 // Text never starts above 98pt, leaving room under the title drawn at 64pt.

@@ -507,6 +507,8 @@ namespace TelraNia
                         CompareImagePixels = headOpt.CompareImagePixels,
                         AutoAlign = headOpt.AutoAlign,
                         ScanBw = headOpt.ScanBw,
+                        PageMap = headOpt.PageMap,
+                        PageOffset = headOpt.PageOffset,
                         ColorOnlyInA = headOpt.ColorOnlyInA,
                         ColorOnlyInB = headOpt.ColorOnlyInB
                     };

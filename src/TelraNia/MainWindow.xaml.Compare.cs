@@ -17,6 +17,7 @@ using PdfTools;
 using History;
 using Editing;
 using Microsoft.Win32;
+using CompareOptions = Licensing.CompareOptions;
 
 namespace TelraNia
 {
