@@ -5,6 +5,7 @@ using System.Text;
 using System.Windows;
 using Licensing;
 using PdfTools;
+using PdfMatrix = TelraNia.PdfNativeApi.PdfMatrix;
 namespace TelraNia
 {
 	public partial class MainWindow

@@ -243,7 +243,7 @@ namespace TelraNia
             if (_openedPdfBytes != null && _pdfManager != null && _pdfManager.IsLoaded && page >= 0)
             {
                 var z = _pdfManager.GetPageSizePt(page);
-                double pw = z.widthPt, ph = z.heightPt;
+                double pw = z.w, ph = z.h;
                 if (pw > 0 && ph > 0) { w = pw; h = ph; return true; }
             }
             if (IsDxfDocument && CanvasBorder != null)
@@ -287,7 +287,7 @@ namespace TelraNia
                     int bp = MapB(pi);
                     if (bp < 0 || bp >= _cmpCountB) return null;
                     var aSz = _cmpDocB.GetPageSizePt(bp);
-                    double aw = aSz.widthPt, ah = aSz.heightPt;
+                    double aw = aSz.w, ah = aSz.h;
                     if (aw <= 0 || ah <= 0) return null;
                     // In the aligned mode fitW stays 0, so the result goes through ComposeOnWhite
                     // and B is fitted and centred. Otherwise B keeps its own point size scaled by
@@ -384,7 +384,7 @@ namespace TelraNia
                 if (_openedPdfBytes != null && _pdfManager != null && _pdfManager.IsLoaded && pi < _cmpCountA)
                 {
                     var aSz = _pdfManager.GetPageSizePt(pi);
-                    double bw = aSz.widthPt, bh = aSz.heightPt;
+                    double bw = aSz.w, bh = aSz.h;
                     if (bw <= 0 || bh <= 0) return null;
                     // The DPI is chosen so the page width comes out as pxW pixels. The height
                     // follows the page aspect and is not forced to pxH.
@@ -421,7 +421,7 @@ namespace TelraNia
                 if (_openedPdfBytes != null && _pdfManager != null && _pdfManager.IsLoaded && pi < _cmpCountA)
                 {
                     var aSz = _pdfManager.GetPageSizePt(pi);
-                    double w = aSz.widthPt, h = aSz.heightPt;
+                    double w = aSz.w, h = aSz.h;
                     if (w <= 0 || h <= 0) return null;
                     // The full page size at scale sc is passed with a viewport, so only the crop
                     // window is rasterised, starting at the crop corner × sc.
@@ -493,7 +493,7 @@ namespace TelraNia
                     if (_cmpDocB == null || !_cmpDocB.IsLoaded || _cmpCountB <= 0) return null;
                     if (bp < 0 || bp >= _cmpCountB) return null;
                     var bSz = _cmpDocB.GetPageSizePt(bp);
-                    double bw = bSz.widthPt, bh = bSz.heightPt;  // 必须按 B 这页自己的尺寸算缩放 ratio，不能拿 A 那页的
+                    double bw = bSz.w, bh = bSz.h;  // 必须按 B 这页自己的尺寸算缩放 ratio，不能拿 A 那页的
                     if (bw <= 0 || bh <= 0) return null;
                     double ratio, ox, oy;
                     if (_cmpCross)
@@ -535,14 +535,14 @@ namespace TelraNia
                 if (_cmpIsDxf)
                 {
                     if (_cmpDxfVisualsB == null || _cmpDxfVisualsB.Count == 0) return null;
-                    return DrawIntoCrop(pxW, pxH, dc => DrawVisualsInto(dc, _cmpDxfVisualsB, aW, aH, opt, sc));
+                    return DrawIntoCrop(pxW, pxH, new CropBitmapRequest { cropPt = cropPt, Scale = sc, opt = opt, Owner = this }.DrawDxfOverlay);
                 }
                 if (_cmpVecB == null || _cmpVecB.Count == 0) return null;
                 var s = Math.Min(aW / Math.Max(1, _cmpVecBW), aH / Math.Max(1, _cmpVecBH));
                 double vox = (aW - _cmpVecBW * s) / 2 + opt.OffsetX;
                 double voy = (aH - _cmpVecBH * s) / 2 + opt.OffsetY;
                 double zoom = s * sc;
-                return DrawIntoCrop(pxW, pxH, dc => DrawVectorGlyphsInto(dc, _cmpVecB, vox, voy, zoom, aW, aH, opt, sc));
+                return DrawIntoCrop(pxW, pxH, new TransformedVisualsDrawer { Scale = zoom, OriginX = vox, OriginY = voy, View = new CropBitmapRequest { cropPt = cropPt, Scale = sc, opt = opt, Owner = this } }.Draw);
             }
             catch (Exception) { return null; }
         }
