@@ -234,6 +234,9 @@ namespace TelraNia
         public string TextContent { get; set; } = "";
         public string LayerName { get; set; } = "";
 
+        /// <summary>在所在画布上的层次序号（越大越靠上）；不在画布上为 -1。</summary>
+        public int ZOrder => (VisualTreeHelper.GetParent(this) as DrawingCanvas)?.IndexOf(this) ?? -1;
+
         public string StrokeKind { get; set; } = StrokeSolid;
         public const string StrokeSolid = "实线", StrokeCloud = "云线";
         protected bool IsCloudStroke => StrokeKind == StrokeCloud;

@@ -12,10 +12,10 @@ namespace TelraNia
     /// </summary>
     public class AngleDimensionVisual : BaseVisual
     {
-        public Point P1 { get; set; }      // 边线1端点
+        public Point RayStart { get; set; }      // 边线1端点
         public Point Vertex { get; set; }  // 顶点
-        public Point P2 { get; set; }      // 边线2端点
-        public Point ArcPt { get; set; }   // 弧线位置点
+        public Point RayEnd { get; set; }      // 边线2端点
+        public Point ArcPoint { get; set; }   // 弧线位置点
         public bool FontBold { get; set; }
         // ── CAD 角度标注：箭头、边线、文字（默认值 = CAD）──
         /// <summary>箭头大小（径向宽度）。</summary>
@@ -75,10 +75,10 @@ namespace TelraNia
             if (l1 < 1 || l2 < 1) return false;
             a1 = RayDeg(vertex, p1);
             // Opposite rays normalise to -180, so a straight angle always sweeps negatively unless
-            // ArcPt sits on the other side.
+            // ArcPoint sits on the other side.
             double raw = Norm180(RayDeg(vertex, p2) - a1);
             radius = (arcPt - vertex).Length;
-            // An ArcPt within 1 of the vertex falls back to the short arc at 0.6 × the shorter
+            // An ArcPoint within 1 of the vertex falls back to the short arc at 0.6 × the shorter
             // leg. Example: legs 50 and 100 give radius 30.
             if (radius <= 1) { radius = Math.Min(l1, l2) * 0.6; sweep = raw; return true; }
             double ap = Norm180(RayDeg(vertex, arcPt) - a1);
@@ -179,7 +179,7 @@ namespace TelraNia
         }
 
         /// <summary>(startDeg, sweepDeg, radius)·三点求出的弧参数。</summary>
-        bool A(out double a, out double sw, out double r) => AngleDimensionVisual.CalcArc(P1, Vertex, P2, ArcPt, out a, out sw, out r);
+        bool A(out double a, out double sw, out double r) => AngleDimensionVisual.CalcArc(RayStart, Vertex, RayEnd, ArcPoint, out a, out sw, out r);
 
         /// <summary>弧上点（度·长度）→ 场景 Y 下。</summary>
         Point A(double deg, double r) => new Point(Vertex.X + Math.Cos(deg * Math.PI / 180) * r, Vertex.Y + Math.Sin(deg * Math.PI / 180) * r);
@@ -190,7 +190,7 @@ namespace TelraNia
         public override Rect GetBounds()
         {
             if (!A(out double a, out double sw, out double r)) return Rect.Empty;
-            double l1 = (P1 - Vertex).Length, l2 = (P2 - Vertex).Length;
+            double l1 = (RayStart - Vertex).Length, l2 = (RayEnd - Vertex).Length;
             // Example: a leg of 80 with r 100 and Overshoot 15 is drawn 115 long. A leg longer
             // than r keeps its own length.
             double e1 = ExtLen(l1, r), e2 = ExtLen(l2, r);
@@ -210,7 +210,7 @@ namespace TelraNia
 
         public override IEnumerable<Point> GetSnapPoints()
         {
-            yield return P1; yield return Vertex; yield return P2;
+            yield return RayStart; yield return Vertex; yield return RayEnd;
         }
 
         public override void Render()
@@ -225,12 +225,12 @@ namespace TelraNia
                 // arc, arrows or text.
                 if (!A(out double a, out double sw, out double r))   // 降级：退化三点
                 {
-                    var degPen = BaseVisual.FrozenPen(ExtLineColor.A == 0 ? MainColor : ExtLineColor, DocStrokeW(TailWidth), PenLineJoin.Miter); if ((P1 - Vertex).Length >= 1) dc.DrawLine(degPen, Vertex, P1);
-                    if ((P2 - Vertex).Length >= 1) dc.DrawLine(degPen, Vertex, P2);
-                    if (IsSelected) DrawHandles(dc, P1, Vertex, P2);
+                    var degPen = BaseVisual.FrozenPen(ExtLineColor.A == 0 ? MainColor : ExtLineColor, DocStrokeW(TailWidth), PenLineJoin.Miter); if ((RayStart - Vertex).Length >= 1) dc.DrawLine(degPen, Vertex, RayStart);
+                    if ((RayEnd - Vertex).Length >= 1) dc.DrawLine(degPen, Vertex, RayEnd);
+                    if (IsSelected) DrawHandles(dc, RayStart, Vertex, RayEnd);
                     return;
                 }
-                double l1 = (P1 - Vertex).Length, l2 = (P2 - Vertex).Length;
+                double l1 = (RayStart - Vertex).Length, l2 = (RayEnd - Vertex).Length;
                 double e1 = ExtLen(l1, r), e2 = ExtLen(l2, r);
                 var dimBr = FrozenBrush(MainColor); var txtBr = FrozenBrush(TextColor);
                 var dimPen = FrozenPen(MainColor, DocStrokeW(LineWidth), PenLineJoin.Miter);
@@ -299,7 +299,7 @@ namespace TelraNia
                 if (IsSelected)
                 {
                     DrawSelectionBox(dc, GetBounds());
-                    DrawHandles(dc, P1, Vertex, P2); DrawCircleHandles(dc, A(midDeg, r));
+                    DrawHandles(dc, RayStart, Vertex, RayEnd); DrawCircleHandles(dc, A(midDeg, r));
                     if (!string.IsNullOrEmpty(TextContent)) DrawCircleHandles(dc, _txtScene);
                     DrawLockedOverlay(dc, GetBounds());
                 }
@@ -340,9 +340,9 @@ namespace TelraNia
             {
                 // When handles overlap, the priority is p1, then vtx, then p2, then arc, then txt.
                 // A locked visual offers no handles, but its body can still be hit.
-                if ((P1 - p).Length <= 10) return "p1";
+                if ((RayStart - p).Length <= 10) return "p1";
                 if ((Vertex - p).Length <= 10) return "vtx";
-                if ((P2 - p).Length <= 10) return "p2";
+                if ((RayEnd - p).Length <= 10) return "p2";
                 if (A(out double a0, out double sw0, out double r0))
                     if ((A(a0 + sw0 / 2, r0) - p).Length <= 10) return "arc";
                 if (!string.IsNullOrEmpty(TextContent)) { if ((_txtScene - p).Length <= 14) return "txt"; }
@@ -356,8 +356,8 @@ namespace TelraNia
                 if (Math.Abs(sw) < 1e-9 || (Math.Sign(pd) == Math.Sign(sw) && Math.Abs(pd) <= Math.Abs(sw) + 1e-9)) return "body";
             }
             // 边线（含外延）
-            if (BaseVisual.NearLine(p, Vertex, A(a, ExtLen((P1 - Vertex).Length, r)), 7)) return "body";
-            if (BaseVisual.NearLine(p, Vertex, A(a + sw, ExtLen((P2 - Vertex).Length, r)), 7)) return "body";
+            if (BaseVisual.NearLine(p, Vertex, A(a, ExtLen((RayStart - Vertex).Length, r)), 7)) return "body";
+            if (BaseVisual.NearLine(p, Vertex, A(a + sw, ExtLen((RayEnd - Vertex).Length, r)), 7)) return "body";
             // This uses the text centre from the last Render.
             if (!string.IsNullOrEmpty(TextContent)) { if ((_txtScene - p).Length <= 24) return "body"; }
             return null;
@@ -365,18 +365,18 @@ namespace TelraNia
 
         public override void MoveHandle(string handle, Point p)
         {
-            if (handle == "p1") P1 = p;
+            if (handle == "p1") RayStart = p;
             else if (handle == "vtx") Vertex = p;
-            else if (handle == "p2") P2 = p;
+            else if (handle == "p2") RayEnd = p;
             else if (handle == "txt" && A(out _, out _, out double r)) { var ff = MakeText(TextContent, FontSize, FrozenBrush(TextColor), FontFamily, FontBold); TextDistance = Math.Max(0, (p - Vertex).Length - r - ff.Height / 2); }
-            else if (handle == "arc") ArcPt = p;
+            else if (handle == "arc") ArcPoint = p;
             Render();
         }
 
         /// <summary>
-        /// ArcPt moves too, so the radius and the chosen side are kept.
+        /// ArcPoint moves too, so the radius and the chosen side are kept.
         /// </summary>
-        public override void Move(Vector d, HashSet<BaseVisual> m = null) { P1 += d; Vertex += d; P2 += d; ArcPt += d; Render(); }
+        public override void Move(Vector d, HashSet<BaseVisual> m = null) { RayStart += d; Vertex += d; RayEnd += d; ArcPoint += d; Render(); }
 
     }
 }

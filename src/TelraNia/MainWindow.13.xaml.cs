@@ -21,13 +21,13 @@ namespace TelraNia
                 // Point, Vector and the numeric fields are value types, so these locals freeze the
                 // state at snapshot time. Later edits to sav do not reach them.
                 Point c = sav.Center;
-                Vector t = sav.TipOffset;
+                Point t = sav.TipOffset;
                 var mc = sav.MainColor; var fc = sav.FillColor;
                 var tc2 = sav.TextColor; var tbg = sav.TextBgColor; var tbc = sav.TextBorderColor; double tbw = sav.TextBorderWidth;
                 double lw = sav.LineWidth; double tw = sav.TailWidth; double fs = sav.FontSize;
                 var ff = sav.FontFamily; bool fb = sav.FontBold;
-                SmartEndStyle es = sav.EndStyle; double ess = sav.EndSize; double ar = sav.ArrowRatio;
-                string txt = sav.TextContent; SmartShape st = sav.ShapeType; var td2 = sav.TextDirection;
+                string es = sav.EndStyle; double ess = sav.EndSize; double ar = sav.ArrowRatio;
+                string txt = sav.TextContent; string st = sav.ShapeType; var td2 = sav.TextDirection;
                 bool md = sav.TextMarkdown;
                 // A null list stays null rather than becoming empty. Restoring therefore brings
                 // back exactly the absent state.
@@ -40,24 +40,24 @@ namespace TelraNia
                     sav.LineWidth = lw; sav.TailWidth = tw; sav.FontSize = fs;
                     sav.FontFamily = ff; sav.FontBold = fb;
                     sav.EndStyle = es; sav.EndSize = ess; sav.ArrowRatio = ar;
-                    sav.SetTextRaw(txt);
+                    sav.TextContent = txt;
                     sav.ShapeType = st; sav.TextDirection = td2;
                     sav.TextMarkdown = md;
                     // The list is copied again on restore as well as on capture. This lets the
                     // action run on every undo without the visual ever holding, and later
                     // mutating, the captured list itself.
                     sav.LeaderBends = lb == null ? null : new List<Point>(lb);
-                    // Relayout is called once, after every property is assigned, so geometry is
+                    // Render is called once, after every property is assigned, so geometry is
                     // rebuilt from the complete restored state rather than from a half-restored
                     // one.
-                    sav.Relayout();
+                    sav.Render();
                 };
             }
             // Each branch returns, so only the first type test that matches applies. The order of
             // these tests decides which restore runs for an object that matches more than one.
             if (v is DimensionVisual dv)
             {
-                Point p1 = dv.P1, p2 = dv.P2; double hp = dv.HeightPt;
+                Point p1 = dv.P1, p2 = dv.P2, hp = dv.HeightPt;
                 var mc = dv.MainColor; var elc = dv.ExtLineColor;
                 var tc2 = dv.TextColor; var tbg = dv.TextBgColor; var tbc = dv.TextBorderColor; double tbw = dv.TextBorderWidth;
                 double lw = dv.LineWidth; double tw = dv.TailWidth; double fs = dv.FontSize;
@@ -66,7 +66,7 @@ namespace TelraNia
                 string txt = dv.TextContent; double ov = dv.Overshoot; double tsh = dv.TextShift;
                 double scf = dv.ScaleFactor; string scp = dv.ScalePrefix, scu = dv.ScaleUnit;
                 bool iat = dv.IsAutoText;
-                DimStyleKind cs1 = dv.StartStyle, cs2 = dv.EndStyle;
+                string cs1 = dv.StartStyle, cs2 = dv.EndStyle;
                 return delegate
                 {
                     dv.P1 = p1; dv.P2 = p2; dv.HeightPt = hp;
@@ -75,11 +75,11 @@ namespace TelraNia
                     dv.LineWidth = lw; dv.TailWidth = tw; dv.FontSize = fs;
                     dv.FontFamily = ff; dv.FontBold = fb;
                     dv.ArrowSize = as2; dv.ArrowRatio = ar; dv.TextDistance = td;
-                    dv.SetTextRaw(txt); dv.Overshoot = ov; dv.TextShift = tsh;
+                    dv.TextContent = txt; dv.Overshoot = ov; dv.TextShift = tsh;
                     dv.ScaleFactor = scf; dv.ScalePrefix = scp; dv.ScaleUnit = scu;
                     dv.IsAutoText = iat;
                     dv.StartStyle = cs1; dv.EndStyle = cs2;
-                    dv.Relayout();
+                    dv.Render();
                 };
             }
             if (v is AngleDimensionVisual av)
@@ -91,7 +91,7 @@ namespace TelraNia
                 var ff = av.FontFamily; bool fb = av.FontBold;
                 double as2 = av.ArrowSize; double ar = av.ArrowRatio; double td = av.TextDistance;
                 double ov = av.Overshoot; string txt = av.TextContent; bool iat = av.IsAutoText;
-                DimStyleKind cs1 = av.StartStyle, cs2 = av.EndStyle;
+                string cs1 = av.StartStyle, cs2 = av.EndStyle;
                 return delegate
                 {
                     av.RayStart = p1; av.Vertex = vx; av.RayEnd = p2; av.ArcPoint = ap;
@@ -100,9 +100,9 @@ namespace TelraNia
                     av.LineWidth = lw; av.TailWidth = tw; av.FontSize = fs;
                     av.FontFamily = ff; av.FontBold = fb;
                     av.ArrowSize = as2; av.ArrowRatio = ar; av.TextDistance = td;
-                    av.Overshoot = ov; av.SetTextRaw(txt); av.IsAutoText = iat;
+                    av.Overshoot = ov; av.TextContent = txt; av.IsAutoText = iat;
                     av.StartStyle = cs1; av.EndStyle = cs2;
-                    av.Relayout();
+                    av.Render();
                 };
             }
             if (v is AreaDimensionVisual zv)
@@ -114,7 +114,7 @@ namespace TelraNia
                 var ff = zv.FontFamily; bool fb = zv.FontBold; double td = zv.TextDistance;
                 string txt = zv.TextContent; bool iat = zv.IsAutoText;
                 double scf = zv.ScaleFactor; string scp = zv.ScalePrefix, scu = zv.ScaleUnit;
-                Point? zLb = zv.LabelPos; Vector zPlc = zv.LabelPlaced; double zPm = zv.PerimShift;
+                Point zLb = zv.LabelPos; bool zPlc = zv.LabelPlaced; double zPm = zv.PerimShift;
                 return delegate
                 {
                     zv.Pts = new List<Point>(pts);
@@ -122,10 +122,10 @@ namespace TelraNia
                     zv.TextColor = tc2; zv.TextBgColor = tbg; zv.TextBorderColor = tbc; zv.TextBorderWidth = tbw;
                     zv.LineWidth = lw; zv.TailWidth = tw; zv.FontSize = fs;
                     zv.FontFamily = ff; zv.FontBold = fb; zv.TextDistance = td;
-                    zv.SetTextRaw(txt); zv.IsAutoText = iat;
+                    zv.TextContent = txt; zv.IsAutoText = iat;
                     zv.ScaleFactor = scf; zv.ScalePrefix = scp; zv.ScaleUnit = scu;
                     zv.LabelPos = zLb; zv.LabelPlaced = zPlc; zv.PerimShift = zPm;
-                    zv.Relayout();
+                    zv.Render();
                 };
             }
             if (v is PolylineMeasureVisual plmS)
@@ -137,7 +137,7 @@ namespace TelraNia
                 var ff = plmS.FontFamily; bool fb = plmS.FontBold;
                 string txt = plmS.TextContent; bool iat = plmS.IsAutoText;
                 double scf = plmS.ScaleFactor; string scp = plmS.ScalePrefix, scu = plmS.ScaleUnit;
-                Point? lPos = plmS.LabelPos; Vector lPlc = plmS.LabelPlaced;
+                Point lPos = plmS.LabelPos; bool lPlc = plmS.LabelPlaced;
                 return delegate
                 {
                     plmS.Pts = new List<Point>(pts);
@@ -145,33 +145,33 @@ namespace TelraNia
                     plmS.TextColor = tc2; plmS.TextBgColor = tbg; plmS.TextBorderColor = tbc; plmS.TextBorderWidth = tbw;
                     plmS.LineWidth = lw; plmS.FontSize = fs;
                     plmS.FontFamily = ff; plmS.FontBold = fb;
-                    plmS.SetTextRaw(txt); plmS.IsAutoText = iat;
+                    plmS.TextContent = txt; plmS.IsAutoText = iat;
                     plmS.ScaleFactor = scf; plmS.ScalePrefix = scp; plmS.ScaleUnit = scu;
                     plmS.LabelPos = lPos; plmS.LabelPlaced = lPlc;
-                    plmS.Relayout();
+                    plmS.Render();
                 };
             }
             if (v is ShapeVisual sv)
             {
                 Point p1 = sv.P1, p2 = sv.P2; var mc = sv.MainColor; var fc = sv.FillColor;
-                double lw = sv.LineWidth; ShapeType st = sv.ShapeType;
-                StrokeStyleKind sk = sv.StrokeKind;
-                return delegate { sv.P1 = p1; sv.P2 = p2; sv.MainColor = mc; sv.FillColor = fc; sv.LineWidth = lw; sv.ShapeType = st; sv.StrokeKind = sk; sv.Relayout(); };
+                double lw = sv.LineWidth; string st = sv.ShapeType;
+                string sk = sv.StrokeKind;
+                return delegate { sv.P1 = p1; sv.P2 = p2; sv.MainColor = mc; sv.FillColor = fc; sv.LineWidth = lw; sv.ShapeType = st; sv.StrokeKind = sk; sv.Render(); };
             }
             if (v is HighlightVisual hv)
             {
                 Point p1 = hv.P1, p2 = hv.P2;
                 var fc = hv.FillColor; bool hid = hv.IsHidden;
                 var bd = hv.Bands == null ? null : new List<Rect>(hv.Bands);
-                return delegate { hv.P1 = p1; hv.P2 = p2; hv.FillColor = fc; hv.IsHidden = hid; hv.Bands = bd; hv.Relayout(); };
+                return delegate { hv.P1 = p1; hv.P2 = p2; hv.FillColor = fc; hv.IsHidden = hid; hv.Bands = bd; hv.Render(); };
             }
             if (v is LineVisual lv2)
             {
                 Point p1 = lv2.P1, p2 = lv2.P2;
                 var mc = lv2.MainColor; double lw = lv2.LineWidth;
-                ArrowStyle ss = lv2.StartStyle, es = lv2.EndStyle;
+                string ss = lv2.StartStyle, es = lv2.EndStyle;
                 double asz = lv2.ArrowSize, ar = lv2.ArrowRatio;
-                StrokeStyleKind sk = lv2.StrokeKind;
+                string sk = lv2.StrokeKind;
                 var bd = lv2.Bends == null ? null : new List<Point>(lv2.Bends);
                 return delegate
                 {
@@ -181,7 +181,7 @@ namespace TelraNia
                     lv2.ArrowSize = asz; lv2.ArrowRatio = ar;
                     lv2.StrokeKind = sk;
                     lv2.Bends = bd == null ? null : new List<Point>(bd);
-                    lv2.Relayout();
+                    lv2.Render();
                 };
             }
             if (v is PastedImageVisual iv)
@@ -191,28 +191,28 @@ namespace TelraNia
                 Point p1 = iv.P1, p2 = iv.P2; var img = iv.Image; var origImg = iv.OriginalImage;
                 double totalRot = iv.TotalRotationDeg;
                 // Image references are kept as they are; transforms replace the image with a new instance.
-                return delegate { iv.P1 = p1; iv.P2 = p2; iv.Image = img; iv.OriginalImage = origImg; iv.TotalRotationDeg = totalRot; iv.Relayout(); };
+                return delegate { iv.P1 = p1; iv.P2 = p2; iv.Image = img; iv.OriginalImage = origImg; iv.TotalRotationDeg = totalRot; iv.Render(); };
             }
             if (v is FreehandVisual fv)
             {
                 var pts = fv.Points.ToList(); var mc = fv.MainColor; double lw = fv.LineWidth;
-                StrokeStyleKind sk = fv.StrokeKind;
-                return delegate { fv.Points = new List<Point>(pts); fv.MainColor = mc; fv.LineWidth = lw; fv.StrokeKind = sk; fv.Relayout(); };
+                string sk = fv.StrokeKind;
+                return delegate { fv.Points = new List<Point>(pts); fv.MainColor = mc; fv.LineWidth = lw; fv.StrokeKind = sk; fv.Render(); };
             }
             if (v is PolylineVisual pl)
             {
                 var pts = pl.Points.ToList(); var mc = pl.MainColor; double lw = pl.LineWidth;
-                StrokeStyleKind sk = pl.StrokeKind; var fc = pl.FillColor;
+                string sk = pl.StrokeKind; var fc = pl.FillColor;
                 string pd = pl.PathData; bool pe = pl.PathEvenOdd, cl = pl.IsClosed;
-                return delegate { pl.Points = new List<Point>(pts); pl.MainColor = mc; pl.LineWidth = lw; pl.StrokeKind = sk; pl.FillColor = fc; pl.PathData = pd; pl.PathEvenOdd = pe; pl.IsClosed = cl; pl.Relayout(); };
+                return delegate { pl.Points = new List<Point>(pts); pl.MainColor = mc; pl.LineWidth = lw; pl.StrokeKind = sk; pl.FillColor = fc; pl.PathData = pd; pl.PathEvenOdd = pe; pl.IsClosed = cl; pl.Render(); };
             }
             if (v is RegularPolygonVisual rpv)
             {
                 Point cen = rpv.Center; double rad = rpv.Radius, rot = rpv.RotationDeg;
                 int sides = rpv.Sides;
                 var mc = rpv.MainColor; var fc = rpv.FillColor; double lw = rpv.LineWidth;
-                StrokeStyleKind sk = rpv.StrokeKind;
-                return delegate { rpv.Center = cen; rpv.Radius = rad; rpv.Sides = sides; rpv.RotationDeg = rot; rpv.MainColor = mc; rpv.FillColor = fc; rpv.LineWidth = lw; rpv.StrokeKind = sk; rpv.Relayout(); };
+                string sk = rpv.StrokeKind;
+                return delegate { rpv.Center = cen; rpv.Radius = rad; rpv.Sides = sides; rpv.RotationDeg = rot; rpv.MainColor = mc; rpv.FillColor = fc; rpv.LineWidth = lw; rpv.StrokeKind = sk; rpv.Render(); };
             }
             if (v is StampVisual sv2)
             {
@@ -220,8 +220,8 @@ namespace TelraNia
                 var mc = sv2.MainColor; var fc = sv2.FillColor; double lw = sv2.LineWidth, fs = sv2.FontSize;
                 string txt = sv2.TextContent, dtx = sv2.DateText, sgn = sv2.SignText;
                 bool shwD = sv2.ShowDate, shwS = sv2.ShowSign;
-                StampFormKind frm = sv2.StampForm;
-                StampDatePlacementKind dp = sv2.DatePlacement;
+                string frm = sv2.StampForm;
+                string dp = sv2.DatePlacement;
                 var ff = sv2.FontFamily; bool fb = sv2.FontBold, hid = sv2.IsHidden;
                 // Image sign and image stamp: both the image and its path are kept
                 bool useImg = sv2.UseImageSign;
@@ -233,9 +233,9 @@ namespace TelraNia
                 // Seam settings are restored as well
                 bool seamOn = sv2.SeamEnabled;
                 int seamEnd = sv2.SeamEndPage;
-                string seamId = sv2.SeamId;
-                string stampId = sv2.StampId;
-                bool seamCopy = sv2.SeamCopy, seamClip = sv2.SeamClip;
+                Guid seamId = sv2.SeamId;
+                Guid stampId = sv2.StampId;
+                bool seamCopy = sv2.SeamCopy; Rect seamClip = sv2.SeamClip;
                 return delegate { sv2.Center = c; sv2.Scale = k; sv2.RotationDeg = ang; sv2.MainColor = mc; sv2.FillColor = fc; sv2.LineWidth = lw; sv2.FontSize = fs;
                     sv2.TextContent = txt; sv2.DateText = dtx; sv2.SignText = sgn; sv2.ShowDate = shwD; sv2.ShowSign = shwS; sv2.StampForm = frm; sv2.DatePlacement = dp;
                     sv2.FontFamily = ff; sv2.FontBold = fb; sv2.IsHidden = hid;
@@ -244,32 +244,32 @@ namespace TelraNia
                     sv2.SeamId = seamId; sv2.StampId = stampId;
                     sv2.SeamEnabled = seamOn; sv2.SeamEndPage = seamEnd;
                     sv2.SeamCopy = seamCopy; sv2.SeamClip = seamClip;
-                    sv2.Relayout(); };
+                    sv2.Render(); };
             }
             if (v is SymbolVisual smv)
             {
                 Point c = smv.Center; double k = smv.Scale, ang = smv.RotationDeg;
                 var mc = smv.MainColor; var fc = smv.FillColor; double lw = smv.LineWidth;
-                SymbolKind kind = smv.SymbolKind; bool hid = smv.IsHidden;
-                return delegate { smv.Center = c; smv.Scale = k; smv.RotationDeg = ang; smv.MainColor = mc; smv.FillColor = fc; smv.LineWidth = lw; smv.SymbolKind = kind; smv.IsHidden = hid; smv.Relayout(); };
+                string kind = smv.SymbolKind; bool hid = smv.IsHidden;
+                return delegate { smv.Center = c; smv.Scale = k; smv.RotationDeg = ang; smv.MainColor = mc; smv.FillColor = fc; smv.LineWidth = lw; smv.SymbolKind = kind; smv.IsHidden = hid; smv.Render(); };
             }
             if (v is TallyVisual tlv)
             {
                 Point c = tlv.Center; double k = tlv.Scale, ang = tlv.RotationDeg;
                 var mc = tlv.MainColor; var fc = tlv.FillColor; double lw = tlv.LineWidth, fs = tlv.FontSize;
-                string gn = tlv.GroupName, gc = tlv.GroupCode, no = tlv.Number;
+                string gn = tlv.GroupName, gc = tlv.GroupCode; int no = tlv.Number;
                 bool flip = tlv.FlipLayout;
                 var ff = tlv.FontFamily; bool fb = tlv.FontBold, hid = tlv.IsHidden;
                 return delegate { tlv.Center = c; tlv.Scale = k; tlv.RotationDeg = ang; tlv.MainColor = mc; tlv.FillColor = fc; tlv.LineWidth = lw; tlv.FontSize = fs;
                     tlv.GroupName = gn; tlv.GroupCode = gc; tlv.Number = no; tlv.FlipLayout = flip;
                     tlv.FontFamily = ff; tlv.FontBold = fb; tlv.IsHidden = hid;
-                    tlv.Relayout(); };
+                    tlv.Render(); };
             }
             if (v is EraseVisual ez)
             {
                 Point p1 = ez.StartPoint, p2 = ez.EndPoint; var sh = ez.Shape;
-                EraseStyle st = ez.EraseStyle; var cc = ez.CoverColor;
-                double co2 = ez.CoverOpacity; bool bs = ez.Block;
+                string st = ez.EraseStyle; var cc = ez.CoverColor;
+                double co2 = ez.CoverOpacity, bs = ez.Block;
                 var po = ez.Poly == null ? null : new List<Point>(ez.Poly);
                 // Erase result statistics
                 int rp = ez.RemovedPdfObjects, ro = ez.RemovedOwnObjects, co = ez.CoveredOnlyImage;
@@ -286,7 +286,7 @@ namespace TelraNia
                     ez.RemovedPdfObjects = rp; ez.RemovedOwnObjects = ro; ez.CoveredOnlyImage = co;
                     ez.CutPdfObjects = cu; ez.DegradedPdfObjects = dg; ez.RewrittenImage = rw; ez.SkippedPdfObjects = sk;
                     ez.MainColor = mc; ez.LineWidth = lw; ez.IsLocked = lk; ez.IsHidden = hid;
-                    ez.Relayout(); };
+                    ez.Render(); };
             }
             // Other kinds are not snapshotted here; they get a no-op action.
             return delegate { };

@@ -363,8 +363,8 @@ namespace TelraNia
             EndScreenColorPick();
             CommitPendingPdfColorUndo(true);
             CommitPendingPropUndo(); // 替换选中前把待定属性改动落进撤销
-            foreach (var v in _sel) { v.IsSelected = false; v.Render(); }
-            _sel.Clear();
+            foreach (var v in _selection) { v.IsSelected = false; v.Render(); }
+            _selection.Clear();
             UpdateLockSectionVisibility();
             if (TxtDimInfo != null) TxtDimInfo.Text = "—";
             if (BtnSwitchAuto != null) BtnSwitchAuto.IsEnabled = false;
@@ -398,7 +398,7 @@ namespace TelraNia
         {
             // An empty selection, or one with any unlocked item, leaves all groups enabled. Names
             // not found by FindName are skipped.
-            bool locked = _sel.Count > 0 && _sel.All(v => v.IsAnnotationLocked);
+            bool locked = _selection.Count > 0 && _selection.All(v => v.IsLocked);
             foreach (var n in new[] { "PropGrpAnn", "PropGrpText", "PropGrpLine", "PropGrpFreehand", "PropGrpPolyline", "PropGrpPolygon", "PropGrpShape", "PropGrpPdf", "PropGrpImg" })
                 if (FindName(n) is UIElement e) e.IsEnabled = !locked;
             foreach (var n in new[] { "BtnDelAnn", "BtnDelLine", "BtnDelFreehand", "BtnDelPolyline", "BtnDelPolygon", "BtnDelShape", "BtnDelPdfElem", "BtnDelImg" })
@@ -412,14 +412,14 @@ namespace TelraNia
         {
             // Alignment applies only in Select mode and needs at least two independent units.
             if (_mode != "Select") return;
-            var units = AlignmentUnits(_sel);
+            var units = AlignmentUnits(_selection);
             if (units.Count < 2) return;
-            var ownerships = units.Select(CollectUnitGroup).ToList();
+            var ownerships = units.Select(DelegateCache.Instance.CollectGroupVisuals).ToList();
             // Each unit is measured by the union of the bounds of its whole group. deltas[i]
             // belongs to units[i].
-            var deltas = AlignmentDeltas(ownerships.Select(set => UnionOfBounds(set.Select(GetBounds))).ToList(), mode);
+            var deltas = AlignmentDeltas(ownerships.Select(set => UnionOfBounds(set.Select(DelegateCache.Instance.GetVisualBounds))).ToList(), mode);
             // If nothing would move, no undo step is recorded.
-            if (!deltas.Any(NotZero))
+            if (!deltas.Any(DelegateCache.Instance.HasSignificantOffset))
             {
                 UpdateSelectionStatus();
                 return;
@@ -514,7 +514,7 @@ namespace TelraNia
         {
             // Uses the same mode and unit-count test as ApplyAlignment, so the buttons are shown
             // only when alignment can act.
-            var vis = _mode == "Select" && AlignmentUnits(_sel).Count >= 2 ? Visibility.Visible : Visibility.Collapsed;
+            var vis = _mode == "Select" && AlignmentUnits(_selection).Count >= 2 ? Visibility.Visible : Visibility.Collapsed;
             foreach (var name in PanelAlignNames)
                 if (FindName(name) is UIElement u)
                     u.Visibility = vis;

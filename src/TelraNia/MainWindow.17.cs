@@ -649,9 +649,9 @@ namespace TelraNia
             if (_selection.Count == 0) return;
 
             // 按对象类型分类
-            var pdfElems = _selection.OfType<PdfElementVisual>().Where(p => !p.HideFromPdf).ToList();
+            var pdfElems = _selection.OfType<PdfElementVisual>().Where(p => !p.IsHidden).ToList();
             var annotations = _selection.Where(b => !(b is PdfElementVisual)).ToList();
-            var textElems = pdfElems.Where(p => p.Type == 1 && p.Handle != IntPtr.Zero).ToList();
+            var textElems = pdfElems.Where(p => p.ElemType == PdfElemType.Text && p.PdfHandle != IntPtr.Zero).ToList();
 
             // 选中的全是 PDF 文字对象：优先按文本复制
             if (textElems.Count > 0 && textElems.Count == _selection.Count
@@ -722,8 +722,8 @@ namespace TelraNia
             // PDF 对象：非图片对象进内部剪贴板，纯图片对象按图片复制
             if (pdfElems.Count > 0)
             {
-                var imageElems = pdfElems.Where(p => p.Type == 3).ToList();
-                var otherElems = pdfElems.Where(p => p.Type != 3).ToList();
+                var imageElems = pdfElems.Where(p => p.ElemType == PdfElemType.Image).ToList();
+                var otherElems = pdfElems.Where(p => p.ElemType != PdfElemType.Image).ToList();
 
                 // Non-image elements take priority. In a mixed selection the images are not
                 // copied, and image copy runs only when all visible elements are images.
@@ -753,7 +753,7 @@ namespace TelraNia
                 // This runs only when no visible PDF element is selected, since both branches
                 // above return. Clones that come back null are dropped.
                 _clip.SetAnnotationClips(
-                    annotations.Select(b => b.Clone()).Where(b => b != null).ToList(), _currentPage);
+                    annotations.Select(b => CloneVisual(b)).Where(b => b != null).ToList(), _currentPage);
                 UpdateButtonStates();
             }
         }

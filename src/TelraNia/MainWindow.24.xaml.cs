@@ -288,9 +288,9 @@ namespace TelraNia
                         var befores = annSel.Select(MakePositionSnapshot).ToList();
                         foreach (var v in annSel) v.Move(d, null);
                         var afters = annSel.Select(MakePositionSnapshot).ToList();
-                        foreach (var sv in annSel.OfType<StampVisual>().Where(s => s.AllowVerticalSeamless))
+                        foreach (var sv in annSel.OfType<StampVisual>().Where(s => s.IsSeamOriginal))
                             RebuildSeamCopies(sv);
-                        var seamUndo = annSel.OfType<StampVisual>().Where(s => s.AllowVerticalSeamless).ToList();
+                        var seamUndo = annSel.OfType<StampVisual>().Where(s => s.IsSeamOriginal).ToList();
                         // Undo and redo both pull seam copies and visuals off the canvas, apply
                         // the snapshot, then add them back and rebuild the copies. The stamp list
                         // is fixed at this moment.

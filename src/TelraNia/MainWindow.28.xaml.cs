@@ -466,11 +466,7 @@ namespace TelraNia
             // the pre-drag colours.
             if (!_pdfColorUndoPending)
             {
-                _pdfColorBeforeSnapshots = selected.Select(v => (v,
-                    v.ColorChanged ? v.NewStrokeColor : v.OrigStrokeColor,
-                    v.ColorChanged ? v.NewFillColor : v.OrigFillColor,
-                    v.StrokeWidthPt,
-                    v.ColorChanged, v.IsSelected)).ToList();
+                _pdfColorBeforeSnapshots = selected.Select(v => v.GetSnapshot()).ToList();
                 _pdfColorCaptureGeneration = _pdfManager?.Generation ?? 0;
                 _pdfColorCapturePage = _currentPage;
                 _pdfColorUndoPending = true;

@@ -34,6 +34,8 @@ namespace TelraNia
                 return group;
             }
 
+            internal static Func<BaseVisual, Rect> RectSelector;
+
             internal Rect UnionBoundsOf(HashSet<BaseVisual> visuals)
             {
                 // The selector delegate is created once and reused through RectSelector.

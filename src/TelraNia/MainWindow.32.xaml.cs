@@ -157,10 +157,10 @@ namespace TelraNia
 
             internal void Apply()
             {
-                Owner.AngleDimension.P1 = StartPoint;
+                Owner.AngleDimension.RayStart = StartPoint;
                 Owner.AngleDimension.Vertex = Vertex;
-                Owner.AngleDimension.P2 = EndPoint;
-                Owner.AngleDimension.ArcPt = ArcPoint;
+                Owner.AngleDimension.RayEnd = EndPoint;
+                Owner.AngleDimension.ArcPoint = ArcPoint;
                 Owner.AngleDimension.MainColor = MainColor;
                 Owner.AngleDimension.ExtLineColor = ExtLineColor;
                 Owner.AngleDimension.TextColor = TextColor5;

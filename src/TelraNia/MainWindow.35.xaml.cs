@@ -483,7 +483,7 @@ namespace TelraNia
 
                 // Layers are counted as distinct non-empty names, ignoring case: "A", "a", "B" and
                 // a null layer give 2.
-                int layerCount = visuals.Select(v => v.Layer ?? "").Where(s => !string.IsNullOrEmpty(s))
+                int layerCount = visuals.Select(v => v.LayerName ?? "").Where(s => !string.IsNullOrEmpty(s))
                                         .Distinct(StringComparer.OrdinalIgnoreCase).Count();
                 string msgSvg = Loc.Tf("已导入 SVG：{0} 个对象 / {1} 个图层", visuals.Count, layerCount);
                 if (svgModel.HiddenLayers.Count > 0)

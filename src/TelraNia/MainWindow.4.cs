@@ -88,7 +88,7 @@ namespace TelraNia
                 // back to 0, and the result is clamped to 0..count-1.
                 int newPage = _currentPage >= 0 && _currentPage < state.count ? state.pos[_currentPage] : 0;
                 ReloadPagePreservingCanvas(Math.Max(0, Math.Min(state.count - 1, newPage)));
-                _undoCoord.B();
+                _undoCoord.Clear();
                 MarkDirty();
                 UpdateFileUI(true);
                 UpdateButtonStates();

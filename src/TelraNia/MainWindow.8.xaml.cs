@@ -555,9 +555,9 @@ namespace TelraNia
 
             if (paid)
             {
-                int lc = items.Count(i => i.Kind == QuantityKind.Linear);
-                int ac = items.Count(i => i.Kind == QuantityKind.Angle);
-                int qc = items.Count(i => i.Kind == QuantityKind.Area);
+                int lc = items.Count(i => i.Kind == MeasurementKind.Linear);
+                int ac = items.Count(i => i.Kind == MeasurementKind.Angle);
+                int qc = items.Count(i => i.Kind == MeasurementKind.Area);
                 string sum = Localizer.Tf("已导出 {0} 条工程量（线性 {1} / 角度 {2} / 面积 {3}）。", items.Count, lc, ac, qc);
                 if (pointItems.Count > 0)
                     sum += Environment.NewLine + Localizer.Tf("另有 {0} 枚点数标记，共 {1} 组。", pointItems.Count, pointRows.Count);

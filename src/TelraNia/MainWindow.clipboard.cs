@@ -216,7 +216,7 @@ public partial class MainWindow
                 break;
             case PasteSourceKind.InternalVisuals:
                 var clones = _clip.AnnotationClips
-                                  .Select(v => v.Clone())
+                                  .Select(v => CloneVisual(v))
                                   .Where(v => v is not null)
                                   .Select(v => v!)
                                   .ToList();
@@ -230,7 +230,7 @@ public partial class MainWindow
                     // 同页粘贴：把整组按 bbox 中心平移到粘贴锚点
                     if (_clip.AnnotationSourcePage == _currentPage)
                     {
-                        var oldBounds = clones.Select(v => v.BoundsRect).Where(r => !r.IsEmpty).ToList();
+                        var oldBounds = clones.Select(v => v.GetBounds()).Where(r => !r.IsEmpty).ToList();
                         if (oldBounds.Count > 0)
                         {
                             // The centre is the mean of the element centres, not the centre of
@@ -267,7 +267,7 @@ public partial class MainWindow
     /// <summary>把整组对象平移使其保持在页面矩形内（组级 clamp）。</summary>
     private static void ClampGroupToPage(List<BaseVisual> clones, double pageW, double pageH)
     {
-        var boundsList = clones.Select(v => v.BoundsRect).Where(r => !r.IsEmpty).ToList();
+        var boundsList = clones.Select(v => v.GetBounds()).Where(r => !r.IsEmpty).ToList();
         if (boundsList.Count == 0) return;
         double minX = boundsList.Min(r => r.Left);
         double minY = boundsList.Min(r => r.Top);

@@ -455,7 +455,7 @@ public partial class MainWindow : Window
     const double MonitorDpi = 96d;
     double _zoomBase;
     bool _pdfColorUndoPending;
-    List<(PdfElementVisual, Color, Color, double, bool, bool)> _pdfColorBeforeSnapshots;
+    List<(PdfElementVisual el, Color strokeBefore, Color fillBefore, double opBefore, bool strokeVisBefore, bool fillVisBefore)> _pdfColorBeforeSnapshots;
     DispatcherTimer _pdfColorDebounceTimer;
     DispatcherTimer _pdfLineWTimer;
     List<PdfElementVisual> _pdfLineWPendingSel;

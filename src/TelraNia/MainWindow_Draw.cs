@@ -193,7 +193,7 @@ namespace TelraNia
         private void BeginCalloutPlacement(Point pt)
         {
             _calloutTip = SnapToShapeGroup(pt, null, 8);
-            double r = D(NumTL, 110);
+            double r = ReadNum(NumTL, 110);
             // At 3π/4 the cosine is about -0.707 and the sine about 0.707. With r = 110 the offset
             // is about (-77.8, 77.8), so the label center at tip minus offset lies right of and
             // above the tip, because Y grows downward.
@@ -285,7 +285,7 @@ namespace TelraNia
         {
             bool water = AnnShape.Contains("水滴"); // 分组水滴
             // Text boxes get no leader, so their offset is zero.
-            double tl0 = _mode == "Text" ? 0 : D(water ? NumWTL : NumTL, 110);
+            double tl0 = _mode == "Text" ? 0 : ReadNum(water ? NumWTL : NumTL, 110);
             double ang0 = 3 * Math.PI / 4; // 默认：右上方
             // 显式 tipAbs = 用户选定的引线端点
             var off = _mode == "Text" ? new Point(0, 0) : new Point(tl0 * Math.Cos(ang0), tl0 * Math.Sin(ang0));
@@ -299,18 +299,18 @@ namespace TelraNia
                 TipOffset = off,
                 TextContent = txt,
                 TextMarkdown = txtMd,
-                FontSize = D(_mode == "Text" ? NumTextFS : (water ? NumWFS : NumFS), 20),
+                FontSize = ReadNum(_mode == "Text" ? NumTextFS : (water ? NumWFS : NumFS), 20),
                 FontFamily = _mode == "Text" ? TextFont : (water ? AnnFontWater : AnnFont),
                 FontBold = _mode == "Text" ? TextBold : (water ? AnnBoldWater : AnnBold),
-                LineWidth = _mode == "Text" ? 0 : D(water ? NumWBW : NumBW, 2),
-                TailWidth = D(NumTW, 2),
-                ArrowRatio = D(NumAR, 4),
+                LineWidth = _mode == "Text" ? 0 : ReadNum(water ? NumWBW : NumBW, 2),
+                TailWidth = ReadNum(NumTW, 2),
+                ArrowRatio = ReadNum(NumAR, 4),
                 ShapeType = _mode == "Text" ? "文本(" + (((CmbTextShape?.SelectedItem) is ComboBoxItem txi) ? Localizer.Zh(((ContentControl)txi).Content.ToString()) : CalloutBoxRect) + ")" : AnnShape,
             };
             // Water-drop shapes keep their default end style. A filled-dot end takes its size from
             // NumES and any other end from NumArrSize.
-            if (_mode != "Text" && !water) { var es0 = AnnEndStyle; sv.EndStyle = es0; sv.EndSize = es0 == "实心圆点" ? D(NumES, 15) : D(NumArrSize, 15); }
-            if (_mode == "Text") { sv.MainColor = sv.TextColor = CarTxtClr.GetColor(); sv.TextBgColor = CarTxtBg.GetColor(); sv.TextBorderColor = CarTxtBdr.GetColor(); sv.TextBorderWidth = D(NumTextBW, 0); sv.TextDirection = D(NumTextAngle, 0); }
+            if (_mode != "Text" && !water) { var es0 = AnnEndStyle; sv.EndStyle = es0; sv.EndSize = es0 == "实心圆点" ? ReadNum(NumES, 15) : ReadNum(NumArrSize, 15); }
+            if (_mode == "Text") { sv.MainColor = sv.TextColor = CarTxtClr.GetColor(); sv.TextBgColor = CarTxtBg.GetColor(); sv.TextBorderColor = CarTxtBdr.GetColor(); sv.TextBorderWidth = ReadNum(NumTextBW, 0); sv.TextDirection = ReadNum(NumTextAngle, 0); }
             else if (water) { sv.TextColor = CarWText.GetColor(); sv.TextBgColor = CarWTextBg.GetColor(); sv.TextBorderColor = CarWTextBdr.GetColor(); sv.MainColor = CarWTextBdr.GetColor(); sv.FillColor = CarWFill.GetColor(); }
             else if (AnnShape == "横线文本") { sv.TextColor = CarText.GetColor(); sv.MainColor = CarTextBdr.GetColor(); sv.FillColor = CarTail.GetColor(); }
             else { sv.TextColor = CarText.GetColor(); sv.TextBgColor = CarTextBg.GetColor(); sv.MainColor = CarTextBdr.GetColor(); sv.FillColor = CarTail.GetColor(); }

@@ -21,6 +21,20 @@ public class PdfElementVisual : BaseVisual
 
     public Rect BoundsRect { get; set; }
 
+    /// <summary>不是页面内容流里的对象（无对象序号，如悬停提示），不参与对象序号的重排。</summary>
+    public bool AboveContent => ObjIndex < 0;
+
+    /// <summary>画布上的改动还没写进 PDF（移动、改色），或对象已删除；重新载入后不能再按句柄接回。</summary>
+    public bool IsModified => IsHidden || ColorChanged || _dragOffset.X != 0 || _dragOffset.Y != 0;
+
+    /// <summary>可在「内容编辑」里编辑：有句柄、未锁定、未删除。</summary>
+    public bool SelectableInPdf => PdfHandle != IntPtr.Zero && !IsLocked && !IsHidden;
+
+    /// <summary>改色撤销用的颜色快照：描边色、填充色（未写入时取新色）、不透明度、描边与填充是否可见。</summary>
+    public (PdfElementVisual el, Color stroke, Color fill, double op, bool strokeVisible, bool fillVisible) GetSnapshot()
+        => (this, ColorChanged ? NewStrokeColor : OrigStrokeColor, ColorChanged ? NewFillColor : OrigFillColor,
+            ElemOpacity, HasStroke, HasFill);
+
     /// <summary>拖动偏移量（松手时通过 ApplyMoveToPdf 写入 PDFium）。</summary>
     private Vector _dragOffset;
 

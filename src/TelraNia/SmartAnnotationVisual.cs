@@ -20,6 +20,8 @@ namespace TelraNia
         public List<Point> LeaderBends { get; set; } = new List<Point>();
         public Point Center { get; set; }
         public Point TipOffset { get; set; }
+        /// <summary>文本框（形状名以「文本」开头）或引线标注。</summary>
+        public AnnoToolKind AnnoKind => (ShapeType ?? "").StartsWith("文本", StringComparison.Ordinal) ? AnnoToolKind.Text : AnnoToolKind.Callout;
         internal bool PendingOutline { get; set; }
         public bool CanBendLeader
         {

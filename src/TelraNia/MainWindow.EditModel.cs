@@ -1,0 +1,103 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using System.Windows.Media;
+using App.Redaction;
+using PdfSharp.Drawing;
+
+namespace TelraNia
+{
+    public partial class MainWindow
+    {
+        // ---------- 绘制与换算函数之间按 ref 传递的上下文 ----------
+
+        /// <summary>线性标注矢量绘制（DrawDimVec）：局部坐标系到场景的变换与端头尺寸。</summary>
+        private struct DimDrawState
+        {
+            public XGraphics Graphics;
+            public XPen DimensionPen;
+            public XBrush DimensionBrush;
+            public Matrix toScene;
+            public double DimensionY, ArrowLength, ArrowWidth;
+            public double StartX, StartY;
+        }
+
+        /// <summary>角度标注矢量绘制（DrawAngleDimVec）。</summary>
+        private struct AngleDimDrawState
+        {
+            public AngleDimensionVisual Visual3;
+            public XGraphics Graphics;
+            public XPen DimensionPen;
+            public XBrush DimensionBrush;
+            public double Radius, arrowDeg;
+            public double StartX, StartY;
+        }
+
+        /// <summary>面积标注矢量绘制（DrawAreaDimVec）。</summary>
+        private struct AreaDimensionDrawContext
+        {
+            public AreaDimensionVisual Visual2;
+            public XGraphics Graphics;
+            public XBrush txtBr;
+            public double StartX, StartY;
+        }
+
+        /// <summary>报告分段写字：是否被截断，以及正文可写到的底线。</summary>
+        private struct ClipState
+        {
+            public bool clipped;
+            public double contentBottom;
+        }
+
+        /// <summary>整页旋转时点的换算：方向与旋转前的页宽、页高。</summary>
+        private struct RotateContext
+        {
+            public bool clockwise;
+            public double oldW, oldH;
+        }
+
+        /// <summary>读某类对象的默认样式。</summary>
+        private struct ItemContext
+        {
+            public string type;
+        }
+
+        // ---------- 编辑模型：多选、点数标记、选中手柄 ----------
+
+        /// <summary>多选面板的共同属性（描边、填充、线宽、线型）能否用在该对象上。</summary>
+        private static ObjectCompat CompatOf(BaseVisual v)
+        {
+            if (v == null || v.IsLocked) return ObjectCompat.None;
+            if (v is PdfElementVisual || v is PastedImageVisual || v is EraseVisual || v is WatermarkVisual) return ObjectCompat.None;
+            return ObjectCompat.Style;
+        }
+
+        /// <summary>全部页上的点数标记（页号 0 起）：各页缓存列表，加上当前页画布上尚未存回缓存的。</summary>
+        private List<(int page, TallyVisual v)> EnumerateTallies()
+        {
+            var result = new List<(int page, TallyVisual v)>();
+            var seen = new HashSet<TallyVisual>();
+            foreach (var pair in _pages.OrderBy(p => p.Key))
+            {
+                if (pair.Key < 0 || pair.Value == null) continue;
+                foreach (var t in pair.Value.OfType<TallyVisual>())
+                    if (seen.Add(t)) result.Add((pair.Key, t));
+            }
+            if (MainCanvas != null)
+                foreach (var t in MainCanvas.AllVisuals.OfType<TallyVisual>())
+                    if (seen.Add(t)) result.Add((_currentPage, t));
+            return result;
+        }
+
+        /// <summary>给选区里仍在画布上的对象重画选中框与手柄。</summary>
+        private void ShowSelGripsForSelection()
+        {
+            foreach (var v in _selection)
+            {
+                if (VisualTreeHelper.GetParent(v) == null) continue;
+                v.IsSelected = true;
+                v.Render();
+            }
+        }
+    }
+}
