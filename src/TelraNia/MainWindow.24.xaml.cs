@@ -296,7 +296,7 @@ namespace TelraNia
                         // is fixed at this moment.
                         Record(new AnnotationActionCommand(() =>
                         {
-                            foreach (var sv in seamUndo) RemoveSeamCopies(sv);
+                            foreach (var sv in seamUndo) RemoveSeamCopies(sv.SeamId);
                             foreach (var v in annSel) MainCanvas.RemoveVisual(v);
                             foreach (var act in befores) act();
                             foreach (var v in annSel) MainCanvas.AddVisual(v);
@@ -304,7 +304,7 @@ namespace TelraNia
                         },
                         () =>
                         {
-                            foreach (var sv in seamUndo) RemoveSeamCopies(sv);
+                            foreach (var sv in seamUndo) RemoveSeamCopies(sv.SeamId);
                             foreach (var v in annSel) MainCanvas.RemoveVisual(v);
                             foreach (var act in afters) act();
                             foreach (var v in annSel) MainCanvas.AddVisual(v);

@@ -368,8 +368,8 @@ namespace TelraNia
             }
             bool pdf = committed.All(IsPdfGroup);
             bool anno = committed.All(IsAnnoGroup);
-            bool shape = committed.All(v => v is MeasureVisual || v is GuideLineVisual);
-            bool dxf = IsDxfDocument && committed.All(v => v is SvgVectorVisual);
+            bool shape = committed.All(IsShapeGroup);
+            bool dxf = IsDxfDocument && committed.All(v => v.IsDocumentContent);
             var preferred = new List<string>();
             if (pdf) preferred.Add("PdfEdit");
             else if (anno) preferred.Add("Anno");
@@ -378,9 +378,9 @@ namespace TelraNia
             else
             {
                 if (committed.Any(IsPdfGroup)) preferred.Add("PdfEdit");
-                if (committed.Any(v => v is MeasureVisual || v is SmartAnnotationVisual)) preferred.Add("Anno");
-                if (committed.Any(v => v is MeasureVisual || v is GuideLineVisual)) preferred.Add("Shape");
-                if (IsDxfDocument && committed.Any(v => v is SvgVectorVisual)) preferred.Add("DxfEdit");
+                if (committed.Any(IsAnnoGroup)) preferred.Add("Anno");
+                if (committed.Any(IsShapeGroup)) preferred.Add("Shape");
+                if (IsDxfDocument && committed.Any(v => v.IsDocumentContent)) preferred.Add("DxfEdit");
             }
             // Groups are tried in order. PdfEdit and DxfEdit are skipped when unavailable, and
             // Anno is the last resort.
@@ -443,12 +443,10 @@ namespace TelraNia
         {
             List<BaseVisual> convertedNow = MainCanvas.AllVisuals.OfType<BaseVisual>()
                                                        .Where(IsConvertedAnnot).ToList();
-            // MeasureVisual counts toward both sides. With 2 measures, 1 guide line and 1 smart
-            // annotation, anno is 3 and shape is 3; since shape is not greater, the Anno group is
-            // chosen.
-            int anno = convertedNow.Count(v => v is MeasureVisual || v is SmartAnnotationVisual);
+            // A tie goes to the Anno group: with 2 shapes and 2 annotations, shape is not greater.
+            int anno = convertedNow.Count(IsAnnoGroup);
             // 形体多于标注就进形体组；否则有标注就进标注组。
-            string tgt = convertedNow.Count(v => v is MeasureVisual || v is GuideLineVisual) > anno ? "Shape"
+            string tgt = convertedNow.Count(IsShapeGroup) > anno ? "Shape"
                          : (anno > 0 ? "Anno" : null);
             // No measures, guide lines or smart annotations were converted, so the group is left
             // unchanged.

@@ -27,8 +27,8 @@ namespace TelraNia
             /// </summary>
             internal void Apply()
             {
-                Owner.Erase.P1 = P1;
-                Owner.Erase.P2 = EndPoint;
+                Owner.Erase.StartPoint = P1;
+                Owner.Erase.EndPoint = EndPoint;
                 Owner.Erase.Shape = Shape4;
                 Owner.Erase.EraseStyle = EraseStyle;
                 Owner.Erase.CoverColor = ColorCode;

@@ -72,6 +72,23 @@ namespace TelraNia
             return ObjectCompat.Style;
         }
 
+        /// <summary>全部页上的标注对象：各页缓存列表，加上当前页画布上尚未存回缓存的（PDF 自带对象除外）。</summary>
+        private List<BaseVisual> EnumAllDocAnnots()
+        {
+            var seen = new HashSet<BaseVisual>();
+            var result = new List<BaseVisual>();
+            foreach (var pair in _pages.OrderBy(p => p.Key))
+            {
+                if (pair.Key < 0 || pair.Value == null) continue;
+                foreach (var v in pair.Value)
+                    if (v != null && !(v is PdfElementVisual) && seen.Add(v)) result.Add(v);
+            }
+            if (MainCanvas != null)
+                foreach (var v in MainCanvas.AllVisuals.OfType<BaseVisual>())
+                    if (!(v is PdfElementVisual) && seen.Add(v)) result.Add(v);
+            return result;
+        }
+
         /// <summary>全部页上的点数标记（页号 0 起）：各页缓存列表，加上当前页画布上尚未存回缓存的。</summary>
         private List<(int page, TallyVisual v)> EnumerateTallies()
         {
@@ -87,6 +104,21 @@ namespace TelraNia
                 foreach (var t in MainCanvas.AllVisuals.OfType<TallyVisual>())
                     if (seen.Add(t)) result.Add((_currentPage, t));
             return result;
+        }
+
+        /// <summary>切换编辑组之后：选区里在新组不能选的对象取消选中，剩下的对象填进属性面板（都去掉了就清空选区）。</summary>
+        private static void ApplySelectionStateForEditOrNarrow(MainWindow w)
+        {
+            var drop = w._selection.Where(v => !w.CanSelectVisual(v)).ToList();
+            foreach (var v in drop)
+            {
+                v.IsSelected = false;
+                v.Render();
+                w._selection.Remove(v);
+            }
+            if (w._selection.Count > 0) w.FillPanel(w._selection[w._selection.Count - 1]);
+            else if (drop.Count > 0) w.ClearSel(false);
+            w.UpdateSelectionStatus();
         }
 
         /// <summary>给选区里仍在画布上的对象重画选中框与手柄。</summary>

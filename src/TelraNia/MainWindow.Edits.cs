@@ -88,8 +88,8 @@ namespace TelraNia
                         _dimScaleFactor = newScale;
                         SetDimScaleBoxText(newScale);
                         plm.IsAutoText = true;
-                        RegisterPropExtra(() => { _dimScaleFactor = oldScaleCreate; ApplyDimScale(207); },
-                                          () => { _dimScaleFactor = newScale; ApplyDimScale(207); });
+                        RegisterPropExtra(() => { _dimScaleFactor = oldScaleCreate; SetDimScaleBoxText(oldScaleCreate); },
+                                          () => { _dimScaleFactor = newScale; SetDimScaleBoxText(newScale); });
                         // The scale change is committed as an undo step before Record("add"), so
                         // undo removes the measurement first and restores the old scale second.
                         CommitPendingPropUndo();
@@ -186,9 +186,9 @@ namespace TelraNia
                         SetDimScaleBoxText(newScale);
                         av.IsAutoText = true;
                         RegisterPropExtra(() => {
-                            _dimScaleFactor = oldScaleCreate; ApplyDimScale(207); },
+                            _dimScaleFactor = oldScaleCreate; SetDimScaleBoxText(oldScaleCreate); },
                                              () => {
-                            _dimScaleFactor = newScale; ApplyDimScale(207); });
+                            _dimScaleFactor = newScale; SetDimScaleBoxText(newScale); });
                         // Committed before Record("add"), so undo removes the area before it
                         // restores the scale.
                         CommitPendingPropUndo();

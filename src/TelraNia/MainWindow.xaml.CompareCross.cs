@@ -398,7 +398,7 @@ namespace TelraNia
                     return ComposeOnWhite(raw, pxW, pxH, 0, 0);
                 }
                 if (IsDxfDocument && CanvasBorder != null)
-                    return RenderVectorToBitmap(MainCanvas.AllVisuals.OfType<BaseVisual>().Where(v => v.IsRenderable).ToList(),
+                    return RenderVectorToBitmap(MainCanvas.AllVisuals.OfType<BaseVisual>().Where(v => !v.IsHidden).ToList(),
                         Math.Max(1, CanvasBorder.Width), Math.Max(1, CanvasBorder.Height), pxW, pxH);
                 return null;
             }
@@ -446,7 +446,7 @@ namespace TelraNia
                 }
                 if (IsDxfDocument && CanvasBorder != null)
                 {
-                    var aVisuals = MainCanvas.AllVisuals.OfType<BaseVisual>().Where(v => v.IsVisible).ToList();
+                    var aVisuals = MainCanvas.AllVisuals.OfType<BaseVisual>().Where(v => !v.IsHidden).ToList();
                     return DrawIntoCrop(pxW, pxH, dc =>
                     {
                         dc.PushTransform(new TranslateTransform(-cropPt.X * sc, -cropPt.Y * sc));

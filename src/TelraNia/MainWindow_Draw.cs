@@ -484,12 +484,12 @@ namespace TelraNia
         }
 
         // 从各页缓存中移除某接缝的全部副本
-        private void RemoveSeamCopies(Guid seamId)
+        private void RemoveSeamCopies(Guid seamId, StampVisual keep = null)
         {
             if (seamId == Guid.Empty) return;
             foreach (var list in _pages.Values)
             {
-                list.RemoveAll(bv => (bv is StampVisual dv) && dv.SeamCopy && dv.SeamId == seamId);
+                list.RemoveAll(bv => bv != keep && (bv is StampVisual dv) && dv.SeamCopy && dv.SeamId == seamId);
             }
         }
 

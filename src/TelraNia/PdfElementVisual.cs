@@ -30,6 +30,22 @@ public class PdfElementVisual : BaseVisual
     /// <summary>可在「内容编辑」里编辑：有句柄、未锁定、未删除。</summary>
     public bool SelectableInPdf => PdfHandle != IntPtr.Zero && !IsLocked && !IsHidden;
 
+    /// <summary>对象自身的描边线宽（未乘矩阵缩放，见 GetEffectiveStrokeWidthPt）；读不到为 0。</summary>
+    public float StrokeWidth => PdfHandle != IntPtr.Zero && PdfNativeApi.FPDFPageObj_GetStrokeWidth(PdfHandle, out float w) ? w : 0f;
+
+    /// <summary>文字对象的渲染模式（0 只填充，2 填充加描边……）；不是文字对象为 0。</summary>
+    public int TextRenderMode => PdfHandle != IntPtr.Zero && ElemType == PdfElemType.Text ? PdfNativeApi.FPDFTextObj_GetTextRenderMode(PdfHandle) : 0;
+
+    /// <summary>对象当前的描边色分量（0–255）；读不到为 0。</summary>
+    public uint StrokeR => ReadStrokeColor().r;
+    public uint StrokeG => ReadStrokeColor().g;
+    public uint StrokeB => ReadStrokeColor().b;
+    public uint StrokeA => ReadStrokeColor().a;
+
+    private (uint r, uint g, uint b, uint a) ReadStrokeColor()
+        => PdfHandle != IntPtr.Zero && PdfNativeApi.FPDFPageObj_GetStrokeColor(PdfHandle, out uint r, out uint g, out uint b, out uint a)
+            ? (r, g, b, a) : (0u, 0u, 0u, 0u);
+
     /// <summary>改色撤销用的颜色快照：描边色、填充色（未写入时取新色）、不透明度、描边与填充是否可见。</summary>
     public (PdfElementVisual el, Color stroke, Color fill, double op, bool strokeVisible, bool fillVisible) GetSnapshot()
         => (this, ColorChanged ? NewStrokeColor : OrigStrokeColor, ColorChanged ? NewFillColor : OrigFillColor,
