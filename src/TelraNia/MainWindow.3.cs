@@ -566,7 +566,7 @@ namespace TelraNia
         private void JumpToOutlineNode(OutlineNode node)
         {
             if (node == null || !HasPdfDocument || _pdfManager == null) return;
-            if (node.Target != OutlineTargetKind.Page) return;
+            if (node.Target != OutlineTarget.Page) return;
             if (node.PageIndex == -1) return;
             int count = _pdfManager.GetPageCount();
             if (node.PageIndex < 0 || node.PageIndex >= count) return;
