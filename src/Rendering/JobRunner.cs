@@ -275,8 +275,8 @@ namespace Rendering
                     detail += ".";
                 return Fail(job,
                     "No output written: this job changed nothing, so the product would just be a verbatim"
-                    + " copy of the input (batch never writes an unmodified original to the delivery path)."
-                    + detail + "If copying the file is the goal, use a copy tool instead.");
+                    + " copy of the input (batch never writes an unmodified original to the delivery path). "
+                    + detail + " If copying the file is the goal, use a copy tool instead.");
             }
 
             byte[] pdfBytes = outputBytes;

@@ -132,7 +132,13 @@ namespace Rendering
     {
         public EraseShapeKind Shape = EraseShapeKind.Rect;
         public int Page;
-        public Rect Box;
+        // Kept as numbers so that a job list can be built where WPF's types are not loaded.
+        double _x, _y, _w, _h;
+        public Rect Box
+        {
+            get { return new Rect(_x, _y, _w, _h); }
+            set { _x = value.X; _y = value.Y; _w = value.Width; _h = value.Height; }
+        }
         public List<Point> Points = new List<Point>();
 
         public string Describe()

@@ -529,7 +529,7 @@ namespace TelraNia
             EraseRunner.EraseOutcome outcome = null;
             if (_rrStripMetadata || _rrDropAttachments || _rrClearOutline)
             {
-                byte[] cleaned = EraseRunner.A(resultBytes, _rrActive, _rrStripMetadata, _rrDropAttachments, _rrClearOutline, out outcome);
+                byte[] cleaned = EraseRunner.CleanExport(resultBytes, _rrActive, _rrStripMetadata, _rrDropAttachments, _rrClearOutline, out outcome);
                 // A null result from the cleanup keeps the erased bytes, so metadata cleanup
                 // failing does not cancel the erasure.
                 if (cleaned != null)
@@ -564,7 +564,7 @@ namespace TelraNia
             {
                 state.audit.Notes.Add("Output not yet written: this was an in-editor change; the file on disk remains the input version until the document is saved (" + _openedFilePath + ").");
             }
-            EraseRunner.A(state.audit, outcome);
+            EraseRunner.RecordCleanExport(state.audit, outcome);
             for (int i = 0; i < state.audit.Notes.Count; i++)
             {
                 state.audit.Notes[i] = Localizer.En(state.audit.Notes[i]);

@@ -303,7 +303,7 @@ namespace TelraNia
                 }
             }
 
-            SplitResult result = PdfSplitter.ExecuteSplit(source, plan, _pdfPassword, security);
+            ExportResult result = PdfSplitter.ExecuteSplit(source, plan, _pdfPassword, security);
             if (result.Error != null || result.Bytes == null)
             {
                 string detail = string.IsNullOrEmpty(result.ErrorDetail) ? "" : "  " + Localizer.Key(result.ErrorDetail);
