@@ -220,19 +220,11 @@ namespace TelraNia
                 OcrPageShot shot = null; string fail = null; long ms = 0;
                 try
                 {
-                    var path = OcrPageRunner.EnsureReadableImagePath();
-                    if (path == null) fail = Localizer.T("没能拿到这份图片的本机文件来识读");
-                    else
-                    {
-                        // The Progress is created on a pool thread, where there is no
-                        // synchronization context to capture, so each update is posted to the
-                        // dispatcher explicitly.
-                        var progress = new Progress<int>(pct => Dispatcher.BeginInvoke(new Action(() => ReportOcrProgress(pct))));
-                        long now = DateTime.UtcNow.Ticks;
-                        shot = OcrPageRunner.RunFileFullText(path, r.ToShot(), progress, cts.Token, OcrCache.OcrModelSetKey(GetCurrentLang()));
-                        // Ticks are 100 ns units. For example, 25,000,000 ticks gives 2500 ms.
-                        ms = (DateTime.UtcNow.Ticks - now) / TimeSpan.TicksPerMillisecond;
-                    }
+                    long now = DateTime.UtcNow.Ticks;
+                    if (!OcrPageRunner.TryRecognizeRenderCancellable(r, cts.Token, out shot, out fail, out _) && fail == null)
+                        fail = Localizer.T("没有识别到文字。");
+                    // Ticks are 100 ns units. For example, 25,000,000 ticks gives 2500 ms.
+                    ms = (DateTime.UtcNow.Ticks - now) / TimeSpan.TicksPerMillisecond;
                 }
                 catch (Exception ex) { fail = ex.Message; }
                 Dispatcher.BeginInvoke(new Action(() =>

@@ -460,9 +460,8 @@ public partial class MainWindow
         var mgr = _txtExportMgr;
         var ep = _txtExportEpoch;
         // 识别在后台线程跑，结果回到界面线程接着处理
-        Task.Run(() => OcrPageRunner.Recognize(render, pi, (cb, err) => Dispatcher.BeginInvoke(
-            System.Windows.Threading.DispatcherPriority.Background,
-            new System.Action(() => TextExportOcrPageDone(pi, cb, err, pageText, gen, mgr, ep)))));
+        var state = new OcrPageState { render = render, Window = this, gen = gen, PdfManager = mgr, DocumentEpoch = ep, pageText = pageText, PageIndex = pi };
+        Task.Run(new System.Action(state.RunOcrPage));
         return true;
     }
 
