@@ -215,7 +215,7 @@ namespace TelraNia
                 try
                 {
                     global::Rendering.AtomicFile.WriteAtomic(outPath + ".annx-merge.log",
-                        path => WriteMergeLog(path, cmp));
+                        path => new AnnotMergeLogWriter { owner = this, mergeResult = cmp, outPath = outPath }.WriteMergeLog(path));
                 }
                 catch
                 {
@@ -253,7 +253,7 @@ namespace TelraNia
         private string CurrentLocalRev(StdAnnotBaseline b, List<StdAnnotPage> pages)
         {
             if (b?.Visual == null) return "";
-            var p = pages.FirstOrDefault(x => x.Index == b.PageIndex);
+            var p = pages.FirstOrDefault(x => x.PageIndex == b.PageIndex);
             return p != null
                 ? PdfStandardAnnotExport.ComputeRev(b.Visual, p)
                 : "";
@@ -362,7 +362,7 @@ namespace TelraNia
                 if (d.Remote == null) continue;
 
                 int pageIndex = d.Remote.Page;
-                var p = pages.FirstOrDefault(x => x.Index == pageIndex);
+                var p = pages.FirstOrDefault(x => x.PageIndex == pageIndex);
                 if (p == null) continue;
 
                 var geom = new AnnotCanvasGeom(p.Rotation, p.PdfW, p.PdfH, p.CanvasW / p.PdfW,

@@ -449,7 +449,7 @@ namespace TelraNia
                 // Not pastable while the markdown flow is active
                 btn.IsEnabled = HasOpenDocument && !MdFlowActive && (
                     _clip.AnnotationClips.Count > 0 || _clip.PdfElementClips.Count > 0
-                    || _clip.HasAudio() || _clip.HasVideo());
+                    || _clip.HasSystemImage() || _clip.HasSystemText());
         }
         private void UpdateButtonStates()
         {

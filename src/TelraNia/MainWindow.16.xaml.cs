@@ -134,7 +134,7 @@ namespace TelraNia
             }
             if (rc?.Tiles != null)
             {
-                rc.Tiles.A(out int tn, out int tv, out int tp, out int tq, out long tb, out long vb, out int snCount, out double scAvgMs, out double scMaxMs, out bool slowThisRaster, out int poolCount, out long poolBytes, out int poolReuse, out int poolNew);
+                rc.Tiles.GetStats(out int tn, out int tv, out int tp, out int tq, out long tb, out long vb, out int snCount, out double scAvgMs, out double scMaxMs, out bool slowThisRaster, out int poolCount, out long poolBytes, out int poolReuse, out int poolNew);
                 sb.AppendLine(Localizer.Tf("瓦片     : 缓存 {0} 块 / {1}（预算 {2}）  可见 {3}  上屏 {4}  排队 {5}", tn, MB(tb), MB(vb), tp, tv, tq));
                 sb.AppendLine(Localizer.Tf("单块耗时 : avg {0}ms  max {1}ms  共 {2} 块  {3}", scAvgMs.ToString("F2"), scMaxMs.ToString("F2"), snCount, slowThisRaster ? Localizer.T("最近走脏页慢路径(每切片临时LoadPage一次)") : Localizer.T("常驻页句柄")));
                 // The cap shown is a literal 20 MiB and is not read from rc.Tiles.

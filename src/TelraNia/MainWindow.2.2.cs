@@ -172,7 +172,7 @@ namespace TelraNia
             {
                 return false;
             }
-            hit.Name = TemplateStorage.MakeUniqueFileName(rawName, from t in entries
+            hit.Name = TemplateStorage.MakeUniqueName(rawName, from t in entries
                                                                   where !object.ReferenceEquals(t, hit)
                                                                   select t.Name);
             return SaveLibraryIndex(entries);

@@ -55,7 +55,7 @@ namespace TelraNia
                 // the visuals leave the canvas, the element list and the selection before new ones
                 // are loaded.
                 _pdfManager.InvalidateVisualGeneration();
-                _clip.C();
+                _clip.ClearPdfElementClips();
 
                 // Iterates over a copy, and _pdfElems is cleared right after.
                 foreach (var comp in _pdfElems.ToList()) { comp.IsSelected = false; if (_pdfOnCanvas.Contains(comp)) { MainCanvas.RemoveVisual(comp); _pdfOnCanvas.Remove(comp); } }
@@ -503,7 +503,7 @@ namespace TelraNia
         {
             // Needed whenever the loaded document may have been released, since element visuals
             // hold handles into it.
-            _clip.C(); _pdfInteract.a();
+            _clip.ClearPdfElementClips(); _pdfInteract.a();
             foreach (var comp in _pdfElems.ToList())
             {
                 comp.IsSelected = false;
@@ -601,7 +601,7 @@ namespace TelraNia
                         "重新加载失败", MessageBoxButton.OK, MessageBoxImage.Error);
                     return null;
                 }
-                _clip.C();
+                _clip.ClearPdfElementClips();
                 int pageCnt = _pdfManager.GetPageCount();
                 for (int i = 0; i < pageCnt; i++) _pdfManager.InvalidatePage(i);
                 foreach (var comp in _pdfElems.ToList()) { comp.IsSelected = false; if (_pdfOnCanvas.Contains(comp)) { MainCanvas.RemoveVisual(comp); _pdfOnCanvas.Remove(comp); } }

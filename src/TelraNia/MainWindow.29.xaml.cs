@@ -566,7 +566,7 @@ namespace TelraNia
             ToolsMenu.Opened += ToolsMenu_Opened;
             MiSplitPdf.Click += BtnSplitPdf_Click;
             MiWatermark.Click += BtnWatermark_Click;
-            MiWatermarkClean.Click += WatermarkClean_Click;
+            MiWatermarkClean.Click += CleanWatermarksMenu_Click;
             MiTextExport.Click += BtnTextExport_Click;
             MiExportQuantity.Click += BtnExportQuantity_Click;
             MiPdfSecurity.Click += BtnPdfSecurity_Click;

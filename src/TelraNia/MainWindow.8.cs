@@ -16,7 +16,7 @@ namespace TelraNia
         {
             // A null spec leaves the stored settings untouched.
             if (spec == null) return;
-            AppSettings.Mutate(t => spec.Write(t), out string _);
+            AppSettings.Mutate(t => spec.WriteTo(t), out string _);
         }
         // 字面导出时没能画进矢量文件的的水印页数→下一条状态提示的补充文字
         private string WatermarkVecMissedNote()

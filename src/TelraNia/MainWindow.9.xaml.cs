@@ -129,7 +129,7 @@ namespace TelraNia
                 return;
             }
             string loadError;
-            RuleLibrary library = RuleStore.Load(out loadError);
+            RuleStore.RuleLibrary library = RuleStore.Load(out loadError);
             if (loadError != null)
             {
                 UiMessageBox.Show(this, loadError, Localizer.T("脱敏规则"), MessageBoxButton.OK, MessageBoxImage.Warning);

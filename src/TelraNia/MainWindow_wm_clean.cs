@@ -157,7 +157,7 @@ namespace TelraNia
             try
             {
                 PdfTools.AuditReport scan = null;
-                try { scan = await Task.Run(() => PdfTools.z.A(src)); }
+                try { scan = await Task.Run(() => PdfTools.WatermarkCleaner.ScanWatermarks(src)); }
                 catch (Exception ex) { ShowMessage(Localizer.Tf("扫描失败：{0}", ex.Message), MessageBoxImage.Error); return; }
                 if (scan == null) { ShowMessage(Localizer.Tf("扫描失败：{0}", "null"), MessageBoxImage.Error); return; }
                 if (scan.Error != null && scan.Error.Length > 0)
@@ -174,7 +174,7 @@ namespace TelraNia
                 PdfTools.SanitizeResult clean = null;
                 // The same scan is passed back, so the selected keys are resolved against the
                 // report they came from.
-                try { clean = await Task.Run(() => PdfTools.z.a(src, keys, scan)); }
+                try { clean = await Task.Run(() => PdfTools.WatermarkCleaner.CleanWatermarks(src, scan, keys)); }
                 catch (Exception ex) { ShowMessage(Localizer.Tf("清理失败：{0}", ex.Message), MessageBoxImage.Error); return; }
                 // A result with no error but null bytes also counts as a failure.
                 if (clean == null || clean.Error != null || clean.Bytes == null)
