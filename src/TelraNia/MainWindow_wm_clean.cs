@@ -139,7 +139,7 @@ namespace TelraNia
             // The snapshot is taken before any await. The scan, the cleanup and the backup all use
             // these values even if the fields change in the meantime.
             byte[] src = _openedPdfBytes;
-            PdfManager mgr = _pdfManager;
+            PdfElementManager mgr = _pdfManager;
             int epoch = mgr.DocumentEpoch;
             string srcPath = _openedFilePath ?? "";
 
@@ -148,7 +148,7 @@ namespace TelraNia
             // documents during them.
             bool IsCleanupStillValid() => _pdfManager == mgr && mgr.IsLoaded && mgr.DocumentEpoch == epoch;
             void ShowCleanupAborted() => ShowMessage(Localizer.T("文档已切换或关闭，本次清理没有落盘。"), MessageBoxImage.Information);
-            BitmapSource RenderPreviewBitmap(int pageIndex) => mgr.RenderPageBitmap(pageIndex);
+            BitmapSource RenderPreviewBitmap(int pageIndex) => new PageBitmapRenderer { pdfManager = mgr }.RenderPageBitmap(pageIndex)?.Bitmap;
 
             // Set before the first await and reset only in the finally, so every return leaves the
             // window usable again.
