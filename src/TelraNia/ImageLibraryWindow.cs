@@ -161,7 +161,7 @@ namespace TelraNia
             string newPath, err;
             bool ok = _stamps
                 ? StampImages.TryRename(item.Path, name, out newPath, out err)
-                : SignatureImages.RenameInFolder(item.Path, name, Path.GetFileName(_dir), Localizer.T("这张图不是签名册里的文件，不改名"), out newPath, out err);
+                : SignatureImages.RenameInFolder(item.Path, name, SignatureImages.FolderName, Localizer.T("这张图不是签名册里的文件，不改名"), out newPath, out err);
             if (!ok) { Warn(Localizer.Tf("改名没有成功：{0}", err)); return; }
             Reload(newPath);
         }
@@ -175,7 +175,7 @@ namespace TelraNia
             string err = null;
             bool ok;
             if (_stamps) ok = StampImages.TryDelete(item.Path, out err);
-            else if (!SignatureImages.IsInNamedFolder(item.Path, Path.GetFileName(_dir))) { ok = false; err = Localizer.T("这张图不是签名册里的文件，不删"); }
+            else if (!SignatureImages.IsInNamedFolder(item.Path, SignatureImages.FolderName)) { ok = false; err = Localizer.T("这张图不是签名册里的文件，不删"); }
             else
             {
                 try { if (File.Exists(item.Path)) File.Delete(item.Path); ok = true; }
