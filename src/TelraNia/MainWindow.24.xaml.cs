@@ -288,15 +288,15 @@ namespace TelraNia
                         var befores = annSel.Select(MakePositionSnapshot).ToList();
                         foreach (var v in annSel) v.Move(d, null);
                         var afters = annSel.Select(MakePositionSnapshot).ToList();
-                        foreach (var sv in annSel.OfType<StampVisual>().Where(s => s.AllowVerticalSeamless))
+                        foreach (var sv in annSel.OfType<StampVisual>().Where(s => s.IsSeamOriginal))
                             RebuildSeamCopies(sv);
-                        var seamUndo = annSel.OfType<StampVisual>().Where(s => s.AllowVerticalSeamless).ToList();
+                        var seamUndo = annSel.OfType<StampVisual>().Where(s => s.IsSeamOriginal).ToList();
                         // Undo and redo both pull seam copies and visuals off the canvas, apply
                         // the snapshot, then add them back and rebuild the copies. The stamp list
                         // is fixed at this moment.
                         Record(new AnnotationActionCommand(() =>
                         {
-                            foreach (var sv in seamUndo) RemoveSeamCopies(sv);
+                            foreach (var sv in seamUndo) RemoveSeamCopies(sv.SeamId);
                             foreach (var v in annSel) MainCanvas.RemoveVisual(v);
                             foreach (var act in befores) act();
                             foreach (var v in annSel) MainCanvas.AddVisual(v);
@@ -304,7 +304,7 @@ namespace TelraNia
                         },
                         () =>
                         {
-                            foreach (var sv in seamUndo) RemoveSeamCopies(sv);
+                            foreach (var sv in seamUndo) RemoveSeamCopies(sv.SeamId);
                             foreach (var v in annSel) MainCanvas.RemoveVisual(v);
                             foreach (var act in afters) act();
                             foreach (var v in annSel) MainCanvas.AddVisual(v);
