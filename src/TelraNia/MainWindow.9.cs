@@ -413,6 +413,9 @@ namespace TelraNia
             }
             catch { }
             InitializeComponent();
+            ConnectLayoutEvents();
+            // The toolbar drop-down menus are found by key (TryFindResource in the Btn*_Click handlers).
+            foreach (ContextMenu menu in new[] { PageManageMenu, SaveMenu, OpenMenu, ToolsMenu }) Resources[menu.Name] = menu;
             System.Windows.Media.CompositionTarget.Rendering += (s, e) =>
             {
                 MainCanvas.FlushMerged();
