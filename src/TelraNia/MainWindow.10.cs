@@ -137,7 +137,7 @@ namespace TelraNia {
             ViewportScroll.AddHandler(UIElement.PreviewMouseWheelEvent, new MouseWheelEventHandler(Viewport_MouseWheel), true);
             ViewportScroll.ScrollChanged += delegate(object sender2, ScrollChangedEventArgs e2) { Viewport_ScrollChanged(sender2, e2); };
             // 背景渲染器跟随滚动
-            ViewportScroll.ScrollChanged += _bgRender.OnScrollChanged;
+            ViewportScroll.ScrollChanged += _bgRender.OnViewportScrolled;
             ViewportBorder.SizeChanged += delegate(object sender2, SizeChangedEventArgs e2) { ViewportBorder_SizeChanged(sender2, e2); };
 
             WireChromeNarrow();
@@ -506,7 +506,7 @@ namespace TelraNia {
                         // set. ResumeThinLinePdfRerenderIfPending reschedules it later.
                         if (!IsActive) return;
                         _thinLineRerenderPending = false;
-                        _bgRender.Rerender(true);
+                        _bgRender.RenderBackground(true);
                     }, Dispatcher);
             }
             // Stopping and then starting restarts the 150 ms delay. While the slider is dragged,

@@ -524,7 +524,7 @@ namespace TelraNia
                     _readAutoEpoch = num;
                     if (flag)
                     {
-                        SetEditGroup("Read", switchTools: true);
+                        SetEditGroup("Read", force: true);
                     }
                 }
             }
@@ -641,7 +641,7 @@ namespace TelraNia
                 // the toolbar is never left in a group with no matching panel.
                 if (!flag6 && _editGroup == "ImageEdit")
                 {
-                    SetEditGroup("Read", switchTools: true);
+                    SetEditGroup("Read", force: true);
                 }
                 UIElement uIElement9 = FindName("BtnDxfLayers") as UIElement;
                 if (uIElement9 != null)
@@ -669,11 +669,11 @@ namespace TelraNia
                 UpdateMdView();
                 if (!flag5 && _editGroup == "DxfEdit")
                 {
-                    SetEditGroup("Read", switchTools: true);
+                    SetEditGroup("Read", force: true);
                 }
                 if (!flag2 && _pdfEditModeActive)
                 {
-                    SetEditGroup("Read", switchTools: true);
+                    SetEditGroup("Read", force: true);
                 }
                 ApplyPdfEditGroupAvailability();
                 ApplyDxfEditGroupAvailability();

@@ -182,7 +182,7 @@ namespace TelraNia
             // stay untouched.
             if (!PromptSave()) { e.Cancel = true; return; }
             if (_rrRunning) _rbCancel = true;       // 请求后台重排线程尽快退出
-            _bgRender.F();  // 请求渲染线程退出
+            _bgRender.ShutDownRendering();  // 请求渲染线程退出
             _pdfColorDebounceTimer?.Stop();
             _pdfLineWTimer?.Stop();
             _activeStylesTimer?.Stop();

@@ -192,7 +192,7 @@ namespace TelraNia
 
             internal void RenderBackground()
             {
-                owner._bgRender.A(true);
+                owner._bgRender.RenderBackground(true);
             }
 
             internal void RejudgePdfEditIfActive()

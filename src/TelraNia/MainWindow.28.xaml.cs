@@ -499,7 +499,7 @@ namespace TelraNia
         {
             // Needed whenever the loaded document may have been released, since element visuals
             // hold handles into it.
-            _clip.ClearPdfElementClips(); _pdfInteract.a();
+            _clip.ClearPdfElementClips(); _pdfInteract.Reset();
             foreach (var comp in _pdfElems.ToList())
             {
                 comp.IsSelected = false;

@@ -471,11 +471,11 @@ namespace TelraNia
 
             edit.KeyDown += delegate(object s, KeyEventArgs e)
             {
-                if (e.Key == Key.Enter) { CommitOutlineRename(row); e.Handled = true; }
-                else if (e.Key == Key.Escape) { CancelOutlineRename(row); e.Handled = true; }
+                if (e.Key == Key.Enter) { CommitOutlineRename(); e.Handled = true; }
+                else if (e.Key == Key.Escape) { CancelOutlineRename(); e.Handled = true; }
             };
             // Losing focus commits the rename, so clicking elsewhere keeps the typed title.
-            edit.LostFocus += delegate { CommitOutlineRename(row); };
+            edit.LostFocus += delegate { CommitOutlineRename(); };
             return host;
         }
 

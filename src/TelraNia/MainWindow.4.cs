@@ -431,7 +431,7 @@ namespace TelraNia
             if (_annotImportAttempted.Contains(pageIndex))
             {
                 if (ReSuppressAlreadyConvertedOnLivePage(pageIndex) > 0 && pageIndex == _currentPage)
-                    _bgRender.a(pageIndex);
+                    _bgRender.OnCurrentPageChanged(pageIndex);
                 return 0;
             }
             // The page is marked as attempted before any work. Each transient failure below
@@ -544,7 +544,7 @@ namespace TelraNia
             MarkDirty();
             if (pageIndex == _currentPage)
             {
-                _bgRender.a(pageIndex);
+                _bgRender.OnCurrentPageChanged(pageIndex);
                 RefreshCanvasAfterImport();
             }
             return imported;

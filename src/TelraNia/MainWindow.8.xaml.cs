@@ -453,7 +453,7 @@ namespace TelraNia
         {
             try
             {
-                string raw = AppSettings.Get(AppSettings.Load(), "proprail_left_w");
+                string raw = AppSettings.Get(AppSettings.Load(), "proprail_left_w", "");
                 double w;
                 // A missing or unparseable value keeps the default width. A stored value is
                 // clamped to the same range as on save.

@@ -24,11 +24,11 @@ namespace TelraNia
             wholePage = true;
             if (_txtModel == null || _txtSelAnchor < 0 || _txtSelFocus < 0 || _txtSelFocus == _txtSelAnchor)
                 return Rect.Empty;
-            _txtModel.A(_txtSelAnchor, _txtSelFocus, out var selStart, out var selEnd);
+            _txtModel.NormalizeRange(_txtSelAnchor, _txtSelFocus, out var selStart, out var selEnd);
             if (selEnd <= selStart)
                 return Rect.Empty;
             Rect union = Rect.Empty;
-            foreach (Rect box in _txtModel.B(selStart, selEnd))
+            foreach (Rect box in _txtModel.GetCharRects(selStart, selEnd))
                 union = union.IsEmpty ? box : Rect.Union(union, box);
             if (union.IsEmpty)
                 return Rect.Empty;
