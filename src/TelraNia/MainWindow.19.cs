@@ -436,8 +436,8 @@ namespace TelraNia
             // Undo and redo restore whole-document bytes onto the page index captured before the
             // insert.
             PdfRecord(new PdfActionCommand(fbPageIdx,
-                () => RestorePdfFromBytes(beforeGetter(), fbPageIdx),
-                () => RestorePdfFromBytes(afterGetter(), fbPageIdx)));
+                () => ReinitFromBytes(beforeGetter(), fbPageIdx),
+                () => ReinitFromBytes(afterGetter(), fbPageIdx)));
 
             FillPanel(importedVectors[0]);
             UpdateSelectionStatus();
