@@ -60,7 +60,7 @@ namespace TelraNia
                 Filter = LocFilter("图像 / PDF / 图纸 / Markdown|*.pdf;*.dxf;*.plt;*.hpgl;*.svg;*.md;*.markdown;*.jpg;*.jpeg;*.png;*.bmp;*.tif;*.tiff")
             };
             if (dlg.ShowDialog() != true) return;
-            OpenFileByPath(dlg.FileName);
+            OpenFile(dlg.FileName);
         }
 
         private static bool ShouldReadPdfOffThread(string fileName)
@@ -319,7 +319,7 @@ namespace TelraNia
                     // If the user cancels the save prompt, the current document stays open and
                     // nothing is loaded.
                     if (!PromptSave()) return;
-                    OpenFileByPath(path);
+                    OpenFile(path);
                 };
                 rowBorder.ToolTip = path;
                 rowBorder.Child = grid;
@@ -386,12 +386,12 @@ namespace TelraNia
             {
                 if (!IsSupportedFilePath(paths[0]))
                 {
-                    OpenFileByPath(paths[0]);
+                    OpenFile(paths[0]);
                     e.Handled = true;
                     return;
                 }
                 if (!PromptSave()) return;
-                OpenFileByPath(paths[0]);
+                OpenFile(paths[0]);
             }
             e.Handled = true;
         }

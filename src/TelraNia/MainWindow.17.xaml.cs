@@ -198,7 +198,7 @@ namespace TelraNia
                 UpdateFileUI(false);
                 return;
             }
-            OpenFileByPath(path);
+            OpenFile(path);
         }
 
         // 后台线程同步文档图标，不影响首屏与渲染。

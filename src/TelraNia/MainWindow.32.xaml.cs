@@ -1024,7 +1024,7 @@ namespace TelraNia
                 {
                     return;
                 }
-                Owner.OpenFileByPath(path);
+                Owner.OpenFile(path);
             }
         }
 

@@ -344,7 +344,7 @@ namespace TelraNia
             {
                 // 重新打开时保持分页视图
                 _mdKeepPagedForPath = TglMdPaged != null && TglMdPaged.IsChecked == true ? _mdSourcePath : null;
-                OpenFileByPath(_mdSourcePath);
+                OpenFile(_mdSourcePath);
             }
         }
 
