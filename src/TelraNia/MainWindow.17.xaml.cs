@@ -568,7 +568,7 @@ namespace TelraNia
             // The native render's dpi is derived from the final, possibly reduced, pixel width.
             // That way the PDF bitmap comes out at the size it is drawn into below.
             float exportDpiX = (float)DpiCalculator.ComputeEdgeDpi(pw, wPt);
-            BitmapSource pdfBmp = PdfNativeApi.RenderWithAnnotations(() => RenderPdfWithNative(pageIndex, exportDpiX));
+            BitmapSource pdfBmp = PdfNativeApi.RenderWithAnnotations(() => PdfNativeApi.RenderPageToBitmap(_pdfManager.DocHandle, pageIndex, exportDpiX, true, IntPtr.Zero));
             // A failed native render returns null with no annotation overlay. Callers must handle
             // a null page.
             if (pdfBmp == null) return null;

@@ -83,7 +83,7 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
 				Rect boundsRect = v.BoundsRect;
 				// The backdrop covers 2 canvas units beyond the object bounds.
 				boundsRect.Inflate(2.0, 2.0);
-				DragRegion backdrop = this.MakeDragRegion(boundsRect, pxPerCanvasX, pxPerCanvasY, width, height, 0);
+				DragRegion backdrop = MakeDragRegion(boundsRect, pxPerCanvasX, pxPerCanvasY, width, height, 0);
 				if (!backdrop.Region.IsEmpty)
 				{
 					BitmapSource backdropImage = this.RenderTargetSubsetRegion(v, false, backdrop.Region, backdrop.GridW, backdrop.GridH);
@@ -97,7 +97,7 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
 					}
 				}
 			}
-			DragRegion drag = this.MakeDragRegion(v.BoundsRect, pxPerCanvasX, pxPerCanvasY, width, height, 1);
+			DragRegion drag = MakeDragRegion(v.BoundsRect, pxPerCanvasX, pxPerCanvasY, width, height, 1);
 			long regionPixels = (long)drag.Region.Width * (long)drag.Region.Height;
 			if (v.ElemType == PdfElemType.Image)
 			{
@@ -209,7 +209,7 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
 				// The margin is converted back to canvas units. Max keeps a zero scale from
 				// dividing by zero.
 				boundsRect2.Inflate(margin / Math.Max(1E-06, scaleX), margin / Math.Max(1E-06, scaleY));
-				DragRegion sample = this.MakeDragRegion(boundsRect2, scaleX, scaleY, width3, height3, 0);
+				DragRegion sample = MakeDragRegion(boundsRect2, scaleX, scaleY, width3, height3, 0);
 				if (sample.Region.IsEmpty)
 				{
 					v.DragPreviewIsBgSample = false;
@@ -218,7 +218,7 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
 				}
 				// A missing manager yields a zero page handle.
 				IntPtr pageHandle = (IntPtr)(this._pdfManager?.GetPageHandle(this._currentPage) ?? 0);
-				BitmapSource rendered = this.RenderPageRegionToBitmap(pageHandle, sample.GridW, sample.GridH, sample.Region, false, true);
+				BitmapSource rendered = RenderPageRegionToBitmap(pageHandle, sample.GridW, sample.GridH, sample.Region, false, true);
 				if (rendered == null)
 				{
 					v.DragPreviewIsBgSample = false;

@@ -203,7 +203,7 @@ namespace TelraNia
             // with empty Data. BrandImageExportLine reports these two cases differently.
             if (settings == null || !settings.TryGetValue(settingKey, out raw) || string.IsNullOrWhiteSpace(raw)) return null;
             // 取不到文件名就用约定默认名。
-            string name = Path.GetFileName(raw);
+            string name = System.IO.Path.GetFileName(raw);
             // GetFileName returns empty when the path ends in a separator. In that case the
             // conventional default name is used.
             if (string.IsNullOrEmpty(name)) name = fallbackName;

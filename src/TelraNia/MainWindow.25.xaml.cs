@@ -209,7 +209,7 @@ namespace TelraNia {
                 UpdateButtonStates();
                 // Queued at Background priority so the PDF redraw runs after the current input and
                 // layout work.
-                Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(RefreshPdfBackground));
+                Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => RefreshPdfBackground()));
                 return;
             }
             if (!EnsurePdfCommandRunnable(cmd, undo: true)) { UpdateButtonStates(); return; }
@@ -234,7 +234,7 @@ namespace TelraNia {
                 MarkDirty();
                 ClearSelIfDetached();
                 UpdateButtonStates();
-                Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(RefreshPdfBackground));
+                Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => RefreshPdfBackground()));
                 return;
             }
             if (!EnsurePdfCommandRunnable(cmd, undo: false)) { UpdateButtonStates(); return; }

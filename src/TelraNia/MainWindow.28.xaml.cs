@@ -71,7 +71,7 @@ namespace TelraNia
                     // the old bitmap fits the new document.
                     _bgRender.PixelWidth = 0;
                     var ptSz = _pdfManager.GetPageSizePt(page);
-                    double ptW = ptSz.Width;
+                    double ptW = ptSz.w;
                     double zoom = CanvasScale != null ? CanvasScale.ScaleX : 1.0;
                     double dpiScale = 1.0;
                     try { var dpi = VisualTreeHelper.GetDpi(this); dpiScale = Math.Max(dpi.DpiScaleX, dpi.DpiScaleY); if (dpiScale < 1.0) dpiScale = 1.0; }
@@ -373,7 +373,7 @@ namespace TelraNia
                     var lwBox = FindName("NumPdfLineW") as TextBox;
                     if (lwBox != null && vis.PdfHandle != IntPtr.Zero)
                     {
-                        double canvasPt = _pdfManager != null ? _pdfManager.GetPageSizePt(_currentPage).Width : 72.0;
+                        double canvasPt = _pdfManager != null ? _pdfManager.GetPageSizePt(_currentPage).w : 72.0;
                         double pageScale = _pdfManager != null ? _pdfManager.GetPageScale(_currentPage).Item1 : 1.0;
                         double displayUserPt = canvasPt * pageScale;
                         bool supOld = _supPdfProp;

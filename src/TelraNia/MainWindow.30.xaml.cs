@@ -927,7 +927,7 @@ namespace TelraNia
             {
                 // Cloning hands ReinitFromBytes its own array, so the stored before-bytes stay
                 // intact for the next undo.
-                owner.ReinitFromBytes((byte[])before.Clone(), snapPage, clear: true);
+                owner.ReinitFromBytes((byte[])before.Clone(), snapPage, markDirty: true);
                 // Redaction boxes on the shown page live on the canvas; other pages keep theirs in
                 // _pages, and pages missing from it are passed over.
                 foreach (KeyValuePair<int, EraseVisual> item in visuals)
@@ -962,14 +962,14 @@ namespace TelraNia
                     }
                 }
                 // 没重播的话，redo 后的文档还是处理前那份，编辑器和文件各说各话。
-                owner.ReinitFromBytes((byte[])after.Clone(), snapPage, clear: true);
+                owner.ReinitFromBytes((byte[])after.Clone(), snapPage, markDirty: true);
                 try
                 {
                     string[] auditPaths;
                     string auditError;
                     // The audit files are written again after the document is rebuilt; an
                     // exception here is dropped, so the redo itself still stands.
-                    global::PdfTools.AuditRecord.WriteAuditFilesWith(new global::PdfTools.AuditRecord[1] { audit }, auditBase, auditOpt, watermark: true, out auditPaths, out auditError);
+                    global::PdfTools.AuditRecord.WriteAuditFilesWith(new global::PdfTools.AuditRecord[1] { audit }, auditBase, auditOpt, writeSidecar: true, out auditPaths, out auditError);
                 }
                 catch
                 {

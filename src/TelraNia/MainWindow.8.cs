@@ -54,7 +54,7 @@ namespace TelraNia
                 // positive. For example, 20 pt with UnitsPerPoint 1, sx 1 and sy 1.2 gives 22.
                 double sizePx = Math.Max(0.1, WatermarkSpec.ClampFontPt(spec.FontPt) * wm.UnitsPerPoint * ((sx + sy) / 2));
                 var font = PickXFont(txt, sizePx, bold: false,
-                                     family: global::TelraNia.WatermarkVisual.FontFamily);
+                                     familyName: global::TelraNia.WatermarkVisual.FontFamily);
                 var brush = new PdfSharp.Drawing.XSolidBrush(ToXColor(spec.EffectiveColor()));
                 foreach (var c in centers)
                 {
@@ -212,7 +212,7 @@ namespace TelraNia
             if (v is LineVisual lv) { var p1 = lv.P1; var p2 = lv.P2; var bd = lv.Bends == null ? null : new System.Collections.Generic.List<Point>(lv.Bends); return () => { lv.P1 = p1; lv.P2 = p2; lv.Bends = bd == null ? null : new System.Collections.Generic.List<Point>(bd); }; }
             if (v is ShapeVisual shv) { var p1 = shv.P1; var p2 = shv.P2; return () => { shv.P1 = p1; shv.P2 = p2; }; }
             if (v is HighlightVisual hvPos) { var p1 = hvPos.P1; var p2 = hvPos.P2; var bd = hvPos.Bands == null ? null : new System.Collections.Generic.List<Rect>(hvPos.Bands); return () => { hvPos.P1 = p1; hvPos.P2 = p2; hvPos.Bands = bd == null ? null : new System.Collections.Generic.List<Rect>(bd); }; }
-            if (v is DimensionVisual dv) { var p1 = dv.P1; var p2 = dv.P2; double hp = dv.HeightPt; return () => { dv.P1 = p1; dv.P2 = p2; dv.HeightPt = hp; }; }
+            if (v is DimensionVisual dv) { var p1 = dv.P1; var p2 = dv.P2; var hp = dv.HeightPt; return () => { dv.P1 = p1; dv.P2 = p2; dv.HeightPt = hp; }; }
             if (v is AngleDimensionVisual av) { var p1 = av.RayStart; var vx = av.Vertex; var p2 = av.RayEnd; var ap = av.ArcPoint; double td = av.TextDistance; return () => { av.RayStart = p1; av.Vertex = vx; av.RayEnd = p2; av.ArcPoint = ap; av.TextDistance = td; }; }
             if (v is AreaDimensionVisual zv) { var pts = zv.Pts.ToList(); var lp = zv.LabelPos; bool pl = zv.LabelPlaced; var ps = zv.PerimShift; double td = zv.TextDistance; return () => { zv.Pts = new System.Collections.Generic.List<Point>(pts); zv.LabelPos = lp; zv.LabelPlaced = pl; zv.PerimShift = ps; zv.TextDistance = td; }; }
             if (v is PolylineMeasureVisual plmPos) { var pts = plmPos.Pts.ToList(); var lp = plmPos.LabelPos; bool pl = plmPos.LabelPlaced; return () => { plmPos.Pts = new System.Collections.Generic.List<Point>(pts); plmPos.LabelPos = lp; plmPos.LabelPlaced = pl; }; }

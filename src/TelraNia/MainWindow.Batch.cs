@@ -34,7 +34,7 @@ namespace TelraNia
                 LblStatusSel.Text = Localizer.Tf("正在批量脱敏…（0/{0} 件）", _rbJobs.Count);
                 try
                 {
-                    batch = JobRunner.RunJobs(_rbJobs, null, () => _rrAborting, (i, r) =>
+                    batch = JobRunner.RunJobs(_rbJobs, null, () => _rbCancel, (i, r) =>
                     {
                         // The progress index is zero-based. After the first job finishes, the
                         // label reads 1/N.

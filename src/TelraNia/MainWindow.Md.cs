@@ -28,7 +28,7 @@ public partial class MainWindow
     private Rect KeywordHighlightToCanvas(int page, Rect user)
     {
         var size = _pdfManager.GetPageSizePt(page);
-        double pageW = size.WidthPt, pageH = size.HeightPt;
+        double pageW = size.w, pageH = size.h;
         // A zero page size would divide by zero in the scales below.
         if (pageW <= 0 || pageH <= 0) return Rect.Empty;
 
@@ -82,7 +82,7 @@ public partial class MainWindow
         if (cw <= 0 || ch <= 0 || double.IsNaN(cw) || double.IsNaN(ch)) return false;
 
         var size = _pdfManager.GetPageSizePt(_currentPage);
-        double pageW = size.WidthPt, pageH = size.HeightPt;
+        double pageW = size.w, pageH = size.h;
         if (!(pageW > 0) || !(pageH > 0)) return false;
 
         // This is a plain proportional map with no rotation. For example, a 600-wide canvas on a

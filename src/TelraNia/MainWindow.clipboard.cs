@@ -410,7 +410,7 @@ public partial class MainWindow
             // These are pixels per canvas unit. For example, a 612×792 pt page at scale 1.5 gives
             // a 918×1188 canvas; at 96 DPI it rasters to 816×1056, so kx = 816/918 ≈ 0.889.
             double kx = pixW / pdfCanvasW, ky = pixH / pdfCanvasH;
-            var region = PixelRegionOf(canvasBounds, kx, ky, pixW, pixH);
+            var region = PixelRegionOf(canvasBounds, kx, ky, pixW, pixH, 0);
             if (region.IsEmpty) return null;
 
             return RenderPageRegionToBitmap(page, pixW, pixH, region, withAlpha: true, lcdText: false);
