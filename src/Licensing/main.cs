@@ -39,6 +39,9 @@ internal static class PagePresets
 
     public const double MaxContentColumnDip = 880d;
 
+    /// <summary>预览层续排时的正文字号（px），与流式阅读的基准字号相同。</summary>
+    public const double PreviewExtendPx = 14d;
+
     /// <summary>预设项（桌面/纸面共用）。</summary>
     internal sealed class PresetEntry
     {
@@ -182,7 +185,7 @@ internal sealed class TextRun
     public double Left, Width;
     public double Size;
     public bool Bold, Italic, Code, Strike;
-    public InkRgb Ink;
+    public Ink Ink;
     public string Family;
     public Geometry Math;          // 数学公式：矢量几何（内容坐标）
     public double MathH, MathBaseline;
@@ -198,7 +201,7 @@ internal sealed class TextRun
 internal sealed class TextLine
 {
     public double Left, Top, Height, Baseline, Right;
-    public LineKind Kind;
+    public RichBlockKind Kind;
     public int BlockId;
     public int HeadingLevel;
     public bool KeepEmptyHeight;   // 数学公式前/后的空行保留自然高度

@@ -341,10 +341,9 @@ namespace Rendering
             {
                 b.Append("72\n2\n10\n").Append(Num(we.CenterX)).Append("\n20\n").Append(Num(we.CenterY));
                 b.Append("\n40\n").Append(Num(we.Radius));
-                // Edge angles are kept in degrees on the object but written in radians: 90 becomes
-                // 1.57079633.
-                b.Append("\n50\n").Append(Num(we.StartDeg * (Math.PI / 180.0)));
-                b.Append("\n51\n").Append(Num(we.EndDeg * (Math.PI / 180.0)));
+                // Edge angles are in degrees, on the object and in the file (groups 50/51).
+                b.Append("\n50\n").Append(Num(we.StartDeg));
+                b.Append("\n51\n").Append(Num(we.EndDeg));
                 b.Append("\n73\n").Append(we.Ccw ? "1" : "0").Append("\n");
             }
             else if (we.Kind == 3)
@@ -352,8 +351,8 @@ namespace Rendering
                 b.Append("72\n3\n10\n").Append(Num(we.CenterX)).Append("\n20\n").Append(Num(we.CenterY));
                 b.Append("\n11\n").Append(Num(we.AxisX)).Append("\n21\n").Append(Num(we.AxisY));
                 b.Append("\n40\n").Append(Num(ClampScale(we.Ratio)));
-                b.Append("\n50\n").Append(Num(we.StartDeg * (Math.PI / 180.0)));
-                b.Append("\n51\n").Append(Num(we.EndDeg * (Math.PI / 180.0)));
+                b.Append("\n50\n").Append(Num(we.StartDeg));
+                b.Append("\n51\n").Append(Num(we.EndDeg));
                 b.Append("\n73\n").Append(we.Ccw ? "1" : "0").Append("\n");
             }
             else
