@@ -27,8 +27,8 @@ namespace TelraNia
             /// </summary>
             internal void Apply()
             {
-                Owner.Erase.P1 = P1;
-                Owner.Erase.P2 = EndPoint;
+                Owner.Erase.StartPoint = P1;
+                Owner.Erase.EndPoint = EndPoint;
                 Owner.Erase.Shape = Shape4;
                 Owner.Erase.EraseStyle = EraseStyle;
                 Owner.Erase.CoverColor = ColorCode;
@@ -157,10 +157,10 @@ namespace TelraNia
 
             internal void Apply()
             {
-                Owner.AngleDimension.P1 = StartPoint;
+                Owner.AngleDimension.RayStart = StartPoint;
                 Owner.AngleDimension.Vertex = Vertex;
-                Owner.AngleDimension.P2 = EndPoint;
-                Owner.AngleDimension.ArcPt = ArcPoint;
+                Owner.AngleDimension.RayEnd = EndPoint;
+                Owner.AngleDimension.ArcPoint = ArcPoint;
                 Owner.AngleDimension.MainColor = MainColor;
                 Owner.AngleDimension.ExtLineColor = ExtLineColor;
                 Owner.AngleDimension.TextColor = TextColor5;

@@ -129,7 +129,7 @@ namespace TelraNia
                 return;
             }
             string loadError;
-            RuleLibrary library = RuleStore.Load(out loadError);
+            RuleStore.RuleLibrary library = RuleStore.Load(out loadError);
             if (loadError != null)
             {
                 UiMessageBox.Show(this, loadError, Localizer.T("脱敏规则"), MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -489,7 +489,7 @@ namespace TelraNia
                         {
                             // Erase regions use the match rects as given, while the overlay
                             // visuals need canvas coordinates, hence the conversion.
-                            Rect canvasRect = ToCanvasRect(group.Key, rect);
+                            Rect canvasRect = KeywordHighlightToCanvas(group.Key, rect);
                             state.visuals.Add(new KeyValuePair<int, EraseVisual>(group.Key, new EraseVisual
                             {
                                 StartPoint = canvasRect.TopLeft,
@@ -529,7 +529,7 @@ namespace TelraNia
             EraseRunner.EraseOutcome outcome = null;
             if (_rrStripMetadata || _rrDropAttachments || _rrClearOutline)
             {
-                byte[] cleaned = EraseRunner.A(resultBytes, _rrActive, _rrStripMetadata, _rrDropAttachments, _rrClearOutline, out outcome);
+                byte[] cleaned = EraseRunner.CleanExport(resultBytes, _rrActive, _rrStripMetadata, _rrDropAttachments, _rrClearOutline, out outcome);
                 // A null result from the cleanup keeps the erased bytes, so metadata cleanup
                 // failing does not cancel the erasure.
                 if (cleaned != null)
@@ -564,7 +564,7 @@ namespace TelraNia
             {
                 state.audit.Notes.Add("Output not yet written: this was an in-editor change; the file on disk remains the input version until the document is saved (" + _openedFilePath + ").");
             }
-            EraseRunner.A(state.audit, outcome);
+            EraseRunner.RecordCleanExport(state.audit, outcome);
             for (int i = 0; i < state.audit.Notes.Count; i++)
             {
                 state.audit.Notes[i] = Localizer.En(state.audit.Notes[i]);

@@ -223,7 +223,7 @@ namespace TelraNia
             if (failed.Count == 0) return "";
             string sep = Localizer.IsEnglish ? ", " : "、";
             return failed.Count <= 3
-                ? Localizer.Tf("{0}未能对比", string.Join(sep, failed.Select(p => Localizer.Tf("第 {0} 页", p))))
+                ? Localizer.Tf("{0}未能对比", string.Join(sep, failed.Select(p => Localizer.Tf("第 {0} 页", p + 1))))
                 : Localizer.Tf("{0} 页未能对比", failed.Count);
         }
 
@@ -266,7 +266,7 @@ namespace TelraNia
                 // 窗口统一字号基线
                 FontSize = 13
             };
-            WindowStyler.A(win);   // 统一窗口外观；跨格式换标题
+            WindowStyler.Apply(win);   // 统一窗口外观；跨格式换标题
             // The cross-format title replaces both the DXF and PDF titles.
             if (cross) win.Title = "跨格式对比";
             win.Content = ui.Root;

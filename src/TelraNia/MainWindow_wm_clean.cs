@@ -139,7 +139,7 @@ namespace TelraNia
             // The snapshot is taken before any await. The scan, the cleanup and the backup all use
             // these values even if the fields change in the meantime.
             byte[] src = _openedPdfBytes;
-            PdfManager mgr = _pdfManager;
+            PdfElementManager mgr = _pdfManager;
             int epoch = mgr.DocumentEpoch;
             string srcPath = _openedFilePath ?? "";
 
@@ -148,7 +148,7 @@ namespace TelraNia
             // documents during them.
             bool IsCleanupStillValid() => _pdfManager == mgr && mgr.IsLoaded && mgr.DocumentEpoch == epoch;
             void ShowCleanupAborted() => ShowMessage(Localizer.T("文档已切换或关闭，本次清理没有落盘。"), MessageBoxImage.Information);
-            BitmapSource RenderPreviewBitmap(int pageIndex) => mgr.RenderPageBitmap(pageIndex);
+            BitmapSource RenderPreviewBitmap(int pageIndex) => new PageBitmapRenderer { pdfManager = mgr }.RenderPageBitmap(pageIndex)?.Bitmap;
 
             // Set before the first await and reset only in the finally, so every return leaves the
             // window usable again.
@@ -157,7 +157,7 @@ namespace TelraNia
             try
             {
                 PdfTools.AuditReport scan = null;
-                try { scan = await Task.Run(() => PdfTools.z.A(src)); }
+                try { scan = await Task.Run(() => PdfTools.WatermarkCleaner.ScanWatermarks(src)); }
                 catch (Exception ex) { ShowMessage(Localizer.Tf("扫描失败：{0}", ex.Message), MessageBoxImage.Error); return; }
                 if (scan == null) { ShowMessage(Localizer.Tf("扫描失败：{0}", "null"), MessageBoxImage.Error); return; }
                 if (scan.Error != null && scan.Error.Length > 0)
@@ -174,7 +174,7 @@ namespace TelraNia
                 PdfTools.SanitizeResult clean = null;
                 // The same scan is passed back, so the selected keys are resolved against the
                 // report they came from.
-                try { clean = await Task.Run(() => PdfTools.z.a(src, keys, scan)); }
+                try { clean = await Task.Run(() => PdfTools.WatermarkCleaner.CleanWatermarks(src, scan, keys)); }
                 catch (Exception ex) { ShowMessage(Localizer.Tf("清理失败：{0}", ex.Message), MessageBoxImage.Error); return; }
                 // A result with no error but null bytes also counts as a failure.
                 if (clean == null || clean.Error != null || clean.Bytes == null)
