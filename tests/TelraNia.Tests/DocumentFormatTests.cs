@@ -1,0 +1,149 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using Rendering;
+using Xunit;
+
+namespace TelraNia.Tests
+{
+    /// <summary>DXF writer/reader, HPGL, Markdown and text export: the parts that run without WPF.</summary>
+    public class DocumentFormatTests
+    {
+        private static List<DxfEntity2> LineAndCircle()
+        {
+            return new List<DxfEntity2>
+            {
+                new DxfEntity2 { Kind = "LINE", Layer = "Cut", X = 1.5, Y = -2, EndX = 100.25, EndY = 40 },
+                new DxfEntity2 { Kind = "CIRCLE", Layer = "0", X = 50, Y = 60, Radius = 12.125 },
+            };
+        }
+
+        [Fact]
+        public void DxfWriterOutputReadsBackAsTheSameEntities()
+        {
+            List<DxfEntity2> wrote = LineAndCircle();
+            string text = DxfWriter.WriteDxf(wrote, new List<string> { "Cut" }, 4);
+
+            DxfDocument back = DxfParser.ParseWithBlocks(text);
+
+            Assert.Equal(4, back.InsUnits);
+            Assert.Equal(2, back.Entities.Count);
+            DxfEntity line = back.Entities[0];
+            Assert.Equal(DxfEntityKind.Line, line.Kind);
+            Assert.Equal("Cut", line.Layer);
+            Assert.Equal((1.5, -2.0, 100.25, 40.0), (line.X, line.Y, line.X2, line.Y2));
+            DxfEntity circle = back.Entities[1];
+            Assert.Equal(DxfEntityKind.Circle, circle.Kind);
+            Assert.Equal((50.0, 60.0, 12.125), (circle.X, circle.Y, circle.Radius));
+            Assert.Null(RoundTripVerifier.Verify(text, wrote, null));
+        }
+
+        [Fact]
+        public void RoundTripCheckReportsAChangedValueAndAMissingEntity()
+        {
+            List<DxfEntity2> wrote = LineAndCircle();
+            string text = DxfWriter.WriteDxf(wrote, null, 4);
+
+            string changed = text.Replace("40\n12.125\n", "40\n12.5\n");
+            Assert.Contains("半径", RoundTripVerifier.Verify(changed, wrote, null));
+
+            wrote.Add(new DxfEntity2 { Kind = "LINE" });
+            Assert.Contains("实体数", RoundTripVerifier.Verify(text, wrote, null));
+        }
+
+        [Fact]
+        public void BlocksInsertsHatchesSplinesAndEllipsesSurviveTheRoundTrip()
+        {
+            Section block = new Section { Name = "ANN SYM" };
+            DxfEntity2 dot = new DxfEntity2 { Kind = "HATCH", Layer = "0" };
+            dot.HatchEdges.Add(new HatchEdge { Kind = 2, CenterX = 1, CenterY = 2, Radius = 3, StartDeg = 0, EndDeg = 360, Ccw = true });
+            block.Entities.Add(dot);
+
+            DxfEntity2 ring = new DxfEntity2 { Kind = "HATCH", Layer = "Fill" };
+            ring.HatchRings.Add(new List<HatchEdge> { new HatchEdge { Kind = 1, StartX = 0, StartY = 0, EndX = 10, EndY = 0 } });
+            ring.HatchRings.Add(new List<HatchEdge> { new HatchEdge { Kind = 3, CenterX = 5, CenterY = 5, AxisX = 0, AxisY = 4, Ratio = 0.5, StartDeg = 0, EndDeg = 90, Ccw = false } });
+            DxfEntity2 spline = new DxfEntity2 { Kind = "SPLINE", SplineDegree = 3 };
+            spline.Points.AddRange(new double[] { 0, 0, 1, 2, 3, 2, 4, 0 });
+            spline.Knots.AddRange(new double[] { 0, 0, 0, 0, 1, 1, 1, 1 });
+            var entities = new List<DxfEntity2>
+            {
+                new DxfEntity2 { Kind = "INSERT", BlockName = "ANN SYM", X = 7, Y = 8, ScaleX = 2, ScaleY = 2, RotationDeg = 30 },
+                ring,
+                spline,
+                new DxfEntity2 { Kind = "ELLIPSE", X = 1, Y = 1, Radius = 5, MinorRatio = 0.4, MajorAxisVertical = true },
+                new DxfEntity2 { Kind = "LWPOLYLINE", Closed = true },
+                new DxfEntity2 { Kind = "TEXT", X = 3, Y = 4, TextHeight = 2.5, Text = "⌀20 ±0.1\nx" },
+            };
+            entities[4].Points.AddRange(new double[] { 0, 0, 5, 0, 5, 5 });
+            var blocks = new List<Section> { block };
+
+            string text = DxfWriter.WriteDxf(entities, new List<string> { "Fill" }, 99, blocks);
+
+            Assert.Null(RoundTripVerifier.Verify(text, entities, blocks));
+            DxfDocument back = DxfParser.ParseWithBlocks(text);
+            Assert.Equal(UnitConversion.Millimeters, back.InsUnits);
+            Assert.Equal("ANN_SYM", back.Entities[0].BlockName);
+            Assert.Equal(360.0, back.FindBlock("ann_sym").Entities[0].HatchEdges[0].EndDeg);
+            // Hatch edge angles are written in degrees, as DXF readers expect.
+            Assert.Contains("\n51\n360\n", text);
+            Assert.Equal("%%c20 %%p0.1 x", back.Entities[5].Text);
+        }
+
+        [Fact]
+        public void ParseSkipsInsertsAndUnknownEntitiesAndCountsThem()
+        {
+            string text = string.Join("\n",
+                "0", "SECTION", "2", "HEADER", "9", "$INSUNITS", "70", "6", "0", "ENDSEC",
+                "0", "SECTION", "2", "TABLES", "0", "TABLE", "2", "LTYPE",
+                "0", "LTYPE", "2", "DASHED", "70", "0", "0", "ENDTAB", "0", "ENDSEC",
+                "0", "SECTION", "2", "ENTITIES",
+                "0", "INSERT", "8", "A", "2", "B", "10", "0", "20", "0",
+                "0", "DIMENSION", "8", "A",
+                "0", "DIMENSION", "8", "A",
+                "0", "LWPOLYLINE", "8", "A", "90", "2", "70", "0", "10", "0", "20", "0", "42", "1", "10", "5", "20", "0",
+                "0", "POLYLINE", "8", "P", "66", "1", "70", "1",
+                "0", "VERTEX", "8", "P", "10", "1", "20", "2",
+                "0", "VERTEX", "8", "P", "10", "3", "20", "4",
+                "0", "SEQEND",
+                "0", "ARC", "8", "A", "10", "0", "20", "0", "40", "2", "50", "90", "51", "180",
+                "0", "ENDSEC", "0", "EOF", "");
+
+            DxfDocument doc = DxfParser.Parse(text);
+
+            Assert.Equal(6, doc.InsUnits);
+            Assert.True(doc.HasCustomLinetypes);
+            Assert.Equal(1, doc.Skipped["INSERT"]);
+            Assert.Equal(2, doc.Skipped["DIMENSION"]);
+            // A polyline with arc segments (bulge) is skipped, not flattened to chords.
+            Assert.Equal(1, doc.Skipped["LWPOLYLINE"]);
+            Assert.Equal(2, doc.Entities.Count);
+            Assert.Equal(DxfEntityKind.Polyline, doc.Entities[0].Kind);
+            Assert.True(doc.Entities[0].Closed);
+            Assert.Equal(new List<double> { 1, 2, 3, 4 }, doc.Entities[0].Points);
+            Assert.Equal((90.0, 180.0), (doc.Entities[1].StartDeg, doc.Entities[1].EndDeg));
+        }
+
+        [Fact]
+        public void ParseRefusesBinaryAndBrokenFilesAndHonoursCancel()
+        {
+            Assert.Throws<InvalidDataException>(() => DxfParser.Parse("AutoCAD Binary DXF\r\n\u001a\0"));
+            Assert.Throws<InvalidDataException>(() => DxfParser.Parse("0\nSECTION\nXX\nENTITIES\n"));
+            Assert.Empty(DxfParser.Parse("").Entities);
+            using var cts = new CancellationTokenSource();
+            cts.Cancel();
+            Assert.ThrowsAny<OperationCanceledException>(() => DxfParser.ParseCancellable("0\nEOF\n", cts.Token));
+        }
+
+        [Fact]
+        public void UnitCodesOutsideTheDxfTableAreWrittenAsMillimetres()
+        {
+            Assert.Equal(0, UnitConversion.NormalizeUnits(0));
+            Assert.Equal(1, UnitConversion.NormalizeUnits(1));
+            Assert.Equal(4, UnitConversion.NormalizeUnits(21));
+            Assert.Equal(4, UnitConversion.NormalizeUnits(-3));
+            Assert.False(UnitConversion.IsKnownUnit(0));
+            Assert.Equal(25.4, UnitConversion.ToMillimeters(1));
+        }
+    }
+}
