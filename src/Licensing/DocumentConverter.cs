@@ -296,7 +296,7 @@ namespace Licensing
                             // Recognized glyphs that duplicate text already on the page are
                             // dropped here, so gl can end up empty even after a successful
                             // recognition; that case counts as no text.
-                            TextExporter.DetectTable(gl, gs[pi].Glyphs);
+                            TextExporter.DropSuspectGlyphs(gl, gs[pi].Glyphs);
                             if (gl.Count == 0) { ocrNoText++; continue; }
                             gs[pi].AddGlyphs(gl);
                             gs[pi].EnsureLines();
@@ -343,7 +343,7 @@ namespace Licensing
 
             // Checked before the write so the message can say an existing file was replaced.
             bool replaced = File.Exists(outPath);
-            try { WriteAllTextAtomic(outPath, TextExporter.Encode(d.Text, TextExporter.ExportFormat.Markdown)); }
+            try { WriteAllBytesAtomic(outPath, TextExporter.Encode(d.Text, TextExporter.ExportFormat.Markdown)); }
             catch (Exception ex) { r.Output = ""; r.Message = "cannot write the output file: " + ex.Message; return; }
 
             StringBuilder msg = new StringBuilder();

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media;
-using Rendering;
-using TelraNia;
 
 namespace Licensing
 {
@@ -25,9 +23,8 @@ namespace Licensing
 
     /// <summary>
     /// PltParser 的结果：轨迹、标签、用到的笔、笔色和走刀统计。坐标是绘图仪单位（0.025 mm）。
-    /// Geometry / Visuals 在第一次读取时由 PltImporter 建出（页边距 12）。
     /// </summary>
-    internal sealed class PlotDocument
+    internal sealed partial class PlotDocument
     {
         public const double MmPerUnit = 0.025;
 
@@ -50,25 +47,12 @@ namespace Licensing
         public double MaxX = double.NegativeInfinity;
         public double MaxY = double.NegativeInfinity;
 
-        private CanvasTransform _geometry;
-        private List<BaseVisual> _visuals;
-
         public double CutLengthM { get { return CutLengthMm / 1000.0; } }
         public double TravelLengthM { get { return TravelLengthMm / 1000.0; } }
         public bool HasBounds { get { return MaxX >= MinX && MaxY >= MinY; } }
         public double WidthMm { get { return HasBounds ? (MaxX - MinX) * MmPerUnit : 0; } }
         public double HeightMm { get { return HasBounds ? (MaxY - MinY) * MmPerUnit : 0; } }
         public bool IsEmpty { get { return Paths.Count == 0 && Labels.Count == 0; } }
-
-        public CanvasTransform Geometry
-        {
-            get { return _geometry ?? (_geometry = PltImporter.CreateTransform(this, 12.0)); }
-        }
-
-        public List<BaseVisual> Visuals
-        {
-            get { return _visuals ?? (_visuals = PltImporter.BuildVisuals(this, Geometry)); }
-        }
 
         public void RecordPen(int pen)
         {

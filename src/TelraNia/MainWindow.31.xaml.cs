@@ -238,11 +238,11 @@ namespace TelraNia
                 if (Worker.Window._pdfManager == null || !ReferenceEquals(Worker.Window._pdfManager, Worker.PdfManager) || Worker.Window._pdfManager.DocumentEpoch != Worker.DocumentEpoch) { Worker.Window.AbortTextExportRun(); return; }
                 if (status == OcrPageRunner.OcrPageStatus.Recognized && shot != null) {
                     var gl = new List<global::App.Redaction.TextExporter.Glyph>();
-                    // Only a positive glyph count goes on to table detection. Zero boxes, or a
-                    // list that ends up empty after DetectTable, is counted as a no-text page, not
+                    // Only a positive glyph count goes on to the duplicate check. Zero boxes, or a
+                    // list that ends up empty after DropSuspectGlyphs, is counted as a no-text page, not
                     // a failure.
                     if (OcrPageRunner.AppendGlyphBoxes(shot, gl) > 0) {
-                        global::App.Redaction.TextExporter.DetectTable(gl, Worker.pageText.Glyphs);
+                        global::App.Redaction.TextExporter.DropSuspectGlyphs(gl, Worker.pageText.Glyphs);
                         if (gl.Count > 0) {
                             Worker.pageText.AddGlyphs(gl);
                             Worker.pageText.EnsureLines();

@@ -415,7 +415,7 @@ namespace TelraNia
                 List<BaseVisual> visuals;
                 try
                 {
-                    svgModel = await System.Threading.Tasks.Task.Run(() => SvgDocument.Load(path, cts.Token));
+                    svgModel = await System.Threading.Tasks.Task.Run(() => SvgConverter.LoadFile(path, cts.Token));
                 }
                 catch (OperationCanceledException)
                 {

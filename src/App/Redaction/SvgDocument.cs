@@ -251,7 +251,7 @@ namespace App.Redaction
             // and Y use their own ratios; otherwise both use the single uniform scale.
             Matrix m0 = (none && finiteAspects) ? new Matrix(flatRatio, 0, 0, fullRatio, sx, sy) : new Matrix(scale, 0, 0, scale, sx, sy);
 
-            SvgImageLoader.SvgStyle inherit = SvgImageLoader.ReadPaint(root, new SvgImageLoader.SvgStyle());
+            SvgImageLoader.SvgStyle inherit = SvgImageLoader.InheritableStyle(root, new SvgImageLoader.SvgStyle());
             // Root paint is read here and then read again on the same element inside WalkElement.
             // isRoot stops the root's viewBox from being applied a second time.
             Walk(root, m0, inherit, "", false, true, vw, vh, result, doc, new SvgImageLoader.RenderGuard(),
@@ -393,7 +393,7 @@ namespace App.Redaction
                 return;
 
             // 继承 + 当前元素的样式
-            SvgImageLoader.SvgStyle p = SvgImageLoader.ReadPaint(e, paint);
+            SvgImageLoader.SvgStyle p = SvgImageLoader.InheritableStyle(e, paint);
 
             // clip-path——不真裁剪，只计数
             if (SvgImageLoader.GetAttributeValue(e, "clip-path") != null) res.ClippedElements++;
@@ -469,7 +469,7 @@ namespace App.Redaction
                     if (hidden && !HasLayer(res, gname)) res.HiddenLayers.Add(gname);
                     // The target's own paint is layered over the paint inherited from the use
                     // element.
-                    SvgImageLoader.SvgStyle ip = SvgImageLoader.ReadPaint(target, p);
+                    SvgImageLoader.SvgStyle ip = SvgImageLoader.InheritableStyle(target, p);
                     foreach (XElement child in target.Elements())
                         Walk(child, gm, ip, gname, hidden, false, uw, uh, res, html, hash, cancellationToken);
                     return;
