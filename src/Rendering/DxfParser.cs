@@ -13,7 +13,7 @@ namespace Rendering
     /// </summary>
     internal static class DxfParser
     {
-        /// <summary>只读模型空间实体；块引用（INSERT）计入跳过。</summary>
+        /// <summary>只读画布能落成对象的模型空间实体；块引用（INSERT）、填充（HATCH）和样条（SPLINE）计入跳过。</summary>
         public static DxfDocument Parse(string text)
         {
             return ParseCore(text, false, default(CancellationToken));
@@ -25,7 +25,7 @@ namespace Rendering
             return ParseCore(text, false, ct);
         }
 
-        /// <summary>连同 BLOCKS 段的块定义和 INSERT 一起读。</summary>
+        /// <summary>连同 BLOCKS 段的块定义、INSERT、HATCH 和 SPLINE 一起读（写出后的自检用）。</summary>
         public static DxfDocument ParseWithBlocks(string text)
         {
             return ParseCore(text, true, default(CancellationToken));
@@ -179,7 +179,7 @@ namespace Rendering
         }
 
         /// <summary>读 i 起头的一个实体，加进 list；返回下一条记录的下标。</summary>
-        private static int ReadEntity(List<Pair> pairs, int i, List<DxfEntity> list, DxfDocument doc, bool keepInserts)
+        private static int ReadEntity(List<Pair> pairs, int i, List<DxfEntity> list, DxfDocument doc, bool full)
         {
             string type = pairs[i].Value.ToUpperInvariant();
             int end = NextZero(pairs, i);
@@ -292,6 +292,11 @@ namespace Rendering
                     }
                 case "SPLINE":
                     {
+                        if (!full)
+                        {
+                            doc.RecordSkipped(type);
+                            return end;
+                        }
                         e.Kind = DxfEntityKind.Spline;
                         e.SplineDegree = Int(FindValue(pairs, i, 71));
                         e.Closed = (Int(FindValue(pairs, i, 70)) & 1) != 0;
@@ -310,7 +315,7 @@ namespace Rendering
                         break;
                     }
                 case "INSERT":
-                    if (!keepInserts)
+                    if (!full)
                     {
                         doc.RecordSkipped(type);
                         return end;
@@ -323,6 +328,11 @@ namespace Rendering
                     e.RotationDeg = Num(FindValue(pairs, i, 50));
                     break;
                 case "HATCH":
+                    if (!full)
+                    {
+                        doc.RecordSkipped(type);
+                        return end;
+                    }
                     e.Kind = DxfEntityKind.Hatch;
                     ReadHatch(pairs, i, end, e);
                     break;

@@ -136,6 +136,44 @@ namespace TelraNia.Tests
         }
 
         [Fact]
+        public void PlainParseLeavesHatchesAndSplinesToTheSkipCount()
+        {
+            DxfEntity2 spline = new DxfEntity2 { Kind = "SPLINE", SplineDegree = 1 };
+            spline.Points.AddRange(new double[] { 0, 0, 1, 1 });
+            DxfEntity2 hatch = new DxfEntity2 { Kind = "HATCH" };
+            hatch.HatchEdges.Add(new HatchEdge { Kind = 1, EndX = 1 });
+            string text = DxfWriter.WriteDxf(new List<DxfEntity2> { spline, hatch, LineAndCircle()[0] }, null, 4);
+
+            DxfDocument doc = DxfParser.Parse(text);
+
+            Assert.Single(doc.Entities);
+            Assert.Equal(1, doc.Skipped["SPLINE"]);
+            Assert.Equal(1, doc.Skipped["HATCH"]);
+        }
+
+        [Fact]
+        public void DxfFilesAreDecodedByTheirCodePageOrAsUtf8FromAc1021()
+        {
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+            string dxf = "0\nSECTION\n2\nHEADER\n9\n$ACADVER\n1\n{0}\n9\n$DWGCODEPAGE\n3\nANSI_936\n0\nENDSEC\n"
+                + "0\nSECTION\n2\nENTITIES\n0\nTEXT\n8\n图层一\n10\n0\n20\n0\n40\n2\n1\n标注\n0\nENDSEC\n0\nEOF\n";
+            string path = Path.Combine(Path.GetTempPath(), "p8-" + Guid.NewGuid().ToString("N") + ".dxf");
+            try
+            {
+                File.WriteAllBytes(path, System.Text.Encoding.GetEncoding(936).GetBytes(dxf.Replace("{0}", "AC1015")));
+                DxfEntity gbk = DxfDocumentLoader.LoadDocument(path, CancellationToken.None).Entities[0];
+                Assert.Equal(("图层一", "标注"), (gbk.Layer, gbk.Text));
+
+                File.WriteAllBytes(path, System.Text.Encoding.UTF8.GetBytes(dxf.Replace("{0}", "AC1024")));
+                Assert.Equal("标注", DxfDocumentLoader.LoadDocument(path, CancellationToken.None).Entities[0].Text);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
         public void UnitCodesOutsideTheDxfTableAreWrittenAsMillimetres()
         {
             Assert.Equal(0, UnitConversion.NormalizeUnits(0));
