@@ -432,8 +432,8 @@ namespace TelraNia
                 // The offset is read before the layout is swapped, so the second call can put the
                 // view back where the reader was.
                 double offset = owner.MdPreviewScroll.VerticalOffset;
-                owner.MdPreviewHost.A(Layout, Parent.family, Colors.Black, PagePresets.GetPaperColor(owner._readerPaperId));
-                owner.MdPreviewHost.A(offset, Parent.viewH);
+                owner.MdPreviewHost.SetLayout(Layout, Parent.family, Colors.Black, PagePresets.GetPaperColor(owner._readerPaperId));
+                owner.MdPreviewHost.SetViewport(offset, Parent.viewH);
             }
         }
 
