@@ -120,7 +120,8 @@ namespace Rendering
                 int code;
                 if (!int.TryParse(codeLine.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out code))
                     throw new InvalidDataException("DXF 第 " + (lineNo - 1) + " 行不是组码：" + codeLine.Trim());
-                pairs.Add(new Pair { Code = code, Value = value.Trim() });
+                // Text values (1, 3) keep their spaces; every other value is trimmed.
+                pairs.Add(new Pair { Code = code, Value = code == 1 || code == 3 ? value : value.Trim() });
                 if ((pairs.Count & 65535) == 0) ct.ThrowIfCancellationRequested();
             }
             return pairs;

@@ -73,7 +73,7 @@ namespace TelraNia.Tests
                 spline,
                 new DxfEntity2 { Kind = "ELLIPSE", X = 1, Y = 1, Radius = 5, MinorRatio = 0.4, MajorAxisVertical = true },
                 new DxfEntity2 { Kind = "LWPOLYLINE", Closed = true },
-                new DxfEntity2 { Kind = "TEXT", X = 3, Y = 4, TextHeight = 2.5, Text = "⌀20 ±0.1\nx" },
+                new DxfEntity2 { Kind = "TEXT", X = 3, Y = 4, TextHeight = 2.5, Text = " ⌀20 ±0.1\nx " },
             };
             entities[4].Points.AddRange(new double[] { 0, 0, 5, 0, 5, 5 });
             var blocks = new List<Section> { block };
@@ -87,7 +87,7 @@ namespace TelraNia.Tests
             Assert.Equal(360.0, back.FindBlock("ann_sym").Entities[0].HatchEdges[0].EndDeg);
             // Hatch edge angles are written in degrees, as DXF readers expect.
             Assert.Contains("\n51\n360\n", text);
-            Assert.Equal("%%c20 %%p0.1 x", back.Entities[5].Text);
+            Assert.Equal(" %%c20 %%p0.1 x ", back.Entities[5].Text);
         }
 
         [Fact]
