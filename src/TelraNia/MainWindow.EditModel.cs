@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using App.Redaction;
 using PdfSharp.Drawing;
 
@@ -119,6 +120,14 @@ namespace TelraNia
             if (w._selection.Count > 0) w.FillPanel(w._selection[w._selection.Count - 1]);
             else if (drop.Count > 0) w.ClearSel(false);
             w.UpdateSelectionStatus();
+        }
+
+        /// <summary>图像文档的拭除撤销/重做：换上拭除前或拭除后的底图，OCR 参照跟着换。</summary>
+        private void SwapBaseBitmap(BitmapSource bitmap)
+        {
+            if (bitmap == null) return;
+            BgImage.Source = bitmap;
+            _ocrDocRef = bitmap;
         }
 
         /// <summary>给选区里仍在画布上的对象重画选中框与手柄。</summary>
