@@ -28,7 +28,7 @@ public partial class MainWindow
     private Rect KeywordHighlightToCanvas(int page, Rect user)
     {
         var size = _pdfManager.GetPageSizePt(page);
-        double pageW = size.WidthPt, pageH = size.HeightPt;
+        double pageW = size.w, pageH = size.h;
         // A zero page size would divide by zero in the scales below.
         if (pageW <= 0 || pageH <= 0) return Rect.Empty;
 
