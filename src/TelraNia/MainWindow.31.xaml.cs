@@ -238,7 +238,7 @@ namespace TelraNia
                 if (Worker.Window._pdfManager == null || !ReferenceEquals(Worker.Window._pdfManager, Worker.PdfManager) || Worker.Window._pdfManager.DocumentEpoch != Worker.DocumentEpoch) { Worker.Window.AbortTextExportRun(); return; }
                 if (status == OcrPageRunner.OcrPageStatus.Recognized && shot != null) {
                     var gl = new List<global::App.Redaction.TextExporter.Glyph>();
-                    // Only a positive glyph count goes on to table detection. Zero boxes, or a
+                    // Only a positive glyph count goes on to the duplicate check. Zero boxes, or a
                     // list that ends up empty after DropSuspectGlyphs, is counted as a no-text page, not
                     // a failure.
                     if (OcrPageRunner.AppendGlyphBoxes(shot, gl) > 0) {
@@ -286,8 +286,8 @@ namespace TelraNia
             /// <summary>
             /// The token is passed into the parser so a long load can be cancelled.
             /// </summary>
-            internal global::Licensing.PlotDocument LoadDxfDocument() {
-                return global::Licensing.PltParser.Parse(ReadDxfText(path), CancellationSource.Token);
+            internal global::Rendering.DxfDocument LoadDxfDocument() {
+                return global::Rendering.DxfParser.ParseCancellable(ReadDxfText(path), CancellationSource.Token);
             }
         }
 
