@@ -233,7 +233,7 @@ namespace TelraNia
                     // Superseded replies change no state. CancelOcrWork, which bumps the
                     // generation, has already cleared busy and the cursor.
                     if (!OcrReplyStillCurrent(gen, mgr, ep)) return;
-                    _ocrBusy = false; GetOcrProps()?.SetBusy(false);
+                    _ocrBusy = false;
                     // A newer run may have installed its own source, so it is only cleared if it
                     // is still this run's.
                     if (ReferenceEquals(_ocrCts, cts)) _ocrCts = null;
