@@ -166,7 +166,7 @@ namespace TelraNia
         {
             if (!Dirty) return true;
             var r = UiMessageBox.Show(this, "文件已修改，是否保存？", "保存提示",
-                MessageBoxButton.YesNoCancel, MbiOffState);
+                MessageBoxButton.YesNoCancel, (MessageBoxImage)MbiOffState);
             // Yes returns the save result, so a cancelled or failed save keeps the window open.
             if (r == MessageBoxResult.Yes) return TrySave();
             if (r == MessageBoxResult.No) return true;
