@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
+using App.Redaction;
+using Licensing;
 using Rendering;
 using Xunit;
 
@@ -166,6 +168,108 @@ namespace TelraNia.Tests
 
                 File.WriteAllBytes(path, System.Text.Encoding.UTF8.GetBytes(dxf.Replace("{0}", "AC1024")));
                 Assert.Equal("标注", DxfDocumentLoader.LoadDocument(path, CancellationToken.None).Entities[0].Text);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        private static List<TextExporter.Glyph> Glyphs(string text, double x, double top, double width = 6, double height = 10)
+        {
+            var list = new List<TextExporter.Glyph>();
+            foreach (char c in text)
+            {
+                if (c != ' ') list.Add(new TextExporter.Glyph(c, x, x + width, top, top + height));
+                x += width;
+            }
+            return list;
+        }
+
+        [Fact]
+        public void TextExportWritesLinesWordGapsCellsAndPageBreaks()
+        {
+            var first = Glyphs("Hi", 10, 20);
+            first.AddRange(Glyphs("yo", 25, 20));      // 3 pt gap: a space
+            first.AddRange(Glyphs("ok", 45, 20));      // 8 pt gap: a new cell
+            first.AddRange(Glyphs("2", 10, 40));       // next line
+            var pages = new List<TextExporter.PageContent>
+            {
+                new TextExporter.PageContent(1, 595, 842, first, null),
+                null,
+                new TextExporter.PageContent(3, 595, 842, Glyphs("P", 10, 20), null),
+            };
+
+            TextExporter.ExportResult txt = TextExporter.ExportDocument(pages, TextExporter.ExportFormat.Txt);
+
+            Assert.Equal("Hi yo\tok\n2\n\f\nP\n", txt.Text);
+            Assert.Equal((2, 3, 8), (txt.Pages, txt.Lines, txt.Chars));
+            byte[] bytes = TextExporter.Encode(txt.Text, TextExporter.ExportFormat.Txt);
+            Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF, (byte)'H' }, bytes[..4]);
+            Assert.Contains("\r\n2\r\n", System.Text.Encoding.UTF8.GetString(bytes));
+        }
+
+        [Fact]
+        public void RecognisedGlyphsOverTextAlreadyOnThePageAreDropped()
+        {
+            var firm = Glyphs("AB", 10, 20);
+            var ocr = Glyphs("AB", 11, 21);
+            ocr.AddRange(Glyphs("C", 100, 20));
+
+            Assert.Equal(2, TextExporter.DropSuspectGlyphs(ocr, firm));
+            Assert.Equal('C', Assert.Single(ocr).Ch);
+        }
+
+        [Fact]
+        public void ConverterOutputNamesNeverClashWithinARunOrWithKeptFiles()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "p8-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                string input = Path.Combine(dir, "plan.pdf");
+                File.WriteAllText(Path.Combine(dir, "plan.md"), "old");
+                var reserved = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
+                Assert.Equal(Path.Combine(dir, "plan.md"), DocumentConverter.ResolveOutputPathWithOverwrite(input, "", ".md", reserved, false));
+                Assert.Equal(Path.Combine(dir, "plan (2).md"), DocumentConverter.ResolveOutputPathWithOverwrite(input, "", ".md", reserved, false));
+                Assert.Equal(Path.Combine(dir, "plan (2).md"), DocumentConverter.ResolveOutputPathWithOverwrite(input, dir, ".md", null, true));
+                Assert.Equal(Path.Combine(dir, "Untitled.pdf"), DocumentConverter.ResolveOutputPathWithOverwrite(Path.Combine(dir, ".md"), dir, ".pdf", null, false));
+                Assert.Equal(".pdf", DocumentConverter.TargetExtension(ConversionMode.MarkdownToPdf));
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void ConverterReportsAMissingInputAsAFailedRow()
+        {
+            // (The PDF direction loads WPF types as soon as it runs, so only Markdown input is followed here.)
+            string missingPath = Path.Combine(Path.GetTempPath(), "p8-" + Guid.NewGuid().ToString("N") + ".md");
+
+            ConversionRow missing = DocumentConverter.ConvertFileCore(missingPath, "", ConversionMode.MarkdownToPdf, null, false, null);
+
+            Assert.False(missing.Ok);
+            Assert.Equal("", missing.Output);
+            Assert.StartsWith("file not found", missing.Message);
+            Assert.Equal("[1/2] " + Path.GetFileName(missingPath) + "  FAIL  " + missing.Message, DocumentConverter.DescribeProgress(1, 2, missing));
+        }
+
+        [Fact]
+        public void MarkdownTextIsDecodedByBomThenUtf8ThenGb18030()
+        {
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+            string path = Path.Combine(Path.GetTempPath(), "p8-" + Guid.NewGuid().ToString("N") + ".md");
+            try
+            {
+                File.WriteAllBytes(path, System.Text.Encoding.GetEncoding(936).GetBytes("# 标题"));
+                Assert.Equal("# 标题", MarkdownPdfBuilder.ReadTextDecoded(path));
+                File.WriteAllText(path, "# 标题", new System.Text.UnicodeEncoding(false, true));
+                Assert.Equal("# 标题", MarkdownPdfBuilder.ReadTextDecoded(path));
+                File.WriteAllText(path, "# 标题", new System.Text.UTF8Encoding(true));
+                Assert.Equal("# 标题", MarkdownPdfBuilder.ReadTextDecoded(path));
             }
             finally
             {
