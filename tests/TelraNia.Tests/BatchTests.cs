@@ -1,8 +1,3 @@
-#if MAIN_WINDOW_COMPILES
-// The batch command line and job files (CommandLine, JobFile, PdfJob, EraseRunner) compile only with
-// JobRunner, which needs MainWindow, and with Localizer (see PageToolsPendingTests): define
-// MAIN_WINDOW_COMPILES (or drop this #if) when the whole program builds. Only code that runs without
-// WPF types is called: split and compare jobs, the refusal, the clean export.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -106,4 +101,3 @@ namespace TelraNia.Tests
         }
     }
 }
-#endif
