@@ -115,16 +115,14 @@ namespace TelraNia.Tests
                 if (Handle == IntPtr.Zero) Error = PdfNativeApi.FPDF_GetLastError();
             }
 
+            /// <summary>The page's text as the program reads it (PdfTextPage.ReadChars).</summary>
             public string PageText(int index)
             {
                 IntPtr page = PdfNativeApi.FPDF_LoadPage(Handle, index);
                 IntPtr tp = PdfNativeApi.FPDFText_LoadPage(page);
                 try
                 {
-                    int n = PdfNativeApi.FPDFText_CountChars(tp);
-                    var sb = new StringBuilder();
-                    for (int i = 0; i < n; i++) sb.Append((char)PdfNativeApi.FPDFText_GetUnicode(tp, (uint)i));
-                    return sb.ToString();
+                    return new string(PdfTextPage.ReadChars(tp, PdfNativeApi.FPDFText_CountChars(tp)));
                 }
                 finally
                 {
