@@ -1,9 +1,5 @@
-#if MAIN_WINDOW_COMPILES
-// StampImages (the stamp book's file names, free-name allocation, listing and delete guard) compiles
-// only with the whole program: it is in the UI cycle around Localizer, ColorAlphaRow and MainWindow.
-// Define MAIN_WINDOW_COMPILES (or drop this #if) when the whole program builds. The tests touch no
-// WPF type, so they run on Linux; they pass against the code as written (checked with stand-ins for
-// the missing MainWindow members).
+// StampImages: the stamp book's file names, free-name allocation, listing and delete guard. The tests
+// touch no WPF type, so they run on Linux.
 using System;
 using System.IO;
 using Xunit;
@@ -90,4 +86,3 @@ namespace TelraNia.Tests
         }
     }
 }
-#endif
