@@ -1,10 +1,3 @@
-#if MAIN_WINDOW_COMPILES
-// These tests run the redaction, audit, template-pack and version-store jobs through the first
-// commit's own code (SensitiveRule, RuleStore, CarrierScanner, AuditReportPdf, KeywordRedaction,
-// TemplateStorage, VersionStore). That code compiles only once Localizer does, and Localizer needs
-// ColorAlphaRow, which needs MainWindow: define MAIN_WINDOW_COMPILES (or drop this #if) when the
-// whole program builds. They pass against the code as written (checked with stand-ins for the
-// types that do not build yet); on Linux they avoid Localizer, whose static fields are WPF types.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -290,4 +283,3 @@ namespace TelraNia.Tests
         }
     }
 }
-#endif
