@@ -259,6 +259,29 @@ namespace TelraNia.Tests
         }
 
         [Fact]
+        public void SettingsTemplateWrittenAndReadBackKeepsSettingsAndDropsTheLicence()
+        {
+            // Style tables are left out: their values may be WPF colours, which cannot load here.
+            var source = new Rendering.TemplateCodec.TemplateSource { AppVersion = "1.0.4" };
+            source.Settings["wm_text"] = "DRAFT";
+            source.Settings["license_code"] = "ABC-123";
+            source.Settings["redact_hide_paths"] = "1";
+            source.Untouched.Add("线性标注");
+            source.Untouched.Add("图章");
+            string text = Rendering.TemplateCodec.WriteTemplate(source, out List<string> skipped);
+            Assert.Empty(skipped);
+            Assert.DoesNotContain("ABC-123", text);
+            Assert.Contains("\"dim_linear\"", text);
+
+            var back = Rendering.TemplateCodec.ReadTemplate(text, new[] { "线性标注", "图章", "文本" });
+            Assert.Equal("DRAFT", back.Settings["wm_text"]);
+            Assert.False(back.Settings.ContainsKey("license_code"));
+            Assert.False(back.Settings.ContainsKey("redact_hide_paths"));
+            // Style groups travel under their codes and come back as the groups this build knows.
+            Assert.Equal(new[] { "线性标注", "图章" }, back.Untouched);
+        }
+
+        [Fact]
         public void VersionStoreKeepsThePreviousVersionAndFindsIt()
         {
             string doc = Path.Combine(_dir, "drawing.pdf");
