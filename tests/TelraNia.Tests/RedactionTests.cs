@@ -1,10 +1,3 @@
-#if MAIN_WINDOW_COMPILES
-// These tests run the redaction, audit, template-pack and version-store jobs through the first
-// commit's own code (SensitiveRule, RuleStore, CarrierScanner, AuditReportPdf, KeywordRedaction,
-// TemplateStorage, VersionStore). That code compiles only once Localizer does, and Localizer needs
-// ColorAlphaRow, which needs MainWindow: define MAIN_WINDOW_COMPILES (or drop this #if) when the
-// whole program builds. They pass against the code as written (checked with stand-ins for the
-// types that do not build yet); on Linux they avoid Localizer, whose static fields are WPF types.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -266,6 +259,29 @@ namespace TelraNia.Tests
         }
 
         [Fact]
+        public void SettingsTemplateWrittenAndReadBackKeepsSettingsAndDropsTheLicence()
+        {
+            // Style tables are left out: their values may be WPF colours, which cannot load here.
+            var source = new Rendering.TemplateCodec.TemplateSource { AppVersion = "1.0.4" };
+            source.Settings["wm_text"] = "DRAFT";
+            source.Settings["license_code"] = "ABC-123";
+            source.Settings["redact_hide_paths"] = "1";
+            source.Untouched.Add("线性标注");
+            source.Untouched.Add("图章");
+            string text = Rendering.TemplateCodec.WriteTemplate(source, out List<string> skipped);
+            Assert.Empty(skipped);
+            Assert.DoesNotContain("ABC-123", text);
+            Assert.Contains("\"dim_linear\"", text);
+
+            var back = Rendering.TemplateCodec.ReadTemplate(text, new[] { "线性标注", "图章", "文本" });
+            Assert.Equal("DRAFT", back.Settings["wm_text"]);
+            Assert.False(back.Settings.ContainsKey("license_code"));
+            Assert.False(back.Settings.ContainsKey("redact_hide_paths"));
+            // Style groups travel under their codes and come back as the groups this build knows.
+            Assert.Equal(new[] { "线性标注", "图章" }, back.Untouched);
+        }
+
+        [Fact]
         public void VersionStoreKeepsThePreviousVersionAndFindsIt()
         {
             string doc = Path.Combine(_dir, "drawing.pdf");
@@ -290,4 +306,3 @@ namespace TelraNia.Tests
         }
     }
 }
-#endif
