@@ -213,8 +213,6 @@ namespace TelraNia
             private readonly DrawingCanvas _owner;
             internal VisualSet(DrawingCanvas owner) { _owner = owner; }
 
-            public int Count => _owner._visuals.Count + _owner._pending.Count;
-
             public void Clear() => _owner.Clear();
 
             public IEnumerator<Visual> GetEnumerator()

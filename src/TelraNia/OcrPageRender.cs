@@ -14,19 +14,5 @@ namespace TelraNia
         public int Page;
         /// <summary>识读的是一张嵌入图像时，它的原始像素尺寸（否则为 0）。</summary>
         public int OriginalObjectPixelWidth, OriginalObjectPixelHeight;
-
-        /// <summary>同一几何、还没有文字的识读结果，供识读引擎填入文字。</summary>
-        public OcrPageShot ToShot()
-        {
-            return new OcrPageShot
-            {
-                PtsPerPx = PtsPerPx,
-                CanvasW = WidthPt,
-                CanvasH = HeightPt,
-                Page = Page,
-                OriginalObjectPixelWidth = OriginalObjectPixelWidth,
-                OriginalObjectPixelHeight = OriginalObjectPixelHeight,
-            };
-        }
     }
 }

@@ -13,53 +13,31 @@ namespace TelraNia
 
         // ---- 常量（值同 pdfium 头文件） ----
         public const uint FPDF_ERR_SUCCESS = 0;
-        public const uint FPDF_ERR_UNKNOWN = 1;
         public const uint FPDF_ERR_FILE = 2;
         public const uint FPDF_ERR_FORMAT = 3;
         public const uint FPDF_ERR_PASSWORD = 4;
         public const uint FPDF_ERR_SECURITY = 5;
-        public const uint FPDF_ERR_PAGE = 6;
 
-        public const int FPDF_PAGEOBJ_UNKNOWN = 0;
         public const int FPDF_PAGEOBJ_TEXT = 1;
         public const int FPDF_PAGEOBJ_PATH = 2;
         public const int FPDF_PAGEOBJ_IMAGE = 3;
-        public const int FPDF_PAGEOBJ_SHADING = 4;
         public const int FPDF_PAGEOBJ_FORM = 5;
 
-        public const int FPDF_SEGMENT_UNKNOWN = -1;
         public const int FPDF_SEGMENT_LINETO = 0;
         public const int FPDF_SEGMENT_BEZIERTO = 1;
         public const int FPDF_SEGMENT_MOVETO = 2;
 
-        public const int FPDF_FILLMODE_NONE = 0;
-        public const int FPDF_FILLMODE_ALTERNATE = 1;
-        public const int FPDF_FILLMODE_WINDING = 2;
-
         public const int FPDF_ANNOT = 0x01;
-        public const int FPDF_LCD_TEXT = 0x02;
-        public const int FPDF_NO_NATIVETEXT = 0x04;
-        public const int FPDF_GRAYSCALE = 0x08;
-        public const int FPDF_REVERSE_BYTE_ORDER = 0x10;
-        public const int FPDF_PRINTING = 0x800;
 
-        public const int FPDFBitmap_Unknown = 0;
         public const int FPDFBitmap_Gray = 1;
         public const int FPDFBitmap_BGR = 2;
         public const int FPDFBitmap_BGRx = 3;
         public const int FPDFBitmap_BGRA = 4;
 
         public const int FPDF_ANNOT_UNKNOWN = 0;
-        public const int FPDF_ANNOT_STAMP = 13;
-        public const int FPDF_ANNOT_INK = 15;
 
-        public const int FLAT_NORMALDISPLAY = 0;
-        public const int FLAT_PRINT = 1;
         public const int FLATTEN_FAIL = 0;
-        public const int FLATTEN_SUCCESS = 1;
-        public const int FLATTEN_NOTHINGTODO = 2;
 
-        public const int FPDF_INCREMENTAL = 1;
         public const int FPDF_NO_INCREMENTAL = 2;
 
         // ---- 结构 ----
