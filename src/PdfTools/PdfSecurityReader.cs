@@ -43,7 +43,6 @@ namespace PdfTools
         public bool PermissionsReadable;
         public int Version;
         public int Revision;
-        public int RawPermissions;
         public bool PermitPrint = true;
         public bool PermitModifyDocument = true;
         public bool PermitExtractContent = true;
@@ -140,7 +139,6 @@ namespace PdfTools
 
         void SetPermissions(int p)
         {
-            RawPermissions = p;
             PermissionsReadable = true;
             PermitPrint = (p & BitPrint) != 0;
             PermitModifyDocument = (p & BitModify) != 0;

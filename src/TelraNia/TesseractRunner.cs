@@ -122,12 +122,11 @@ namespace TelraNia
             return "";
         }
 
-        /// <summary>TSV 的一个词（level 5 行）：所在块 / 段 / 行号、像素框、置信度、文字。</summary>
+        /// <summary>TSV 的一个词（level 5 行）：所在块 / 段 / 行号、像素框、文字。</summary>
         internal sealed class TsvWord
         {
             public int Block, Paragraph, Line;
             public int Left, Top, Width, Height;
-            public double Confidence;
             public string Text;
         }
 
@@ -150,7 +149,7 @@ namespace TelraNia
                 if (!double.TryParse(c[10], NumberStyles.Float, CultureInfo.InvariantCulture, out conf) || conf < 0) continue;
                 string text = string.Join("\t", c, 11, c.Length - 11).Trim();
                 if (text.Length == 0) continue;
-                TsvWord w = new TsvWord { Confidence = conf, Text = text };
+                TsvWord w = new TsvWord { Text = text };
                 if (!int.TryParse(c[2], out w.Block) || !int.TryParse(c[3], out w.Paragraph) || !int.TryParse(c[4], out w.Line)
                     || !int.TryParse(c[6], out w.Left) || !int.TryParse(c[7], out w.Top)
                     || !int.TryParse(c[8], out w.Width) || !int.TryParse(c[9], out w.Height)) continue;

@@ -9,12 +9,9 @@ namespace Editing
     /// </summary>
     public sealed class PdfTouchedActionCommand : PdfActionCommand
     {
-        public IReadOnlyList<PdfElementVisual> Touched { get; }
-
         public PdfTouchedActionCommand(int page, Action undo, Action redo, List<PdfElementVisual> touched)
             : base(page, undo, redo)
         {
-            Touched = touched ?? new List<PdfElementVisual>();
         }
 
         public override bool IsHandleDependent => true;
