@@ -9,9 +9,7 @@ namespace XamlMath
     public enum TexStyle
     {
         Display = 0,
-        Text = 2,
-        Script = 4,
-        ScriptScript = 6
+        Text = 2
     }
 
     public sealed record TexEnvironment(TexStyle Style, double Scale, string FontName, Brush Foreground, Brush Background)

@@ -9,16 +9,13 @@ namespace XamlMath
 {
     public sealed class TexFormula
     {
-        internal TexFormula(string source, string textStyle)
+        internal TexFormula(string source)
         {
             Source = source;
-            TextStyle = textStyle;
         }
 
         /// <summary>The formula's TeX source, drawn as it stands.</summary>
         public string Source { get; }
-
-        public string TextStyle { get; }
 
         internal FormattedText Format(TexEnvironment environment, double emSize)
         {

@@ -24,7 +24,7 @@ namespace WpfMath.Parsers
                 else if (value[i] == '}' && --depth < 0) throw new TexException("Unbalanced braces.");
             }
             if (depth != 0) throw new TexException("Unbalanced braces.");
-            return new TexFormula(value, textStyle);
+            return new TexFormula(value);
         }
     }
 }
