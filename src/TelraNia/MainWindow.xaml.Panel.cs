@@ -164,9 +164,12 @@ namespace TelraNia
                         if (v.ElemType == PdfElemType.Text)
                         {
                             PdfNativeApi.FPDFTextObj_SetTextRenderMode(v.PdfHandle, oldModes[i]);
-                            // The stroke colour captured before the change goes back on the object.
-                            PdfNativeApi.FPDFPageObj_SetStrokeColor(v.PdfHandle,
-                                oldStrokes[i].Item1, oldStrokes[i].Item2, oldStrokes[i].Item3, oldStrokes[i].Item4);
+                            // Old stroke components are scaled to 0–1 by dividing by 255. Alpha is
+                            // not passed here.
+                            lwMgr?.SetElementStrokeColor(v,
+                                (float)oldStrokes[i].Item1 / 255f,
+                                (float)oldStrokes[i].Item2 / 255f,
+                                (float)oldStrokes[i].Item3 / 255f);
                         }
                         PdfNativeApi.FPDFPageObj_MarkDirty(v.PdfHandle);
                         lwMgr?.MarkPageDirty(lwPage);
@@ -184,8 +187,9 @@ namespace TelraNia
                             if (pdfLw > 0f && oldModes[i] == 0)
                                 SyncTextStrokeColorToFill(v.PdfHandle);
                             PdfNativeApi.FPDFTextObj_SetTextRenderMode(v.PdfHandle, pdfLw > 0f ? 2 : 0);
-                            // Redo repeats the forward pass; the visual reads its colours from
-                            // the handle.
+                            // Redo repeats the forward pass, then reloads the visual's colours
+                            // from the handle.
+                            lwMgr?.SyncTextObjColorsFromHandle(v.PdfHandle);
                         }
                         PdfNativeApi.FPDFPageObj_MarkDirty(v.PdfHandle);
                         lwMgr?.MarkPageDirty(lwPage);

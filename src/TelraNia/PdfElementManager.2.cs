@@ -823,6 +823,27 @@ namespace TelraNia
             _dirtyPages.Add(pageIndex);
             PdfNativeApi.InvalidateThinLineDecisions();
         }
+        /// <summary>描边色写回对象（分量 0–1）；透明度不传，保持对象现有的描边透明度。</summary>
+        public void SetElementStrokeColor(PdfElementVisual vis, float r, float g, float b)
+        {
+            if (vis == null || vis.PdfHandle == IntPtr.Zero) return;
+            if (!PdfNativeApi.FPDFPageObj_GetStrokeColor(vis.PdfHandle, out _, out _, out _, out uint a)) a = 255;
+            PdfNativeApi.FPDFPageObj_SetStrokeColor(vis.PdfHandle, (uint)Math.Round(r * 255f), (uint)Math.Round(g * 255f), (uint)Math.Round(b * 255f), a);
+        }
+        /// <summary>按句柄找到文字对象的图元，像载入时一样从句柄重读文字颜色（未写入的改色保留）。</summary>
+        public void SyncTextObjColorsFromHandle(IntPtr textObj)
+        {
+            if (textObj == IntPtr.Zero) return;
+            foreach (var vis in _elements.Values.SelectMany(l => l).Where(v => v.PdfHandle == textObj && v.ElemType == PdfElemType.Text))
+            {
+                if (!PdfNativeApi.FPDFTextObj_GetColor(textObj, out uint cr, out uint cg, out uint cb, out uint ca))
+                    PdfNativeApi.FPDFPageObj_GetFillColor(textObj, out cr, out cg, out cb, out ca);
+                Color tc = ca > 0 || cr > 0 || cg > 0 || cb > 0 ? Color.FromArgb((byte)(ca > 0 ? ca : 255), (byte)cr, (byte)cg, (byte)cb) : Colors.Black;
+                vis.OrigStrokeColor = tc;
+                if (!vis.ColorChanged) vis.NewStrokeColor = tc;
+                vis.Render();
+            }
+        }
         public List<PdfElementVisual> GetPageElements(int pageIndex)
         {
             if (!_elements.TryGetValue(pageIndex, out var list)) return null;
