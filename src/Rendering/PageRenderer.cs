@@ -373,6 +373,12 @@ internal sealed class PageRenderer
   _idleReleaseTimer?.Stop();
   _tiles.CancelPendingWork();
  }
+ /// <summary>换新的底图来源前：停计时器、取消瓦片待办，并退出视口模式。</summary>
+ public void ResetForNewSource()
+ {
+  StopTimers();
+  ResetViewport();
+ }
  /// <summary>关闭文档：停计时器并关闭瓦片缓存。</summary>
  public void ShutDownRendering()
  {

@@ -133,7 +133,7 @@ namespace TelraNia
             BgImage.Source = null;
             // The canvas is sized from the parsed geometry and floored at 1, so a zero or negative
             // extent still gives a visible border.
-            _bgRender.StopTimers(); _bgRender.ResetViewport();
+            _bgRender.ResetForNewSource();
             CanvasBorder.Width = Math.Max(1d, geom.CanvasW);
             CanvasBorder.Height = Math.Max(1d, geom.CanvasH);
             CanvasBorder.Visibility = Visibility.Visible;

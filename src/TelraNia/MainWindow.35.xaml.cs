@@ -145,7 +145,7 @@ namespace TelraNia
                 // The previous raster background is dropped and the canvas resized to the mapped
                 // extent before any visual is added.
                 BgImage.Source = null;
-                _bgRender.StopTimers(); _bgRender.ResetViewport();
+                _bgRender.ResetForNewSource();
                 CanvasBorder.Width = mapped.CanvasW;
                 CanvasBorder.Height = mapped.CanvasH;
                 CanvasBorder.Visibility = System.Windows.Visibility.Visible;
