@@ -286,8 +286,8 @@ namespace TelraNia
             /// <summary>
             /// The token is passed into the parser so a long load can be cancelled.
             /// </summary>
-            internal global::Rendering.DxfDocument LoadDxfDocument() {
-                return global::Rendering.DxfParser.ParseCancellable(ReadDxfText(path), CancellationSource.Token);
+            internal global::Licensing.PlotDocument LoadDxfDocument() {
+                return global::Licensing.PltParser.Parse(ReadDxfText(path), CancellationSource.Token);
             }
         }
 

@@ -294,7 +294,7 @@ namespace TelraNia
                 List<BaseVisual> visuals;
                 try
                 {
-                    doc = await System.Threading.Tasks.Task.Run(() => PltParser.Parse(System.IO.File.ReadAllText(path), cts.Token));
+                    doc = await System.Threading.Tasks.Task.Run(() => PltParser.Parse(ReadDxfText(path), cts.Token));
                 }
                 catch (OperationCanceledException)
                 {
