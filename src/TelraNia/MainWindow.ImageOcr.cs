@@ -221,8 +221,7 @@ namespace TelraNia
                 try
                 {
                     long now = DateTime.UtcNow.Ticks;
-                    if (!OcrPageRunner.TryRecognizeRenderCancellable(r, cts.Token, out shot, out fail, out _) && fail == null)
-                        fail = Localizer.T("没有识别到文字。");
+                    OcrPageRunner.TryRecognizeRenderCancellable(r, cts.Token, out shot, out fail, out _);
                     // Ticks are 100 ns units. For example, 25,000,000 ticks gives 2500 ms.
                     ms = (DateTime.UtcNow.Ticks - now) / TimeSpan.TicksPerMillisecond;
                 }
