@@ -1,7 +1,4 @@
-#if MAIN_WINDOW_COMPILES
-// Text diff under the compare's change snippets (DiffHelper). DiffHelper compiles only once
-// Localizer does, and Localizer needs ColorAlphaRow, which needs MainWindow: define
-// MAIN_WINDOW_COMPILES (or drop this #if) when the whole program builds. FormatDiffSnippet itself
+// Text diff under the compare's change snippets (DiffHelper). FormatDiffSnippet itself
 // reads Localizer, whose static fields are WPF types, so on Linux only the hunks it is built from
 // are tested.
 using System.Collections.Generic;
@@ -51,4 +48,3 @@ namespace TelraNia.Tests
         }
     }
 }
-#endif
