@@ -196,6 +196,33 @@ namespace TelraNia.Tests
         }
 
         [Fact]
+        public void BatchSummaryIsWrittenIntoEachOutputFolderAndHidesPaths()
+        {
+            string a = Path.Combine(_dir, "vol-a", "secret-client"), b = Path.Combine(_dir, "vol-b");
+            Directory.CreateDirectory(a);
+            Directory.CreateDirectory(b);
+            var done = new AuditRecord { SourcePath = Path.Combine(a, "in.pdf"), OutputPath = Path.Combine(a, "in.redacted.pdf"), SourceSha256 = "aa11" };
+            AuditRecord failed = AuditRecord.Failed(Path.Combine(b, "x.pdf"), "failed", "encrypted");
+            var options = new ReportOptions { HidePaths = true };
+            Assert.True(AuditRecord.BuildVolumeSummaries(new List<AuditRecord> { done, failed }, options, out List<VolumeSummary> folders, out string err), err);
+
+            Assert.Equal(2, folders.Count);
+            Assert.All(folders, f => Assert.True(f.Ok && File.Exists(f.PdfPath) && File.Exists(f.CsvPath)));
+            string csv = File.ReadAllText(Path.Combine(a, "_redact-summary.csv"));
+            Assert.StartsWith("File,Status,Page,Rule", csv);
+            Assert.Contains("…/secret-client/in.pdf,OK", csv);
+            Assert.DoesNotContain(_dir, csv);
+            // Each folder's summary names the other folders of the batch.
+            Assert.Matches("Other volumes: …/[^/,]+/vol-b,", csv);
+            Assert.Contains("x.pdf,Failed", File.ReadAllText(Path.Combine(b, "_redact-summary.csv")));
+            using (PdfDocument doc = PdfReader.Open(Path.Combine(b, "_redact-summary.pdf"), PdfDocumentOpenMode.Import))
+                Assert.True(doc.PageCount >= 1);
+
+            // An empty batch is an error, not an empty success.
+            Assert.False(AuditRecord.BuildVolumeSummaries(new List<AuditRecord>(), null, out folders, out err));
+        }
+
+        [Fact]
         public void KeywordAuditHoldsASaltedHashAndNotTheKeyword()
         {
             const string word = "Project Falcon";
