@@ -30,6 +30,7 @@ namespace TelraNia.Tests
             Directory.CreateDirectory(Path.Combine(home, ".fonts"));
             File.Copy(font, Path.Combine(home, ".fonts", "arial.ttf"), true);
             Environment.SetEnvironmentVariable("HOME", home);
+            AppDomain.CurrentDomain.ProcessExit += delegate { try { Directory.Delete(home, true); } catch { } };
         }
     }
 
