@@ -351,7 +351,6 @@ namespace TelraNia
 
                 if (d.State == StdAnnotMergeState.KeepLocal ||
                     d.State == StdAnnotMergeState.RemoteMissing ||
-                    d.State == StdAnnotMergeState.RemoteDeleted ||
                     (d.State == StdAnnotMergeState.Conflict &&
                      d.Choice == StdAnnotConflictChoice.KeepLocal))
                 {

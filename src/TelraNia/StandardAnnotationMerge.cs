@@ -50,8 +50,6 @@ namespace TelraNia
         RemoteMissing,
         /// <summary>远端新增（无 baseline）— 导入为本地对象。</summary>
         ExternalNew,
-        /// <summary>远端删掉了这条：与 RemoteMissing 同一判定。</summary>
-        RemoteDeleted = RemoteMissing,
     }
 
     /// <summary>
