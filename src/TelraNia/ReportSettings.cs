@@ -12,10 +12,6 @@ namespace TelraNia
     {
         public const string KeyProject = "rpt_project", KeyParties = "rpt_parties", KeyReviewer = "rpt_reviewer", KeyLogoPath = "rpt_logo_path";
 
-        /// <summary>LOGO 文件上限 8 MiB，边长上限 4096 px。</summary>
-        private const long MaxLogoBytes = 8L * 1024 * 1024;
-        private const int MaxLogoEdgePx = 4096;
-
         public string Project = "";
         /// <summary>参建单位，一行一家。</summary>
         public string Parties = "";
@@ -53,15 +49,9 @@ namespace TelraNia
             {
                 var fi = new FileInfo(path);
                 if (!fi.Exists) { detail = Localizer.Tf("LOGO 文件不存在：{0}", path); return null; }
-                if (fi.Length > MaxLogoBytes) { detail = Localizer.Tf("LOGO 文件太大（{0:0.#} MB，上限 8 MB）。", fi.Length / 1048576.0); return null; }
                 BitmapFrame frame;
                 using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     frame = BitmapFrame.Create(fs, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
-                if (frame.PixelWidth <= 0 || frame.PixelHeight <= 0 || frame.PixelWidth > MaxLogoEdgePx || frame.PixelHeight > MaxLogoEdgePx)
-                {
-                    detail = Localizer.Tf("LOGO 尺寸不合适（{0}×{1} px，边长上限 4096）。", frame.PixelWidth, frame.PixelHeight);
-                    return null;
-                }
                 var enc = new PngBitmapEncoder();
                 enc.Frames.Add(frame);
                 using (var ms = new MemoryStream())
