@@ -26,18 +26,12 @@ namespace TelraNia
     public static class UpdateChecker
     {
         private const int TimeoutSeconds = 10;
-        private const int MaxBytes = 1024 * 1024;
 
         private static readonly HttpClient Http = CreateClient();
 
         private static HttpClient CreateClient()
         {
-            var handler = new HttpClientHandler { AllowAutoRedirect = true, MaxAutomaticRedirections = 5 };
-            var c = new HttpClient(handler)
-            {
-                Timeout = TimeSpan.FromSeconds(TimeoutSeconds),
-                MaxResponseContentBufferSize = MaxBytes,
-            };
+            var c = new HttpClient { Timeout = TimeSpan.FromSeconds(TimeoutSeconds) };
             c.DefaultRequestHeaders.UserAgent.ParseAdd("TelraNia/" + AppVersion.Text);
             return c;
         }

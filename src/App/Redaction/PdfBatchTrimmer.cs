@@ -13,7 +13,6 @@ namespace App.Redaction
         public string Path = "";
         public string Status = "ok";
         public string Message;
-        public string OutputPath = "";
     }
 
     internal sealed class BatchReport
@@ -113,7 +112,6 @@ namespace App.Redaction
             if (File.Exists(target))
                 return Fail(row, Localizer.T("同名文件太多，找不到可用的输出名；没有写出。"));
             AtomicFile.WriteAtomic(target, tmp => File.WriteAllBytes(tmp, res.Bytes));
-            row.OutputPath = target;
             row.Message = Localizer.Tf("{0}（共 {1} 页，其中 {2} 页各切成 2 格）", System.IO.Path.GetFileName(target), res.OutputPageCount, res.SplitPageCount)
                 + (string.IsNullOrEmpty(res.MigrationNote) ? "" : " " + res.MigrationNote)
                 + (security != null && security.IsEncrypted ? " " + PdfSecurityReader.Aes256DowngradeWarning(security) : "");
