@@ -49,7 +49,7 @@ namespace TelraNia
                 try
                 {
                     // 在线程池解析，避免阻塞 UI 线程
-                    doc = await System.Threading.Tasks.Task.Run(() => DxfDocumentLoader.LoadDocument(path, cts.Token));
+                    doc = await System.Threading.Tasks.Task.Run(new DxfLoader { path = path, cts = cts }.LoadDxfDocument);
                 }
                 catch (OperationCanceledException)
                 {
