@@ -7,8 +7,6 @@ namespace Rendering
     internal sealed class DxfBlock
     {
         public string Name = "";
-        public double BaseX;
-        public double BaseY;
         public readonly List<DxfEntity> Entities = new List<DxfEntity>();
     }
 

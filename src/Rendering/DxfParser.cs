@@ -81,8 +81,6 @@ namespace Rendering
                         if (name == "BLOCK")
                         {
                             DxfBlock block = new DxfBlock { Name = FindValue(pairs, i, 2) ?? "" };
-                            block.BaseX = Num(FindValue(pairs, i, 10));
-                            block.BaseY = Num(FindValue(pairs, i, 20));
                             i = NextZero(pairs, i);
                             while (i < pairs.Count && !IsZero(pairs[i], "ENDBLK") && !IsZero(pairs[i], "ENDSEC"))
                             {
