@@ -2,24 +2,15 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Text;
-using System.Threading;
 
 namespace Rendering
 {
     /// <summary>
-    /// 从文件读 DXF：按 BOM / 版本 / $DWGCODEPAGE 解码成文本，再交给 DxfParser。
+    /// 从文件读 DXF：按 BOM / 版本 / $DWGCODEPAGE 解码成文本。
     /// AC1021（2007）起的 DXF 是 UTF-8；更早的按文件头写的代码页（缺省 936，与 DxfWriter 写出的一致）。
     /// </summary>
     internal static class DxfDocumentLoader
     {
-        public static DxfDocument LoadDocument(string path, CancellationToken ct)
-        {
-            ct.ThrowIfCancellationRequested();
-            string text = ReadText(path);
-            ct.ThrowIfCancellationRequested();
-            return DxfParser.ParseCancellable(text, ct);
-        }
-
         public static string ReadText(string path)
         {
             return Decode(File.ReadAllBytes(path));

@@ -163,11 +163,11 @@ namespace TelraNia.Tests
             try
             {
                 File.WriteAllBytes(path, System.Text.Encoding.GetEncoding(936).GetBytes(dxf.Replace("{0}", "AC1015")));
-                DxfEntity gbk = DxfDocumentLoader.LoadDocument(path, CancellationToken.None).Entities[0];
+                DxfEntity gbk = DxfParser.ParseCancellable(DxfDocumentLoader.ReadText(path), CancellationToken.None).Entities[0];
                 Assert.Equal(("图层一", "标注"), (gbk.Layer, gbk.Text));
 
                 File.WriteAllBytes(path, System.Text.Encoding.UTF8.GetBytes(dxf.Replace("{0}", "AC1024")));
-                Assert.Equal("标注", DxfDocumentLoader.LoadDocument(path, CancellationToken.None).Entities[0].Text);
+                Assert.Equal("标注", DxfParser.ParseCancellable(DxfDocumentLoader.ReadText(path), CancellationToken.None).Entities[0].Text);
             }
             finally
             {
