@@ -53,6 +53,40 @@ namespace TelraNia.Tests
             }
         }
 
+        private static string Src(params string[] parts)
+        {
+            for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
+            {
+                string p = Path.Combine(new[] { dir.FullName, "src" }.Concat(parts).ToArray());
+                if (File.Exists(p) || Directory.Exists(p)) return p;
+            }
+            throw new FileNotFoundException(Path.Combine(parts));
+        }
+
+        [Fact]
+        public void TheMarkupHoldsEveryNameKeyPartAndMenuTagTheCodeLooksUp()
+        {
+            // A lookup that misses fails only when the window runs (null control, XamlParseException,
+            // a menu item that never enables), so the markup is checked against the code here.
+            string window = MainWindowXaml();
+            // In load order: the application resources (with the merged title-bar dictionary) come before the window.
+            string markup = File.ReadAllText(Src("TelraNia", "Ui", "TitleBar.xaml")) + File.ReadAllText(Src("TelraNia", "App.xaml")) + window;
+            string code = string.Join("\n", Directory.GetFiles(Src("TelraNia"), "*.cs", SearchOption.AllDirectories).Select(File.ReadAllText));
+            var names = Regex.Matches(window, "x:Name=\"(\\w+)\"").Select(m => m.Groups[1].Value).ToList();
+            Assert.Equal(names.Count, names.Distinct().Count());
+            foreach (Match m in Regex.Matches(code, "FindName\\(\"(\\w+)\"\\)"))
+                Assert.Contains(m.Groups[1].Value, names);
+            // Resources: keyed in the markup, or the four menus the constructor files under their names.
+            foreach (Match m in Regex.Matches(code, "FindResource\\(\"(\\w+)\"\\)"))
+                Assert.True(markup.Contains("x:Key=\"" + m.Groups[1].Value + "\"") || new[] { "PageManageMenu", "SaveMenu", "OpenMenu", "ToolsMenu" }.Contains(m.Groups[1].Value), m.Groups[1].Value);
+            foreach (Match m in Regex.Matches(markup, "StaticResource (\\w+)\\}"))
+                Assert.True(markup.IndexOf("x:Key=\"" + m.Groups[1].Value + "\"", StringComparison.Ordinal) is int at && at >= 0 && at < m.Index, m.Groups[1].Value);
+            foreach (string part in new[] { "PART_Minimize", "PART_Maximize", "PART_Close", "PART_MaxGlyph", "PART_RestoreGlyph", "TrailingHost" })
+                Assert.Contains("x:Name=\"" + part + "\"", markup);
+            foreach (Match m in Regex.Matches(code, "SyncMenuItems(?:ByTag|ToolTip)\\(menu, \"(\\w+)\""))
+                Assert.Matches("<MenuItem[^>]*Tag=\"" + m.Groups[1].Value + "\"", window);
+        }
+
         [Fact]
         public void NoticesLicencesAndIconAreEmbeddedUnderTheNamesTheCodeOpens()
         {
