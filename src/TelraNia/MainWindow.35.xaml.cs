@@ -49,7 +49,7 @@ namespace TelraNia
                 try
                 {
                     // 在线程池解析，避免阻塞 UI 线程
-                    doc = await System.Threading.Tasks.Task.Run(() => DxfDocumentLoader.LoadDocument(path, cts.Token));
+                    doc = await System.Threading.Tasks.Task.Run(new DxfLoader { path = path, cts = cts }.LoadDxfDocument);
                 }
                 catch (OperationCanceledException)
                 {
@@ -145,7 +145,7 @@ namespace TelraNia
                 // The previous raster background is dropped and the canvas resized to the mapped
                 // extent before any visual is added.
                 BgImage.Source = null;
-                _bgRender.StopTimers(); _bgRender.ResetViewport();
+                _bgRender.ResetForNewSource();
                 CanvasBorder.Width = mapped.CanvasW;
                 CanvasBorder.Height = mapped.CanvasH;
                 CanvasBorder.Visibility = System.Windows.Visibility.Visible;
@@ -294,7 +294,7 @@ namespace TelraNia
                 List<BaseVisual> visuals;
                 try
                 {
-                    doc = await System.Threading.Tasks.Task.Run(() => PltParser.Parse(System.IO.File.ReadAllText(path), cts.Token));
+                    doc = await System.Threading.Tasks.Task.Run(() => PltParser.Parse(ReadDxfText(path), cts.Token));
                 }
                 catch (OperationCanceledException)
                 {

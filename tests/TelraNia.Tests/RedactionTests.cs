@@ -1,10 +1,3 @@
-#if MAIN_WINDOW_COMPILES
-// These tests run the redaction, audit, template-pack and version-store jobs through the first
-// commit's own code (SensitiveRule, RuleStore, CarrierScanner, AuditReportPdf, KeywordRedaction,
-// TemplateStorage, VersionStore). That code compiles only once Localizer does, and Localizer needs
-// ColorAlphaRow, which needs MainWindow: define MAIN_WINDOW_COMPILES (or drop this #if) when the
-// whole program builds. They pass against the code as written (checked with stand-ins for the
-// types that do not build yet); on Linux they avoid Localizer, whose static fields are WPF types.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -37,6 +30,7 @@ namespace TelraNia.Tests
             Directory.CreateDirectory(Path.Combine(home, ".fonts"));
             File.Copy(font, Path.Combine(home, ".fonts", "arial.ttf"), true);
             Environment.SetEnvironmentVariable("HOME", home);
+            AppDomain.CurrentDomain.ProcessExit += delegate { try { Directory.Delete(home, true); } catch { } };
         }
     }
 
@@ -203,6 +197,33 @@ namespace TelraNia.Tests
         }
 
         [Fact]
+        public void BatchSummaryIsWrittenIntoEachOutputFolderAndHidesPaths()
+        {
+            string a = Path.Combine(_dir, "vol-a", "secret-client"), b = Path.Combine(_dir, "vol-b");
+            Directory.CreateDirectory(a);
+            Directory.CreateDirectory(b);
+            var done = new AuditRecord { SourcePath = Path.Combine(a, "in.pdf"), OutputPath = Path.Combine(a, "in.redacted.pdf"), SourceSha256 = "aa11" };
+            AuditRecord failed = AuditRecord.Failed(Path.Combine(b, "x.pdf"), "failed", "encrypted");
+            var options = new ReportOptions { HidePaths = true };
+            Assert.True(AuditRecord.BuildVolumeSummaries(new List<AuditRecord> { done, failed }, options, out List<VolumeSummary> folders, out string err), err);
+
+            Assert.Equal(2, folders.Count);
+            Assert.All(folders, f => Assert.True(f.Ok && File.Exists(f.PdfPath) && File.Exists(f.CsvPath)));
+            string csv = File.ReadAllText(Path.Combine(a, "_redact-summary.csv"));
+            Assert.StartsWith("File,Status,Page,Rule", csv);
+            Assert.Contains("…/secret-client/in.pdf,OK", csv);
+            Assert.DoesNotContain(_dir, csv);
+            // Each folder's summary names the other folders of the batch.
+            Assert.Matches("Other volumes: …/[^/,]+/vol-b,", csv);
+            Assert.Contains("x.pdf,Failed", File.ReadAllText(Path.Combine(b, "_redact-summary.csv")));
+            using (PdfDocument doc = PdfReader.Open(Path.Combine(b, "_redact-summary.pdf"), PdfDocumentOpenMode.Import))
+                Assert.True(doc.PageCount >= 1);
+
+            // An empty batch is an error, not an empty success.
+            Assert.False(AuditRecord.BuildVolumeSummaries(new List<AuditRecord>(), null, out folders, out err));
+        }
+
+        [Fact]
         public void KeywordAuditHoldsASaltedHashAndNotTheKeyword()
         {
             const string word = "Project Falcon";
@@ -266,6 +287,29 @@ namespace TelraNia.Tests
         }
 
         [Fact]
+        public void SettingsTemplateWrittenAndReadBackKeepsSettingsAndDropsTheLicence()
+        {
+            // Style tables are left out: their values may be WPF colours, which cannot load here.
+            var source = new Rendering.TemplateCodec.TemplateSource { AppVersion = "1.0.4" };
+            source.Settings["wm_text"] = "DRAFT";
+            source.Settings["license_code"] = "ABC-123";
+            source.Settings["redact_hide_paths"] = "1";
+            source.Untouched.Add("线性标注");
+            source.Untouched.Add("图章");
+            string text = Rendering.TemplateCodec.WriteTemplate(source, out List<string> skipped);
+            Assert.Empty(skipped);
+            Assert.DoesNotContain("ABC-123", text);
+            Assert.Contains("\"dim_linear\"", text);
+
+            var back = Rendering.TemplateCodec.ReadTemplate(text, new[] { "线性标注", "图章", "文本" });
+            Assert.Equal("DRAFT", back.Settings["wm_text"]);
+            Assert.False(back.Settings.ContainsKey("license_code"));
+            Assert.False(back.Settings.ContainsKey("redact_hide_paths"));
+            // Style groups travel under their codes and come back as the groups this build knows.
+            Assert.Equal(new[] { "线性标注", "图章" }, back.Untouched);
+        }
+
+        [Fact]
         public void VersionStoreKeepsThePreviousVersionAndFindsIt()
         {
             string doc = Path.Combine(_dir, "drawing.pdf");
@@ -290,4 +334,3 @@ namespace TelraNia.Tests
         }
     }
 }
-#endif
