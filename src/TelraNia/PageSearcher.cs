@@ -42,10 +42,9 @@ namespace TelraNia
         internal Regex Matcher { get { string e; return TryCompile(out e) ? _regex : null; } }
     }
 
-    /// <summary>One hit: the matched text and its glyph boxes joined per line, in PDF points.</summary>
+    /// <summary>One hit: its glyph boxes joined per line, in PDF points.</summary>
     internal sealed class PageMatch
     {
-        public string Text = "";
         public readonly List<Rect> LineRects = new List<Rect>();
     }
 
@@ -87,7 +86,7 @@ namespace TelraNia
                         {
                             if (m.Length == 0) continue;
                             if (result.Hits.Count >= PageMatches.MaxHits) { result.TimedOut = true; return result; }
-                            PageMatch hit = new PageMatch { Text = m.Value };
+                            PageMatch hit = new PageMatch();
                             hit.LineRects.AddRange(MatchFinder.GetCharRects(text, m.Index, m.Length));
                             if (hit.LineRects.Count > 0) result.Hits.Add(hit);
                         }
