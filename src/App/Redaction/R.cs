@@ -8,6 +8,13 @@ namespace App.Redaction
     internal sealed class R
     {
         public CanvasTransform Geometry;
-        public List<BaseVisual> Visuals;
+        public SvgDocument Model;
+        private List<BaseVisual> _visuals;
+
+        /// <summary>图元在第一次读取时建出（图元是 DrawingVisual，要在界面线程上建；解析可在后台跑）。</summary>
+        public List<BaseVisual> Visuals
+        {
+            get { return _visuals ?? (_visuals = VisualImporter.ToVisuals(Model)); }
+        }
     }
 }

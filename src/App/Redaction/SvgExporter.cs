@@ -17,7 +17,7 @@ namespace App.Redaction
     internal static class SvgExporter
     {
         /// <summary>
-        /// SVG 文件的字节 → 画布映射 + 可编辑图元（SvgConverter.ParseSvg + VisualImporter.ToVisuals）。
+        /// SVG 文件的字节 → 画布映射 + 模型（SvgConverter.ParseSvg）；图元由 R.Visuals 在第一次读取时建出。
         /// 没有文件位置，相对路径的外部图像读不到。
         /// </summary>
         public static R A(byte[] svgBytes)
@@ -48,7 +48,7 @@ namespace App.Redaction
                 CanvasW = model.WidthPt,
                 CanvasH = model.HeightPt
             };
-            return new R { Geometry = geometry, Visuals = VisualImporter.ToVisuals(model) };
+            return new R { Geometry = geometry, Model = model };
         }
 
         public static string BuildSvg(IEnumerable<BaseVisual>? visuals, double pageWidthPoints, double pageHeightPoints, out int textVisualCount, out int skippedVisualCount)
