@@ -84,10 +84,12 @@ namespace Rendering
                             block.BaseX = Num(FindValue(pairs, i, 10));
                             block.BaseY = Num(FindValue(pairs, i, 20));
                             i = NextZero(pairs, i);
+                            // What a block body leaves unread is not counted: its INSERT already is.
+                            DxfDocument bodySkips = new DxfDocument();
                             while (i < pairs.Count && !IsZero(pairs[i], "ENDBLK") && !IsZero(pairs[i], "ENDSEC"))
                             {
                                 ct.ThrowIfCancellationRequested();
-                                i = ReadEntity(pairs, i, block.Entities, doc, true);
+                                i = ReadEntity(pairs, i, block.Entities, bodySkips, true);
                             }
                             if (withBlocks) doc.Blocks.Add(block);
                         }

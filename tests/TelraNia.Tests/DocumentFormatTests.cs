@@ -99,6 +99,8 @@ namespace TelraNia.Tests
                 "0", "SECTION", "2", "HEADER", "9", "$INSUNITS", "70", "6", "0", "ENDSEC",
                 "0", "SECTION", "2", "TABLES", "0", "TABLE", "2", "LTYPE",
                 "0", "LTYPE", "2", "DASHED", "70", "0", "0", "ENDTAB", "0", "ENDSEC",
+                "0", "SECTION", "2", "BLOCKS", "0", "BLOCK", "2", "B", "10", "0", "20", "0",
+                "0", "SOLID", "8", "0", "0", "ENDBLK", "0", "ENDSEC",
                 "0", "SECTION", "2", "ENTITIES",
                 "0", "INSERT", "8", "A", "2", "B", "10", "0", "20", "0",
                 "0", "DIMENSION", "8", "A",
@@ -119,6 +121,8 @@ namespace TelraNia.Tests
             Assert.Equal(2, doc.Skipped["DIMENSION"]);
             // A polyline with arc segments (bulge) is skipped, not flattened to chords.
             Assert.Equal(1, doc.Skipped["LWPOLYLINE"]);
+            // The block body's SOLID is not the drawing's: the INSERT stands for it.
+            Assert.False(doc.Skipped.ContainsKey("SOLID"));
             Assert.Equal(2, doc.Entities.Count);
             Assert.Equal(DxfEntityKind.Polyline, doc.Entities[0].Kind);
             Assert.True(doc.Entities[0].Closed);
