@@ -444,8 +444,11 @@ namespace Rendering
             {
                 int serial = 0;
                 foreach (var c in clusters.Clouds)
+                {
+                    serial++;
                     foreach (var idx in c.Items)
-                        if (!serialOf.ContainsKey(idx)) serialOf[idx] = ++serial;
+                        if (!serialOf.ContainsKey(idx)) serialOf[idx] = serial;
+                }
             }
 
             var sb = new System.Text.StringBuilder();
