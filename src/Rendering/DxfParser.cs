@@ -82,10 +82,12 @@ namespace Rendering
                         {
                             DxfBlock block = new DxfBlock { Name = FindValue(pairs, i, 2) ?? "" };
                             i = NextZero(pairs, i);
+                            // What a block body leaves unread is not counted: its INSERT already is.
+                            DxfDocument bodySkips = new DxfDocument();
                             while (i < pairs.Count && !IsZero(pairs[i], "ENDBLK") && !IsZero(pairs[i], "ENDSEC"))
                             {
                                 ct.ThrowIfCancellationRequested();
-                                i = ReadEntity(pairs, i, block.Entities, doc, true);
+                                i = ReadEntity(pairs, i, block.Entities, bodySkips, true);
                             }
                             if (withBlocks) doc.Blocks.Add(block);
                         }
