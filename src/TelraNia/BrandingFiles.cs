@@ -58,26 +58,19 @@ namespace TelraNia
         public static bool SaveBrandingImage(BitmapSource bmp, string path, out string err)
         {
             err = null;
-            string tmp = null;
             if (bmp == null) { err = "没有可保存的图像"; return false; }
             try
             {
                 string dir = string.IsNullOrEmpty(path) ? null : Path.GetDirectoryName(path);
                 if (string.IsNullOrEmpty(dir)) { err = "路径不合法"; return false; }
-                Directory.CreateDirectory(dir);
                 var enc = new PngBitmapEncoder();
                 enc.Frames.Add(BitmapFrame.Create(bmp));
-                tmp = AtomicFile.TempPathFor(path);
-                using (var fs = new FileStream(tmp, FileMode.Create, FileAccess.Write)) enc.Save(fs);
-                AtomicFile.FlushToDisk(tmp);
-                AtomicFile.ReplaceFile(tmp, path);
-                tmp = null;
+                AtomicFile.WriteAtomic(path, tmp => { using (var fs = new FileStream(tmp, FileMode.Create, FileAccess.Write)) enc.Save(fs); });
                 return true;
             }
             catch (Exception ex)
             {
                 err = ex.Message;
-                AtomicFile.TryDeleteTemp(tmp);
                 return false;
             }
         }

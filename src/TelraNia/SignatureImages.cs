@@ -37,15 +37,7 @@ namespace TelraNia
 
         public static bool EnsureDir(string dir)
         {
-            try
-            {
-                Directory.CreateDirectory(dir);
-                return Directory.Exists(dir);
-            }
-            catch
-            {
-                return false;
-            }
+            return StampImages.EnsureDir(dir);
         }
 
         /// <summary>
@@ -55,7 +47,6 @@ namespace TelraNia
         public static bool TrySavePng(BitmapSource img, string path, out string err)
         {
             err = null;
-            string tmp = null;
             if (img == null) { err = "没有可保存的图像"; return false; }
             try
             {
@@ -66,17 +57,12 @@ namespace TelraNia
                 if (f == null) { err = "这张图读不出像素"; return false; }
                 var enc = new PngBitmapEncoder();
                 enc.Frames.Add(BitmapFrame.Create(f));
-                tmp = AtomicFile.TempPathFor(path);
-                using (var fs = new FileStream(tmp, FileMode.Create, FileAccess.Write)) enc.Save(fs);
-                AtomicFile.FlushToDisk(tmp);
-                AtomicFile.ReplaceFile(tmp, path);
-                tmp = null;
+                AtomicFile.WriteAtomic(path, tmp => { using (var fs = new FileStream(tmp, FileMode.Create, FileAccess.Write)) enc.Save(fs); });
                 return true;
             }
             catch (Exception ex)
             {
                 err = ex.Message;
-                AtomicFile.TryDeleteTemp(tmp);
                 return false;
             }
         }
