@@ -13,8 +13,6 @@ namespace Rendering
     /// </summary>
     internal static class PltImporter
     {
-        private const double MaxCanvasPt = 14400.0;
-
         public static CanvasTransform CreateTransform(PlotDocument doc, double margin)
         {
             double minX = 0, minY = 0, maxX = 4000, maxY = 4000;
@@ -23,17 +21,7 @@ namespace Rendering
                 minX = doc.MinX; minY = doc.MinY; maxX = doc.MaxX; maxY = doc.MaxY;
             }
             double w = Math.Max(maxX - minX, 1), h = Math.Max(maxY - minY, 1);
-            double scale = PlotDocument.MmPerUnit * 72.0 / 25.4;
-            if (Math.Max(w, h) * scale > MaxCanvasPt) scale = MaxCanvasPt / Math.Max(w, h);
-            if (margin < 0) margin = 0;
-            return new CanvasTransform
-            {
-                Scale = scale,
-                OriginX = minX - margin / scale,
-                OriginY = maxY + margin / scale,
-                CanvasW = w * scale + 2 * margin,
-                CanvasH = h * scale + 2 * margin
-            };
+            return DxfConverter.Fit(minX, maxY, w, h, PlotDocument.MmPerUnit, margin);
         }
 
         public static List<BaseVisual> BuildVisuals(PlotDocument doc, CanvasTransform t)
