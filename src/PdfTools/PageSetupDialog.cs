@@ -34,14 +34,7 @@ namespace PdfTools
         {
             _result = current.Clone();
             _result.Normalize();
-            Title = Localizer.T("页面设置");
-            Background = new SolidColorBrush(ThemeBrushes.SurfaceAlt);
-            WindowStyler.Apply(this);
-            Width = 520;
-            SizeToContent = SizeToContent.Height;
-            ResizeMode = ResizeMode.NoResize;
-            WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            ShowInTaskbar = false;
+            DialogFactory.SetUpDialog(this, "页面设置", 520);
             if (owner != null && owner.IsVisible) Owner = owner;
 
             var root = new StackPanel { Margin = new Thickness(16, 14, 16, 12) };

@@ -20,14 +20,7 @@ namespace TelraNia
         {
             _settings = settings ?? new ReportSettings();
             Owner = owner;
-            Title = Localizer.T("报告封面设置");
-            Background = new SolidColorBrush(ThemeBrushes.SurfaceAlt);
-            WindowStyler.Apply(this);
-            Width = 520;
-            SizeToContent = SizeToContent.Height;
-            ResizeMode = ResizeMode.NoResize;
-            WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            ShowInTaskbar = false;
+            DialogFactory.SetUpDialog(this, "报告封面设置", 520);
 
             var root = new StackPanel { Margin = new Thickness(16, 14, 16, 12) };
             AddField(root, Localizer.T("工程名称"), _project, _settings.Project);

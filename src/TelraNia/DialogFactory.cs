@@ -118,24 +118,27 @@ namespace TelraNia
         /// </summary>
         internal static Window CreateDialogWindow(Window owner, string title, double width)
         {
-            var win = new Window
-            {
-                Title = Localizer.T(title ?? ""),
-                Width = width,
-                SizeToContent = SizeToContent.Height,
-                ResizeMode = ResizeMode.NoResize,
-                ShowInTaskbar = false,
-                Background = ThemeBrushes.BrushSurfaceAlt,
-                FontSize = 13,
-                WindowStartupLocation = WindowStartupLocation.CenterScreen,
-            };
-            if (owner != null && owner.IsVisible)
-            {
-                win.Owner = owner;
-                win.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            }
-            WindowStyler.Apply(win);
+            var win = new Window { FontSize = 13 };
+            SetUpDialog(win, title, width);
+            if (owner != null && owner.IsVisible) win.Owner = owner;
+            else win.WindowStartupLocation = WindowStartupLocation.CenterScreen;
             return win;
+        }
+
+        /// <summary>
+        /// The dialog look on a window: app palette, fixed width, height from the content, no resize,
+        /// not in the taskbar, centred on the owner.
+        /// </summary>
+        internal static void SetUpDialog(Window win, string title, double width)
+        {
+            win.Title = Localizer.T(title ?? "");
+            win.Width = width;
+            win.SizeToContent = SizeToContent.Height;
+            win.ResizeMode = ResizeMode.NoResize;
+            win.ShowInTaskbar = false;
+            win.Background = ThemeBrushes.BrushSurfaceAlt;
+            win.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            WindowStyler.Apply(win);
         }
 
         /// <summary>The prompt line above an input box; nothing when the prompt is empty.</summary>

@@ -21,15 +21,8 @@ namespace TelraNia
 
         public StdAnnotExportDialog(int total, int degraded, int skipped, bool privateKeysUnlocked)
         {
-            Title = Localizer.T("导出标准批注");
-            Width = 420;
-            SizeToContent = SizeToContent.Height;
-            ResizeMode = ResizeMode.NoResize;
-            ShowInTaskbar = false;
-            Background = ThemeBrushes.BrushSurfaceAlt;
+            DialogFactory.SetUpDialog(this, "导出标准批注", 420);
             FontSize = 13;
-            WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            WindowStyler.Apply(this);
 
             var panel = new StackPanel { Margin = new Thickness(14, 12, 14, 12) };
             string summary = Localizer.Tf("将导出 {0} 条标准批注。", total);
