@@ -1032,18 +1032,16 @@ namespace TelraNia
                 {
                     int num = 0;
                     int num2 = 0;
-                    // Rows without an audit count as successes; only audits marked partial are
-                    // counted apart. For 5 rows with 1 partial, this reads success 4 / 5 with 1
-                    // noted.
+                    // Only rows that succeeded count; those whose audit is marked partial are also
+                    // counted apart. For 5 rows with 1 failed and 1 partial, this reads success
+                    // 4 / 5, 1 of them with scan gaps.
                     foreach (global::Rendering.JobResult row in res.Rows)
                     {
+                        if (!row.Ok) continue;
+                        num++;
                         if (row.Audit != null && row.Audit.Status == "partial")
                         {
                             num2++;
-                        }
-                        else
-                        {
-                            num++;
                         }
                     }
                     text = ((num2 <= 0) ? Loc.Tf("批量脱敏完成：成功 {0} / {1} 件。", (object)num, (object)res.Rows.Count) : Loc.Tf("批量脱敏完成：成功 {0} / {1} 件（其中 {2} 件完成但有扫描缺口，明细见账本）。", (object)num, (object)res.Rows.Count, (object)num2));
