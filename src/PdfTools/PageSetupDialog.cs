@@ -67,15 +67,9 @@ namespace PdfTools
             _error = new TextBlock { TextWrapping = TextWrapping.Wrap, Foreground = ThemeBrushes.BrushAmber, Margin = new Thickness(0, 6, 0, 0) };
             root.Children.Add(_error);
 
-            var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 10, 0, 0) };
-            var ok = ButtonFactory.CreateButton(Localizer.T("确定"), true, false);
-            ok.Margin = new Thickness(0, 0, 8, 0);
+            root.Children.Add(DialogFactory.CreateOkCancelBar(out Button ok, out Button cancel));
             ok.Click += OnOk;
-            var cancel = ButtonFactory.CreateButton(Localizer.T("取消"), false, true);
             cancel.Click += (s, e) => Close();
-            buttons.Children.Add(ok);
-            buttons.Children.Add(cancel);
-            root.Children.Add(buttons);
             Content = root;
             TelraNia.Ui.UiDialogChrome.Attach(this, null);
         }

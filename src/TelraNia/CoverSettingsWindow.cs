@@ -48,13 +48,8 @@ namespace TelraNia
             logoRow.Children.Add(_logo);
             root.Children.Add(logoRow);
 
-            var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-            var ok = ButtonFactory.CreateButton(Localizer.T("确定"), true, false);
-            ok.Margin = new Thickness(0, 0, 8, 0);
+            root.Children.Add(DialogFactory.CreateOkCancelBar(out Button ok, out _));
             ok.Click += (s, e) => OnOk();
-            buttons.Children.Add(ok);
-            buttons.Children.Add(ButtonFactory.CreateButton(Localizer.T("取消"), false, true));
-            root.Children.Add(buttons);
             Content = root;
         }
 

@@ -151,12 +151,8 @@ namespace TelraNia
             }
 
             root.Children.Add(_hint);
-            var bar = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 6, 0, 0) };
-            var ok = new Button { Content = Localizer.T("确定"), MinWidth = 64, Height = 32, IsDefault = true, Margin = new Thickness(0, 0, 8, 0) };
+            root.Children.Add(DialogFactory.CreateOkCancelBar(out Button ok, out _));
             ok.Click += (s, e) => Confirm();
-            bar.Children.Add(ok);
-            bar.Children.Add(new Button { Content = Localizer.T("取消"), MinWidth = 64, Height = 32, IsCancel = true });
-            root.Children.Add(bar);
             Content = root;
             Localizer.SetNoTranslate(_text, true);
             Localizer.SetNoTranslate(_sign, true);
