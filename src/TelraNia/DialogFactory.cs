@@ -141,6 +141,17 @@ namespace TelraNia
             WindowStyler.Apply(win);
         }
 
+        /// <summary>Fills an input dialog: the prompt, the box and the OK / Cancel bar. Returns the OK button.</summary>
+        internal static Button AddInputContent(Window win, string prompt, UIElement box)
+        {
+            var panel = new StackPanel { Margin = new Thickness(14, 12, 14, 12) };
+            AddPrompt(panel, prompt);
+            panel.Children.Add(box);
+            panel.Children.Add(CreateOkCancelBar(out Button ok, out _));
+            win.Content = panel;
+            return ok;
+        }
+
         /// <summary>The prompt line above an input box; nothing when the prompt is empty.</summary>
         internal static void AddPrompt(Panel panel, string prompt)
         {

@@ -13,8 +13,6 @@ namespace TelraNia
         public static int? Show(Window owner, string title, string prompt, int defaultValue)
         {
             Window win = DialogFactory.CreateDialogWindow(owner, title, 360);
-            var panel = new StackPanel { Margin = new Thickness(14, 12, 14, 12) };
-            DialogFactory.AddPrompt(panel, prompt);
             var box = new TextBox
             {
                 Text = defaultValue.ToString(CultureInfo.InvariantCulture),
@@ -22,10 +20,7 @@ namespace TelraNia
                 Padding = new Thickness(6, 4, 6, 4),
                 VerticalContentAlignment = VerticalAlignment.Center,
             };
-            panel.Children.Add(box);
-            Button ok, cancel;
-            panel.Children.Add(DialogFactory.CreateOkCancelBar(out ok, out cancel));
-            win.Content = panel;
+            Button ok = DialogFactory.AddInputContent(win, prompt, box);
 
             int? value = null;
             bool TryRead(out int v)

@@ -11,8 +11,6 @@ namespace TelraNia
         public static string Show(Window owner, string prompt, string title, string defaultText = "")
         {
             Window win = DialogFactory.CreateDialogWindow(owner, title, 380);
-            var panel = new StackPanel { Margin = new Thickness(14, 12, 14, 12) };
-            DialogFactory.AddPrompt(panel, prompt);
             var box = new PasswordBox
             {
                 Password = defaultText ?? "",
@@ -20,10 +18,7 @@ namespace TelraNia
                 Padding = new Thickness(6, 4, 6, 4),
                 VerticalContentAlignment = VerticalAlignment.Center,
             };
-            panel.Children.Add(box);
-            Button ok, cancel;
-            panel.Children.Add(DialogFactory.CreateOkCancelBar(out ok, out cancel));
-            win.Content = panel;
+            Button ok = DialogFactory.AddInputContent(win, prompt, box);
 
             string result = null;
             ok.Click += (_, __) => { result = box.Password ?? ""; win.DialogResult = true; };
