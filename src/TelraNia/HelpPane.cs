@@ -10,24 +10,8 @@ namespace TelraNia
     {
         public static void Show(Window owner, string title, string body)
         {
-            var win = new Window
-            {
-                Title = title ?? "",
-                Width = 460,
-                SizeToContent = SizeToContent.Height,
-                MaxHeight = UiMessageBox.FrameCapHeight(),
-                ResizeMode = ResizeMode.NoResize,
-                ShowInTaskbar = false,
-                Background = ThemeBrushes.BrushSurfaceAlt,
-                FontSize = 13,
-                WindowStartupLocation = WindowStartupLocation.CenterScreen,
-            };
-            if (owner != null && owner.IsVisible)
-            {
-                win.Owner = owner;
-                win.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            }
-            WindowStyler.Apply(win);
+            Window win = DialogFactory.CreateDialogWindow(owner, title, 460);
+            win.MaxHeight = UiMessageBox.FrameCapHeight();
 
             var list = new StackPanel { Margin = new Thickness(16, 12, 16, 4) };
             foreach (string raw in (body ?? "").Replace("\r\n", "\n").Split('\n'))
