@@ -75,14 +75,8 @@ namespace TelraNia
             _sync.Content = Localizer.T("改名同步到已有的点数标记");
             root.Children.Add(_sync);
 
-            var bar = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-            var ok = MakeButton(Localizer.T("确定"), (s, e) => Confirm());
-            ok.IsDefault = true;
-            var cancel = MakeButton(Localizer.T("取消"), null);
-            cancel.IsCancel = true;
-            bar.Children.Add(ok);
-            bar.Children.Add(cancel);
-            root.Children.Add(bar);
+            root.Children.Add(DialogFactory.CreateOkCancelBar(out Button ok, out _));
+            ok.Click += (s, e) => Confirm();
             Content = root;
 
             _list.SelectionChanged += (s, e) => ShowSelected();
