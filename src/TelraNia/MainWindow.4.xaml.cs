@@ -86,8 +86,9 @@ namespace TelraNia
             foreach (var v in list) MainCanvas.AddVisual(v);   // AddVisual 会把它们排到现存所有对象之上
             var after = list.Select(v => v.ZOrder).ToList();
             // before, after and list are index-aligned. Undo puts each visual back at the ZOrder
-            // it had before the move, and redo at the one AddVisual gave it.
-            Action undo = () => { for (int i = list.Count - 1; i >= 0; i--) MainCanvas.RestoreVisualZOrder(list[i], before[i]); };
+            // it had before the move, lowest first (the ones still on top then do not shift it),
+            // and redo at the one AddVisual gave it, highest first.
+            Action undo = () => { for (int i = 0; i < list.Count; i++) MainCanvas.RestoreVisualZOrder(list[i], before[i]); };
             Action redo = () => { for (int i = list.Count - 1; i >= 0; i--) MainCanvas.RestoreVisualZOrder(list[i], after[i]); };
             Record(new global::Editing.AnnotationActionCommand(undo, redo));
             MarkDirty();
