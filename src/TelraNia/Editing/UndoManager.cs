@@ -14,8 +14,9 @@ namespace TelraNia
         private readonly Func<int> _currentPage;
         private readonly List<UndoCommand> _undo = new List<UndoCommand>();
         private readonly List<UndoCommand> _redo = new List<UndoCommand>();
-        // The PDF manager each handle-dependent record was made against; its handles live only as long as that manager.
-        private readonly Dictionary<UndoCommand, PdfElementManager> _recordedWith = new Dictionary<UndoCommand, PdfElementManager>();
+        // The PDF manager and its visual generation each handle-dependent record was made against; its handles live only
+        // as long as both (a reload that replaces the element visuals, e.g. ReinitFromBytes, starts a new generation).
+        private readonly Dictionary<UndoCommand, (PdfElementManager m, int gen)> _recordedWith = new Dictionary<UndoCommand, (PdfElementManager m, int gen)>();
 
         public UndoManager(Func<PdfElementManager> manager, Func<int> currentPage)
         {
@@ -47,7 +48,7 @@ namespace TelraNia
         private void Push(UndoCommand cmd)
         {
             if (cmd.Page == UndoCommand.UnboundPage) cmd.Page = _currentPage != null ? _currentPage() : -1;
-            if (cmd.IsHandleDependent) _recordedWith[cmd] = _manager?.Invoke();
+            if (cmd.IsHandleDependent) { var m = _manager?.Invoke(); _recordedWith[cmd] = (m, m?.Generation ?? 0); }
             _undo.Add(cmd);
             foreach (var r in _redo) _recordedWith.Remove(r);
             _redo.Clear();
@@ -73,9 +74,14 @@ namespace TelraNia
             _undo.Add(cmd);
         }
 
-        // A handle-dependent record made against another PDF manager than the current one points into a released document.
+        // A handle-dependent record made against another PDF manager or visual generation than the current one points into
+        // a released document.
         private bool IsStale(UndoCommand cmd)
-            => cmd.IsHandleDependent && _recordedWith.TryGetValue(cmd, out var m) && !ReferenceEquals(m, _manager?.Invoke());
+        {
+            if (!cmd.IsHandleDependent || !_recordedWith.TryGetValue(cmd, out var r)) return false;
+            var m = _manager?.Invoke();
+            return !ReferenceEquals(r.m, m) || r.gen != (m?.Generation ?? 0);
+        }
 
         public void Clear()
         {
