@@ -219,23 +219,23 @@ namespace PdfTools
         }
 
         // Puts the plan on a document before it is saved; null leaves the document unencrypted.
+        // The encryption itself is the save path's own (PdfSecurity.ApplyEncryptionOnly).
         public static void ApplySecuritySettings(PdfDocument doc, PdfSecurityPlan plan)
         {
             if (doc == null || plan == null) return;
-            string u = plan.UserPassword ?? "", o = plan.OwnerPassword ?? "";
-            if (o.Length == 0) o = u;
-            if (o.Length == 0)
-                throw new InvalidOperationException("启用密码加密时，打开密码和所有者密码至少填写一项。");
-            PdfSecuritySettings s = doc.SecuritySettings;
-            if (u.Length > 0) s.UserPassword = u;
-            s.OwnerPassword = o;
-            s.PermitPrint = plan.PermitPrint;
-            s.PermitModifyDocument = plan.PermitModifyDocument;
-            s.PermitExtractContent = plan.PermitExtractContent;
-            s.PermitAnnotations = plan.PermitAnnotations;
-            s.PermitFormsFill = plan.PermitFormsFill;
-            s.PermitAssembleDocument = plan.PermitAssembleDocument;
-            s.PermitFullQualityPrint = plan.PermitFullQualityPrint;
+            PdfSecurity.ApplyEncryptionOnly(doc, new PdfSecurityOptions
+            {
+                EncryptEnabled = true,
+                UserPassword = plan.UserPassword,
+                OwnerPassword = plan.OwnerPassword,
+                PermitPrint = plan.PermitPrint,
+                PermitModifyDocument = plan.PermitModifyDocument,
+                PermitExtractContent = plan.PermitExtractContent,
+                PermitAnnotations = plan.PermitAnnotations,
+                PermitFormsFill = plan.PermitFormsFill,
+                PermitAssembleDocument = plan.PermitAssembleDocument,
+                PermitFullQualityPrint = plan.PermitFullQualityPrint,
+            });
         }
 
         // Reopens written bytes: an open password must be needed exactly when the plan has one, the
