@@ -73,14 +73,14 @@ namespace TelraNia
             return ObjectCompat.Style;
         }
 
-        /// <summary>全部页上的标注对象：各页缓存列表，加上当前页画布上尚未存回缓存的（PDF 自带对象除外）。</summary>
+        /// <summary>全部页上的标注对象：其它页的缓存列表，加上当前页画布上的（当前页的缓存要到翻页才存回，可能已过时；PDF 自带对象除外）。</summary>
         private List<BaseVisual> EnumAllDocAnnots()
         {
             var seen = new HashSet<BaseVisual>();
             var result = new List<BaseVisual>();
             foreach (var pair in _pages.OrderBy(p => p.Key))
             {
-                if (pair.Key < 0 || pair.Value == null) continue;
+                if (pair.Key < 0 || pair.Key == _currentPage || pair.Value == null) continue;
                 foreach (var v in pair.Value)
                     if (v != null && !(v is PdfElementVisual) && seen.Add(v)) result.Add(v);
             }
@@ -90,14 +90,14 @@ namespace TelraNia
             return result;
         }
 
-        /// <summary>全部页上的点数标记（页号 0 起）：各页缓存列表，加上当前页画布上尚未存回缓存的。</summary>
+        /// <summary>全部页上的点数标记（页号 0 起）：其它页的缓存列表，加上当前页画布上的（当前页的缓存可能已过时）。</summary>
         private List<(int page, TallyVisual v)> EnumerateTallies()
         {
             var result = new List<(int page, TallyVisual v)>();
             var seen = new HashSet<TallyVisual>();
             foreach (var pair in _pages.OrderBy(p => p.Key))
             {
-                if (pair.Key < 0 || pair.Value == null) continue;
+                if (pair.Key < 0 || pair.Key == _currentPage || pair.Value == null) continue;
                 foreach (var t in pair.Value.OfType<TallyVisual>())
                     if (seen.Add(t)) result.Add((pair.Key, t));
             }
