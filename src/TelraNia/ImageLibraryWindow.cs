@@ -56,6 +56,13 @@ namespace TelraNia
             add.Margin = new Thickness(0, 0, 8, 0);
             add.Click += delegate { OnAdd(); };
             buttons.Children.Add(add);
+            if (!stamps)
+            {
+                var draw = ButtonFactory.CreateButton(Localizer.T("手写签名…"));
+                draw.Margin = new Thickness(0, 0, 8, 0);
+                draw.Click += delegate { OnDraw(); };
+                buttons.Children.Add(draw);
+            }
             _rename = ButtonFactory.CreateButton(Localizer.T("改名…"));
             _rename.Margin = new Thickness(0, 0, 8, 0);
             _rename.Click += delegate { OnRename(); };
@@ -145,11 +152,36 @@ namespace TelraNia
                 img = StampImages.ScaleToEdge(img, StampImages.MaxEdge);
                 string path = _stamps ? StampImages.AllocatePath(_dir, DateTime.Now)
                                       : SignatureImages.UniqueTargetPath(_dir, SignatureImages.NameFor(DateTime.Now, ++n));
+                SignatureCropDialog crop;
+                if (!SignatureCropDialog.EditNamed(this, img, Localizer.T(_stamps ? "编辑图章图片" : "编辑签名图片"), Path.GetFileNameWithoutExtension(path), out crop)) continue;
+                img = crop.ResultImage();
+                path = NamedPath(path, crop.FileNameValue);
                 bool saved = _stamps ? StampImages.TrySavePng(img, path, out err) : SignatureImages.TrySavePng(img, path, out err);
                 if (saved) last = path; else failed.Add(Path.GetFileName(file) + Localizer.T("：") + err);
             }
             Reload(last);
             if (failed.Count > 0) Warn(Localizer.T("有图片没有收进来：") + "\n" + string.Join("\n", failed));
+        }
+
+        /// <summary>The path under the name typed in the dialog; the allocated one when the name is blank or unchanged.</summary>
+        private string NamedPath(string path, string name)
+        {
+            name = (name ?? "").Trim();
+            if (name.Length == 0 || name == Path.GetFileNameWithoutExtension(path)) return path;
+            return SignatureImages.UniqueTargetPath(_dir, name.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ? name : name + ".png");
+        }
+
+        /// <summary>A signature drawn by hand is saved as a new PNG under the name typed with it.</summary>
+        private void OnDraw()
+        {
+            string path = SignatureImages.UniqueTargetPath(_dir, SignatureImages.NameFor(DateTime.Now));
+            SignatureDrawDialog dlg;
+            if (!SignatureDrawDialog.DrawNamed(this, Localizer.T("手写签名"), Path.GetFileNameWithoutExtension(path), out dlg)) return;
+            path = NamedPath(path, dlg.FileNameValue);
+            string err = null;
+            if (!SignatureImages.EnsureDir(_dir) || !SignatureImages.TrySavePng(dlg.TrimmedInk(2.0), path, out err))
+                Warn(Localizer.Tf("没有存下：{0}", err ?? _dir));
+            Reload(path);
         }
 
         private void OnRename()
