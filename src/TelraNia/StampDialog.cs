@@ -213,7 +213,7 @@ namespace TelraNia
             {
                 Title = Localizer.T(sign ? "选择签名图" : "选择印记图"),
                 Filter = Localizer.T("图片") + "|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.tif;*.tiff;*.svg;*.svgz",
-                InitialDirectory = StampImages.DirPath(),
+                InitialDirectory = sign ? SignatureImages.DirPath() : StampImages.DirPath(),
             };
             if (ofd.ShowDialog(this) != true) return;
             if (!StampImages.TryLoad(ofd.FileName, out var img, out var err))
