@@ -31,7 +31,6 @@ namespace Rendering
             }
             catch (DecoderFallbackException)
             {
-                Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
                 return EncodingOf(HeaderValue(head, "$DWGCODEPAGE")).GetString(raw);
             }
         }

@@ -106,7 +106,6 @@ namespace TelraNia
                     return false;
                 }
 
-                Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
                 AtomicFile.WriteAtomic(targetPath, new DxfWriteBuffer { text = text }.WriteTextToPath);
 
                 string msg = Localizer.Tf("已导出 DXF：{0} 个实体 / {1} 个图层", entities.Count, layers.Count);
