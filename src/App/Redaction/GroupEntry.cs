@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.Json;
+using Licensing;
 
 namespace App.Redaction
 {
@@ -63,10 +63,7 @@ namespace App.Redaction
 
         public static string Serialize(List<GroupEntry> groups)
         {
-            var rows = (groups ?? new List<GroupEntry>()).Where(g => g != null)
-                .Select(g => new Dictionary<string, string> { ["name"] = TrimName(g.Name), ["code"] = TrimCode(g.Code) })
-                .ToList();
-            return JsonSerializer.Serialize(rows);
+            return JsonCodec.SerializeFormatted(ToSerializable(groups), false);
         }
 
         /// <summary>
@@ -76,26 +73,17 @@ namespace App.Redaction
         {
             var list = new List<GroupEntry>();
             if (string.IsNullOrWhiteSpace(json)) return list;
-            try
+            List<object> items;
+            try { items = JsonCodec.Parse(json) as List<object>; }
+            catch (JsonCodec.FormatErr) { return list; }
+            if (items == null) return list;
+            foreach (var item in items.OfType<Dictionary<string, object>>())
             {
-                using var doc = JsonDocument.Parse(json);
-                if (doc.RootElement.ValueKind != JsonValueKind.Array) return list;
-                foreach (var item in doc.RootElement.EnumerateArray())
-                {
-                    if (item.ValueKind != JsonValueKind.Object) continue;
-                    var e = CreateEntry(TextOf(item, "name"), TextOf(item, "code"));
-                    if (e != null && FindByName(list, e.Name) == null) list.Add(e);
-                }
-            }
-            catch (JsonException)
-            {
-                list.Clear();
+                var e = CreateEntry(JsonCodec.GetValue(item, "name") as string, JsonCodec.GetValue(item, "code") as string);
+                if (e != null && FindByName(list, e.Name) == null) list.Add(e);
             }
             return list;
         }
-
-        private static string TextOf(JsonElement obj, string key)
-            => obj.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : "";
     }
 
     /// <summary>组管理窗口里的一次改名：旧组名 → 新组名与新编码。</summary>
