@@ -72,7 +72,7 @@ namespace PdfTools
                 }
                 catch { }
                 string uri = ExternalUriOf(src);
-                int page = PageIndexOf(src, doc, refToPage);
+                int page = PdfSplitter.SourcePageIndexOfOutline(src, doc, refToPage);
                 if (page >= 0)
                 {
                     node.PageIndex = page;
@@ -100,42 +100,6 @@ namespace PdfTools
                 try { if (src.HasChildren) kids = src.Outlines; } catch { }
                 if (kids != null) ReadLevel(kids, node.Children, depth + 1, doc, refToPage, seen, budget, report);
             }
-        }
-
-        static int PageIndexOf(PdfOutline src, PdfDocument doc, Dictionary<int, int> refToPage)
-        {
-            try
-            {
-                PdfPage pg = src.DestinationPage;
-                if (pg != null && pg.Reference != null)
-                {
-                    int at;
-                    return refToPage.TryGetValue(pg.Reference.ObjectNumber, out at) ? at : -1;
-                }
-            }
-            catch { }
-            PdfArray dest = null;
-            try
-            {
-                dest = Deref(src.Elements["/Dest"]) as PdfArray;
-                if (dest == null)
-                {
-                    PdfDictionary action = Deref(src.Elements["/A"]) as PdfDictionary;
-                    PdfName s = action == null ? null : Deref(action.Elements["/S"]) as PdfName;
-                    if (s != null && (s.Value == "/GoTo" || s.Value == "GoTo"))
-                        dest = Deref(action.Elements["/D"]) as PdfArray;
-                }
-            }
-            catch { }
-            if (dest == null || dest.Elements.Count == 0) return -1;
-            PdfReference pr = dest.Elements[0] as PdfReference;
-            if (pr != null)
-            {
-                int at;
-                return refToPage.TryGetValue(pr.ObjectNumber, out at) ? at : -1;
-            }
-            PdfInteger ti = Deref(dest.Elements[0]) as PdfInteger;
-            return ti != null && ti.Value >= 0 && ti.Value < doc.PageCount ? ti.Value : -1;
         }
 
         static string ExternalUriOf(PdfOutline src)

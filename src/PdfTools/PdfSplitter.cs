@@ -953,6 +953,12 @@ namespace PdfTools
         // The bookmark's source page index, or -1. Tries the resolved
         // destination page first, then a /Dest array or a /GoTo action whose
         // first element is a page reference or a page number.
+        // The same lookup for a reader outside a split (OutlineHelper).
+        internal static int SourcePageIndexOfOutline(PdfOutline src, PdfDocument doc, Dictionary<int, int> refToPage)
+        {
+            return SourcePageIndexOfOutline(src, new OutlineWalkState { Src = doc, RefToPage = refToPage });
+        }
+
         private static int SourcePageIndexOfOutline(PdfOutline src, OutlineWalkState g)
         {
             try
