@@ -23,6 +23,7 @@ namespace TelraNia
         /// <summary>打开流程里的 DXF 一步：后台解析、落成图元、列出图层。</summary>
         private Task<bool> LoadDxfAsync(string path)
         {
+            ResetDocumentMeta();
             return BeginLoadDxf(path);
         }
 
