@@ -107,6 +107,7 @@ namespace TelraNia
         {
             var exporter = new AnnotationPdfExporter();
             exporter.Owner = this;
+            SavePageData();
             try
             {
                 // Pending element edits are applied to _openedPdfBytes first. If that fails,
@@ -198,6 +199,7 @@ namespace TelraNia
         /// </summary>
         private void BatchSplitByRanges(string rangesText)
         {
+            SavePageData();
             try
             {
                 GetPdfBaseBytes();

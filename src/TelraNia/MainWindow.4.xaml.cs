@@ -472,6 +472,7 @@ namespace TelraNia
             string dst = sfd.FileName;
             // A ".pdf" extension is added if the chosen name lacks one.
             if (!dst.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase)) dst += ".pdf";
+            SavePageData();
             GetPdfBaseBytes();
             // If no PDF bytes are available after refreshing them, the command stops without a
             // message.
