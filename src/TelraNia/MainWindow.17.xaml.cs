@@ -401,21 +401,7 @@ namespace TelraNia
                 else
                 {
                     // 按版面打印：逐张纸样渲染位图
-                    int lastPageIdx = -1;
-                    BitmapSource lastBmp = null;
-                    Func<PrintSheet, BitmapSource> renderSheet = sheet =>
-                    {
-                        // sheet.PageIndex counts from the first printed page, so printFrom 5 with
-                        // PageIndex 0 means page index 4.
-                        int basePage = printFrom - 1 + sheet.PageIndex;   // 纸样页号相对于打印起始页
-                        // Only the most recent page is cached. Consecutive sheets of one page
-                        // share a bitmap, but sheets that alternate between pages render each page
-                        // again.
-                        if (basePage == lastPageIdx && lastBmp != null) return lastBmp;   // 同页连续几张纸样 → 复用
-                        lastBmp = RenderPageForPrintCore(basePage, PdfDisplayDpi);
-                        lastPageIdx = basePage;
-                        return lastBmp;
-                    };
+                    var sheetRenderer = new PrintPageRenderer { owner = this, rangeFrom = printFrom };
                     // 预估：按版面比例本应 ≥72 dpi 的页被内存预算压到 72 dpi 以下 → 预警
                     {
                         int probeMinDpi = int.MaxValue;
@@ -438,7 +424,7 @@ namespace TelraNia
                             return;
                     }
 
-                    var tilePaginator = new PrintTilePaginator(result.Sheets, paper, opts, renderSheet, printFrom);
+                    var tilePaginator = new PrintTilePaginator(result.Sheets, paper, opts, sheetRenderer.RenderSheetBitmap, printFrom);
                     pd.PrintDocument(tilePaginator, Path.GetFileNameWithoutExtension(_openedFilePath));
                     if (tilePaginator.FailedTileCount > 0)
                         UiMessageBox.Show(this, Localizer.Tf("有 {0} 块没能渲染，已按空白占位页出图（{1}）。",
