@@ -138,7 +138,8 @@ public partial class MainWindow {
 		if (_currentPage < 0 || _currentPage >= total - 1) return;
 		double w = MainCanvas.ActualWidth, h = MainCanvas.ActualHeight;
 		if (!(w > 0) || !(h > 0)) return;
-		var stamps = _selection.OfType<StampVisual>().Where(sv => sv.IsStamp && !sv.IsHidden && StampCrossesPageEdge(sv, w, h)).ToList();
+		var overhang = new SeamOverhangContext { owner = this, w = w, h = h };
+		var stamps = _selection.OfType<StampVisual>().Where(sv => !sv.IsHidden && overhang.CrossesPageEdge(sv)).ToList();
 		if (stamps.Count == 0) return;
 		var ans = UiMessageBox.Show(this, L.T("图章超出了页面边界，转为骑缝章并把伸出部分分摊到后续页面吗？"), L.T("骑缝章"),
 			MessageBoxButton.YesNo, MessageBoxImage.Question);
