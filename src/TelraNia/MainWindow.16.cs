@@ -150,14 +150,14 @@ public partial class MainWindow {
 		var isect = IntegerInputDialog.Show(this, L.T("骑缝章·终止页"), L.Tf("伸出部分分摊到第几页？（{0}–{1}，取消 = 到最后一页）", _currentPage + 2, total), total);
 		// _currentPage is zero-based, so the valid answers are the next page through the last.
 		// Anything else, including cancel, becomes 0.
-		var end = isect.HasValue && isect.Value > _currentPage + 1 && isect.Value <= total ? isect.Value : 0;
+		var end = overhang.endPage = isect.HasValue && isect.Value > _currentPage + 1 && isect.Value <= total ? isect.Value : 0;
 		foreach (var sv in stamps) {
 			sv.SeamEnabled = true; sv.SeamEndPage = end;
 			// An existing SeamId is kept so that rebuilt copies stay linked to this stamp.
 			if (sv.SeamId == Guid.Empty) sv.SeamId = Guid.NewGuid();
 			RebuildSeamCopies(sv);
-			var captured = sv;
-			Record(new AnnotationActionCommand(() => captured.SeamEnabled = false, () => captured.SeamEnabled = true));
+			var apply = new SeamStampApplyContext { SeamVisual = sv, SeamOwner = overhang };
+			Record(new AnnotationActionCommand(apply.DisableSeam, apply.EnableSeam));
 		}
 		MarkDirty();
 	}
