@@ -575,9 +575,9 @@ namespace TelraNia
             // The plan and the CSV use all of _cmpItems, not only the visible ones, so the export
             // does not depend on the layer filter.
             CloudLayout.CloudResult plan = CloudLayout.BuildClouds(_cmpItems, BuildComparePageSizes());
-            // Only Differ items are counted for the "nothing to export" check and for the final
-            // message.
-            int diffCount = _cmpItems.Count(i => i.Kind == DiffKind.Differ);
+            // The "nothing to export" check and the final message count what the CSV writes:
+            // every item but Identical ones.
+            int diffCount = _cmpItems.Count(i => i.Kind != DiffKind.Identical);
             if (diffCount == 0)
             {
                 UiMessageBox.Show(this, Localizer.T("对比结果没有差异，没有可导出的变更清单。"),
