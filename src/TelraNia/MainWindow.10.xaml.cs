@@ -349,7 +349,8 @@ namespace TelraNia
                     d.State == StdAnnotMergeState.Conflict &&
                     d.Choice == StdAnnotConflictChoice.KeepBoth;
 
-                if (d.State == StdAnnotMergeState.KeepLocal ||
+                if (d.State == StdAnnotMergeState.NoChange ||
+                    d.State == StdAnnotMergeState.KeepLocal ||
                     d.State == StdAnnotMergeState.RemoteMissing ||
                     (d.State == StdAnnotMergeState.Conflict &&
                      d.Choice == StdAnnotConflictChoice.KeepLocal))
