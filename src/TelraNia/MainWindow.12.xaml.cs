@@ -52,77 +52,14 @@ namespace TelraNia
         private bool IsSvgDocument => _vectorKind == VectorKindSvg;
         private bool IsDxfFileDocument => _vectorKind == VectorKindDxf;
 
-        private async Task<bool> LoadHpglAsync(string path)
+        private Task<bool> LoadHpglAsync(string path)
         {
-            byte[] bytes;
-            try
-            {
-                bytes = await TelraNia.Diagnostics.HangDiagnostics.Ioa("vecfile.read-hpgl", Task.Run(() => File.ReadAllBytes(path)));
-            }
-            catch (Exception ex)
-            {
-                UiMessageBox.Show(this, "读取 PLT 文件失败：" + ex.Message, "打开失败", MessageBoxButton.OK, MessageBoxImage.Warning);
-                return false;
-            }
-
-            Licensing.PlotDocument doc;
-            try
-            {
-                // The bytes are decoded with Encoding.Default, the system ANSI code page on .NET
-                // Framework, so any non-ASCII text depends on the machine's locale.
-                doc = await Task.Run(() => Licensing.PltParser.Parse(Encoding.Default.GetString(bytes)));
-            }
-            catch (Exception ex)
-            {
-                UiMessageBox.Show(this, "无法解析这份 PLT 文件：" + ex.Message, "打开失败", MessageBoxButton.OK, MessageBoxImage.Warning);
-                return false;
-            }
-
-            _hpglDoc = doc;
-            ApplyVectorDocument(doc.Geometry, doc.Visuals, VectorKindHpgl);
-            ShowHpglStatsDialog(doc);
-            SetOpenedDocumentPath(path);
-            // The raw file bytes are kept here even though the file is not a PDF.
-            _openedPdfBytes = bytes;
-            _docVersion++;
-            ResetDocumentMeta();
-            _mode = AppMode.Annotate;
-            ShowToast(doc.Visuals.Count == 0 ? "已打开 PLT（无可识别的绘图线条）" : $"已打开 PLT：{doc.Visuals.Count} 条线段");
-            return true;
+            return BeginLoadPlt(path);
         }
 
-        private async Task<bool> LoadSvgAsync(string path)
+        private Task<bool> LoadSvgAsync(string path)
         {
-            byte[] bytes;
-            try
-            {
-                bytes = await TelraNia.Diagnostics.HangDiagnostics.Ioa("vecfile.read-svg", Task.Run(() => File.ReadAllBytes(path)));
-            }
-            catch (Exception ex)
-            {
-                UiMessageBox.Show(this, "读取 SVG 文件失败：" + ex.Message, "打开失败", MessageBoxButton.OK, MessageBoxImage.Warning);
-                return false;
-            }
-
-            global::App.Redaction.R doc;
-            try
-            {
-                doc = await Task.Run(() => global::App.Redaction.SvgExporter.A(bytes));
-            }
-            catch (Exception ex)
-            {
-                UiMessageBox.Show(this, "无法解析这份 SVG 文件：" + ex.Message, "打开失败", MessageBoxButton.OK, MessageBoxImage.Warning);
-                return false;
-            }
-
-            ApplyVectorDocument(doc.Geometry, doc.Visuals, VectorKindSvg);
-            SetOpenedDocumentPath(path);
-            _openedPdfBytes = bytes;
-            _docVersion++;
-            ResetDocumentMeta();
-            _mode = AppMode.Annotate;
-            ShowToast(doc.Visuals.Count == 0 ? "已打开 SVG（无可识别的矢量图元）" : $"已打开 SVG（{doc.Visuals.Count} 个图元）");
-            return true;
+            return BeginLoadSvg(path);
         }
 
         /// <summary>

@@ -351,6 +351,9 @@ namespace TelraNia
 
                 _hpglDoc = doc;
                 ApplyVectorDocument(legacyDoc, visuals, VectorKindHpgl);
+                _docVersion++;
+                ResetDocumentMeta();
+                _mode = AppMode.Annotate;
                 LblStatusSel.Text = PltParser.FormatSummary(doc);
                 if (doc.LabelsTruncated)
                     LblStatusSel.Text += "　" + Loc.T("（标签数量超出预算，超出部分的标签没有读取）");
@@ -480,6 +483,9 @@ namespace TelraNia
 
                 _svgModel = svgModel;
                 ApplyVectorDocument(legacyDoc, visuals, VectorKindSvg);
+                _docVersion++;
+                ResetDocumentMeta();
+                _mode = AppMode.Annotate;
 
                 // Layers are counted as distinct non-empty names, ignoring case: "A", "a", "B" and
                 // a null layer give 2.

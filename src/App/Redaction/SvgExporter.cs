@@ -16,41 +16,6 @@ namespace App.Redaction
     /// </summary>
     internal static class SvgExporter
     {
-        /// <summary>
-        /// SVG 文件的字节 → 画布映射 + 模型（SvgConverter.ParseSvg）；图元由 R.Visuals 在第一次读取时建出。
-        /// 没有文件位置，相对路径的外部图像读不到。
-        /// </summary>
-        public static R A(byte[] svgBytes)
-        {
-            byte[] raw = svgBytes ?? new byte[0];
-            string svg;
-            if (raw.Length >= 3 && raw[0] == 0xEF && raw[1] == 0xBB && raw[2] == 0xBF)
-            {
-                svg = System.Text.Encoding.UTF8.GetString(raw, 3, raw.Length - 3);
-            }
-            else
-            {
-                try
-                {
-                    svg = new System.Text.UTF8Encoding(false, true).GetString(raw);
-                }
-                catch (System.Text.DecoderFallbackException)
-                {
-                    svg = System.Text.Encoding.Default.GetString(raw);
-                }
-            }
-            SvgDocument model = SvgConverter.ParseSvg(svg);
-            Rendering.CanvasTransform geometry = new Rendering.CanvasTransform
-            {
-                Scale = model.Scale,
-                OriginX = 0,
-                OriginY = 0,
-                CanvasW = model.WidthPt,
-                CanvasH = model.HeightPt
-            };
-            return new R { Geometry = geometry, Model = model };
-        }
-
         public static string BuildSvg(IEnumerable<BaseVisual>? visuals, double pageWidthPoints, double pageHeightPoints, out int textVisualCount, out int skippedVisualCount)
         {
             textVisualCount = 0;
