@@ -73,8 +73,9 @@ namespace TelraNia
                 int units = IsDxfDocument ? _dxfInsUnits : 0;
                 if (transform == null)
                 {
-                    // Raster and PDF pages are written in millimetres, the page's top-left at (0, height).
-                    double scale = RedactUnitsPerPoint * 72.0 / 25.4;
+                    // Raster and PDF pages are written in millimetres, the page's top-left at (0, height),
+                    // at the page's own canvas units per point (a PDF page is laid out at PdfDisplayDpi).
+                    double scale = OcrUnitsPerPoint(_currentPage) * 72.0 / 25.4;
                     transform = new CanvasTransform
                     {
                         Scale = scale,
