@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Windows;
-using System.Windows.Media;
-using System.Windows.Media.Imaging;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
@@ -54,8 +52,8 @@ namespace Rendering
             return result;
         }
 
-        // Draws the stamp once into a bitmap (the visual's own rendering) and places it on every
-        // page pagePred accepts (null = all), its matching corner at the anchor spot.
+        // Places the stamp on every page pagePred accepts (null = all), the matching corner of its
+        // box at the anchor spot, and draws it as the editor's vector export does.
         public static OverlayResult ApplyStamp(byte[] bytes, StampVisual stamp, string anchor, double margin,
             Func<int, bool> pagePred, string password)
         {
@@ -67,12 +65,12 @@ namespace Rendering
                 throw new InvalidOperationException(ComputeAnchorPoint(anchor, 0, 0, 0, out unused));
             }
             OverlayResult result = new OverlayResult();
-            double bw, bh;
-            using (MemoryStream png = RenderStampPng(stamp, out bw, out bh))
+            List<IDisposable> pending = new List<IDisposable>();
+            SystemFontResolver.EnsureInstalled();
+            stamp.Center = new Point(0, 0);
+            Rect b = stamp.GetBounds();
+            try
             {
-                if (png == null || !(bw > 0) || !(bh > 0))
-                    throw new InvalidOperationException("The stamp could not be drawn (empty stamp or unreadable image).");
-                using (XImage img = XImage.FromStream(png))
                 using (PdfDocument doc = OpenForModify(bytes, password))
                 {
                     for (int i = 0; i < doc.PageCount; i++)
@@ -87,8 +85,8 @@ namespace Rendering
                                 Point p;
                                 if (w > 0 && h > 0 && ComputeAnchorPoint(anchor, w, h, margin, out p) == null)
                                 {
-                                    gfx.DrawImage(img, new XRect(p.X - fx * bw, p.Y - fy * bh, bw, bh));
-                                    drawn = true;
+                                    stamp.Center = new Point(p.X - fx * b.Width - b.X, p.Y - fy * b.Height - b.Y);
+                                    drawn = MainWindow.DrawStampVec(gfx, stamp, 1.0, 1.0, pending);
                                 }
                             }
                         }
@@ -98,40 +96,11 @@ namespace Rendering
                     result.Bytes = Save(doc);
                 }
             }
-            return result;
-        }
-
-        // 4× the point size, so the stamp stays sharp in print.
-        const double StampRenderScale = 4.0;
-
-        static MemoryStream RenderStampPng(StampVisual stamp, out double widthPt, out double heightPt)
-        {
-            widthPt = heightPt = 0;
-            stamp.Center = new Point(0, 0);
-            stamp.Render();
-            Rect b = stamp.GetBounds();
-            if (b.IsEmpty || !(b.Width > 0) || !(b.Height > 0) || stamp.Drawing == null) return null;
-            widthPt = b.Width;
-            heightPt = b.Height;
-            int pw = Math.Max(1, (int)Math.Ceiling(b.Width * StampRenderScale));
-            int ph = Math.Max(1, (int)Math.Ceiling(b.Height * StampRenderScale));
-            DrawingVisual host = new DrawingVisual();
-            using (DrawingContext dc = host.RenderOpen())
+            finally
             {
-                dc.PushTransform(new ScaleTransform(StampRenderScale, StampRenderScale));
-                dc.PushTransform(new TranslateTransform(-b.X, -b.Y));
-                dc.DrawDrawing(stamp.Drawing);
-                dc.Pop();
-                dc.Pop();
+                foreach (IDisposable d in pending) { try { d.Dispose(); } catch { } }
             }
-            RenderTargetBitmap rtb = new RenderTargetBitmap(pw, ph, 96, 96, PixelFormats.Pbgra32);
-            rtb.Render(host);
-            PngBitmapEncoder enc = new PngBitmapEncoder();
-            enc.Frames.Add(BitmapFrame.Create(rtb));
-            MemoryStream ms = new MemoryStream();
-            enc.Save(ms);
-            ms.Position = 0;
-            return ms;
+            return result;
         }
 
         static PdfDocument OpenForModify(byte[] bytes, string password)
