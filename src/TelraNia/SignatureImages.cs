@@ -4,7 +4,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using Rendering;
 
 namespace TelraNia
 {
@@ -46,25 +45,7 @@ namespace TelraNia
         /// </summary>
         public static bool TrySavePng(BitmapSource img, string path, out string err)
         {
-            err = null;
-            if (img == null) { err = "没有可保存的图像"; return false; }
-            try
-            {
-                string dir = string.IsNullOrEmpty(path) ? null : Path.GetDirectoryName(path);
-                if (string.IsNullOrEmpty(dir)) { err = "路径不合法"; return false; }
-                if (!EnsureDir(dir)) { err = "建不出签名目录"; return false; }
-                BitmapSource f = ImageScaler.FitToDefaultLimits(img);
-                if (f == null) { err = "这张图读不出像素"; return false; }
-                var enc = new PngBitmapEncoder();
-                enc.Frames.Add(BitmapFrame.Create(f));
-                AtomicFile.WriteAtomic(path, tmp => { using (var fs = new FileStream(tmp, FileMode.Create, FileAccess.Write)) enc.Save(fs); });
-                return true;
-            }
-            catch (Exception ex)
-            {
-                err = ex.Message;
-                return false;
-            }
+            return StampImages.TrySavePng(img, path, out err);
         }
 
         // ------------------------------------------------------------------
