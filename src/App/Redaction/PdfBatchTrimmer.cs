@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using PdfTools;
 using Rendering;
 using TelraNia;
 
@@ -82,57 +81,16 @@ namespace App.Redaction
             return report;
         }
 
+        // One file runs as a split job of the batch runner, its output named beside the original;
+        // a row the runner marks "Skipped:" is a skip.
         static BatchItem TrimOne(string file, int mode, double ratio, string range)
         {
-            BatchItem row = new BatchItem { Path = file };
-            byte[] bytes = File.ReadAllBytes(file);
-
-            PdfSecurityReader security;
-            string securityError;
-            PdfSecurityPlan protection = PdfSecurityReader.PlanFromSource(bytes, out security, out securityError);
-            if (securityError != null)
-                return Skip(row, security != null && security.NeedsPasswordToOpen
-                    ? Localizer.T("这份 PDF 是加密的，需要先输入打开口令才能裁剪。")
-                    : Localizer.T("无法保留源文件的权限位"));
-
-            SplitResult plan = PdfSplitter.BuildSplitPlan(bytes, mode, ratio, range, null);
-            if (plan.Error == PdfSplitter.ErrEncrypted || plan.Error == PdfSplitter.ErrAcroForm)
-                return Skip(row, ErrorText(plan.Error));
-            if (plan.Error != null) return Fail(row, ErrorText(plan.Error));
-            if (plan.Signed)
-                return Skip(row, Localizer.T("这份 PDF 带电子签名；批量不做确认，原件与签名都不动。"));
-
-            ExportResult res = PdfSplitter.ExecuteSplit(bytes, plan, null, protection);
-            if (res.Error != null || res.Bytes == null)
-                return Fail(row, ErrorText(res.Error) + (string.IsNullOrEmpty(res.ErrorDetail) ? "" : "  " + Localizer.Key(res.ErrorDetail)));
-
-            string dir = System.IO.Path.GetDirectoryName(file) ?? "";
-            string stem = System.IO.Path.GetFileNameWithoutExtension(file);
-            string target = PdfSplitter.GetAvailableFilePath(System.IO.Path.Combine(dir, stem + Localizer.T(OutputSuffix) + ".pdf"));
-            if (File.Exists(target))
-                return Fail(row, Localizer.T("同名文件太多，找不到可用的输出名；没有写出。"));
-            AtomicFile.WriteAtomic(target, tmp => File.WriteAllBytes(tmp, res.Bytes));
-            row.Message = Localizer.Tf("{0}（共 {1} 页，其中 {2} 页各切成 2 格）", System.IO.Path.GetFileName(target), res.OutputPageCount, res.SplitPageCount)
-                + (string.IsNullOrEmpty(res.MigrationNote) ? "" : " " + res.MigrationNote)
-                + (security != null && security.IsEncrypted ? " " + PdfSecurityReader.Aes256DowngradeWarning(security) : "");
-            row.Message = row.Message.TrimEnd();
-            return row;
-        }
-
-        static BatchItem Skip(BatchItem row, string why) { row.Status = "skip"; row.Message = why; return row; }
-
-        static BatchItem Fail(BatchItem row, string why) { row.Status = "fail"; row.Message = why; return row; }
-
-        // The same wording as the single-file crop window.
-        static string ErrorText(string code)
-        {
-            if (code == PdfSplitter.ErrAcroForm) return Localizer.T("这份 PDF 含表单字段（/AcroForm），无法安全按页框裁开。请先用别的工具处理表单后再裁剪。");
-            if (code == PdfSplitter.ErrEncrypted) return Localizer.T("这份 PDF 是加密的，需要先输入打开口令才能裁剪。");
-            if (code == PdfSplitter.ErrRange) return Localizer.T("页码范围写得不对（写法例如 1-3,5）。");
-            if (code == PdfSplitter.ErrEmptyRange) return Localizer.T("这个范围里没有一页落在这份文件里。");
-            if (code == PdfSplitter.ErrTooSmall) return Localizer.T("页面太小，无法按这个位置切开。");
-            if (code == PdfSplitter.ErrProtect) return Localizer.T("导出件没有保住源文件的加密与权限位，本次没有写出文件。");
-            return Localizer.T("这份 PDF 打不开或已损坏，没法裁剪。");
+            string target = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(file) ?? "",
+                System.IO.Path.GetFileNameWithoutExtension(file) + Localizer.T(OutputSuffix) + ".pdf");
+            JobResult r = JobRunner.RunJobs(new[] { new PdfJob { Op = BatchOperation.Split, InPath = file, OutPath = target,
+                SplitMode = mode, CutRatio = ratio, Pages = range } }, null).Rows[0];
+            return new BatchItem { Path = file, Message = r.Message,
+                Status = r.Ok ? "ok" : r.Message.StartsWith("Skipped:", StringComparison.Ordinal) ? "skip" : "fail" };
         }
 
         public static string BuildSummary(BatchReport report)
