@@ -188,6 +188,8 @@ namespace TelraNia
             }
         }
 
+        // The copy is written without encryption (PdfSharp's Modify mode needs the owner password);
+        // what is finally saved gets its protection from the save path (_sourceProtection).
         private byte[]? TryNormalizePdfViaPdfium(byte[] bytes)
         {
             try
@@ -195,7 +197,7 @@ namespace TelraNia
                 using var tmp = new PdfElementManager();
                 if (!tmp.Load(bytes, NormalizePdfPassword(_pdfPassword)))
                     return null;
-                return PdfNativeApi.SaveToBytes(tmp.DocHandle);
+                return PdfNativeApi.SaveToBytes(tmp.DocHandle, PdfNativeApi.FPDF_REMOVE_SECURITY);
             }
             catch
             {

@@ -39,6 +39,7 @@ namespace TelraNia
         public const int FLATTEN_FAIL = 0;
 
         public const int FPDF_NO_INCREMENTAL = 2;
+        public const int FPDF_REMOVE_SECURITY = 3;
 
         // ---- 结构 ----
         /// <summary>FS_MATRIX。</summary>

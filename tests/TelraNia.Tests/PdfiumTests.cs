@@ -198,6 +198,23 @@ namespace TelraNia.Tests
             }
         }
 
+        [Fact]
+        public void ThePdfiumCopyOfAnEncryptedPdfOpensInPdfSharpModifyMode()
+        {
+            PdfDocument permissionsOnly = PageToolsTests.MakeDoc(1, 300, 200);
+            permissionsOnly.SecuritySettings.OwnerPassword = "owner";
+            permissionsOnly.SecuritySettings.PermitModifyDocument = false;
+            foreach (var (pdf, password) in new[] { (PageToolsTests.Save(permissionsOnly), (string)null), (MakePdf("secret", "Locked"), "secret") })
+            {
+                // The copy MainWindow.TryNormalizePdfViaPdfium makes for PdfSharp.
+                byte[] copy;
+                using (var native = new NativeDoc(pdf, password))
+                    copy = PdfNativeApi.SaveToBytes(native.Handle, PdfNativeApi.FPDF_REMOVE_SECURITY);
+                using (var doc = PdfReader.Open(new MemoryStream(copy), PdfDocumentOpenMode.Modify))
+                    Assert.Equal(1, doc.PageCount);
+            }
+        }
+
         /// <summary>Appends a real incremental update that gives the document a new /Info title.</summary>
         private static byte[] WithIncrementalUpdate(byte[] pdf, string title)
         {
