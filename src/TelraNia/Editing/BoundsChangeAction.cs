@@ -34,6 +34,7 @@ namespace Editing
         }
 
         public override bool IsHandleDependent => true;
+        public override IEnumerable<PdfElementVisual> Touched => _items;
 
         public override void Undo() => Apply(_after, _before);
         public override void Redo() => Apply(_before, _after);

@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using TelraNia;
 
 namespace History
 {
@@ -24,6 +27,13 @@ namespace History
 
         /// <summary>True when the command holds pdfium object handles, which die when the document is reloaded.</summary>
         public virtual bool IsHandleDependent => false;
+
+        /// <summary>The PDF elements whose handles the command uses; null when it uses none.</summary>
+        public virtual IEnumerable<PdfElementVisual> Touched => null;
+
+        /// <summary>True when one of the Touched elements lost its handle or was bound under another document epoch.</summary>
+        internal bool HandlesLost(int? documentEpoch)
+            => Touched?.Any(v => v.PdfHandle == IntPtr.Zero || v.BoundEpoch != documentEpoch) ?? false;
 
         public abstract void Undo();
         public abstract void Redo();

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Media;
 using History;
 using TelraNia;
@@ -27,6 +28,7 @@ namespace Editing
         }
 
         public override bool IsHandleDependent => true;
+        public override IEnumerable<PdfElementVisual> Touched => _before.Select(s => s.el);
 
         public override void Undo() => Apply(_before);
         public override void Redo() => Apply(_after);

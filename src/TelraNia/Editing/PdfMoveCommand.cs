@@ -24,6 +24,7 @@ namespace Editing
         }
 
         public override bool IsHandleDependent => true;
+        public override IEnumerable<PdfElementVisual> Touched => _items;
 
         public override void Undo() => MoveBy(-_delta);
         public override void Redo() => MoveBy(_delta);

@@ -9,11 +9,15 @@ namespace Editing
     /// </summary>
     public sealed class PdfTouchedActionCommand : PdfActionCommand
     {
+        private readonly List<PdfElementVisual> _touched;
+
         public PdfTouchedActionCommand(int page, Action undo, Action redo, List<PdfElementVisual> touched)
             : base(page, undo, redo)
         {
+            _touched = touched;
         }
 
         public override bool IsHandleDependent => true;
+        public override IEnumerable<PdfElementVisual> Touched => _touched;
     }
 }

@@ -74,13 +74,14 @@ namespace TelraNia
             _undo.Add(cmd);
         }
 
-        // A handle-dependent record made against another PDF manager or visual generation than the current one points into
-        // a released document.
+        // A handle-dependent record made against another PDF manager or visual generation than the current one, or one of
+        // whose elements lost its handle or was bound under another document epoch (a reload that did not re-bind it),
+        // points into a released document.
         private bool IsStale(UndoCommand cmd)
         {
             if (!cmd.IsHandleDependent || !_recordedWith.TryGetValue(cmd, out var r)) return false;
             var m = _manager?.Invoke();
-            return !ReferenceEquals(r.m, m) || r.gen != (m?.Generation ?? 0);
+            return !ReferenceEquals(r.m, m) || r.gen != (m?.Generation ?? 0) || cmd.HandlesLost(m?.DocumentEpoch);
         }
 
         public void Clear()
