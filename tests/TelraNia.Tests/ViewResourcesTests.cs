@@ -2,6 +2,7 @@
 // the notices the About dialog shows. Runs without WPF (no window is created).
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Resources;
@@ -25,7 +26,7 @@ namespace TelraNia.Tests
         }
 
         [Fact]
-        public void EveryChineseTextOfTheWindowHasAnEnglishLineInTheEmbeddedTable()
+        public void EveryChineseTextOfTheWindowAndTheCodeHasAnEnglishLineInTheEmbeddedTable()
         {
             Assert.True(Localizer.TryLoadTableText(out string text, out string error), error);
             var table = Localizer.Parse(text);
@@ -34,6 +35,31 @@ namespace TelraNia.Tests
                 .Where(zh => !table.ContainsKey(Localizer.Norm(zh)))
                 .Distinct().ToList();
             Assert.Empty(missing);
+
+            // The code's texts: every Chinese literal in the first argument of a T / Tf / En / Key call
+            // (through Localizer, its aliases Loc and L, or bare under using static). Each branch of a ?:
+            // is a key of its own; a $"" string has {} for its holes and pieces joined by + have {} for
+            // what stands between them (a number stays as written), as Key matches them.
+            const string Lit = "\"(?:[^\"\\\\]|\\\\.)*\"";
+            var call = new Regex("(?:\\b(?:Localizer|Loc|L)\\.|(?<![\\w.]))(?:T|Tf|En|Key)\\(((?:" + Lit + "|\\((?<d>)|\\)(?<-d>)|(?(d)[^\"()]|[^\"(),]))*)");
+            var keys = new HashSet<string>();
+            foreach (string file in Directory.GetFiles(Src(), "*.cs", SearchOption.AllDirectories))
+                foreach (Match c in call.Matches(File.ReadAllText(file)))
+                {
+                    string arg = Regex.Replace(c.Groups[1].Value, "\"\\s*\\+\\s*(?:(\\d+)|[^\"]+?)\\s*\\+\\s*\\$?\"", j => j.Groups[1].Success ? j.Groups[1].Value : "{}");
+                    foreach (Match m in Regex.Matches(arg, "(\\$?)(" + Lit + ")"))
+                    {
+                        string zh = Regex.Unescape(m.Groups[2].Value.Substring(1, m.Groups[2].Length - 2));
+                        if (m.Groups[1].Length > 0) zh = Regex.Replace(zh, "\\{[^{}]*\\}", "{}");
+                        if (Regex.IsMatch(zh, "[\u3400-\u9fff]")) keys.Add(Localizer.Norm(zh));
+                    }
+                }
+            Assert.Contains("版本更新", keys);
+            Assert.Contains("PDF 删 {} 个", keys);
+            Assert.Empty(keys.Where(zh => !table.ContainsKey(zh)).ToList());
+            // Each line keeps its key's placeholders, in the same order.
+            string Holes(string s) => string.Join(" ", Regex.Matches(s, "\\{[^{}]*\\}").Select(h => h.Value));
+            Assert.Empty(keys.Where(zh => Holes(table[zh]) != Holes(zh)).ToList());
         }
 
         [Fact]
