@@ -324,8 +324,6 @@ namespace TelraNia
         public Guid SeamId { get; set; } = Guid.Empty;
         public bool SeamCopy { get; set; } = false;
         public bool PageCopy { get; set; } = false;
-        /// <summary>用户放置的普通图章（还不是骑缝章，也不是跨页副本或骑缝副本）。</summary>
-        public bool IsStamp => !SeamEnabled && !SeamCopy && !PageCopy;
         /// <summary>骑缝章的原件（副本由它生成）。</summary>
         public bool IsSeamOriginal => SeamEnabled && !SeamCopy;
         public string DateText { get; set; } = "";          // 日期文本（空 → 今天）
