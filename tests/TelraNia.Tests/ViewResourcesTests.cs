@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Resources;
+using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -57,9 +58,95 @@ namespace TelraNia.Tests
             Assert.Contains("版本更新", keys);
             Assert.Contains("PDF 删 {} 个", keys);
             Assert.Empty(keys.Where(zh => !table.ContainsKey(zh)).ToList());
-            // Each line keeps its key's placeholders, in the same order.
+        }
+
+        // What never reaches the screen or is shown as written: log and diagnostic lines and the cache
+        // notes of DocumentPackage.PrivateFieldVerdicts (checked on the statement the literal stands in),
+        // regular-expression patterns, font family names, and the licence terms (LegalNotices.cs).
+        private static readonly Regex LeftOutStatement = new Regex("\\b(?:Diag|TryWriteLogLine)\\(|\\bPrivateFieldVerdicts\\b");
+        private static readonly Regex Pattern = new Regex("^\\^|\\(\\?|\\\\s");
+        private static readonly Regex FontName = new Regex("^(?:微软雅黑|黑体|宋体|新宋体|楷体|仿宋|等线|幼圆)(?:#\\w+| \\([\\w ]+\\))?$");
+        private static readonly Regex Han = new Regex("[\u3400-\u9fff]");
+        private static readonly Regex Quote = new Regex("\\G\\$*@?\\$*(\"\"\"|\")");
+
+        [Fact]
+        public void EveryChineseLiteralOfTheCodeHasAnEnglishLineWholeOrAsAPieceOfATemplate()
+        {
+            Assert.True(Localizer.TryLoadTableText(out string text, out string error), error);
+            var table = Localizer.Parse(text);
+            // A shown text is looked up line by line: whole, or against a key with {} holes. A $"" hole
+            // and a {0}-style format item are holes; a piece joined by + must stand between holes.
+            string Canon(string s) => Regex.Replace(Regex.Replace(Localizer.Norm(s), "\\{\\d+(?:,[^{}]*)?(?::[^{}]*)?\\}", "{}"), "\\s*\\{\\}\\s*", "{}");
+            var whole = new HashSet<string>(table.Keys.Select(Canon));
+            var templates = whole.Where(k => k.Contains("{}")).Select(k => "{}" + k + "{}").ToList();
+            var missing = new List<string>();
+            foreach (string file in Directory.GetFiles(Src(), "*.cs", SearchOption.AllDirectories))
+            {
+                if (Path.GetFileName(file) == "LegalNotices.cs") continue;
+                string src = File.ReadAllText(file);
+                foreach (var lit in Literals(src, out string code))
+                {
+                    int start = Math.Max(code.LastIndexOf(';', lit.Key), 0);
+                    if (!Han.IsMatch(lit.Value) || Pattern.IsMatch(lit.Value) || LeftOutStatement.IsMatch(code.Substring(start, lit.Key - start))) continue;
+                    foreach (string line in lit.Value.Split('\n'))
+                        if (Han.IsMatch(line) && !FontName.IsMatch(line.Trim()) && !whole.Contains(Canon(line))
+                            && !templates.Any(t => t.Contains("{}" + Canon(line) + "{}")))
+                            missing.Add(Path.GetFileName(file) + ": " + line);
+                }
+            }
+            Assert.Empty(missing);
+            // Every line keeps its key's placeholders, in the same order.
             string Holes(string s) => string.Join(" ", Regex.Matches(s, "\\{[^{}]*\\}").Select(h => h.Value));
-            Assert.Empty(keys.Where(zh => Holes(table[zh]) != Holes(zh)).ToList());
+            Assert.Empty(table.Where(kv => Holes(kv.Value) != Holes(kv.Key)).Select(kv => kv.Key).ToList());
+        }
+
+        /// <summary>The string literals of a C# file (position, text with {} for each $"" hole) and the
+        /// file with comments and literal contents blanked, so that code can be read around them.</summary>
+        private static List<KeyValuePair<int, string>> Literals(string s, out string code)
+        {
+            var lits = new List<KeyValuePair<int, string>>();
+            char[] blank = s.ToCharArray();
+            void Blank(int from, int to) { for (int k = from; k < to && k < s.Length; k++) if (blank[k] != '\n') blank[k] = ' '; }
+            int i = 0, n = s.Length;
+            while (i < n)
+            {
+                if (s[i] == '/' && i + 1 < n && (s[i + 1] == '/' || s[i + 1] == '*'))
+                {
+                    int j = s[i + 1] == '/' ? s.IndexOf('\n', i) : s.IndexOf("*/", i + 2, StringComparison.Ordinal);
+                    j = j < 0 ? n : s[i + 1] == '/' ? j : j + 2;
+                    Blank(i, j); i = j; continue;
+                }
+                if (s[i] == '\'')
+                {
+                    int j = i + 1;
+                    while (j < n && s[j] != '\'') j += s[j] == '\\' ? 2 : 1;
+                    Blank(i + 1, j); i = j + 1; continue;
+                }
+                Match m = i > 0 && (char.IsLetterOrDigit(s[i - 1]) || s[i - 1] == '_') ? Match.Empty : Quote.Match(s, i);
+                if (!m.Success) { i++; continue; }
+                bool interp = m.Value.Contains('$'), verbatim = m.Value.Contains('@');
+                int p = i + m.Length;
+                var sb = new StringBuilder();
+                if (m.Groups[1].Length == 3) { int k = s.IndexOf("\"\"\"", p, StringComparison.Ordinal); sb.Append(s, p, k - p); p = k + 2; }
+                else
+                {
+                    while (p < n)
+                    {
+                        char c = s[p];
+                        if (interp && (c == '{' || c == '}') && p + 1 < n && s[p + 1] == c) { sb.Append(c); p += 2; }
+                        else if (interp && c == '{') { sb.Append("{}"); for (int d = 0; p < n; p++) { if (s[p] == '"') { for (p++; p < n && s[p] != '"'; p++) if (s[p] == '\\') p++; } else if (s[p] == '{') d++; else if (s[p] == '}' && --d == 0) { p++; break; } } }
+                        else if (verbatim && c == '"' && p + 1 < n && s[p + 1] == '"') { sb.Append('"'); p += 2; }
+                        else if (c == '"') break;
+                        else if (!verbatim && c == '\\') { sb.Append(s, p, 2); p += 2; }
+                        else { sb.Append(c); p++; }
+                    }
+                    if (!verbatim) { string raw = sb.ToString(); sb.Clear().Append(Regex.Unescape(raw)); }
+                }
+                lits.Add(new KeyValuePair<int, string>(i, sb.ToString()));
+                Blank(i + 1, p); i = p + 1;
+            }
+            code = new string(blank);
+            return lits;
         }
 
         [Fact]
