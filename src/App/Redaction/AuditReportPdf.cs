@@ -217,7 +217,7 @@ namespace App.Redaction
                 return;
             }
             canvas.Advance(6.0);
-            canvas.WriteRow(new string[6] { "Page", "Rule", "Masked fragment", "Rect (x, y, w, h)", "Action", "Reason" }, new double[6] { 28.0, 64.0, 118.0, 168.0, 44.0, 173.0 }, 8.5, Head, band: true, bold: true);
+            canvas.WriteRow(new string[6] { "Page", "Rule", "Masked fragment", "Rect (x, y, w, h)", "Action", "Reason" }, new double[6] { 28.0, 64.0, 118.0, 168.0, 44.0, 93.0 }, 8.5, Head, band: true, bold: true);
             foreach (RedactionHit hit in record.Hits)
             {
                 // Uses the same widths as the header row so columns line up. FitText clips each
@@ -230,7 +230,7 @@ namespace App.Redaction
                     hit.FormatRects(),
                     AuditRecord.ActionLabel(hit.Action),
                     PathDisplay.MaskUserPaths(hit.Reason, hidePaths)
-                }, new double[6] { 28.0, 64.0, 118.0, 168.0, 44.0, 173.0 }, 8.5, Ink, band: false, bold: false);
+                }, new double[6] { 28.0, 64.0, 118.0, 168.0, 44.0, 93.0 }, 8.5, Ink, band: false, bold: false);
             }
             canvas.DrawRule();
         }
