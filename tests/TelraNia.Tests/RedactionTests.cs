@@ -183,6 +183,35 @@ namespace TelraNia.Tests
         }
 
         [Fact]
+        public void CarrierScannerCountsAttachmentsInNestedNameTreeNodes()
+        {
+            byte[] pdf;
+            using (var doc = new PdfDocument())
+            {
+                doc.AddPage();
+                var names = new PdfArray(doc);
+                names.Elements.Add(new PdfString("a.txt"));
+                names.Elements.Add(new PdfString("a"));
+                names.Elements.Add(new PdfString("b.txt"));
+                names.Elements.Add(new PdfString("b"));
+                var leaf = new PdfDictionary(doc);
+                leaf.Elements["/Names"] = names;
+                doc.Internals.AddObject(leaf);
+                // The root's kid is an intermediate node whose own /Kids holds the leaf.
+                var middle = new PdfDictionary(doc);
+                middle.Elements["/Kids"] = new PdfArray(doc, leaf.Reference);
+                doc.Internals.AddObject(middle);
+                var embedded = new PdfDictionary(doc);
+                embedded.Elements["/Kids"] = new PdfArray(doc, middle.Reference);
+                var nameTree = new PdfDictionary(doc);
+                nameTree.Elements["/EmbeddedFiles"] = embedded;
+                doc.Internals.Catalog.Elements["/Names"] = nameTree;
+                using (var ms = new MemoryStream()) { doc.Save(ms, false); pdf = ms.ToArray(); }
+            }
+            Assert.Equal(2, CarrierScanner.ScanCarriers(pdf).Attachments);
+        }
+
+        [Fact]
         public void AuditReportPdfIsAPdfThatPdfSharpOpens()
         {
             var ok = new AuditRecord { SoftwareVersion = "1.0.4", SourcePath = "/data/in.pdf", OutputPath = "/data/out.pdf", PageCount = 3 };

@@ -69,15 +69,26 @@ namespace App.Redaction
                         PdfArray kids = embeddedFiles?.Elements.GetArray("/Kids");
                         if (kids != null)
                         {
-                            foreach (PdfItem kidItem in kids.Elements)
+                            Stack<PdfItem> pendingKids = new Stack<PdfItem>(kids.Elements);
+                            HashSet<PdfDictionary> visitedKids = new HashSet<PdfDictionary>();
+                            while (pendingKids.Count > 0)
                             {
+                                PdfItem kidItem = pendingKids.Pop();
                                 PdfDictionary kid = ((kidItem as PdfReference)?.Value as PdfDictionary) ?? (kidItem as PdfDictionary);
-                                if (kid != null)
+                                if (kid != null && visitedKids.Add(kid))
                                 {
                                     PdfArray kidNames = kid.Elements.GetArray("/Names");
                                     if (kidNames != null)
                                     {
                                         attachments += kidNames.Elements.Count / 2;
+                                    }
+                                    PdfArray nestedKids = kid.Elements.GetArray("/Kids");
+                                    if (nestedKids != null)
+                                    {
+                                        foreach (PdfItem nestedItem in nestedKids.Elements)
+                                        {
+                                            pendingKids.Push(nestedItem);
+                                        }
                                     }
                                 }
                             }
