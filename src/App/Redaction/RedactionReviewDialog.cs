@@ -18,7 +18,8 @@ namespace App.Redaction {
         /// One list row per hit. Page is zero-based in MatchResult and shown one-based.
         /// </summary>
         private sealed class HitRow : INotifyPropertyChanged {
-            public MatchResult Hit; public int RowNumber; public bool IsChecked;
+            public MatchResult Hit; public int RowNumber; private bool _isChecked;
+            public bool IsChecked { get { return _isChecked; } set { if (_isChecked == value) return; _isChecked = value; RaisePropertyChanged("IsChecked"); } }
             public string PageText { get { return (Hit.Page + 1).ToString(); } }
             public string RuleText { get { return Localizer.T(Hit.RuleName); } }
             public string MaskText { get { return Hit.Masked; } }
@@ -152,7 +153,7 @@ namespace App.Redaction {
             return _rows;
         }
         /// <summary>
-        /// The row holds IsChecked as a plain field, so the change is announced by hand. That
+        /// The row's setter announces a change, and it is also announced here by hand. That
         /// announcement is also what refreshes the summary through OnRowChanged.
         /// </summary>
         private void SetAllChecked(System.Func<HitRow, bool> predicate) { foreach (var row in _rows) { row.IsChecked = predicate(row); row.RaisePropertyChanged("IsChecked"); } }
