@@ -459,10 +459,10 @@ namespace App.Redaction
                     var viewport = new Matrix(1, 0, 0, 1, SvgImageLoader.ParseLength(SvgImageLoader.GetAttributeValue(e, "x")),
                         SvgImageLoader.ParseLength(SvgImageLoader.GetAttributeValue(e, "y")));
                     // Symbol or svg targets go through their viewBox and transform first, then the
-                    // use element's transform, then its x/y offset, then the parent matrix.
+                    // use element's x/y offset, then its transform, then the parent matrix.
                     Matrix gm = Matrix.Multiply(
                         Matrix.Multiply(ViewBoxMatrix(target, uw, uh), SvgImageLoader.ParseTransform(target)),
-                        Matrix.Multiply(SvgImageLoader.ParseTransform(e), Matrix.Multiply(viewport, m)));
+                        Matrix.Multiply(viewport, Matrix.Multiply(SvgImageLoader.ParseTransform(e), m)));
                     if (IsInvisible(target)) return;
                     string gn = SvgImageLoader.GetAttributeValue(target, "label") ?? SvgImageLoader.GetAttributeValue(target, "id");
                     string gname = string.IsNullOrWhiteSpace(gn) ? layer : gn.Trim();
@@ -475,9 +475,9 @@ namespace App.Redaction
                     return;
                 }
                 Matrix tm = SvgImageLoader.ParseTransform(e);
-                // Matrix.Translate appends, so x/y is applied after the use element's transform.
-                // With transform="scale(2)" and x=10, a point at 0 ends up at 10, not 20.
-                tm.Translate(SvgImageLoader.ParseLength(SvgImageLoader.GetAttributeValue(e, "x")),
+                // Matrix.TranslatePrepend puts x/y inside the use element's transform.
+                // With transform="scale(2)" and x=10, a point at 0 ends up at 20.
+                tm.TranslatePrepend(SvgImageLoader.ParseLength(SvgImageLoader.GetAttributeValue(e, "x")),
                     SvgImageLoader.ParseLength(SvgImageLoader.GetAttributeValue(e, "y")));
                 // The target keeps the use element's layer and paint as its parent context.
                 // Re-entering an element that is already on the walk path is refused by the guard.
