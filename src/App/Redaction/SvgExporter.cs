@@ -72,8 +72,8 @@ namespace App.Redaction
                             {
                                 filled = true;
                                 fillRule = poly.PathEvenOdd ? "evenodd" : "nonzero";
-                                pathData += "Z";
                             }
+                            if (closed && !string.IsNullOrEmpty(pathData)) pathData += "Z";
                         }
                     }
                     else if (visual is ShapeVisual shape)
