@@ -414,7 +414,7 @@ namespace PdfTools
                 }
                 // "\n" inside a run becomes a paragraph break, in line with the row breaks of the
                 // plain text.
-                if (c == '\n') sb.Append(@"\par");
+                if (c == '\n') sb.Append(@"\par ");
                 else if (c <= 127) sb.Append(c);
                 else
                 {
