@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Windows;
+using System.Windows.Media.Imaging;
 using TelraNia;
 
 
@@ -161,13 +162,15 @@ namespace Rendering
         {
             // Read once without the cooldown, so the first two branches and the later fallbacks
             // agree on one image answer.
-            bool hasImage = Clipboard.ContainsImage();
+            bool hasImage;
+            try { hasImage = Clipboard.ContainsImage(); }
+            catch (ExternalException) { hasImage = false; }
             bool stolen = WasStolenByExternalApp;
 
             // ①外部应用写入了图片，内部内容已过时，按外部图片来粘。
             if (HasInternalContent && stolen && hasImage)
             {
-                var externalImage = Clipboard.GetImage();
+                var externalImage = TryGetSystemImage();
                 if (externalImage != null) return new PreviewItem(PasteSourceKind.ExternalImage, externalImage, null);
             }
 
@@ -188,7 +191,7 @@ namespace Rendering
             // ④剪贴板图片
             if (hasImage)
             {
-                var systemImage = Clipboard.GetImage();
+                var systemImage = TryGetSystemImage();
                 if (systemImage != null) return new PreviewItem(PasteSourceKind.SystemImage, systemImage, null);
             }
 
@@ -202,6 +205,12 @@ namespace Rendering
             }
 
             return new PreviewItem(PasteSourceKind.None, null, null);
+        }
+
+        private static BitmapSource TryGetSystemImage()
+        {
+            try { return Clipboard.GetImage(); }
+            catch (ExternalException) { return null; }
         }
 
         /// <summary>
