@@ -335,13 +335,12 @@ namespace Rendering
                 // SafeArea reads a failing area calculation as 0.
                 double before = SafeArea(source);
                 double after = SafeArea(kept);
-                // A loss of 0.0001 square units or less means the region missed this colour.
-                if (before - after <= 0.0001)
+                // A loss of 0.0001 square units or less means the region missed this colour. Its
+                // geometry is still kept as a piece, in case another colour changed.
+                if (before - after > 0.0001)
                 {
-                    continue;
+                    changed = true;
                 }
-
-                changed = true;
                 bool evenOdd;
                 List<List<Point>> loops = FlattenToLoops(kept, out evenOdd);
                 if (loops.Count == 0)
