@@ -195,7 +195,7 @@ namespace Rendering
                     memoryStream.Position = 0L;
                     // Opened first only to read the dimensions, so oversized images are rejected
                     // before the full decode below.
-                    BitmapFrame bitmapFrame = BitmapFrame.Create(memoryStream, BitmapCreateOptions.DelayCreation, BitmapCacheOption.OnLoad);
+                    BitmapFrame bitmapFrame = BitmapFrame.Create(memoryStream, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None);
                     long pixelCount = (long)bitmapFrame.PixelWidth * (long)bitmapFrame.PixelHeight;
                     if (pixelCount <= 0L || pixelCount > 67108864) //8192L * 8192L
                     {
