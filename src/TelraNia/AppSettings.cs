@@ -310,6 +310,18 @@ namespace TelraNia
             catch { }
 
             // Reaching here means the stat failed or the cache missed. The file is read for real.
+            bool preOk = false, preEx = false;
+            long preLen = -1;
+            DateTime preUtc = default(DateTime);
+            try
+            {
+                var preStat = new FileInfo(Path.Combine(dir, "app_settings.json"));
+                preEx = preStat.Exists;
+                preLen = preEx ? preStat.Length : -1;
+                preUtc = preEx ? preStat.LastWriteTimeUtc : default(DateTime);
+                preOk = true;
+            }
+            catch { }
             var m = ReadAll(out unused);
             // A read that was not committed is returned but never cached, so the next Load reads
             // again.
@@ -327,7 +339,8 @@ namespace TelraNia
                 bool pEx = postStat.Exists;
                 long pLen = pEx ? postStat.Length : -1;
                 DateTime pUtc = pEx ? postStat.LastWriteTimeUtc : default(DateTime);
-                if (fEx == pEx && fLen == pLen && fUtc == pUtc)
+                if (fEx == pEx && fLen == pLen && fUtc == pUtc &&
+                    preOk && preEx == fEx && preLen == fLen && preUtc == fUtc)
                 {
                     lock (LoadCacheGate)
                     {
