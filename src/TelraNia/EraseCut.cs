@@ -131,13 +131,12 @@ namespace TelraNia
         {
             double dx = p3.X - p0.X, dy = p3.Y - p0.Y;
             double len = Math.Sqrt(dx * dx + dy * dy);
-            // When start and end coincide, the curve is emitted as its end point alone, whatever
-            // the control points are.
-            if (len < Eps) { pts.Add(p3); return; }
+            // When start and end coincide, the distances of the control points from the start
+            // stand in for their distances from the chord.
             // d1 and d2 are the distances of the two control points from the chord. Their sum
             // bounds how far the curve can bend away from it.
-            double d1 = Math.Abs((p1.X - p0.X) * dy - (p1.Y - p0.Y) * dx) / len;
-            double d2 = Math.Abs((p2.X - p0.X) * dy - (p2.Y - p0.Y) * dx) / len;
+            double d1 = len < Eps ? PtDist(p1, p0) : Math.Abs((p1.X - p0.X) * dy - (p1.Y - p0.Y) * dx) / len;
+            double d2 = len < Eps ? PtDist(p2, p0) : Math.Abs((p2.X - p0.X) * dy - (p2.Y - p0.Y) * dx) / len;
             // Once the list passes BezierMaxPoints, every pending half emits just its end point.
             // The list then ends above the cap, and FlatChains treats that as failure.
             if (d1 + d2 < tol || depth >= 14 || pts.Count > BezierMaxPoints)
@@ -156,7 +155,7 @@ namespace TelraNia
 
         /// <summary>开口折线按闭合区域切分。
         /// 顺序遍历相邻点对逐段求交：区域外的部分保留，跨越边界时取交点并翻转状态，区域内的部分丢弃。
-        /// 返回多条独立开放子路径；首尾点重合的子路径被剔除。</summary>
+        /// 返回多条独立开放子路径；首尾点重合的两点子路径被剔除。</summary>
         public static List<List<Point>> ClipOpenLine(List<Point> line, List<Point> regionLoop)
         {
             var result = new List<List<Point>>();
@@ -210,8 +209,8 @@ namespace TelraNia
             foreach (var seg in result)
             {
                 if (seg.Count < 2) continue;
-                // Pieces whose two ends coincide within Eps are dropped.
-                if (PtDist(seg[0], seg[seg.Count - 1]) <= Eps) continue;
+                // Two-point pieces whose ends coincide within Eps are dropped.
+                if (seg.Count == 2 && PtDist(seg[0], seg[seg.Count - 1]) <= Eps) continue;
                 res2.Add(seg);
             }
             return res2;
@@ -358,7 +357,12 @@ namespace TelraNia
                         if (out_.Count < 3) return null;
                         return out_;
                     }
-                    AppendEast(A, aS[curIdx].Edge, aS[next].Edge, n, out_);
+                    if (aS[curIdx].Edge == aS[next].Edge && aS[next].Key < aS[curIdx].Key)
+                    {
+                        AppendEast(A, aS[curIdx].Edge, (aS[curIdx].Edge - 1 + n) % n, n, out_);
+                        out_.Add(A[aS[curIdx].Edge]);
+                    }
+                    else AppendEast(A, aS[curIdx].Edge, aS[next].Edge, n, out_);
                     out_.Add(aS[next].Point);
                     // A node that is already visited means the crossing list doesn't pair up into
                     // rings.
