@@ -37,6 +37,7 @@ namespace TelraNia
         private static HashSet<string> _enOut;              // 全部英文产出（含精简版）
         private static Dictionary<string, List<TokenPiece>> _toks; // 键 → 拆成的字面/占位片段
         private static Dictionary<char, List<string>> _byFirst;    // 首字符 → 键（长键在前）
+        private static List<string> _holeFirst;                    // 以占位开头的键（长键在前）
         private static bool _writingBound;
         private static bool _slotsEverBuilt;
 
@@ -726,6 +727,7 @@ namespace TelraNia
         {
             _toks = new Dictionary<string, List<TokenPiece>>(StringComparer.Ordinal);
             _byFirst = new Dictionary<char, List<string>>();
+            _holeFirst = new List<string>();
             if (_table == null) return;
             foreach (string key in _table.Keys)
             {
@@ -738,9 +740,11 @@ namespace TelraNia
                     _byFirst[key[0]] = list;
                 }
                 list.Add(key);
+                if (KeyHoleAt(key, 0)) _holeFirst.Add(key);
             }
             foreach (List<string> list in _byFirst.Values)
                 list.Sort(CompareTokens);
+            _holeFirst.Sort(CompareTokens);
         }
 
         /// <summary>长键在前；等长按序号比。</summary>
@@ -896,7 +900,8 @@ namespace TelraNia
             string k = Norm(text);
             if (k.Length == 0) return null;
             List<string> keys;
-            if (!_byFirst.TryGetValue(k[0], out keys)) return null;
+            if (!_byFirst.TryGetValue(k[0], out keys)) keys = _holeFirst;
+            else if (k[0] != '{' && _holeFirst.Count > 0) { keys = new List<string>(keys); keys.AddRange(_holeFirst); }
             foreach (string key in keys)
             {
                 List<TokenPiece> toks;
@@ -1281,8 +1286,8 @@ namespace TelraNia
 
         /// <summary>
         /// The first English pass records the text as Orig. Later passes re-translate from Orig,
-        /// and the Chinese pass writes Orig back and drops the record, so a switch back restores
-        /// the text exactly.
+        /// and the Chinese pass writes Orig back (unless the text was changed elsewhere) and drops
+        /// the record, so a switch back restores the text exactly.
         /// </summary>
         private static void ApplySlot(DependencyObject node, DependencyProperty prop, DependencyProperty slotProp)
         {
@@ -1329,7 +1334,8 @@ namespace TelraNia
             }
             if (state != null && state.Orig != null)
             {
-                try { node.SetValue(prop, state.Orig); } catch { }
+                if (state.Applied == null || state.Applied == text)
+                    try { node.SetValue(prop, state.Orig); } catch { }
                 try { node.SetValue(slotProp, null); } catch { }
             }
         }
