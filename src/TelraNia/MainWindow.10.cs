@@ -617,8 +617,7 @@ namespace TelraNia {
             foreach (Visual childVisual in MainCanvas.Visuals) canvasOrder.Add(childVisual);
             Dictionary<int, List<BaseVisual>> pageOrders = new Dictionary<int, List<BaseVisual>>();
             foreach (KeyValuePair<int, List<BaseVisual>> pair in _pages) {
-                if (pair.Key < 0 || pair.Value == null) continue;
-                pageOrders[pair.Key] = new List<BaseVisual>(pair.Value);
+                pageOrders[pair.Key] = pair.Value == null ? null : new List<BaseVisual>(pair.Value);
             }
             bool hiddenBefore = _objsHidden;
             // The targets are copied so later changes to the caller's set cannot change what redo
@@ -644,7 +643,7 @@ namespace TelraNia {
                 // page gets back its original order.
                 _pages.Clear();
                 foreach (KeyValuePair<int, List<BaseVisual>> pair in pageOrders)
-                    _pages[pair.Key] = new List<BaseVisual>(pair.Value);
+                    _pages[pair.Key] = pair.Value == null ? null : new List<BaseVisual>(pair.Value);
                 // The hide state from before the clear comes back together with the objects, and
                 // the current page is shown again.
                 _objsHidden = hiddenBefore;
