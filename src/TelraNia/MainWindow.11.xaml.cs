@@ -492,6 +492,11 @@ namespace TelraNia
                 float l, b, r, t;
                 if (fillMode != PdfFillModeNone && PdfNativeApi.FPDFPageObj_GetBounds(obj, out l, out b, out r, out t))
                 {
+                    Point q0 = MatrixApply(outer, l, b), q1 = MatrixApply(outer, r, b), q2 = MatrixApply(outer, l, t), q3 = MatrixApply(outer, r, t);
+                    l = (float)Math.Min(Math.Min(q0.X, q1.X), Math.Min(q2.X, q3.X));
+                    r = (float)Math.Max(Math.Max(q0.X, q1.X), Math.Max(q2.X, q3.X));
+                    b = (float)Math.Min(Math.Min(q0.Y, q1.Y), Math.Min(q2.Y, q3.Y));
+                    t = (float)Math.Max(Math.Max(q0.Y, q1.Y), Math.Max(q2.Y, q3.Y));
                     double w = r - l;
                     double h = t - b;
                     if (w > 0 && h > 0)
