@@ -489,7 +489,7 @@ public partial class MainWindow {
 				else MainCanvas.RemoveVisual(fh);
 			} else if (_previewVisual is RegularPolygonVisual rp) {
 				if (rp.Radius >= 4) { rp.Render(); Record("add", rp); MarkDirty(); } else MainCanvas.RemoveVisual(rp);
-			} else {
+			} else if (_previewVisual != null) {
 				Record("add", _previewVisual); MarkDirty();
 			}
 			_drawStep = 0; _previewVisual = null;
