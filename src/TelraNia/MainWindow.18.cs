@@ -473,9 +473,9 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
 		if (heightTrusted && ascentFrac > 0.05 && ascentFrac < 1.5 && boxHeight > 0.5)
 		{
 			// This is the baseline as a fraction of the box height. For example, ascent 0.75 of
-			// the line height at size 12 in a 14.4 box gives 0.625. It is only set for a trusted
+			// the line height 1.2 at size 12 in a 14.4 box gives 0.75. It is only set for a trusted
 			// box.
-			anchorFrac = ascentFrac * fontSize / boxHeight;
+			anchorFrac = ascentFrac * fontSize * lineHeightPerEm / boxHeight;
 		}
 		string looseNote;
 		double baselineFrac;
