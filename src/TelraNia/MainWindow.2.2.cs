@@ -85,12 +85,12 @@ namespace TelraNia
             string[] files;
             try
             {
-                // A folder that cannot be listed is treated as empty.
+                // A folder that cannot be listed leaves the loaded index unreconciled and unsaved.
                 files = (Directory.Exists(libraryDir) ? Directory.GetFiles(libraryDir) : new string[0]);
             }
             catch
             {
-                files = new string[0];
+                return list;
             }
             int added;
             int dropped;
