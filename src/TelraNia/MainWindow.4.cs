@@ -388,7 +388,7 @@ namespace TelraNia
             // reassignment of _openedPdfBytes, such as a reorder, forces a rescan.
             if (_annotScanTried && _annotScanBytes == _openedPdfBytes) return;
             // 上次扫描失败后的冷却期内不重试
-            if (Environment.TickCount - _annotScanRetryNotBefore < 0) return;
+            if (_annotScanRetryNotBefore != 0 && Environment.TickCount - _annotScanRetryNotBefore < 0) return;
             _annotScanBytes = _openedPdfBytes;
             // The maps are cleared before scanning, so a failed scan leaves them empty rather than
             // stale.
