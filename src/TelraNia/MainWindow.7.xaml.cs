@@ -499,7 +499,7 @@ namespace TelraNia
             if (bs == null) return null;
             // Rotated to follow the page rotation. The frozen rotated bitmap is what gets counted
             // and cached, so the pixel total uses its dimensions.
-            if (rot != 0) { System.Windows.Media.Imaging.TransformedBitmap tb = new System.Windows.Media.Imaging.TransformedBitmap(bs, new System.Windows.Media.RotateTransform(rot * PolyMeasureDrawStep)); tb.Freeze(); bs = tb; }
+            if (rot != 0) { System.Windows.Media.Imaging.TransformedBitmap tb = new System.Windows.Media.Imaging.TransformedBitmap(bs, new System.Windows.Media.RotateTransform(rot * 90.0)); tb.Freeze(); bs = tb; }
             _cmpTextBodies[side]++;
             _cmpTextPixels[side] += (long)bs.PixelWidth * bs.PixelHeight;
             _cmpTextCache[key] = bs;
