@@ -585,6 +585,8 @@ namespace TelraNia
                         StdAnnotExportOptions opts = new StdAnnotExportOptions
                         { IncludePrivateKeys = true, CreationDate = PdfStandardAnnotExport.NowDate(), ExistingIdFor = StdAnnotIdOf };
                         StdAnnotExportResult res = PdfStandardAnnotExport.Apply(outDoc, pages, opts);
+                        if (!string.IsNullOrEmpty(res.Error))
+                        { fail++; report.Add(Localizer.Tf("失败：{0}（{1}）", Path.GetFileName(inPath), res.Error)); continue; }
                         using (MemoryStream ms = new MemoryStream()) { outDoc.Save(ms, false); WriteAllBytesSafe(outPath, ms.ToArray()); }
                         ok++; report.Add(Localizer.Tf("成功：{0} → {1}（{2} 条）", Path.GetFileName(inPath), outPath, res.ExportedCount));
                     }
