@@ -121,6 +121,7 @@ namespace TelraNia
             List<BaseVisual> dxfVisB = null;
             double cvBW = 0;
             double cvBH = 0;
+            BitmapSource imgB = null;
             int countA;
             int countB;
             // Vector B with cross kind means A is a PDF or an image. B is always one page.
@@ -138,7 +139,7 @@ namespace TelraNia
                     return;
                 }
 
-                _cmpImgB = loadedBitmap;
+                imgB = loadedBitmap;
                 countA = dxfDoc ? 1 : ((crossA || _pdfManager == null || !_pdfManager.IsLoaded)
                     ? 1 : _pdfManager.GetPageCount());
                 countB = 1;
@@ -247,9 +248,11 @@ namespace TelraNia
             // unless B is a PDF.
             _cmpDocB?.Dispose();
             _cmpDocB = mgrB;
-            // For an image B, the bitmap just loaded stays in _cmpImgB.
+            // For an image B, the bitmap just loaded goes into _cmpImgB.
             if (kindB != "image") {
                 _cmpImgB = null; // 上次的 B 图片不再用
+            } else {
+                _cmpImgB = imgB;
             }
 
             _cmpCross = cross;
