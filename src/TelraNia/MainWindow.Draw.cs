@@ -296,7 +296,7 @@ namespace TelraNia
                 // Adds only direct followers of the current members, not followers of followers.
                 foreach (SmartAnnotationVisual li in System.Linq.Enumerable.ToList(x.SnapFollowers))
                 {
-                    if (groupSet.Add(li) && li != null)
+                    if (li != null && groupSet.Add(li))
                     {
                         var snaCopy = li;
                         CollectSmartDescendants((SmartAnnotationVisual)snaCopy, groupSet);
