@@ -395,14 +395,14 @@ public partial class MainWindow
                     if (!double.IsNaN(frac) && MdFlowScroll != null && MdFlowHost != null &&
                         MdFlowHost.ContentHeight > 0)
                     {
-                        MdFlowScroll.ScrollToVerticalOffset(Math.Max(0, frac) * MdFlowHost.ContentHeight);
+                        MdFlowScroll.ScrollToVerticalOffset(Math.Max(0, frac) * MdFlowHost.ContentHeight * (_mdFlowZoom > 0 ? _mdFlowZoom : 1.0));
                         MdFlowSetViewport();
                         // ScrollToVerticalOffset clamps against the scroll viewer
                         // extent, which the host's fresh layout may not be in yet.
                         Dispatcher.BeginInvoke(new Action(() =>
                         {
                             if (!_mdFlowActive) return;
-                            MdFlowScroll.ScrollToVerticalOffset(frac * MdFlowHost.ContentHeight);
+                            MdFlowScroll.ScrollToVerticalOffset(frac * MdFlowHost.ContentHeight * (_mdFlowZoom > 0 ? _mdFlowZoom : 1.0));
                             MdFlowSetViewport();
                         }), System.Windows.Threading.DispatcherPriority.Render);
                     }
