@@ -128,7 +128,7 @@ namespace TelraNia
         {
             // A null snapshot restores as an empty outline. The edited flag keeps a later save
             // from re-reading the outline out of the source file.
-            _outlineNodes = snapshot ?? new List<OutlineNode>();
+            _outlineNodes = snapshot != null ? OutlineHelper.CloneOutlines(snapshot) : new List<OutlineNode>();
             _outlineLoaded = true;
             _outlineReadFailed = false;
             _outlineEditedByUser = true;
