@@ -22,6 +22,9 @@ namespace TelraNia
 
         private static readonly Brush MissingImageBrush = BaseVisual.FrozenBrush(Color.FromArgb(40, 100, 100, 100));
 
+        private string _handleDragged;
+        private Point _handleP1, _handleP2;
+
         /// <summary>
         /// new Rect(P1, P2) normalises the corners, so P1 and P2 can be any two opposite corners,
         /// in either order.
@@ -63,6 +66,8 @@ namespace TelraNia
 
         public override string HitTestHandle(Point p)
         {
+            // Every handle drag starts with a hit test, so a new drag starts from the normalised bounds.
+            _handleDragged = null;
             Rect r = this.GetBounds();
             if (r.IsEmpty) return null;
             // Handles are tested only while selected and unlocked. Corners are checked before edge
@@ -92,6 +97,8 @@ namespace TelraNia
         {
             Rect r = this.GetBounds();
             double left = r.Left, top = r.Top, right = r.Right, bottom = r.Bottom;
+            // Continuing with the same handle keeps the edges as last written, so a flipped rectangle keeps its anchor.
+            if (h == _handleDragged && P1 == _handleP1 && P2 == _handleP2) { left = P1.X; top = P1.Y; right = P2.X; bottom = P2.Y; }
             switch (h)
             {
                 case "TL": left = p.X; top = p.Y; break;
@@ -105,6 +112,7 @@ namespace TelraNia
             }
             P1 = new Point(left, top);
             P2 = new Point(right, bottom);
+            _handleDragged = h; _handleP1 = P1; _handleP2 = P2;
             Render();
         }
 
