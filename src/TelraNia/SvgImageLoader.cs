@@ -866,9 +866,9 @@ namespace TelraNia
                 var target = FindElementById(doc, id);
                 if (target == null) return;  // fail-soft：引用不到就跳过
                 var um = ParseTransform(e);
-                // Matrix.Translate appends the x/y offset after the use element's own transform in
-                // the product.
-                um.Translate(ParseLength(GetAttributeValue(e, "x")), ParseLength(GetAttributeValue(e, "y")));
+                // Matrix.TranslatePrepend puts the x/y offset before the use element's own transform
+                // in the product.
+                um.TranslatePrepend(ParseLength(GetAttributeValue(e, "x")), ParseLength(GetAttributeValue(e, "y")));
                 // The target renders with the use element's style as its parent, so referenced
                 // content inherits from the use site.
                 RenderElement(dc, target, st, Matrix.Multiply(um, parentMatrix), doc, defs, guard);
@@ -971,13 +971,15 @@ namespace TelraNia
             }
 
             if (geom == null) return;
-            geom.Transform = new MatrixTransform(Matrix.Multiply(ParseTransform(e), parentMatrix));
+            var geomMatrix = Matrix.Multiply(ParseTransform(e), parentMatrix);
 
             var brush = geomFillable ? ResolvePaint(st.Fill, st, defs, geom.Bounds) : null;
             var pen = ResolveStroke(st);
             // Nothing is drawn when neither a fill nor a stroke resolves.
             if (brush == null && pen == null) return;
+            dc.PushTransform(new MatrixTransform(geomMatrix));
             dc.DrawGeometry(brush, pen, geom);
+            dc.Pop();
         }
 
         private static void RenderText(DrawingContext dc, XElement e, SvgStyle st, Matrix tm, Dictionary<string, GradientDefinition> defs)
