@@ -151,12 +151,16 @@ namespace TelraNia.Ui
             if (w.ResizeMode == ResizeMode.NoResize || w.ResizeMode == ResizeMode.CanMinimize)
                 SetHideMaximize(w, true);
 
-            // Deferred to Loaded so templated buttons and their tooltips are in the visual tree
-            // when names are filled.
-            w.Loaded += (_, __) =>
+            // Deferred to Loaded (or to Loaded priority if the window is already loaded) so
+            // templated buttons and their tooltips are in the visual tree when names are filled.
+            Action fillNames = () =>
             {
                 try { TelraNia.Widgets.AccessibleNameFiller.FillAccessibleNames(w); } catch { }
             };
+            if (w.IsLoaded)
+                w.Dispatcher.BeginInvoke(fillNames, System.Windows.Threading.DispatcherPriority.Loaded);
+            else
+                w.Loaded += (_, __) => fillNames();
         }
 
         private static FrameworkElement BuildTitleIcon()
