@@ -14,6 +14,8 @@ namespace TelraNia
         public Point P1 { get; set; }
         public Point P2 { get; set; }
         public string ShapeType { get; set; } = "Rect";
+        private string _handleDragged;
+        private Point _handleP1, _handleP2;
 
         private double GetRadius() => (P2 - P1).Length;
         private Rect GetRect() => new Rect(P1, P2);
@@ -126,6 +128,8 @@ namespace TelraNia
         /// </summary>
         public override string HitTestHandle(Point p)
         {
+            // Every handle drag starts with a hit test, so a new drag starts from the normalised rectangle.
+            _handleDragged = null;
             if (ShapeType == "Circle")
             {
                 double r = GetRadius();
@@ -155,9 +159,9 @@ namespace TelraNia
             return NearRect(p, rect, 9) ? "body" : null;
         }
         /// <summary>
-        /// Rebuilds the rectangle from its four edges. Dragging past the opposite edge flips it,
-        /// and the next GetRect normalises it, so the handle names swap sides. Any other key just
-        /// resets P1 and P2 to the top-left and bottom-right.
+        /// Rebuilds the rectangle from its four edges. Dragging past the opposite edge flips it, and
+        /// while the same handle drag goes on, the edges are taken as last written, so the opposite
+        /// edge stays put. Any other key just resets P1 and P2 to the top-left and bottom-right.
         /// </summary>
         public override void MoveHandle(string h, System.Windows.Point p)
         {
@@ -169,6 +173,7 @@ namespace TelraNia
             {
                 var rect = GetRect();
                 double l = rect.Left, t = rect.Top, r = rect.Right, b = rect.Bottom;
+                if (h == _handleDragged && P1 == _handleP1 && P2 == _handleP2) { l = P1.X; t = P1.Y; r = P2.X; b = P2.Y; }
                 switch (h)
                 {
                     case "TL": l = p.X; t = p.Y; break; case "TR": r = p.X; t = p.Y; break;
@@ -177,6 +182,7 @@ namespace TelraNia
                     case "ML": l = p.X; break; case "MR": r = p.X; break;
                 }
                 P1 = new Point(l, t); P2 = new Point(r, b);
+                _handleDragged = h; _handleP1 = P1; _handleP2 = P2;
             }
             Render();
         }
