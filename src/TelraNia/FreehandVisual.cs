@@ -12,6 +12,7 @@ namespace TelraNia
     {
         CurveSmoother.OneEuroFilter _smoothFilter; int _smoothStamp;
         bool _smoothBaked;
+        string _handleDragged; Point _handleAnchor, _handleFrom;
         private const double MinSpacing = 2;
         private const double Hs = 5;
         public List<Point> Points { get; set; } = new List<Point>();
@@ -113,6 +114,8 @@ namespace TelraNia
 
         public override string HitTestHandle(Point pt)
         {
+            // Every handle drag starts with a hit test, so a new drag starts from the bounds.
+            _handleDragged = null;
             Rect r = GetBoundsRect();
             if (IsSelected && !IsLocked) // #15
             {
@@ -179,12 +182,16 @@ namespace TelraNia
             // Edge handles scale only one axis.
             bool fixX = handle == "MT" || handle == "MB";
             bool fixY = handle == "ML" || handle == "MR";
+            // Continuing the same handle drag keeps its anchor and the dragged corner as last
+            // scaled, so a mirrored stroke keeps its anchored edge.
+            if (handle == _handleDragged) { anchor = _handleAnchor; dragFrom = _handleFrom; }
             double ay = dragFrom.X - anchor.X, by = dragFrom.Y - anchor.Y;
             // The scale is the new distance from the anchor over the old one. For example, anchor
             // x 0, drag x 100 and new x 150 give 1.5. Dragging past the anchor gives a negative
             // scale and mirrors the stroke. A span under 0.5 keeps the scale at 1.
             double scaleX = fixX || Math.Abs(ay) < 0.5 ? 1 : (newPt.X - anchor.X) / ay;
             double scaleY = fixY || Math.Abs(by) < 0.5 ? 1 : (newPt.Y - anchor.Y) / by;
+            _handleDragged = handle; _handleAnchor = anchor; _handleFrom = new Point(anchor.X + ay * scaleX, anchor.Y + by * scaleY);
             for (int i = 0; i < Points.Count; i++)
                 Points[i] = new Point(anchor.X + (Points[i].X - anchor.X) * scaleX, anchor.Y + (Points[i].Y - anchor.Y) * scaleY);
             Render();
