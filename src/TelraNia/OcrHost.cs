@@ -785,7 +785,7 @@ namespace TelraNia
         }
 
         /// <summary>隔行隔列抽样比较每个像素和第一个像素的颜色：与它相差超过 40 的像素占比不低于 0.05% 时返回真（图上有明显的色差）；图像为空、太小或读取出错时返回假。</summary>
-        internal static bool IsBlankImage(BitmapSource bmp)
+        internal static bool HasInk(BitmapSource bmp)
         {
             if (bmp == null) return false;
             try

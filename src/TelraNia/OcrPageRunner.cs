@@ -134,7 +134,7 @@ namespace TelraNia
             error = null;
             if (r == null || r.Bitmap == null) { error = Localizer.T("这一页渲染不出来"); return OcrPageStatus.Failed; }
             // Ink probe first: a page without ink is reported blank without running the engine.
-            if (!OcrHost.IsBlankImage(r.Bitmap)) { error = Localizer.T("这一页是空白页（整页没有墨迹）"); return OcrPageStatus.Blank; }
+            if (!OcrHost.HasInk(r.Bitmap)) { error = Localizer.T("这一页是空白页（整页没有墨迹）"); return OcrPageStatus.Blank; }
             OcrPageText text;
             string recogErr;
             bool engineOk;
@@ -198,7 +198,7 @@ namespace TelraNia
         /// </summary>
         private static OcrPageStatus OcrNoTextDetail(BitmapSource bmp, ref string error)
         {
-            if (OcrHost.IsBlankImage(bmp))
+            if (OcrHost.HasInk(bmp))
             {
                 error = Localizer.T("这一页有内容，但 OCR 没有认出文字（可能是系统识别语言与文档语言不匹配；可在离线扩展包的 tessdata 目录里放入 chi_sim.traineddata 后重试）");
                 return OcrPageStatus.NoText;
