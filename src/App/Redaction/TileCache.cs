@@ -218,7 +218,7 @@ internal sealed class TileCache {
     /// Returns false without rendering after a required tile failed, or after PumpFailStreakLimit
     /// failed pumps. ResetPumpFailures or ClosePage clears that state.
     /// </summary>
-    public bool UpdateViewport(int page, int pvW, int pvH, double canvasW, double canvasH,
+    public bool UpdateViewport(int page, int pvW, int pvH, double scaleX, double scaleY,
         double drawScale, Rect visible, bool fillSync)
     {
         DrawingCanvas layer = _layer();
@@ -227,7 +227,7 @@ internal sealed class TileCache {
         {
             return false;
         }
-        if (!(canvasW > 0) || !(canvasH > 0) || !(drawScale > 0))
+        if (!(scaleX > 0) || !(scaleY > 0) || !(drawScale > 0))
         {
             return false;
         }
@@ -243,18 +243,18 @@ internal sealed class TileCache {
         {
             return false;
         }
-        double kx = (double)pvW / canvasW;
-        double ky = (double)pvH / canvasH;
-        if (!(kx > 0) || !(ky > 0))
+        double canvasW = (double)pvW / scaleX;
+        double canvasH = (double)pvH / scaleY;
+        if (!(canvasW > 0) || !(canvasH > 0))
         {
             return false;
         }
-        if (!MatchesLevel(page, pvW, pvH, kx, ky))
+        if (!MatchesLevel(page, pvW, pvH, canvasW, canvasH))
         {
             // Old tiles are thrown away only on a page switch. A zoom change on the same page
             // keeps them as stale placeholders.
             bool purgeOld = _page >= 0 && _page != page;
-            BeginLevel(page, pvW, pvH, kx, ky, drawScale, purgeOld);
+            BeginLevel(page, pvW, pvH, canvasW, canvasH, drawScale, purgeOld);
         }
         else if (Math.Abs(drawScale - _ds) > 1e-6)
         {
@@ -284,13 +284,13 @@ internal sealed class TileCache {
     /// <summary>
     /// Only current-level tiles count; stale placeholders never make the view covered.
     /// </summary>
-    public bool IsViewportCovered(int page, int pvW, int pvH, double canvasW, double canvasH, Rect visible)
+    public bool IsViewportCovered(int page, int pvW, int pvH, double scaleX, double scaleY, Rect visible)
     {
         if (!HasLevel || _page != page)
         {
             return false;
         }
-        if (!(canvasW > 0) || !(canvasH > 0))
+        if (!(scaleX > 0) || !(scaleY > 0))
         {
             return false;
         }
@@ -298,7 +298,7 @@ internal sealed class TileCache {
         {
             return false;
         }
-        if (!MatchesLevel(page, pvW, pvH, pvW / canvasW, pvH / canvasH))
+        if (!MatchesLevel(page, pvW, pvH, pvW / scaleX, pvH / scaleY))
         {
             return false;
         }
