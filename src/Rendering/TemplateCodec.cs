@@ -164,7 +164,7 @@ namespace Rendering
         private static Dictionary<string, string> BuildGroupToCode()
         {
             Dictionary<string, string> map = new Dictionary<string, string>(StringComparer.Ordinal);
-            foreach (W option in Enum.GetValues(typeof(W)))
+            foreach (StyleGroup option in Enum.GetValues(typeof(StyleGroup)))
             {
                 string label = OptionCodec.GetLabel(option);
                 string code = OptionCodec.GetCode(option);
@@ -178,7 +178,7 @@ namespace Rendering
         private static Dictionary<string, string> BuildCodeToGroup()
         {
             Dictionary<string, string> map = new Dictionary<string, string>(StringComparer.Ordinal);
-            foreach (W option in Enum.GetValues(typeof(W)))
+            foreach (StyleGroup option in Enum.GetValues(typeof(StyleGroup)))
             {
                 string label = OptionCodec.GetLabel(option);
                 string code = OptionCodec.GetCode(option);

@@ -4,7 +4,7 @@ namespace Rendering
     /// 默认样式的二十组（MainWindow.InitDefs 的键）。Label 是组在界面和 _defs 里的中文名，
     /// Code 是模板文件（.annotpl）里写出的稳定标识；TemplateCodec 经 OptionCodec 互查。
     /// </summary>
-    internal enum W
+    internal enum StyleGroup
     {
         [CodeLabel("line_group", "线型组")] LineGroup,
         [CodeLabel("hline_text", "横线文本")] HLineText,
