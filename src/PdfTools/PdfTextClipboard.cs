@@ -285,23 +285,23 @@ namespace PdfTools
             var entries = System.Linq.Enumerable.ToList(
                 System.Linq.Enumerable.OrderBy(
                     System.Linq.Enumerable.Select(objs, (obj, i) =>
-                        new Rendering.a<PdfElementVisual, TextRunPayload>(obj, payloads[i])),
-                    e => e.P.Bounds.Top));
+                        new Rendering.KeyedPayload<PdfElementVisual, TextRunPayload>(obj, payloads[i])),
+                    e => e.Payload.Bounds.Top));
 
             var rows = new List<TextRowGroup>();
             TextRowGroup current = null;
             foreach (var e in entries)
             {
                 // 顶边高于当前行底边减去半个块高的块并入当前行，并把行底扩展到它的底边。
-                if (current != null && e.P.Bounds.Top < current.Bottom - 0.5 * e.P.Bounds.Height)
+                if (current != null && e.Payload.Bounds.Top < current.Bottom - 0.5 * e.Payload.Bounds.Height)
                 {
-                    current.Runs.Add(e.P);
-                    current.Bottom = Math.Max(current.Bottom, e.P.Bounds.Bottom);
+                    current.Runs.Add(e.Payload);
+                    current.Bottom = Math.Max(current.Bottom, e.Payload.Bounds.Bottom);
                 }
                 else
                 {
-                    current = new TextRowGroup { Bottom = e.P.Bounds.Bottom };
-                    current.Runs.Add(e.P);
+                    current = new TextRowGroup { Bottom = e.Payload.Bounds.Bottom };
+                    current.Runs.Add(e.Payload);
                     rows.Add(current);
                 }
             }

@@ -1,13 +1,13 @@
 namespace Rendering
 {
-    /// <summary>两个值的一对（排序时把一个键对象和它的载荷绑在一起）；P 是第二个值。</summary>
-    internal sealed class a<T1, T2>
+    /// <summary>两个值的一对（排序时把一个键对象和它的载荷绑在一起）；Payload 是第二个值。</summary>
+    internal sealed class KeyedPayload<T1, T2>
     {
-        public a(T1 first, T2 second)
+        public KeyedPayload(T1 first, T2 second)
         {
-            P = second;
+            Payload = second;
         }
 
-        public T2 P { get; }
+        public T2 Payload { get; }
     }
 }
