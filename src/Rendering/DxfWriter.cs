@@ -19,7 +19,7 @@ namespace Rendering
         /// <param name="entities">要写出的实体（按顺序）。</param>
         /// <param name="layers">画布使用的图层名（按名字去重，"0" 自动补上）。</param>
         /// <param name="units">图纸单位，规整后写进 $INSUNITS。</param>
-        public static string WriteDxf(IList<DxfEntity2> entities, IList<string> layers, int units)
+        public static string WriteDxf(IList<DxfExportEntity> entities, IList<string> layers, int units)
         {
             return WriteDxf(entities, layers, units, null);
         }
@@ -28,7 +28,7 @@ namespace Rendering
         /// <param name="layers">画布使用的图层名（按名字去重，"0" 自动补上）。</param>
         /// <param name="units">图纸单位，规整后写进 $INSUNITS。</param>
         /// <param name="blocks">块定义列表，写进 BLOCKS 段（INSERT 引用名的来源）。</param>
-        public static string WriteDxf(IList<DxfEntity2> entities, IList<string> layers, int units, IList<Section> blocks)
+        public static string WriteDxf(IList<DxfExportEntity> entities, IList<string> layers, int units, IList<Section> blocks)
         {
             StringBuilder b = new StringBuilder();
             b.Append("999\nDXF written by TelraNia\n");
@@ -195,7 +195,7 @@ namespace Rendering
             return b.ToString();
         }
 
-        private static void WriteEntity(StringBuilder b, DxfEntity2 e, string handle, string ownerHandle)
+        private static void WriteEntity(StringBuilder b, DxfExportEntity e, string handle, string ownerHandle)
         {
             if (e == null)
             {

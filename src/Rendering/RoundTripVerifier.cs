@@ -24,7 +24,7 @@ namespace Rendering
         /// <param name="entities">写出去的实体，按原顺序。</param>
         /// <param name="blocks">写出去的块定义。没传或名字为空的块不核对。</param>
         /// <returns>第一个有问题的地方，说清楚是第几个实体、哪一项对不上；没有差异返回 null。</returns>
-        public static string Verify(string dxfText, IList<DxfEntity2> entities, IList<Section> blocks)
+        public static string Verify(string dxfText, IList<DxfExportEntity> entities, IList<Section> blocks)
         {
             if (string.IsNullOrEmpty(dxfText))
             {
@@ -52,7 +52,7 @@ namespace Rendering
 
             for (int i = 0; i < expected; i++)
             {
-                DxfEntity2 wrote = entities[i];
+                DxfExportEntity wrote = entities[i];
                 // Entities are paired by index, which holds only while the writer emits them in
                 // list order and the parser returns them in file order.
                 DxfEntity back = parsed.Entities[i];
@@ -126,7 +126,7 @@ namespace Rendering
 
         // ---------- 单个实体 ----------
 
-        private static string CheckOne(DxfEntity2 wrote, DxfEntity back)
+        private static string CheckOne(DxfExportEntity wrote, DxfEntity back)
         {
             if (wrote == null)
             {
@@ -292,7 +292,7 @@ namespace Rendering
         /// 椭圆长轴方向：和 <see cref="DxfWriter"/> 里 ELLIPSE 那段写"11/21"的口径一致 —— 横向长轴读回 0°，
         /// 竖向长轴读回 90°。读回角度在 0~360 内归一化再比。
         /// </summary>
-        private static string EllipseAngle(DxfEntity2 wrote, DxfEntity back)
+        private static string EllipseAngle(DxfExportEntity wrote, DxfEntity back)
         {
             double expect = wrote.MajorAxisVertical ? 90.0 : 0.0;
             // C# % keeps the sign of the dividend, so a negative angle stays negative after it.
@@ -311,7 +311,7 @@ namespace Rendering
         }
 
         /// <summary>填充：图案名（大小写不计）和实心标志对就行，边界边当子实体逐根比。</summary>
-        private static string CheckHatch(DxfEntity2 wrote, DxfEntity back)
+        private static string CheckHatch(DxfExportEntity wrote, DxfEntity back)
         {
             string wp = DxfWriter.StripControlChars(wrote.HatchPattern ?? "").Trim();
             string rp = (back.HatchPattern ?? "").Trim();
@@ -389,7 +389,7 @@ namespace Rendering
         }
 
         /// <summary>写出来的填充应该反读成多少根边界边：分圈就把各圈按顺序拼起来，没分圈就是原来那一圈。</summary>
-        private static List<HatchEdge> WrittenHatchEdges(DxfEntity2 e)
+        private static List<HatchEdge> WrittenHatchEdges(DxfExportEntity e)
         {
             // With no rings, the single HatchEdges list is the boundary. Null rings add no edges,
             // just as the writer writes a count of 0 for them.

@@ -6,6 +6,6 @@ namespace Rendering
     internal sealed class Section
     {
         public string Name = "";
-        public readonly List<DxfEntity2> Entities = new List<DxfEntity2>();
+        public readonly List<DxfExportEntity> Entities = new List<DxfExportEntity>();
     }
 }

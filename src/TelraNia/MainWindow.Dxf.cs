@@ -90,10 +90,10 @@ namespace TelraNia
 
                 bool fills = FeatureGate.IsEnabled(16) && FeatureGate.Authorize(16);
                 List<BaseVisual> all = MainCanvas.AllVisuals.OfType<BaseVisual>().ToList();
-                List<DxfEntity2> entities = new List<DxfEntity2>();
+                List<DxfExportEntity> entities = new List<DxfExportEntity>();
                 List<string> layers = new List<string>();
                 List<Section> blocks = new List<Section>();
-                int unsupported = DxfConverter2.ConvertVisuals(all, transform, entities, layers, fills, blocks, out int filled, out int skippedFill);
+                int unsupported = DxfExportConverter.ConvertVisuals(all, transform, entities, layers, fills, blocks, out int filled, out int skippedFill);
                 if (entities.Count == 0)
                 {
                     UiMessageBox.Show(this, Localizer.T("画布上没有能写成 DXF 的对象。"), Localizer.T("导出 DXF"), MessageBoxButton.OK, MessageBoxImage.Information);

@@ -12,19 +12,19 @@ namespace TelraNia.Tests
     /// <summary>DXF writer/reader, HPGL, Markdown and text export: the parts that run without WPF.</summary>
     public class DocumentFormatTests
     {
-        private static List<DxfEntity2> LineAndCircle()
+        private static List<DxfExportEntity> LineAndCircle()
         {
-            return new List<DxfEntity2>
+            return new List<DxfExportEntity>
             {
-                new DxfEntity2 { Kind = "LINE", Layer = "Cut", X = 1.5, Y = -2, EndX = 100.25, EndY = 40 },
-                new DxfEntity2 { Kind = "CIRCLE", Layer = "0", X = 50, Y = 60, Radius = 12.125 },
+                new DxfExportEntity { Kind = "LINE", Layer = "Cut", X = 1.5, Y = -2, EndX = 100.25, EndY = 40 },
+                new DxfExportEntity { Kind = "CIRCLE", Layer = "0", X = 50, Y = 60, Radius = 12.125 },
             };
         }
 
         [Fact]
         public void DxfWriterOutputReadsBackAsTheSameEntities()
         {
-            List<DxfEntity2> wrote = LineAndCircle();
+            List<DxfExportEntity> wrote = LineAndCircle();
             string text = DxfWriter.WriteDxf(wrote, new List<string> { "Cut" }, 4);
 
             DxfDocument back = DxfParser.ParseWithBlocks(text);
@@ -44,13 +44,13 @@ namespace TelraNia.Tests
         [Fact]
         public void RoundTripCheckReportsAChangedValueAndAMissingEntity()
         {
-            List<DxfEntity2> wrote = LineAndCircle();
+            List<DxfExportEntity> wrote = LineAndCircle();
             string text = DxfWriter.WriteDxf(wrote, null, 4);
 
             string changed = text.Replace("40\n12.125\n", "40\n12.5\n");
             Assert.Contains("半径", RoundTripVerifier.Verify(changed, wrote, null));
 
-            wrote.Add(new DxfEntity2 { Kind = "LINE" });
+            wrote.Add(new DxfExportEntity { Kind = "LINE" });
             Assert.Contains("实体数", RoundTripVerifier.Verify(text, wrote, null));
         }
 
@@ -58,24 +58,24 @@ namespace TelraNia.Tests
         public void BlocksInsertsHatchesSplinesAndEllipsesSurviveTheRoundTrip()
         {
             Section block = new Section { Name = "ANN SYM" };
-            DxfEntity2 dot = new DxfEntity2 { Kind = "HATCH", Layer = "0" };
+            DxfExportEntity dot = new DxfExportEntity { Kind = "HATCH", Layer = "0" };
             dot.HatchEdges.Add(new HatchEdge { Kind = 2, CenterX = 1, CenterY = 2, Radius = 3, StartDeg = 0, EndDeg = 360, Ccw = true });
             block.Entities.Add(dot);
 
-            DxfEntity2 ring = new DxfEntity2 { Kind = "HATCH", Layer = "Fill" };
+            DxfExportEntity ring = new DxfExportEntity { Kind = "HATCH", Layer = "Fill" };
             ring.HatchRings.Add(new List<HatchEdge> { new HatchEdge { Kind = 1, StartX = 0, StartY = 0, EndX = 10, EndY = 0 } });
             ring.HatchRings.Add(new List<HatchEdge> { new HatchEdge { Kind = 3, CenterX = 5, CenterY = 5, AxisX = 0, AxisY = 4, Ratio = 0.5, StartDeg = 0, EndDeg = 90, Ccw = false } });
-            DxfEntity2 spline = new DxfEntity2 { Kind = "SPLINE", SplineDegree = 3 };
+            DxfExportEntity spline = new DxfExportEntity { Kind = "SPLINE", SplineDegree = 3 };
             spline.Points.AddRange(new double[] { 0, 0, 1, 2, 3, 2, 4, 0 });
             spline.Knots.AddRange(new double[] { 0, 0, 0, 0, 1, 1, 1, 1 });
-            var entities = new List<DxfEntity2>
+            var entities = new List<DxfExportEntity>
             {
-                new DxfEntity2 { Kind = "INSERT", BlockName = "ANN SYM", X = 7, Y = 8, ScaleX = 2, ScaleY = 2, RotationDeg = 30 },
+                new DxfExportEntity { Kind = "INSERT", BlockName = "ANN SYM", X = 7, Y = 8, ScaleX = 2, ScaleY = 2, RotationDeg = 30 },
                 ring,
                 spline,
-                new DxfEntity2 { Kind = "ELLIPSE", X = 1, Y = 1, Radius = 5, MinorRatio = 0.4, MajorAxisVertical = true },
-                new DxfEntity2 { Kind = "LWPOLYLINE", Closed = true },
-                new DxfEntity2 { Kind = "TEXT", X = 3, Y = 4, TextHeight = 2.5, Text = " ⌀20 ±0.1\nx " },
+                new DxfExportEntity { Kind = "ELLIPSE", X = 1, Y = 1, Radius = 5, MinorRatio = 0.4, MajorAxisVertical = true },
+                new DxfExportEntity { Kind = "LWPOLYLINE", Closed = true },
+                new DxfExportEntity { Kind = "TEXT", X = 3, Y = 4, TextHeight = 2.5, Text = " ⌀20 ±0.1\nx " },
             };
             entities[4].Points.AddRange(new double[] { 0, 0, 5, 0, 5, 5 });
             var blocks = new List<Section> { block };
@@ -144,11 +144,11 @@ namespace TelraNia.Tests
         [Fact]
         public void PlainParseLeavesHatchesAndSplinesToTheSkipCount()
         {
-            DxfEntity2 spline = new DxfEntity2 { Kind = "SPLINE", SplineDegree = 1 };
+            DxfExportEntity spline = new DxfExportEntity { Kind = "SPLINE", SplineDegree = 1 };
             spline.Points.AddRange(new double[] { 0, 0, 1, 1 });
-            DxfEntity2 hatch = new DxfEntity2 { Kind = "HATCH" };
+            DxfExportEntity hatch = new DxfExportEntity { Kind = "HATCH" };
             hatch.HatchEdges.Add(new HatchEdge { Kind = 1, EndX = 1 });
-            string text = DxfWriter.WriteDxf(new List<DxfEntity2> { spline, hatch, LineAndCircle()[0] }, null, 4);
+            string text = DxfWriter.WriteDxf(new List<DxfExportEntity> { spline, hatch, LineAndCircle()[0] }, null, 4);
 
             DxfDocument doc = DxfParser.Parse(text);
 

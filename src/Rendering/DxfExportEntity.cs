@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace Rendering
 {
     /// <summary>要写出到 DXF 的一个实体：按 Kind 取用其中对应的字段。</summary>
-    internal sealed class DxfEntity2
+    internal sealed class DxfExportEntity
     {
         public double X;
         public double Y;

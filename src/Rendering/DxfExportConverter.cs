@@ -9,26 +9,26 @@ namespace Rendering
     /// 将标注可视对象转换为 DXF 实体（LINE / LWPOLYLINE / CIRCLE / ELLIPSE / HATCH / TEXT / SPLINE / INSERT）。
     /// 本类无实例状态。
     /// </summary>
-    internal static class DxfConverter2
+    internal static class DxfExportConverter
     {
         /// <summary>
         /// Convenience overload with fills off. Filled paths and shapes are counted as skipped,
         /// while freehand strokes, regular polygons and symbols are not emitted at all and come
         /// back in the unsupported count.
         /// </summary>
-        public static int ConvertVisuals(IEnumerable<BaseVisual> visuals, CanvasTransform transform, List<DxfEntity2> entities, List<string> layers) { int filledCount, skippedFillCount; return ConvertVisuals(visuals, transform, entities, layers, false, null, out filledCount, out skippedFillCount); }
+        public static int ConvertVisuals(IEnumerable<BaseVisual> visuals, CanvasTransform transform, List<DxfExportEntity> entities, List<string> layers) { int filledCount, skippedFillCount; return ConvertVisuals(visuals, transform, entities, layers, false, null, out filledCount, out skippedFillCount); }
 
         /// <summary>
         /// Same as the full overload, but the skipped-fill count is thrown away.
         /// </summary>
-        public static int ConvertVisuals(IEnumerable<BaseVisual> visuals, CanvasTransform transform, List<DxfEntity2> entities, List<string> layers, bool exportFills, List<Section> blocks, out int filledCount) { int skippedFillCount; return ConvertVisuals(visuals, transform, entities, layers, exportFills, blocks, out filledCount, out skippedFillCount); }
+        public static int ConvertVisuals(IEnumerable<BaseVisual> visuals, CanvasTransform transform, List<DxfExportEntity> entities, List<string> layers, bool exportFills, List<Section> blocks, out int filledCount) { int skippedFillCount; return ConvertVisuals(visuals, transform, entities, layers, exportFills, blocks, out filledCount, out skippedFillCount); }
 
         /// <summary>
         /// Returns how many visuals produced nothing. Null visuals or a null transform return 0 and
         /// leave the lists untouched. The block map lives only for this call, so symbol blocks are
         /// shared only within one conversion.
         /// </summary>
-        public static int ConvertVisuals(IEnumerable<BaseVisual> visuals, CanvasTransform transform, List<DxfEntity2> entities, List<string> layers, bool exportFills, List<Section> blocks, out int filledCount, out int skippedFillCount)
+        public static int ConvertVisuals(IEnumerable<BaseVisual> visuals, CanvasTransform transform, List<DxfExportEntity> entities, List<string> layers, bool exportFills, List<Section> blocks, out int filledCount, out int skippedFillCount)
         {
             filledCount = 0;
             skippedFillCount = 0;
@@ -66,7 +66,7 @@ namespace Rendering
                         // Loops with fewer than 2 points are dropped silently, and every loop that
                         // is kept is written as closed.
                         if (loop == null || loop.Count < 2) continue;
-                        DxfEntity2 polyline = new DxfEntity2
+                        DxfExportEntity polyline = new DxfExportEntity
                         {
                             Kind = "LWPOLYLINE",
                             Layer = layer,
@@ -98,7 +98,7 @@ namespace Rendering
         /// Returns false when the visual yields no entity. Fill counters are updated in place even
         /// then.
         /// </summary>
-        private static bool ConvertVisual(BaseVisual visual, CanvasTransform transform, bool exportFills, List<DxfEntity2> entities, List<string> layers, Dictionary<string, Section> blockMap, List<Section> blocks, ref int filledCount, ref int skippedFillCount)
+        private static bool ConvertVisual(BaseVisual visual, CanvasTransform transform, bool exportFills, List<DxfExportEntity> entities, List<string> layers, Dictionary<string, Section> blockMap, List<Section> blocks, ref int filledCount, ref int skippedFillCount)
         {
             string layer = LayerNameOf(visual);
             LineVisual line = visual as LineVisual;
@@ -111,7 +111,7 @@ namespace Rendering
                 {
                     Point start = transform.ToWorld(points[i - 1].X, points[i - 1].Y);
                     Point end = transform.ToWorld(points[i].X, points[i].Y);
-                    AddEntity(entities, layers, new DxfEntity2 { Kind = "LINE", Layer = layer, X = start.X, Y = start.Y, EndX = end.X, EndY = end.Y });
+                    AddEntity(entities, layers, new DxfExportEntity { Kind = "LINE", Layer = layer, X = start.X, Y = start.Y, EndX = end.X, EndY = end.Y });
                 }
                 return true;
             }
@@ -120,7 +120,7 @@ namespace Rendering
             // normally ends as unsupported.
             if (polylineVisual != null && polylineVisual.Points != null && polylineVisual.Points.Count >= 2)
             {
-                DxfEntity2 polyline = new DxfEntity2 { Kind = "LWPOLYLINE", Layer = layer };
+                DxfExportEntity polyline = new DxfExportEntity { Kind = "LWPOLYLINE", Layer = layer };
                 for (int i = 0; i < polylineVisual.Points.Count; i++)
                 {
                     Point point = transform.ToWorld(polylineVisual.Points[i].X, polylineVisual.Points[i].Y);
@@ -164,14 +164,14 @@ namespace Rendering
                     // Written as !(r > 0) so that a NaN radius is rejected as well.
                     if (!(radius > 0)) return false;
                     Point center = transform.ToWorld(shape.P1.X, shape.P1.Y);
-                    AddEntity(entities, layers, new DxfEntity2 { Kind = "CIRCLE", Layer = layer, X = center.X, Y = center.Y, Radius = radius });
+                    AddEntity(entities, layers, new DxfExportEntity { Kind = "CIRCLE", Layer = layer, X = center.X, Y = center.Y, Radius = radius });
                     // 有填充且非云线描边时才出填充
                     if (HasFill(shape) && !IsCloudStroke(shape))
                     {
                         if (!exportFills) { skippedFillCount++; }
                         else
                         {
-                            DxfEntity2 hatch = new DxfEntity2 { Kind = "HATCH", Layer = layer };
+                            DxfExportEntity hatch = new DxfExportEntity { Kind = "HATCH", Layer = layer };
                             // Edge kind 2 is a full circular arc, 0–360° counter-clockwise.
                             hatch.HatchEdges.Add(new HatchEdge { Kind = 2, CenterX = center.X, CenterY = center.Y, Radius = radius, StartDeg = 0, EndDeg = 360, Ccw = true });
                             entities.Add(hatch);
@@ -197,11 +197,11 @@ namespace Rendering
                     // 2 gives half-axes 25 and 10, major 25, ratio 0.4, horizontal.
                     if (Math.Abs(radiusX - radiusY) < 1e-9)
                     {
-                        AddEntity(entities, layers, new DxfEntity2 { Kind = "CIRCLE", Layer = layer, X = middle.X, Y = middle.Y, Radius = radiusX });
+                        AddEntity(entities, layers, new DxfExportEntity { Kind = "CIRCLE", Layer = layer, X = middle.X, Y = middle.Y, Radius = radiusX });
                     }
                     else
                     {
-                        AddEntity(entities, layers, new DxfEntity2
+                        AddEntity(entities, layers, new DxfExportEntity
                         {
                             Kind = "ELLIPSE",
                             Layer = layer,
@@ -218,7 +218,7 @@ namespace Rendering
                         if (!exportFills) { skippedFillCount++; }
                         else
                         {
-                            DxfEntity2 hatch = new DxfEntity2 { Kind = "HATCH", Layer = layer };
+                            DxfExportEntity hatch = new DxfExportEntity { Kind = "HATCH", Layer = layer };
                             hatch.HatchEdges.Add(new HatchEdge
                             {
                                 Kind = 3,
@@ -238,7 +238,7 @@ namespace Rendering
                     return true;
                 }
                 // 矩形：导出闭合矩形轮廓，有填充时另出 HATCH
-                DxfEntity2 rectangle = new DxfEntity2 { Kind = "LWPOLYLINE", Layer = layer, Closed = true };
+                DxfExportEntity rectangle = new DxfExportEntity { Kind = "LWPOLYLINE", Layer = layer, Closed = true };
                 // Corners follow P1/P2 as drawn, so P1 need not be top-left and the winding
                 // depends on drag direction.
                 Point topLeft = transform.ToWorld(shape.P1.X, shape.P1.Y);
@@ -274,7 +274,7 @@ namespace Rendering
                     Rect bounds = annotation.GetBounds();
                     if (bounds.IsEmpty) anchor = transform.ToWorld(annotation.Center.X, annotation.Center.Y);
                     else anchor = transform.ToWorld(bounds.Left, bounds.Bottom);
-                    AddEntity(entities, layers, new DxfEntity2
+                    AddEntity(entities, layers, new DxfExportEntity
                     {
                         Kind = "TEXT",
                         Layer = layer,
@@ -311,7 +311,7 @@ namespace Rendering
                     skippedFillCount++;
                     return false;
                 }
-                DxfEntity2 polygon = new DxfEntity2 { Kind = "LWPOLYLINE", Layer = layer, Closed = true };
+                DxfExportEntity polygon = new DxfExportEntity { Kind = "LWPOLYLINE", Layer = layer, Closed = true };
                 foreach (Point vertex in regularPolygon.ComputeVertices())
                 {
                     Point point = transform.ToWorld(vertex.X, vertex.Y);
@@ -350,7 +350,7 @@ namespace Rendering
             return visual != null && string.Equals(visual.StrokeKind, "云线", StringComparison.Ordinal);
         }
 
-        private static void AddEntity(List<DxfEntity2> entities, List<string> layers, DxfEntity2 entity)
+        private static void AddEntity(List<DxfExportEntity> entities, List<string> layers, DxfExportEntity entity)
         {
             entities.Add(entity);
             // The layer comes from the entity itself. A null or blank name is stored as "0".
@@ -365,7 +365,7 @@ namespace Rendering
             if (!layers.Contains(name)) layers.Add(name);
         }
 
-        private static string LayerOf(DxfEntity2 entity)
+        private static string LayerOf(DxfExportEntity entity)
         {
             return entity != null ? entity.Layer : "0";
         }
@@ -377,9 +377,9 @@ namespace Rendering
             return name.Length != 0 ? name : "0";
         }
 
-        private static DxfEntity2 MakePolygonHatch(List<double> points, string layer)
+        private static DxfExportEntity MakePolygonHatch(List<double> points, string layer)
         {
-            DxfEntity2 hatch = new DxfEntity2 { Kind = "HATCH", Layer = layer };
+            DxfExportEntity hatch = new DxfExportEntity { Kind = "HATCH", Layer = layer };
             hatch.HatchEdges.AddRange(PolygonEdges(points));
             return hatch;
         }
@@ -400,13 +400,13 @@ namespace Rendering
         }
 
         // 多环 HATCH：按嵌套深度排序（外环在前）；深度 0 标 1（外环），深度 1 标 16（洞），更深标 0
-        private static DxfEntity2 MakeMultiRingHatch(IList<List<double>> rings, string layer)
+        private static DxfExportEntity MakeMultiRingHatch(IList<List<double>> rings, string layer)
         {
             // Depth is the number of other rings that contain this ring's first vertex; only that
             // one vertex is tested. Example: a square with one hole gives depths 0 and 1, so the
             // order is square then hole, with flags 1 and 16.
             HatchDepthComparer comparer = new HatchDepthComparer();
-            DxfEntity2 hatch = new DxfEntity2 { Kind = "HATCH", Layer = layer };
+            DxfExportEntity hatch = new DxfExportEntity { Kind = "HATCH", Layer = layer };
             int count = rings != null ? rings.Count : 0;
             comparer.depths = new int[count];
             for (int i = 0; i < count; i++)
@@ -457,9 +457,9 @@ namespace Rendering
         }
 
         // 自由笔迹 → 夹紧均匀 B 样条（阶数不超过 3）
-        private static DxfEntity2 MakeSpline(FreehandVisual freehand, CanvasTransform transform, string layer)
+        private static DxfExportEntity MakeSpline(FreehandVisual freehand, CanvasTransform transform, string layer)
         {
-            DxfEntity2 spline = new DxfEntity2 { Kind = "SPLINE", Layer = layer };
+            DxfExportEntity spline = new DxfExportEntity { Kind = "SPLINE", Layer = layer };
             int pointCount = 0;
             for (int i = 0; i < freehand.Points.Count; i++)
             {
@@ -491,7 +491,7 @@ namespace Rendering
         }
 
         // 符号按种类生成一次块定义（实心 HATCH），之后以 INSERT 引用
-        private static DxfEntity2 MakeSymbolInsert(SymbolVisual symbol, CanvasTransform transform, string layer, Dictionary<string, Section> blockMap, List<Section> blocks)
+        private static DxfExportEntity MakeSymbolInsert(SymbolVisual symbol, CanvasTransform transform, string layer, Dictionary<string, Section> blockMap, List<Section> blocks)
         {
             string symbolName = SymbolVisual.SymbolName(symbol.SymbolKind);
             string alias = SymbolBlockAlias(symbolName);
@@ -509,7 +509,7 @@ namespace Rendering
                 foreach (Point[] poly in prototype.TaperedPolys())
                 {
                     if (poly == null || poly.Length < 3) continue;
-                    DxfEntity2 hatch = new DxfEntity2 { Kind = "HATCH", Layer = "0" };
+                    DxfExportEntity hatch = new DxfExportEntity { Kind = "HATCH", Layer = "0" };
                     for (int i = 0; i < poly.Length; i++)
                     {
                         Point start = poly[i];
@@ -522,7 +522,7 @@ namespace Rendering
                 Rect dot = prototype.DotRect();
                 if (!dot.IsEmpty)
                 {
-                    DxfEntity2 dotHatch = new DxfEntity2 { Kind = "HATCH", Layer = "0" };
+                    DxfExportEntity dotHatch = new DxfExportEntity { Kind = "HATCH", Layer = "0" };
                     // The dot is written as a circle using its width only.
                     dotHatch.HatchEdges.Add(new HatchEdge { Kind = 2, CenterX = (dot.X + dot.Width / 2.0) / scale, CenterY = -(dot.Y + dot.Height / 2.0) / scale, Radius = dot.Width / 2.0 / scale, StartDeg = 0, EndDeg = 360, Ccw = true });
                     block.Entities.Add(dotHatch);
@@ -531,7 +531,7 @@ namespace Rendering
                 blocks.Add(block);
             }
             Point insertPoint = transform.ToWorld(symbol.Center.X, symbol.Center.Y);
-            return new DxfEntity2 { Kind = "INSERT", Layer = layer, BlockName = blockName, X = insertPoint.X, Y = insertPoint.Y, ScaleX = symbol.Scale, ScaleY = symbol.Scale, RotationDeg = symbol.RotationDeg };
+            return new DxfExportEntity { Kind = "INSERT", Layer = layer, BlockName = blockName, X = insertPoint.X, Y = insertPoint.Y, ScaleX = symbol.Scale, ScaleY = symbol.Scale, RotationDeg = symbol.RotationDeg };
         }
 
         private static readonly string[] SymBlockAliases = new string[] { "CHECK", "CROSS", "QUESTION", "EXCLAM" };
