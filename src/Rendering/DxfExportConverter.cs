@@ -21,23 +21,23 @@ namespace Rendering
         /// <summary>
         /// Same as the full overload, but the skipped-fill count is thrown away.
         /// </summary>
-        public static int ConvertVisuals(IEnumerable<BaseVisual> visuals, CanvasTransform transform, List<DxfExportEntity> entities, List<string> layers, bool exportFills, List<Section> blocks, out int filledCount) { int skippedFillCount; return ConvertVisuals(visuals, transform, entities, layers, exportFills, blocks, out filledCount, out skippedFillCount); }
+        public static int ConvertVisuals(IEnumerable<BaseVisual> visuals, CanvasTransform transform, List<DxfExportEntity> entities, List<string> layers, bool exportFills, List<DxfExportBlock> blocks, out int filledCount) { int skippedFillCount; return ConvertVisuals(visuals, transform, entities, layers, exportFills, blocks, out filledCount, out skippedFillCount); }
 
         /// <summary>
         /// Returns how many visuals produced nothing. Null visuals or a null transform return 0 and
         /// leave the lists untouched. The block map lives only for this call, so symbol blocks are
         /// shared only within one conversion.
         /// </summary>
-        public static int ConvertVisuals(IEnumerable<BaseVisual> visuals, CanvasTransform transform, List<DxfExportEntity> entities, List<string> layers, bool exportFills, List<Section> blocks, out int filledCount, out int skippedFillCount)
+        public static int ConvertVisuals(IEnumerable<BaseVisual> visuals, CanvasTransform transform, List<DxfExportEntity> entities, List<string> layers, bool exportFills, List<DxfExportBlock> blocks, out int filledCount, out int skippedFillCount)
         {
             filledCount = 0;
             skippedFillCount = 0;
             int unsupported = 0;
             if (visuals == null || transform == null) return unsupported;
-            Dictionary<string, Section> blockMap = new Dictionary<string, Section>(StringComparer.Ordinal);
+            Dictionary<string, DxfExportBlock> blockMap = new Dictionary<string, DxfExportBlock>(StringComparer.Ordinal);
             // With no caller list, symbol blocks are still built but go nowhere, so INSERTs refer
             // to blocks the caller never receives.
-            if (blocks == null) blocks = new List<Section>();
+            if (blocks == null) blocks = new List<DxfExportBlock>();
             foreach (BaseVisual visual in visuals)
             {
                 if (visual == null || visual.IsHidden) continue;
@@ -98,7 +98,7 @@ namespace Rendering
         /// Returns false when the visual yields no entity. Fill counters are updated in place even
         /// then.
         /// </summary>
-        private static bool ConvertVisual(BaseVisual visual, CanvasTransform transform, bool exportFills, List<DxfExportEntity> entities, List<string> layers, Dictionary<string, Section> blockMap, List<Section> blocks, ref int filledCount, ref int skippedFillCount)
+        private static bool ConvertVisual(BaseVisual visual, CanvasTransform transform, bool exportFills, List<DxfExportEntity> entities, List<string> layers, Dictionary<string, DxfExportBlock> blockMap, List<DxfExportBlock> blocks, ref int filledCount, ref int skippedFillCount)
         {
             string layer = LayerNameOf(visual);
             LineVisual line = visual as LineVisual;
@@ -491,7 +491,7 @@ namespace Rendering
         }
 
         // 符号按种类生成一次块定义（实心 HATCH），之后以 INSERT 引用
-        private static DxfExportEntity MakeSymbolInsert(SymbolVisual symbol, CanvasTransform transform, string layer, Dictionary<string, Section> blockMap, List<Section> blocks)
+        private static DxfExportEntity MakeSymbolInsert(SymbolVisual symbol, CanvasTransform transform, string layer, Dictionary<string, DxfExportBlock> blockMap, List<DxfExportBlock> blocks)
         {
             string symbolName = SymbolVisual.SymbolName(symbol.SymbolKind);
             string alias = SymbolBlockAlias(symbolName);
@@ -499,7 +499,7 @@ namespace Rendering
             string blockName = "ANN_SYM_" + alias;
             if (!blockMap.ContainsKey(blockName))
             {
-                Section block = new Section { Name = blockName };
+                DxfExportBlock block = new DxfExportBlock { Name = blockName };
                 // The transform scale at first use is baked into the block. Later symbols in the
                 // same call reuse it unchanged.
                 double scale = transform.Scale > 0 ? transform.Scale : 1.0;

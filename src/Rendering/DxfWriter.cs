@@ -28,7 +28,7 @@ namespace Rendering
         /// <param name="layers">画布使用的图层名（按名字去重，"0" 自动补上）。</param>
         /// <param name="units">图纸单位，规整后写进 $INSUNITS。</param>
         /// <param name="blocks">块定义列表，写进 BLOCKS 段（INSERT 引用名的来源）。</param>
-        public static string WriteDxf(IList<DxfExportEntity> entities, IList<string> layers, int units, IList<Section> blocks)
+        public static string WriteDxf(IList<DxfExportEntity> entities, IList<string> layers, int units, IList<DxfExportBlock> blocks)
         {
             StringBuilder b = new StringBuilder();
             b.Append("999\nDXF written by TelraNia\n");
@@ -146,7 +146,7 @@ namespace Rendering
                 b.Append("0\nSECTION\n2\nBLOCKS\n");
                 for (int i = 0; i < blocks.Count; i++)
                 {
-                    Section blk = blocks[i];
+                    DxfExportBlock blk = blocks[i];
                     if (blk == null)
                     {
                         continue;

@@ -24,7 +24,7 @@ namespace Rendering
         /// <param name="entities">写出去的实体，按原顺序。</param>
         /// <param name="blocks">写出去的块定义。没传或名字为空的块不核对。</param>
         /// <returns>第一个有问题的地方，说清楚是第几个实体、哪一项对不上；没有差异返回 null。</returns>
-        public static string Verify(string dxfText, IList<DxfExportEntity> entities, IList<Section> blocks)
+        public static string Verify(string dxfText, IList<DxfExportEntity> entities, IList<DxfExportBlock> blocks)
         {
             if (string.IsNullOrEmpty(dxfText))
             {
@@ -89,7 +89,7 @@ namespace Rendering
             {
                 for (int bi = 0; bi < blocks.Count; bi++)
                 {
-                    Section wroteBlock = blocks[bi];
+                    DxfExportBlock wroteBlock = blocks[bi];
                     if (wroteBlock == null)
                     {
                         continue;

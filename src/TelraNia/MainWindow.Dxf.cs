@@ -92,7 +92,7 @@ namespace TelraNia
                 List<BaseVisual> all = MainCanvas.AllVisuals.OfType<BaseVisual>().ToList();
                 List<DxfExportEntity> entities = new List<DxfExportEntity>();
                 List<string> layers = new List<string>();
-                List<Section> blocks = new List<Section>();
+                List<DxfExportBlock> blocks = new List<DxfExportBlock>();
                 int unsupported = DxfExportConverter.ConvertVisuals(all, transform, entities, layers, fills, blocks, out int filled, out int skippedFill);
                 if (entities.Count == 0)
                 {

@@ -57,7 +57,7 @@ namespace TelraNia.Tests
         [Fact]
         public void BlocksInsertsHatchesSplinesAndEllipsesSurviveTheRoundTrip()
         {
-            Section block = new Section { Name = "ANN SYM" };
+            DxfExportBlock block = new DxfExportBlock { Name = "ANN SYM" };
             DxfExportEntity dot = new DxfExportEntity { Kind = "HATCH", Layer = "0" };
             dot.HatchEdges.Add(new HatchEdge { Kind = 2, CenterX = 1, CenterY = 2, Radius = 3, StartDeg = 0, EndDeg = 360, Ccw = true });
             block.Entities.Add(dot);
@@ -78,7 +78,7 @@ namespace TelraNia.Tests
                 new DxfExportEntity { Kind = "TEXT", X = 3, Y = 4, TextHeight = 2.5, Text = " ⌀20 ±0.1\nx " },
             };
             entities[4].Points.AddRange(new double[] { 0, 0, 5, 0, 5, 5 });
-            var blocks = new List<Section> { block };
+            var blocks = new List<DxfExportBlock> { block };
 
             string text = DxfWriter.WriteDxf(entities, new List<string> { "Fill" }, 99, blocks);
 
