@@ -441,7 +441,7 @@ namespace TelraNia
                     {
                         // fullTried, fullA and fullB live across all items of this section.
                         // CropRegion returns null for a missing full page.
-                        var cc = new CropContext3 { fullTried = fullTried, fullA = fullA, fullB = fullB, WidthA = wa, HeightA = ha, PageIndex = pi };
+                        var cc = new CrossReportContext { fullTried = fullTried, fullA = fullA, fullB = fullB, WidthA = wa, HeightA = ha, PageIndex = pi };
                         RenderCrossPair(ref cc);
                         fullTried = cc.fullTried; fullA = cc.fullA; fullB = cc.fullB;
                         try { if (cropA == null) cropA = CropRegion(fullA, boxA, wa, ha, marginPt); }

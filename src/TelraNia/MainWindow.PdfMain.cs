@@ -670,7 +670,7 @@ namespace TelraNia
 			return yy;
 		}
 
-		private void RenderCrossPair(ref CropContext3 context)
+		private void RenderCrossPair(ref CrossReportContext context)
 		{
 			if (context.fullTried)
 			{
@@ -701,7 +701,7 @@ namespace TelraNia
 			}
 		}
 
-		private void AddNewPage(ref CropContext3 context)
+		private void AddNewPage(ref CrossReportContext context)
 		{
 			context.page = context.doc.AddPage();
 			context.page.Size = PdfSharp.PageSize.A4;
@@ -709,7 +709,7 @@ namespace TelraNia
 			context.CursorY = 56.0;
 		}
 
-		private void ClosePage(ref CropContext3 context)
+		private void ClosePage(ref CrossReportContext context)
 		{
 			if (context.Graphics != null)
 			{
