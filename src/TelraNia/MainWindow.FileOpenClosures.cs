@@ -755,7 +755,7 @@ namespace TelraNia
             /// preview, then renders the full PDF and returns the text, bytes, links, layout,
             /// height and font family.
             /// </summary>
-            internal Tuple6<string, byte[], List<MarkdownPdfBuilder.LinkArea>, PageLayout, double, string> BuildMarkdownDocument()
+            internal MarkdownBuildResult<string, byte[], List<MarkdownPdfBuilder.LinkArea>, PageLayout, double, string> BuildMarkdownDocument()
             {
                 var state = new MarkdownBuildState();
                 state.Owner = this;
@@ -801,7 +801,7 @@ namespace TelraNia
                 // The full render honours the build's cancellation token and reports progress
                 // through mdProgress. Links are collected into the list passed in.
                 byte[] pdfBytes = MarkdownPdfBuilder.RenderMarkdownToPdf(state.text, Path.GetFileNameWithoutExtension(Owner.Owner.fileName), state.pvImageDir, links, Owner.BuildCancellation.Token, mdProgress, mdSetup, out PageLayout layout, out double height, out string family, onLayout);
-                return new Tuple6<string, byte[], List<MarkdownPdfBuilder.LinkArea>, PageLayout, double, string>(state.text, pdfBytes, links, layout, height, family);
+                return new MarkdownBuildResult<string, byte[], List<MarkdownPdfBuilder.LinkArea>, PageLayout, double, string>(state.text, pdfBytes, links, layout, height, family);
             }
         }
 

@@ -1,7 +1,7 @@
 namespace TelraNia
 {
     /// <summary>Markdown 排版的六项结果：原文、PDF 字节、链接区、版面、版面数值（LayoutW）、字体族。</summary>
-    internal sealed class Tuple6<T1, T2, T3, T4, T5, T6>
+    internal sealed class MarkdownBuildResult<T1, T2, T3, T4, T5, T6>
     {
         public T1 Text { get; }
         public T2 Bytes { get; }
@@ -10,7 +10,7 @@ namespace TelraNia
         public T5 LayoutW { get; }
         public T6 Family { get; }
 
-        public Tuple6(T1 text, T2 bytes, T3 links, T4 layout, T5 layoutW, T6 family)
+        public MarkdownBuildResult(T1 text, T2 bytes, T3 links, T4 layout, T5 layoutW, T6 family)
         {
             Text = text;
             Bytes = bytes;
