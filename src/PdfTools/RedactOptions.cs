@@ -22,7 +22,7 @@ namespace PdfTools
         }
 
         // Saves the three choices in one write.
-        public static void A(bool stripMetadata, bool dropAttachments, bool clearOutline)
+        public static void Save(bool stripMetadata, bool dropAttachments, bool clearOutline)
         {
             string err;
             AppSettings.Mutate(delegate(Dictionary<string, string> m)

@@ -348,7 +348,7 @@ namespace TelraNia
             _rrStripMetadata = dialog.StripMetadata;
             _rrDropAttachments = dialog.DropAttachments;
             _rrClearOutline = dialog.ClearOutline;
-            RedactOptions.A(_rrStripMetadata, _rrDropAttachments, _rrClearOutline);
+            RedactOptions.Save(_rrStripMetadata, _rrDropAttachments, _rrClearOutline);
             ExecuteRedactSingle(dialog.Approved, dialog.Backup, dialog.HidePaths);
         }
 
@@ -713,7 +713,7 @@ namespace TelraNia
             _rbHidePaths = dialog.HidePaths;
             _rbNoSidecar = dialog.NoSidecar;
             AuditSettings.SaveSettings(dialog.HidePaths, dialog.NoSidecar);
-            RedactOptions.A(dialog.StripMetadata, dialog.DropAttachments, dialog.ClearOutline);
+            RedactOptions.Save(dialog.StripMetadata, dialog.DropAttachments, dialog.ClearOutline);
             // Settings are saved even when the file is skipped.
             if (dialog.SkipFile)
             {
