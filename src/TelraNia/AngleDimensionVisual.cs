@@ -90,7 +90,7 @@ namespace TelraNia
         /// <summary>
         /// Reflex arcs report their full size, for example 270. A degenerate angle reports 0.
         /// </summary>
-        public double AngleDeg { get { A(out _, out double sw, out _); return Math.Abs(sw); } }
+        public double AngleDeg { get { TryGetArc(out _, out double sw, out _); return Math.Abs(sw); } }
 
         public static Point PolarAt(Point vertex, double deg, double rr) =>
             new Point(vertex.X + Math.Cos(deg * Math.PI / 180) * rr, vertex.Y + Math.Sin(deg * Math.PI / 180) * rr);
@@ -174,36 +174,36 @@ namespace TelraNia
         /// <summary>自动文字（角度 NN.N°·IsAutoText=false 时手改 TextContent）。</summary>
         public string ComputeAutoText()
         {
-            if (!A(out _, out double sw, out _)) return "";
+            if (!TryGetArc(out _, out double sw, out _)) return "";
             return FormatAngleValue(Math.Abs(sw)) + "°";
         }
 
         /// <summary>(startDeg, sweepDeg, radius)·三点求出的弧参数。</summary>
-        bool A(out double a, out double sw, out double r) => AngleDimensionVisual.CalcArc(RayStart, Vertex, RayEnd, ArcPoint, out a, out sw, out r);
+        bool TryGetArc(out double a, out double sw, out double r) => AngleDimensionVisual.CalcArc(RayStart, Vertex, RayEnd, ArcPoint, out a, out sw, out r);
 
         /// <summary>弧上点（度·长度）→ 场景 Y 下。</summary>
-        Point A(double deg, double r) => new Point(Vertex.X + Math.Cos(deg * Math.PI / 180) * r, Vertex.Y + Math.Sin(deg * Math.PI / 180) * r);
+        Point PointAt(double deg, double r) => new Point(Vertex.X + Math.Cos(deg * Math.PI / 180) * r, Vertex.Y + Math.Sin(deg * Math.PI / 180) * r);
 
         // ── 几何（弧·度=视口顺时针 screen-CW）──
         public double ExtLen(double rayLen, double radius) => radius <= rayLen ? rayLen : radius + Overshoot;
 
         public override Rect GetBounds()
         {
-            if (!A(out double a, out double sw, out double r)) return Rect.Empty;
+            if (!TryGetArc(out double a, out double sw, out double r)) return Rect.Empty;
             double l1 = (RayStart - Vertex).Length, l2 = (RayEnd - Vertex).Length;
             // Example: a leg of 80 with r 100 and Overshoot 15 is drawn 115 long. A leg longer
             // than r keeps its own length.
             double e1 = ExtLen(l1, r), e2 = ExtLen(l2, r);
             // Bounds sample the arc at its ends, quarters and middle, not at its exact extremes.
-            var pts = new List<Point> { Vertex, A(a, e1), A(a + sw, e2), A(a, r), A(a + sw, r), A(a + sw / 2, r) };
-            pts.Add(A(a + sw * 0.25, r)); pts.Add(A(a + sw * 0.75, r));
+            var pts = new List<Point> { Vertex, PointAt(a, e1), PointAt(a + sw, e2), PointAt(a, r), PointAt(a + sw, r), PointAt(a + sw / 2, r) };
+            pts.Add(PointAt(a + sw * 0.25, r)); pts.Add(PointAt(a + sw * 0.75, r));
             var b = new Rect(pts[0], pts[1]); foreach (var p in pts) b.Union(p);
             // 近似文字外框（渲染后亦吸纳 _txtSize 真框·见下）
             double tw = _txtSize.Width > 0.5 ? _txtSize.Width : Math.Max(12, (TextContent?.Length ?? 1) * FontSize * 0.6);
             double th = _txtSize.Height > 0.5 ? _txtSize.Height : FontSize;
             // This matches Render's text centre: on the bisector, outside the arc by TextDistance
             // plus half the text height.
-            Point tc = A(a + sw / 2, r + TextDistance + th / 2);
+            Point tc = PointAt(a + sw / 2, r + TextDistance + th / 2);
             b.Union(new Rect(tc.X - tw / 2 - 4, tc.Y - th / 2 - 2, tw + 8, th + 4));
             return b;
         }
@@ -223,7 +223,7 @@ namespace TelraNia
             {
                 // With a leg shorter than 1, only the legs of length at least 1 are drawn, with no
                 // arc, arrows or text.
-                if (!A(out double a, out double sw, out double r))   // 降级：退化三点
+                if (!TryGetArc(out double a, out double sw, out double r))   // 降级：退化三点
                 {
                     var degPen = BaseVisual.FrozenPen(ExtLineColor.A == 0 ? MainColor : ExtLineColor, DocStrokeW(TailWidth), PenLineJoin.Miter); if ((RayStart - Vertex).Length >= 1) dc.DrawLine(degPen, Vertex, RayStart);
                     if ((RayEnd - Vertex).Length >= 1) dc.DrawLine(degPen, Vertex, RayEnd);
@@ -238,7 +238,7 @@ namespace TelraNia
                 var extPen = FrozenPen(extColA, DocStrokeW(TailWidth), PenLineJoin.Miter);
                 double aw = ArrowSize;
                 double ah = aw * ArrowRatio;   // 箭头沿弧长度
-                Point P1v = A(a, e1), P2v = A(a + sw, e2);
+                Point P1v = PointAt(a, e1), P2v = PointAt(a + sw, e2);
                 // 边线：自顶点至外延端
                 dc.DrawLine(extPen, Vertex, P1v);    // 线1
                 dc.DrawLine(extPen, Vertex, P2v);    // 线2
@@ -249,7 +249,7 @@ namespace TelraNia
                 // and for hit-testing.
                 _txtSize = new Size(txt.Width, txt.Height);
                 double midDeg = a + sw / 2, radText = r + TextDistance + txt.Height / 2;
-                _txtScene = A(midDeg, radText);
+                _txtScene = PointAt(midDeg, radText);
                 double tx0 = _txtScene.X - txt.Width / 2, ty0 = _txtScene.Y - txt.Height / 2;
                 Rect txtRectF = new Rect(tx0 - 2, ty0, txt.Width + 4, txt.Height);
                 if (pathOured)
@@ -299,7 +299,7 @@ namespace TelraNia
                 if (IsSelected)
                 {
                     DrawSelectionBox(dc, GetBounds());
-                    DrawHandles(dc, RayStart, Vertex, RayEnd); DrawCircleHandles(dc, A(midDeg, r));
+                    DrawHandles(dc, RayStart, Vertex, RayEnd); DrawCircleHandles(dc, PointAt(midDeg, r));
                     if (!string.IsNullOrEmpty(TextContent)) DrawCircleHandles(dc, _txtScene);
                     DrawLockedOverlay(dc, GetBounds());
                 }
@@ -343,11 +343,11 @@ namespace TelraNia
                 if ((RayStart - p).Length <= 10) return "p1";
                 if ((Vertex - p).Length <= 10) return "vtx";
                 if ((RayEnd - p).Length <= 10) return "p2";
-                if (A(out double a0, out double sw0, out double r0))
-                    if ((A(a0 + sw0 / 2, r0) - p).Length <= 10) return "arc";
+                if (TryGetArc(out double a0, out double sw0, out double r0))
+                    if ((PointAt(a0 + sw0 / 2, r0) - p).Length <= 10) return "arc";
                 if (!string.IsNullOrEmpty(TextContent)) { if ((_txtScene - p).Length <= 14) return "txt"; }
             }
-            if (!A(out double a, out double sw, out double r)) return null;
+            if (!TryGetArc(out double a, out double sw, out double r)) return null;
             // 弧线
             if (Math.Abs((p - Vertex).Length - r) <= 7)
             {
@@ -356,8 +356,8 @@ namespace TelraNia
                 if (Math.Abs(sw) < 1e-9 || (Math.Sign(pd) == Math.Sign(sw) && Math.Abs(pd) <= Math.Abs(sw) + 1e-9)) return "body";
             }
             // 边线（含外延）
-            if (BaseVisual.NearLine(p, Vertex, A(a, ExtLen((RayStart - Vertex).Length, r)), 7)) return "body";
-            if (BaseVisual.NearLine(p, Vertex, A(a + sw, ExtLen((RayEnd - Vertex).Length, r)), 7)) return "body";
+            if (BaseVisual.NearLine(p, Vertex, PointAt(a, ExtLen((RayStart - Vertex).Length, r)), 7)) return "body";
+            if (BaseVisual.NearLine(p, Vertex, PointAt(a + sw, ExtLen((RayEnd - Vertex).Length, r)), 7)) return "body";
             // This uses the text centre from the last Render.
             if (!string.IsNullOrEmpty(TextContent)) { if ((_txtScene - p).Length <= 24) return "body"; }
             return null;
@@ -368,7 +368,7 @@ namespace TelraNia
             if (handle == "p1") RayStart = p;
             else if (handle == "vtx") Vertex = p;
             else if (handle == "p2") RayEnd = p;
-            else if (handle == "txt" && A(out _, out _, out double r)) { var ff = MakeText(TextContent, FontSize, FrozenBrush(TextColor), FontFamily, FontBold); TextDistance = Math.Max(0, (p - Vertex).Length - r - ff.Height / 2); }
+            else if (handle == "txt" && TryGetArc(out _, out _, out double r)) { var ff = MakeText(TextContent, FontSize, FrozenBrush(TextColor), FontFamily, FontBold); TextDistance = Math.Max(0, (p - Vertex).Length - r - ff.Height / 2); }
             else if (handle == "arc") ArcPoint = p;
             Render();
         }
