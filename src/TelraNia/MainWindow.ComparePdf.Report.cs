@@ -18,16 +18,16 @@ namespace TelraNia
             public double left;
             public double right;
             /// <summary>
-            /// Y2 is the running baseline shared by the table loop and DrawHeader; every drawn line
+            /// BaselineY is the running baseline shared by the table loop and DrawHeader; every drawn line
             /// moves it down, and a continuation page resets it to 56.
             /// </summary>
-            public double Y2;
+            public double BaselineY;
             public XFont Font;
             /// <summary>
-            /// Index8, txKind and txText are the x positions of the No., type and content columns:
+            /// txNo, txKind and txText are the x positions of the No., type and content columns:
             /// left + 0, + 34 and + 92.
             /// </summary>
-            public double Index8;
+            public double txNo;
             public double txKind;
             public double txText;
         }
@@ -75,7 +75,7 @@ namespace TelraNia
                 var dr = new ColumnLayout();
                 // Margins are 48 pt on both sides. On A4 (595 pt wide) right is about 547.
                 double left = dr.left = 48, right = dr.right = page.Width.Point - 48;
-                double ty = dr.Y2 = 50;
+                double ty = dr.BaselineY = 50;
 
                 int ca = items.Count(x => x.Kind == DiffKind.OnlyInA);
                 int cb = items.Count(x => x.Kind == DiffKind.OnlyInB);
@@ -233,12 +233,12 @@ namespace TelraNia
                 }
 
                 // ---- 条目列表（图下方；截断）----
-                dr.Y2 = imgY + Math.Max(imgH, 0) + 16;
+                dr.BaselineY = imgY + Math.Max(imgH, 0) + 16;
                 var fTitle2 = RptFont(8.5);
                 var fKind2 = RptFont(8);
                 var fb = dr.Font = RptFont(8.5, true);
 
-                dr.Index8 = left + 0;
+                dr.txNo = left + 0;
                 dr.txKind = left + 34;
                 dr.txText = left + 92;
                 double w2 = right - dr.txText;
@@ -246,10 +246,10 @@ namespace TelraNia
                 // 表头
                 void DrawHeader()
                 {
-                    g.DrawString(Localizer.T("页 No."), dr.Font, RptHead, new XPoint(dr.Index8, dr.Y2));
-                    g.DrawString(Localizer.T("类型"), dr.Font, RptHead, new XPoint(dr.txKind, dr.Y2));
-                    g.DrawString(Localizer.T("内容"), dr.Font, RptHead, new XPoint(dr.txText, dr.Y2));
-                    dr.Y2 += 12;
+                    g.DrawString(Localizer.T("页 No."), dr.Font, RptHead, new XPoint(dr.txNo, dr.BaselineY));
+                    g.DrawString(Localizer.T("类型"), dr.Font, RptHead, new XPoint(dr.txKind, dr.BaselineY));
+                    g.DrawString(Localizer.T("内容"), dr.Font, RptHead, new XPoint(dr.txText, dr.BaselineY));
+                    dr.BaselineY += 12;
                 }
                 DrawHeader();
 
@@ -266,7 +266,7 @@ namespace TelraNia
 
                     // The row estimate is 11 pt per wrapped line, and 56 pt is kept free at the
                     // bottom for the footer.
-                    if (dr.Y2 + needed * 11 > page.Height.Point - 56)
+                    if (dr.BaselineY + needed * 11 > page.Height.Point - 56)
                     {
                         // doc.PageCount - 1 is the index of the page being closed, because it is
                         // always the last page added.
@@ -277,47 +277,47 @@ namespace TelraNia
                         page = doc.AddPage();
                         page.Size = PdfSharp.PageSize.A4;
                         g = XGraphics.FromPdfPage(page);
-                        dr.Y2 = 56;
+                        dr.BaselineY = 56;
                         g.DrawString(PageTitle(pi, Localizer.Tf("第 {0} 页 · 明细（续）", pi + 1), Localizer.T("明细（续）")), RptFont(12, true), RptHead,
-                            new XPoint(dr.left, dr.Y2));
-                        dr.Y2 += 18;
+                            new XPoint(dr.left, dr.BaselineY));
+                        dr.BaselineY += 18;
                         DrawHeader();
                     }
 
-                    g.DrawString(ReportNo(it).ToString(), fTitle2, RptInk, new XPoint(dr.Index8, dr.Y2));
-                    g.DrawString(CmpContentName(it.Content), fTitle2, RptInk, new XPoint(dr.txKind, dr.Y2));
+                    g.DrawString(ReportNo(it).ToString(), fTitle2, RptInk, new XPoint(dr.txNo, dr.BaselineY));
+                    g.DrawString(CmpContentName(it.Content), fTitle2, RptInk, new XPoint(dr.txKind, dr.BaselineY));
                     foreach (string ln in tLines)
                     {
-                        g.DrawString(ln, fTitle2, RptInk, new XPoint(dr.txText, dr.Y2));
-                        dr.Y2 += 11;
+                        g.DrawString(ln, fTitle2, RptInk, new XPoint(dr.txText, dr.BaselineY));
+                        dr.BaselineY += 11;
                     }
                     if (kLines != null)
                     {
                         foreach (string ln in kLines)
                         {
-                            g.DrawString(ln, fKind2, RptDim, new XPoint(dr.txText, dr.Y2));
-                            dr.Y2 += 10;
+                            g.DrawString(ln, fKind2, RptDim, new XPoint(dr.txText, dr.BaselineY));
+                            dr.BaselineY += 10;
                         }
                     }
-                    dr.Y2 += 4;
+                    dr.BaselineY += 4;
                 }
 
                 // rows stops at CmpReportMaxRows, so any leftover means items were cut off.
                 if (rows < items.Count)
                 {
-                    dr.Y2 += 4;
+                    dr.BaselineY += 4;
                     foreach (string ln in WrapText(g, Localizer.Tf("另有 {0} 处未在本页列出（报告单页上限 {1} 条；计数与屏幕上逐处查看不受影响）。", items.Count - rows, CmpReportMaxRows),
                         RptFont(8), right - left))
-                    { g.DrawString(ln, RptFont(8), RptDim, new XPoint(left, dr.Y2)); dr.Y2 += 10; }
+                    { g.DrawString(ln, RptFont(8), RptDim, new XPoint(left, dr.BaselineY)); dr.BaselineY += 10; }
                 }
 
                 // This appears only in the section whose count has reached CmpReportMaxPages, and
                 // only when pages were truncated.
                 if (_cmpReportTruncatedPages > 0 && drawnPages == CmpReportMaxPages)
                 {
-                    dr.Y2 += 6;
+                    dr.BaselineY += 6;
                     foreach (string ln in WrapText(g, Localizer.Tf("（差异页过多，仅画前 {0} 页的明细。）", CmpReportMaxPages), RptFont(8), right - left))
-                    { g.DrawString(ln, RptFont(8), RptDim, new XPoint(left, dr.Y2)); dr.Y2 += 10; }
+                    { g.DrawString(ln, RptFont(8), RptDim, new XPoint(left, dr.BaselineY)); dr.BaselineY += 10; }
                 }
 
                 RptFooter(g, page, doc.PageCount - 1);
