@@ -20,27 +20,27 @@ namespace TelraNia
             public XBrush DimensionBrush;
             public Matrix toScene;
             public double DimensionY, ArrowLength, ArrowWidth;
-            public double StartX, StartY;
+            public double ScaleX, ScaleY;
         }
 
         /// <summary>角度标注矢量绘制（DrawAngleDimVec）。</summary>
         private struct AngleDimDrawState
         {
-            public AngleDimensionVisual Visual3;
+            public AngleDimensionVisual Visual;
             public XGraphics Graphics;
             public XPen DimensionPen;
             public XBrush DimensionBrush;
             public double Radius, arrowDeg;
-            public double StartX, StartY;
+            public double ScaleX, ScaleY;
         }
 
         /// <summary>面积标注矢量绘制（DrawAreaDimVec）。</summary>
         private struct AreaDimensionDrawContext
         {
-            public AreaDimensionVisual Visual2;
+            public AreaDimensionVisual Visual;
             public XGraphics Graphics;
             public XBrush txtBr;
-            public double StartX, StartY;
+            public double ScaleX, ScaleY;
         }
 
         /// <summary>报告分段写字：是否被截断，以及正文可写到的底线。</summary>

@@ -25,35 +25,35 @@ namespace TelraNia
         private static void DrawAreaDimVec(XGraphics gfx, AreaDimensionVisual zv, double sx, double sy)
         {
             MainWindow.AreaDimensionDrawContext cx = default;
-            cx.Visual2 = zv;
-            cx.StartX = sx;
-            cx.StartY = sy;
+            cx.Visual = zv;
+            cx.ScaleX = sx;
+            cx.ScaleY = sy;
             cx.Graphics = gfx;
             // Fewer than three points, or an area of 1e-6 or less, cannot be filled or labelled,
             // so nothing is drawn.
-            int cnt = cx.Visual2.Pts != null ? cx.Visual2.Pts.Count : 0;
+            int cnt = cx.Visual.Pts != null ? cx.Visual.Pts.Count : 0;
             if (cnt < 3)
                 return;
-            if (AreaDimensionVisual.RawArea(cx.Visual2.Pts) <= 1e-6)
+            if (AreaDimensionVisual.RawArea(cx.Visual.Pts) <= 1e-6)
                 return;
-            Color mainColor = cx.Visual2.MainColor;
+            Color mainColor = cx.Visual.MainColor;
             // A fully transparent extension colour means "not set", so the tail line uses the main
             // colour.
-            Color extColor = cx.Visual2.ExtLineColor.A == 0 ? mainColor : cx.Visual2.ExtLineColor;
+            Color extColor = cx.Visual.ExtLineColor.A == 0 ? mainColor : cx.Visual.ExtLineColor;
             // Stroke widths scale with sx and never drop below 0.1, so a tiny scale still gives a
             // visible hairline.
-            XPen stroke = new XPen(ToXColor(mainColor), System.Math.Max(0.1, cx.Visual2.LineWidth * cx.StartX));
+            XPen stroke = new XPen(ToXColor(mainColor), System.Math.Max(0.1, cx.Visual.LineWidth * cx.ScaleX));
             stroke.LineJoin = XLineJoin.Round;
             stroke.LineCap = XLineCap.Round;
-            XPen tailPen = new XPen(ToXColor(extColor), System.Math.Max(0.1, cx.Visual2.TailWidth * cx.StartX));
-            cx.txtBr = new XSolidBrush(ToXColor(cx.Visual2.TextColor));
+            XPen tailPen = new XPen(ToXColor(extColor), System.Math.Max(0.1, cx.Visual.TailWidth * cx.ScaleX));
+            cx.txtBr = new XSolidBrush(ToXColor(cx.Visual.TextColor));
             XPoint[] pts = new XPoint[cnt];
             for (int i = 0; i < cnt; i++)
-                pts[i] = ToXPoint(cx.Visual2.Pts[i], cx.StartX, cx.StartY);
+                pts[i] = ToXPoint(cx.Visual.Pts[i], cx.ScaleX, cx.ScaleY);
             bool hasHoles = false;
-            if (cx.Visual2.Holes != null)
+            if (cx.Visual.Holes != null)
             {
-                foreach (List<Point> hole in cx.Visual2.Holes)
+                foreach (List<Point> hole in cx.Visual.Holes)
                 {
                     if (hole != null && hole.Count >= 3)
                     {
@@ -71,13 +71,13 @@ namespace TelraNia
                 fillPath.FillMode = XFillMode.Alternate;
                 fillPath.AddPolygon(pts);
                 fillPath.CloseFigure();
-                foreach (List<Point> hole in cx.Visual2.Holes)
+                foreach (List<Point> hole in cx.Visual.Holes)
                 {
                     if (hole != null && hole.Count >= 3)
                     {
                         XPoint[] holePts = new XPoint[hole.Count];
                         for (int i = 0; i < hole.Count; i++)
-                            holePts[i] = ToXPoint(hole[i], cx.StartX, cx.StartY);
+                            holePts[i] = ToXPoint(hole[i], cx.ScaleX, cx.ScaleY);
                         fillPath.AddPolygon(holePts);
                         fillPath.CloseFigure();
                     }
@@ -94,7 +94,7 @@ namespace TelraNia
                     new XSolidBrush(ToXColor(AreaDimensionVisual.FillOf(mainColor))),
                     fillPath);
                 cx.Graphics.Restore();
-                foreach (List<Point> hole in cx.Visual2.Holes)
+                foreach (List<Point> hole in cx.Visual.Holes)
                 {
                     if (hole != null && hole.Count >= 3)
                     {
@@ -102,7 +102,7 @@ namespace TelraNia
                         // an open polyline.
                         XPoint[] ring = new XPoint[hole.Count + 1];
                         for (int i = 0; i < hole.Count; i++)
-                            ring[i] = ToXPoint(hole[i], cx.StartX, cx.StartY);
+                            ring[i] = ToXPoint(hole[i], cx.ScaleX, cx.ScaleY);
                         ring[hole.Count] = ring[0];
                         cx.Graphics.DrawLines(stroke, ring);
                     }
@@ -119,15 +119,15 @@ namespace TelraNia
             Array.Copy(pts, outline, cnt);
             outline[cnt] = outline[0];
             cx.Graphics.DrawLines(stroke, outline);
-            string areaTxt = cx.Visual2.IsAutoText
-                ? cx.Visual2.ComputeAutoText()
-                : (cx.Visual2.TextContent ?? "");
-            string perimTxt = cx.Visual2.ComputePerimText();
+            string areaTxt = cx.Visual.IsAutoText
+                ? cx.Visual.ComputeAutoText()
+                : (cx.Visual.TextContent ?? "");
+            string perimTxt = cx.Visual.ComputePerimText();
             // Font size scales with sy while line widths scale with sx. They differ only when the
             // page is scaled unequally.
-            double fs = System.Math.Max(0.1, cx.Visual2.FontSize * cx.StartY);
-            DimPdfText areaFont = BuildDimPdfText(cx.Graphics, areaTxt, fs, cx.Visual2.FontBold, cx.Visual2.FontFamily);
-            DimPdfText perimFont = BuildDimPdfText(cx.Graphics, perimTxt, fs, cx.Visual2.FontBold, cx.Visual2.FontFamily);
+            double fs = System.Math.Max(0.1, cx.Visual.FontSize * cx.ScaleY);
+            DimPdfText areaFont = BuildDimPdfText(cx.Graphics, areaTxt, fs, cx.Visual.FontBold, cx.Visual.FontFamily);
+            DimPdfText perimFont = BuildDimPdfText(cx.Graphics, perimTxt, fs, cx.Visual.FontBold, cx.Visual.FontFamily);
             bool hasArea = areaFont.Runs.Count > 0;
             bool hasPerim = perimFont.Runs.Count > 0;
             XSize areaSize = new XSize(areaFont.Width, areaFont.Height);
@@ -141,11 +141,11 @@ namespace TelraNia
             Rect perimBox;
             // Label sizes are converted back to unscaled units for layout by dividing by sx/sy. If
             // no layout fits, the shape is kept and both labels are dropped.
-            if (!cx.Visual2.TryLayoutOut(
-                areaSize.Width / cx.StartX,
-                areaSize.Height / cx.StartY,
-                perimSize.Width / cx.StartX,
-                perimSize.Height / cx.StartY,
+            if (!cx.Visual.TryLayoutOut(
+                areaSize.Width / cx.ScaleX,
+                areaSize.Height / cx.ScaleY,
+                perimSize.Width / cx.ScaleX,
+                perimSize.Height / cx.ScaleY,
                 out areaCenter,
                 out perimCenter,
                 out perimAnchor,
@@ -161,13 +161,13 @@ namespace TelraNia
                 double ruleWidth;
                 AreaDimensionVisual.PerimRule(
                     perimCenter,
-                    perimSize.Width / cx.StartX,
-                    perimSize.Height / cx.StartY,
+                    perimSize.Width / cx.ScaleX,
+                    perimSize.Height / cx.ScaleY,
                     perimAnchor,
-                    cx.Visual2.FontSize,
-                    cx.Visual2.LineWidth,
-                    cx.Visual2.TextBorderWidth,
-                    cx.Visual2.TextBorderColor,
+                    cx.Visual.FontSize,
+                    cx.Visual.LineWidth,
+                    cx.Visual.TextBorderWidth,
+                    cx.Visual.TextBorderColor,
                     mainColor,
                     out ruleStart,
                     out ruleEnd,
@@ -178,12 +178,12 @@ namespace TelraNia
                 // them. The area label is drawn last, on top of everything.
                 cx.Graphics.DrawLine(
                     tailPen,
-                    ToXPoint(perimAnchor, cx.StartX, cx.StartY),
-                    ToXPoint(tailEnd, cx.StartX, cx.StartY));
+                    ToXPoint(perimAnchor, cx.ScaleX, cx.ScaleY),
+                    ToXPoint(tailEnd, cx.ScaleX, cx.ScaleY));
                 cx.Graphics.DrawLine(
-                    new XPen(ToXColor(ruleColor), System.Math.Max(0.1, ruleWidth * cx.StartX)),
-                    ToXPoint(ruleStart, cx.StartX, cx.StartY),
-                    ToXPoint(ruleEnd, cx.StartX, cx.StartY));
+                    new XPen(ToXColor(ruleColor), System.Math.Max(0.1, ruleWidth * cx.ScaleX)),
+                    ToXPoint(ruleStart, cx.ScaleX, cx.ScaleY),
+                    ToXPoint(ruleEnd, cx.ScaleX, cx.ScaleY));
                 DrawTextLabel(perimFont, perimCenter, perimBox, ref cx);
             }
             if (hasArea)

@@ -752,12 +752,12 @@ namespace TelraNia
 			// The tip sits at inset along d from tx. The two base corners sit ArrowLength along d,
 			// ArrowWidth/2 either side of the dimension line, and are mapped to the scene through
 			// toScene.
-			DrawCapVec(state.Graphics, state.DimensionPen, state.DimensionBrush, TransformScenePoint(tx + d * inset, state.DimensionY, ref state), TransformScenePoint(tx + d * state.ArrowLength, state.DimensionY - state.ArrowWidth / 2.0, ref state), TransformScenePoint(tx + d * state.ArrowLength, state.DimensionY + state.ArrowWidth / 2.0, ref state), state.ArrowWidth, style, state.StartX, state.StartY);
+			DrawCapVec(state.Graphics, state.DimensionPen, state.DimensionBrush, TransformScenePoint(tx + d * inset, state.DimensionY, ref state), TransformScenePoint(tx + d * state.ArrowLength, state.DimensionY - state.ArrowWidth / 2.0, ref state), TransformScenePoint(tx + d * state.ArrowLength, state.DimensionY + state.ArrowWidth / 2.0, ref state), state.ArrowWidth, style, state.ScaleX, state.ScaleY);
 		}
 
 		private static Point AnglePointAt(double deg, double rr, ref AngleDimDrawState state)
 		{
-			return AngleDimensionVisual.PolarAt(state.Visual3.Vertex, deg, rr);
+			return AngleDimensionVisual.PolarAt(state.Visual.Vertex, deg, rr);
 		}
 
 		private static void DrawAngleCap(string style, double apexDeg, double baseDeg, ref AngleDimDrawState state)
@@ -768,19 +768,19 @@ namespace TelraNia
 			{
 				// The inner base radius is kept at 0.05 or more so that corner never reaches or
 				// crosses the vertex.
-				DrawCapVec(state.Graphics, state.DimensionPen, state.DimensionBrush, AnglePointAt(apexDeg, state.Radius, ref state), AnglePointAt(baseDeg, state.Radius + state.Visual3.ArrowSize / 2.0, ref state), AnglePointAt(baseDeg, Math.Max(0.05, state.Radius - state.Visual3.ArrowSize / 2.0), ref state), state.Visual3.ArrowSize, style, state.StartX, state.StartY);
+				DrawCapVec(state.Graphics, state.DimensionPen, state.DimensionBrush, AnglePointAt(apexDeg, state.Radius, ref state), AnglePointAt(baseDeg, state.Radius + state.Visual.ArrowSize / 2.0, ref state), AnglePointAt(baseDeg, Math.Max(0.05, state.Radius - state.Visual.ArrowSize / 2.0), ref state), state.Visual.ArrowSize, style, state.ScaleX, state.ScaleY);
 			}
 		}
 
 		private static void DrawTextLabel(DimPdfText lay, Point center, Rect rect, ref AreaDimensionDrawContext state)
 		{
-			if (state.Visual2.TextBgColor.A > 0 || state.Visual2.TextBorderColor.A > 0)
+			if (state.Visual.TextBgColor.A > 0 || state.Visual.TextBorderColor.A > 0)
 			{
 				// The border is drawn only when it is both visible and has a positive width. The
 				// box is drawn only if a fill or a border results.
-				XPen pen = ((state.Visual2.TextBorderColor.A > 0 && state.Visual2.TextBorderWidth > 0.0) ? new XPen(ToXColor(state.Visual2.TextBorderColor), state.Visual2.TextBorderWidth * state.StartX) : null);
-				XBrush brush = ((state.Visual2.TextBgColor.A > 0) ? new XSolidBrush(ToXColor(state.Visual2.TextBgColor)) : null);
-				XRect xRect = new XRect(rect.X * state.StartX, rect.Y * state.StartY, rect.Width * state.StartX, rect.Height * state.StartY);
+				XPen pen = ((state.Visual.TextBorderColor.A > 0 && state.Visual.TextBorderWidth > 0.0) ? new XPen(ToXColor(state.Visual.TextBorderColor), state.Visual.TextBorderWidth * state.ScaleX) : null);
+				XBrush brush = ((state.Visual.TextBgColor.A > 0) ? new XSolidBrush(ToXColor(state.Visual.TextBgColor)) : null);
+				XRect xRect = new XRect(rect.X * state.ScaleX, rect.Y * state.ScaleY, rect.Width * state.ScaleX, rect.Height * state.ScaleY);
 				if (brush != null)
 				{
 					state.Graphics.DrawRectangle(pen, brush, xRect);
@@ -791,7 +791,7 @@ namespace TelraNia
 				}
 			}
 			// The text is centred on center after scaling to output units.
-			DrawDimPdfText(state.Graphics, lay, state.txtBr, center.X * state.StartX - lay.Width / 2.0, center.Y * state.StartY - lay.Height / 2.0, state.Visual2.FontBold, state.Visual2.FontFamily);
+			DrawDimPdfText(state.Graphics, lay, state.txtBr, center.X * state.ScaleX - lay.Width / 2.0, center.Y * state.ScaleY - lay.Height / 2.0, state.Visual.FontBold, state.Visual.FontFamily);
 		}
 
 		private T ReadDefault<T>(string key, T fb, ref ItemContext context)

@@ -216,10 +216,10 @@ namespace TelraNia
         private static void DrawAngleDimVec(PdfSharp.Drawing.XGraphics gfx, AngleDimensionVisual av, double sx, double sy)
         {
             AngleDimDrawState state = default;
-            state.Visual3 = av;
+            state.Visual = av;
             state.Graphics = gfx;
-            state.StartX = sx;
-            state.StartY = sy;
+            state.ScaleX = sx;
+            state.ScaleY = sy;
             // Nothing is drawn when the arc cannot be computed or its sweep is zero.
             if (!AngleDimensionVisual.CalcArc(av.RayStart, av.Vertex, av.RayEnd, av.ArcPoint, out double startDeg, out double sweep, out state.Radius))
                 return;
@@ -313,8 +313,8 @@ namespace TelraNia
         {
             DimDrawState state = default;
             state.Graphics = gfx;
-            state.StartX = sx;
-            state.StartY = sy;
+            state.ScaleX = sx;
+            state.ScaleY = sy;
             Vector dl = dv.P2 - dv.P1;
             // Segments shorter than 1 scene unit are skipped.
             if (dl.Length < 1) return;
