@@ -16,11 +16,11 @@ namespace TelraNia
         private const double MinSpacing = 2;
         private const double Hs = 5;
         public List<Point> Points { get; set; } = new List<Point>();
-        public FreehandVisual() { LineWidth = 2; MainColor = Colors.Red; } // #23 default red
-        /// <summary>Auto-smooth while drawing; baked to a clean spline on mouse-up R28 #3</summary>
+        public FreehandVisual() { LineWidth = 2; MainColor = Colors.Red; } // default red
+        /// <summary>Auto-smooth while drawing; baked to a clean spline on mouse-up</summary>
         public bool AutoSmooth { get; set; }
         /// <summary>Adds a point at least 2px from the previous one. With auto-smooth the point is filtered first, using the stamp (ms) as time base</summary>
-        public bool TryAddPoint(Point p) => TryAddPoint(p, 0); // R20 #3 drawing path
+        public bool TryAddPoint(Point p) => TryAddPoint(p, 0);
         /// <summary>
         /// The stamp is in milliseconds. For example, stamps 1000 then 1016 give a filter dt of
         /// 0.016s. The first point after AutoSmooth turns on resets the filter and is stored
@@ -39,7 +39,7 @@ namespace TelraNia
             if (Points.Count > 0 && (p - Points[Points.Count - 1]).Length < 2) return false;
             Points.Add(p); return true;
         }
-        /// <summary>On mouse-up R28 #3: if auto-smooth was on, refit the raw collected points to a clean spline now</summary>
+        /// <summary>On mouse-up: if auto-smooth was on, refit the raw collected points to a clean spline now</summary>
         public bool FinishSmoothing()
         {
             // Smoothing runs only with auto-smooth on, at least 3 points, and no bake since the
@@ -69,7 +69,7 @@ namespace TelraNia
         {
             Rect r = GetBoundsRect();
             // The rect is empty only when the stroke has no points.
-            if (r.IsEmpty) yield break; // R4 #17
+            if (r.IsEmpty) yield break;
             yield return r.TopLeft; yield return r.TopRight; yield return r.BottomLeft; yield return r.BottomRight;
             double mx = r.Left + r.Width / 2, my = r.Top + r.Height / 2;
             yield return new Point(mx, r.Top); yield return new Point(mx, r.Bottom); yield return new Point(r.Left, my); yield return new Point(r.Right, my);
@@ -78,7 +78,7 @@ namespace TelraNia
 
         public override void Render()
         {
-            if (ClearIfHidden()) return; // R6 #17
+            if (ClearIfHidden()) return;
             using (DrawingContext dc = OpenRender())
             {
                 // Fewer than 2 points draw nothing, not even selection handles.
@@ -88,7 +88,7 @@ namespace TelraNia
                 StreamGeometry g = new StreamGeometry();
                 using (StreamGeometryContext gc = g.Open()) { gc.BeginFigure(Points[0], false, false); for (int i = 1; i < Points.Count; i++) gc.LineTo(Points[i], true, true); }
                 g.Freeze();
-                // R19 #15 freehand honours the cloud toggle → cloud arcs, plain geometry otherwise
+                // Freehand honours the cloud toggle → cloud arcs, plain geometry otherwise
                 var geo = IsCloudStroke ? CloudArcGeometry(CloudArcs(Points, false, CloudBump(LineWidth))) : (Geometry)g;
                 // The hit stroke uses the same geometry that is drawn, so the clickable area
                 // follows cloud arcs when they are shown.
@@ -98,7 +98,7 @@ namespace TelraNia
                 {
                     Rect r = GetBoundsRect(); double mx = r.Left + r.Width / 2, my = r.Top + r.Height / 2;
                     DrawSelectionBox(dc, r);
-                    DrawCloudTrack(dc, Points, false); // R17 #1
+                    DrawCloudTrack(dc, Points, false);
                     DrawHandles(dc, new[] { new Point(r.Left, r.Top), new Point(r.Right, r.Top), new Point(r.Left, r.Bottom), new Point(r.Right, r.Bottom), new Point(mx, r.Top), new Point(mx, r.Bottom), new Point(r.Left, my), new Point(r.Right, my) });
                     DrawLockedOverlay(dc, r);
                 }
@@ -117,7 +117,7 @@ namespace TelraNia
             // Every handle drag starts with a hit test, so a new drag starts from the bounds.
             _handleDragged = null;
             Rect r = GetBoundsRect();
-            if (IsSelected && !IsLocked) // #15
+            if (IsSelected && !IsLocked)
             {
                 // This order must match the yield order of HandlePoints.
                 string[] names = { "TL", "TR", "BL", "BR", "MT", "MB", "ML", "MR" };

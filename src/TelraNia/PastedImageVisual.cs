@@ -36,7 +36,7 @@ namespace TelraNia
             Rect r = new Rect(P1, P2);
             // A rectangle narrower or shorter than 1px gives no snap points, so other visuals
             // cannot snap to a collapsed image.
-            if (r.IsEmpty || r.Width < 1 || r.Height < 1) yield break; // R4 #17
+            if (r.IsEmpty || r.Width < 1 || r.Height < 1) yield break;
             yield return new Point(r.Left + r.Width / 2, r.Top + r.Height / 2);
             yield return r.TopLeft;
             yield return r.TopRight;
@@ -46,7 +46,7 @@ namespace TelraNia
 
         public override void Render()
         {
-            if (ClearIfHidden()) return; // R6 #17
+            if (ClearIfHidden()) return;
             using (DrawingContext dc = this.OpenRender())
             {
                 Rect r = new Rect(P1, P2);
@@ -72,7 +72,7 @@ namespace TelraNia
             if (r.IsEmpty) return null;
             // Handles are tested only while selected and unlocked. Corners are checked before edge
             // midpoints, so on a small image a corner wins within its 8px radius.
-            if (IsSelected && !IsLocked) // #15
+            if (IsSelected && !IsLocked)
             {
                 if ((p - r.TopLeft).Length <= 8) return "TL";
                 if ((p - r.TopRight).Length <= 8) return "TR";

@@ -5,13 +5,13 @@ using System.Text.RegularExpressions;
 namespace TelraNia
 {
     /// <summary>
-    /// ou-003：把「疑似标题」的文字行提取出来，供 ou-004 扫描生成与
-    /// ou-005「一键生成目录」共用。<para/>
+    /// 把「疑似标题」的文字行提取出来，供扫描生成与
+    /// 「一键生成目录」共用。<para/>
     /// 输入 <see cref="OutlineTextLine"/> 均为用户坐标（左下原点、Y 向上），与
     /// <c>TextLine</c> 同坐标系；要做页眉页脚剔除时，会用 <see cref="OutlineTextLine.PageH"/>
     /// 与 <see cref="OutlineTextLine.Box"/>（视图坐标、左上原点、Y 朝下）换算，这两种方向转换都只在
     /// 本类内部进行。<para/>
-    /// 识别标准见 ou-003 PRD：①比正文字号更大（相对文档正文字号估算） ②结合版式（居中且
+    /// 识别标准：①比正文字号更大（相对文档正文字号估算） ②结合版式（居中且
     /// 较正文明显更大，或较大字号） ③可选「第X章」「1.1」中文数字编号等。返回标题文本、页码、层级、坐标。
     /// </summary>
     public sealed class OutlineTextLine
@@ -145,7 +145,7 @@ namespace TelraNia
         /// 出现页数 ≥ max(<see cref="RunningHeaderMinPages"/>, 文档页数 × <see cref="RunningHeaderPageShare"/>) 的簇视为重复页眉/页脚并剔除。
         /// 短文档 / PageH 未知的行 → 不剔除。返回新表而不改 <paramref name="lines"/>。
         /// </summary>
-        /// <param name="removed">剔除条数，供 ou-005/ou-007 日志「剔除重复页眉/页脚 N 条行」与 ou-007 复检。</param>
+        /// <param name="removed">剔除条数，供日志「剔除重复页眉/页脚 N 条行」与复检。</param>
         public static List<OutlineTextLine> FilterRunningHeaders(IList<OutlineTextLine> lines, out int removed)
         {
             removed = 0;
@@ -222,7 +222,7 @@ namespace TelraNia
         }
 
         /// <summary>
-        /// <see cref="Extract"/> 的带截断报告版（返回截断条数），供调用方记录「行数超阈值 N 条已截断」（HCP-002 / R19 / ou-007）。
+        /// <see cref="Extract"/> 的带截断报告版（返回截断条数），供调用方记录「行数超阈值 N 条已截断」。
         /// </summary>
         public static List<OutlineHeading> ExtractWithReport(IList<OutlineTextLine> lines, int maxLevels, out int truncatedByCap)
         {
