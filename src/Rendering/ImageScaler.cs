@@ -74,16 +74,16 @@ namespace Rendering
             }
             // Up to nine encode attempts, the first at the fitted size. Returns null if the PNG is
             // still over budget after the last shrink.
-            for (int i = 0; i <= 8; i++)
+            for (int i = 0; i <= ShrinkRounds; i++)
             {
                 byte[] png = EncodePng(bitmapSource);
                 if (png == null)
                 {
                     return null;
                 }
-                // 921600 is MaxBytes (900 KB). Once the long edge is 64 px or less, the image is
+                // Once the long edge is 64 px or less, the image is
                 // accepted even if it is over budget rather than shrunk further.
-                if (png.Length <= 921600 || Math.Max(bitmapSource.PixelWidth, bitmapSource.PixelHeight) <= 64)
+                if (png.Length <= MaxBytes || Math.Max(bitmapSource.PixelWidth, bitmapSource.PixelHeight) <= 64)
                 {
                     width = bitmapSource.PixelWidth;
                     height = bitmapSource.PixelHeight;
@@ -93,7 +93,7 @@ namespace Rendering
                 // area, with a 5% margin. It is clamped to 0.3–0.85, so each round removes at
                 // least 15% per edge. Example: a 3,686,400-byte PNG gives sqrt(0.25) × 0.95 =
                 // 0.475.
-                double scale = Math.Max(0.3, Math.Min(0.85, Math.Sqrt(921600.0 / (double)png.Length) * 0.95));
+                double scale = Math.Max(0.3, Math.Min(ShrinkStep, Math.Sqrt(MaxBytes / (double)png.Length) * 0.95));
                 TransformedBitmap transformedBitmap = new TransformedBitmap(bitmapSource, new ScaleTransform(scale, scale));
                 transformedBitmap.Freeze();
                 bitmapSource = transformedBitmap;
@@ -176,7 +176,7 @@ namespace Rendering
             {
                 return null;
             }
-            if (dataUri.Length > 33554432) 
+            if (dataUri.Length > MaxDataUriChars)
             {
                 return null;
             }
@@ -197,7 +197,7 @@ namespace Rendering
                     // before the full decode below.
                     BitmapFrame bitmapFrame = BitmapFrame.Create(memoryStream, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None);
                     long pixelCount = (long)bitmapFrame.PixelWidth * (long)bitmapFrame.PixelHeight;
-                    if (pixelCount <= 0L || pixelCount > 67108864) //8192L * 8192L
+                    if (pixelCount <= 0L || pixelCount > MaxDecodedPixels)
                     {
                         return null;
                     }
@@ -211,7 +211,7 @@ namespace Rendering
                     bitmapImage.StreamSource = memoryStream;
                     // Decode-time downscale to the same limits as MaxEdge (2048) and MaxPixels
                     // (4194304). Only one decode dimension is set, which keeps the aspect ratio.
-                    double scale = Math.Min(1.0, Math.Min(2048.0 / Math.Max(pixelWidth, pixelHeight), Math.Sqrt(4194304.0 / ((double)pixelWidth * (double)pixelHeight))));
+                    double scale = Math.Min(1.0, Math.Min(MaxEdge / (double)Math.Max(pixelWidth, pixelHeight), Math.Sqrt(MaxPixels / ((double)pixelWidth * pixelHeight))));
                     if (scale < 1.0)
                     {
                         if (pixelWidth >= pixelHeight)
