@@ -55,7 +55,7 @@ namespace PdfTools
             int length = text.Length;
             // Stops after 2001 tokens, which is enough to show the text is over the limit without
             // tokenizing all of it.
-            while (pos < length && tokens.Count <= 2000)
+            while (pos < length && tokens.Count <= MaxTokens)
             {
                 char c = text[pos];
                 if (char.IsWhiteSpace(c) || c == '\u00a0' || c == '\u3000')
@@ -117,7 +117,7 @@ namespace PdfTools
             }
             List<Token> oldTokens = Tokenize(oldText);
             List<Token> newTokens = Tokenize(newText);
-            if (oldTokens.Count > 2000 || newTokens.Count > 2000)
+            if (oldTokens.Count > MaxTokens || newTokens.Count > MaxTokens)
             {
                 return false;
             }
@@ -272,7 +272,7 @@ namespace PdfTools
             }
             List<Token> oldTokens = Tokenize(oldText);
             List<Token> newTokens = Tokenize(newText);
-            if (oldTokens.Count > 2000 || newTokens.Count > 2000)
+            if (oldTokens.Count > MaxTokens || newTokens.Count > MaxTokens)
             {
                 return null;
             }
@@ -293,16 +293,16 @@ namespace PdfTools
             int shown = 0;
             int lastEnd = 0;
             int index = 0;
-            while (index < hunks.Count && shown < 4)
+            while (index < hunks.Count && shown < MaxHunks)
             {
                 Hunk hunk = hunks[index];
                 // Context comes only from the old text, up to 6 tokens on each side of the change.
-                int contextStart = Math.Max(0, hunk.StartA - 6);
+                int contextStart = Math.Max(0, hunk.StartA - ContextTokens);
                 bool leadingEllipsis = shown == 0 ? contextStart > 0 : contextStart > lastEnd;
                 // Later hunks start no earlier than the previous piece ended, so no context is
                 // printed twice.
                 int from = ((shown == 0) ? contextStart : Math.Max(contextStart, lastEnd));
-                int end = Math.Min(oldTokens.Count, hunk.StartA + hunk.LenA + 6);
+                int end = Math.Min(oldTokens.Count, hunk.StartA + hunk.LenA + ContextTokens);
                 if (index + 1 < hunks.Count)
                 {
                     // Trailing context stops at the next hunk so it is not also shown as that
@@ -351,15 +351,15 @@ namespace PdfTools
             }
             // Each token spans at least one char, so texts of 2000 chars or fewer cannot exceed
             // the token limit.
-            if ((oldText?.Length ?? 0) <= 2000 && (newText?.Length ?? 0) <= 2000)
+            if ((oldText?.Length ?? 0) <= MaxTokens && (newText?.Length ?? 0) <= MaxTokens)
             {
                 return false;
             }
             List<Token> oldTokens = Tokenize(oldText);
             List<Token> newTokens = Tokenize(newText);
-            if (oldTokens.Count <= 2000)
+            if (oldTokens.Count <= MaxTokens)
             {
-                return newTokens.Count > 2000;
+                return newTokens.Count > MaxTokens;
             }
             return true;
         }
