@@ -552,10 +552,10 @@ namespace PdfTools
                                                 else if (subtype == "/Form")
                                                 {
                                                     // Page content is depth 0 and each Form adds one, so
-                                                    // Forms are entered down to depth 3; the literal
-                                                    // equals MaxFormDepth. Anything nested deeper is
+                                                    // Forms are entered down to depth MaxFormDepth.
+                                                    // Anything nested deeper is
                                                     // only counted.
-                                                    if (depth + 1 > 3)
+                                                    if (depth + 1 > MaxFormDepth)
                                                     {
                                                         counters.FormDepth++;
                                                     }
@@ -721,11 +721,11 @@ namespace PdfTools
             double coverage = pageArea > 0.0 ? overlapW * overlapH / pageArea : 0.0;
             // The bounds may extend past the page box by up to 0.5 pt before the image counts as
             // clipped.
-            bool clipped = minX < pageX0 - 0.5 || minY < pageY1 - pageHeight - 0.5 || maxX > pageX0 + pageWidth + 0.5 || maxY > pageY1 + 0.5;
+            bool clipped = minX < pageX0 - ClipTolerancePt || minY < pageY1 - pageHeight - ClipTolerancePt || maxX > pageX0 + pageWidth + ClipTolerancePt || maxY > pageY1 + ClipTolerancePt;
             // The order of these checks puts each image in exactly one bucket: near full-page
             // first, then clipped or off-page, then optional content. Only images that pass all
             // three become candidates.
-            if (coverage >= 0.9)
+            if (coverage >= FullPageRasterRatio)
             {
                 counters.Baked++;
                 return;
@@ -918,11 +918,11 @@ namespace PdfTools
                                    select member.Page).Distinct().ToList();
                 // Both rules must hold: at least 2 distinct pages, and at least half of all pages.
                 // Example: a 10-page file needs 5 pages; a 3-page file needs 2.
-                if (pages.Count < 2 || totalPages <= 0)
+                if (pages.Count < MinRepeatPages || totalPages <= 0)
                 {
                     continue;
                 }
-                if ((double)pages.Count < (double)totalPages * 0.5)
+                if (pages.Count < totalPages * RepeatPageRatio)
                 {
                     continue;
                 }
@@ -1090,11 +1090,11 @@ namespace PdfTools
         {
             // Position compares the matrix offset, that is, where the image origin lands, not the
             // bounds.
-            if (Math.Abs(first.E - second.E) > 2.0)
+            if (Math.Abs(first.E - second.E) > PosTolerancePt)
             {
                 return false;
             }
-            if (Math.Abs(first.F - second.F) > 2.0)
+            if (Math.Abs(first.F - second.F) > PosTolerancePt)
             {
                 return false;
             }
@@ -1102,11 +1102,11 @@ namespace PdfTools
             // (limit 2.015); 200 against 203 fails (limit 2.03).
             double maxW = Math.Max(Math.Abs(first.W), Math.Abs(second.W));
             double maxH = Math.Max(Math.Abs(first.H), Math.Abs(second.H));
-            if (Math.Abs(first.W - second.W) > maxW * 0.01)
+            if (Math.Abs(first.W - second.W) > maxW * ScaleToleranceRatio)
             {
                 return false;
             }
-            if (Math.Abs(first.H - second.H) > maxH * 0.01)
+            if (Math.Abs(first.H - second.H) > maxH * ScaleToleranceRatio)
             {
                 return false;
             }
@@ -1117,7 +1117,7 @@ namespace PdfTools
             {
                 angleDiff = Math.Abs(angleDiff - 360.0);
             }
-            return angleDiff <= 0.1;
+            return angleDiff <= AngleToleranceDeg;
         }
 
         private static string FormatPageList(List<int> pages)
