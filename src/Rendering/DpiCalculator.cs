@@ -26,12 +26,12 @@ namespace Rendering
             double height = ((heightPt > 0.0) ? heightPt : 0.0);
             if (width <= 0.0 || height <= 0.0)
             {
-                return 1200;
+                return FallbackDpi;
             }
             double longEdge = Math.Max(width, height);
             if (longEdge < 0.001)
             {
-                return 1200;
+                return FallbackDpi;
             }
             // 864000 is MaxExportEdge × 72 points per inch. Example: A4 (595×842 pt) gives
             // floor(864000/842) = 1026.
@@ -39,7 +39,7 @@ namespace Rendering
             double area = width * height;
             if (area < 1E-06)
             {
-                return 1200;
+                return FallbackDpi;
             }
             // 414720000000 is MaxExportPixels × 72². For A4, sqrt(4.1472e11/500990) ≈ 909, so the
             // pixel limit wins.
@@ -66,18 +66,18 @@ namespace Rendering
         {
             if (!IsPositiveFinite(points) || !IsPositiveFinite(pixels))
             {
-                return 72.0;
+                return UnknowableEdgeDpi;
             }
             double dpi = pixels * 72.0 / points;
             if (!IsPositiveFinite(dpi))
             {
-                return 72.0;
+                return UnknowableEdgeDpi;
             }
-            if (!(dpi > 3000.0))
+            if (!(dpi > MaxEdgeDpi))
             {
                 return dpi;
             }
-            return 3000.0;
+            return MaxEdgeDpi;
         }
 
         private static bool IsPositiveFinite(double value)
@@ -96,7 +96,7 @@ namespace Rendering
         {
             if (pages == null || pages.Count == 0)
             {
-                return 1200;
+                return FallbackDpi;
             }
             int minimum = int.MaxValue;
             for (int i = 0; i < pages.Count; i++)
@@ -114,7 +114,7 @@ namespace Rendering
         {
             if (pages == null || pages.Count == 0)
             {
-                return 1200;
+                return FallbackDpi;
             }
             int maximum = 0;
             for (int i = 0; i < pages.Count; i++)
