@@ -10,8 +10,7 @@ using PdfTools;
 namespace App.Redaction
 {
     /// <summary>
-    /// Renders the audit report as A4 in points. ReportCanvas repeats these layout values as
-    /// literals, so change both places together.
+    /// Renders the audit report as A4 in points.
     /// </summary>
     internal static class AuditReportPdf
     {
@@ -280,17 +279,17 @@ namespace App.Redaction
                 // The previous page's graphics must be disposed before another page is opened.
                 Release();
                 _page = Doc.AddPage();
-                _page.Width = XUnit.FromPoint(595.0);
-                _page.Height = XUnit.FromPoint(842.0);
+                _page.Width = XUnit.FromPoint(PageW);
+                _page.Height = XUnit.FromPoint(PageH);
                 _gfx = XGraphics.FromPdfPage(_page);
                 _pageNo++;
-                _y = 40.0;
+                _y = Margin;
                 XFont headerFont = AuditReportPdf.CreateFont(8.0);
                 // The running header sits at y 18 with its rule at 32, above the 44 where the body
                 // starts.
-                _gfx.DrawString(Title, headerFont, AuditReportPdf.Dim, new XRect(40.0, 18.0, 515.0, 12.0), XStringFormats.TopLeft);
+                _gfx.DrawString(Title, headerFont, AuditReportPdf.Dim, new XRect(Margin, 18.0, BodyW, 12.0), XStringFormats.TopLeft);
                 _gfx.DrawString("Page " + _pageNo, headerFont, AuditReportPdf.Dim, new XRect(495.0, 18.0, 60.0, 12.0), XStringFormats.TopRight);
-                _gfx.DrawLine(AuditReportPdf.Line, 40.0, 32.0, 555.0, 32.0);
+                _gfx.DrawLine(AuditReportPdf.Line, Margin, 32.0, 555.0, 32.0);
                 _y = 44.0;
             }
 
@@ -337,7 +336,7 @@ namespace App.Redaction
                 // move to a new page even though it would fit.
                 EnsureSpace(size + 16.0);
                 XFont font = AuditReportPdf.CreateFont(size, bold);
-                _gfx.DrawString(text ?? "", font, brush, new XRect(40.0, _y, 515.0, size + 14.0), XStringFormats.TopLeft);
+                _gfx.DrawString(text ?? "", font, brush, new XRect(Margin, _y, BodyW, size + 14.0), XStringFormats.TopLeft);
                 _y += size + 7.0;
             }
 
@@ -348,7 +347,7 @@ namespace App.Redaction
                     text = "";
                 }
                 XFont font = AuditReportPdf.CreateFont(size);
-                double width = 515.0 - indent;
+                double width = BodyW - indent;
                 // CRLF is normalised so no stray \r ends a line. Each paragraph draws at least one
                 // line, so empty text still uses one line of height.
                 string[] paragraphs = text.Replace("\r\n", "\n").Split('\n');
@@ -366,14 +365,14 @@ namespace App.Redaction
                         if (current.Length > 0 && _gfx.MeasureString(candidate, font).Width > width)
                         {
                             EnsureSpace(size + 14.0);
-                            _gfx.DrawString(current.ToString(), font, brush, new XRect(40.0 + indent, _y, width, size + 12.0), XStringFormats.TopLeft);
+                            _gfx.DrawString(current.ToString(), font, brush, new XRect(Margin + indent, _y, width, size + 12.0), XStringFormats.TopLeft);
                             _y += size + 6.0;
                             current.Length = 0;
                         }
                         current.Append(ch);
                     }
                     EnsureSpace(size + 14.0);
-                    _gfx.DrawString(current.ToString(), font, brush, new XRect(40.0 + indent, _y, width, size + 12.0), XStringFormats.TopLeft);
+                    _gfx.DrawString(current.ToString(), font, brush, new XRect(Margin + indent, _y, width, size + 12.0), XStringFormats.TopLeft);
                     _y += size + 6.0;
                 }
             }
@@ -381,7 +380,7 @@ namespace App.Redaction
             public void DrawRule()
             {
                 EnsureSpace(14.0);
-                _gfx.DrawLine(AuditReportPdf.Line, 40.0, _y + 4.0, 555.0, _y + 4.0);
+                _gfx.DrawLine(AuditReportPdf.Line, Margin, _y + 4.0, 555.0, _y + 4.0);
                 _y += 14.0;
             }
 
@@ -392,10 +391,10 @@ namespace App.Redaction
                 if (band)
                 {
                     // The band starts 2 pt above _y so it sits behind the text.
-                    _gfx.DrawRectangle(AuditReportPdf.Band, 40.0, _y - 2.0, 515.0, rowHeight);
+                    _gfx.DrawRectangle(AuditReportPdf.Band, Margin, _y - 2.0, BodyW, rowHeight);
                 }
                 XFont font = AuditReportPdf.CreateFont(size, bold);
-                double x = 40.0;
+                double x = Margin;
                 // Extra cells or extra widths are ignored.
                 for (int i = 0; i < cells.Length && i < widths.Length; i++)
                 {
