@@ -343,8 +343,8 @@ namespace PdfTools {
             double top = Math.Min(Math.Min(topLeft.Y, topRight.Y), Math.Min(bottomLeft.Y, bottomRight.Y));
             double bottom = Math.Max(Math.Max(topLeft.Y, topRight.Y), Math.Max(bottomLeft.Y, bottomRight.Y));
             // 宽高至少为 3
-            double width = Math.Max(3.0, right - left);
-            double height = Math.Max(3.0, bottom - top);
+            double width = Math.Max(MinRegionPt, right - left);
+            double height = Math.Max(MinRegionPt, bottom - top);
             // 以原中心为准展开
             double cx = (left + right) * 0.5, cy = (top + bottom) * 0.5;
             return new Rect(cx - width * 0.5, cy - height * 0.5, width, height);

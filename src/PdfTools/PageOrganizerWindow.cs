@@ -82,7 +82,7 @@ namespace PdfTools
             _render = render;
             _order = Enumerable.Range(0, pageCount).ToList();
             base.Title = Localizer.T("页面组织");
-            base.Width = 860.0;
+            base.Width = WindowWidth;
             base.MinWidth = 640.0;
             base.Height = 640.0;
             base.MinHeight = 460.0;

@@ -126,7 +126,7 @@ namespace Rendering
         /// </summary>
         private static string GetFinalPath(string path)
         {
-            IntPtr intPtr = CreateFile(path, 0u, 7u, IntPtr.Zero, 3u, 33554432u, IntPtr.Zero);
+            IntPtr intPtr = CreateFile(path, 0u, FileShareAll, IntPtr.Zero, OpenExisting, FileFlagBackupSemantics, IntPtr.Zero);
             if (intPtr == InvalidHandle)
             {
                 return null;
@@ -177,7 +177,7 @@ namespace Rendering
         {
             volumeSerial = 0u;
             fileIndex = 0uL;
-            IntPtr intPtr = CreateFile(System.IO.Path.GetFullPath(path), 0u, 7u, IntPtr.Zero, 3u, 33554432u, IntPtr.Zero);
+            IntPtr intPtr = CreateFile(System.IO.Path.GetFullPath(path), 0u, FileShareAll, IntPtr.Zero, OpenExisting, FileFlagBackupSemantics, IntPtr.Zero);
             if (intPtr == InvalidHandle)
             {
                 return false;

@@ -68,7 +68,7 @@ namespace TelraNia
         /// default colour for each style.
         /// </summary>
         public Color CoverColor { get; set; } = MosaicColor;
-        public double CoverOpacity { get; set; } = 1.0;
+        public double CoverOpacity { get; set; } = DefaultOpacity;
         public double Block { get; set; } = DefaultBlock;
         // 最近一次擦除的统计计数。
         public int RemovedPdfObjects { get; set; }

@@ -56,9 +56,9 @@ namespace TelraNia
                 return;
             }
             SystemFontResolver.EmbeddingPermission permission = SystemFontResolver.GetEmbeddingPermission(Family);
-            // Any permission other than the zero value means the font will not be embedded.
+            // Any permission other than Ok means the font will not be embedded.
             // Restricted fonts get their own message.
-            if (permission != 0)
+            if (permission != SystemFontResolver.EmbeddingPermission.Ok)
             {
                 _warn = true;
                 _warnText = ((permission == SystemFontResolver.EmbeddingPermission.Restricted) ? Localizer.T("该字体版权限制禁止嵌入，导出 PDF 时将自动替换为其他字体。") : Localizer.T("该字体未登记进嵌入表，导出 PDF 时将自动替换为其他字体。"));

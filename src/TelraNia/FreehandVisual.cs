@@ -36,7 +36,7 @@ namespace TelraNia
                 _smoothBaked = false;
             }
             // The 2px spacing check runs on the filtered point, not the raw input.
-            if (Points.Count > 0 && (p - Points[Points.Count - 1]).Length < 2) return false;
+            if (Points.Count > 0 && (p - Points[Points.Count - 1]).Length < MinSpacing) return false;
             Points.Add(p); return true;
         }
         /// <summary>On mouse-up: if auto-smooth was on, refit the raw collected points to a clean spline now</summary>

@@ -364,7 +364,7 @@ namespace TelraNia
         {
             var geom = BuildInkGeometry(obj, vis.BoundsRect, rot, pdfW, pdfH, sx, sy, ox, oy);
             bool filled = true;
-            double tolerance = 6.0;
+            double tolerance = PdfElementVisual.InkHitTolerance;
             if (obj != IntPtr.Zero)
             {
                 if (PdfNativeApi.FPDFPath_GetDrawMode(obj, out int fm, out _))
@@ -383,7 +383,7 @@ namespace TelraNia
             if (vis.ElemType != PdfElemType.Path || vis.IsFormXObject || obj == IntPtr.Zero)
             {
                 vis.SetInkHitRects(null);
-                vis.SetInkGeometry(null, true, 6.0);
+                vis.SetInkGeometry(null, true, PdfElementVisual.InkHitTolerance);
                 return;
             }
             vis.SetInkHitRects(BuildInkHitRects(obj, vis.BoundsRect, rot, pdfW, pdfH, sx, sy, ox, oy));

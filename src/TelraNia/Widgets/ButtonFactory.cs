@@ -42,7 +42,7 @@ namespace TelraNia.Widgets
             return new Button
             {
                 Content = text,
-                MinWidth = 64,
+                MinWidth = CompactMinWidth,
                 Height = CompactHeight,
                 Padding = new Thickness(10, 0, 10, 0),
                 IsDefault = isDefault,
