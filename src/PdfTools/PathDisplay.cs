@@ -34,7 +34,8 @@ namespace PdfTools
         public static string MaskUserPaths(string text, bool hide)
         {
             if (!hide || string.IsNullOrEmpty(text)) return text ?? "";
-            return Regex.Replace(text, @"\\\\[^'""\r\n，。；：、）】]*|[A-Za-z]:[\\/][^'""\r\n，。；：、）】]*",
+            // 每个路径到下一个盘符路径或 UNC 开头为止，同一行里的几个路径各自收短。
+            return Regex.Replace(text, @"\\\\(?:(?![A-Za-z]:[\\/]|\s\\\\)[^'""\r\n，。；：、）】])*|[A-Za-z]:[\\/](?:(?![A-Za-z]:[\\/]|\s\\\\)[^'""\r\n，。；：、）】])*",
                 delegate(Match m)
                 {
                     string core = m.Value.TrimEnd();

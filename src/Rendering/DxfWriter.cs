@@ -152,7 +152,9 @@ namespace Rendering
                         continue;
                     }
                     string ownerHandle = hBlocksOwner[i];
-                    if (ownerHandle.Length == 0)
+                    // A block whose name an earlier block already took shares that record and is
+                    // not defined a second time, so the first one wins.
+                    if (ownerHandle.Length == 0 || hBlocksOwner.IndexOf(ownerHandle) != i)
                     {
                         continue;
                     }
@@ -288,9 +290,10 @@ namespace Rendering
                         {
                             WriteHatchEdge(b, ring[i]);
                         }
+                        // Each path ends with its count of source boundary objects, here none.
+                        b.Append("97\n0\n");
                     }
-                    // No source boundary objects, style 0, pattern type 1 and no seed points.
-                    b.Append("97\n0\n");
+                    // Style 0, pattern type 1 and no seed points.
                     b.Append("75\n0\n76\n1\n98\n0\n");
                     break;
 

@@ -65,15 +65,16 @@ namespace Rendering
 
             // 块定义：名字非空的块数要对得上
             int expectedBlocks = 0;
+            HashSet<string> blockNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             if (blocks != null)
             {
                 for (int i = 0; i < blocks.Count; i++)
                 {
                     // Blocks are counted with the same SanitizeName rule the writer uses to skip
                     // them, so a block whose name is null or empty is neither written nor
-                    // expected. Blocks whose names sanitize to the same text each still get their
-                    // own BLOCK entry, so each one counts.
-                    if (blocks[i] != null && DxfWriter.SanitizeName(blocks[i].Name).Length > 0)
+                    // expected. Blocks whose names match ignoring case after sanitizing get one
+                    // BLOCK entry, the first one's, so only the first counts.
+                    if (blocks[i] != null && DxfWriter.SanitizeName(blocks[i].Name).Length > 0 && blockNames.Add(DxfWriter.SanitizeName(blocks[i].Name)))
                     {
                         expectedBlocks++;
                     }
@@ -87,6 +88,7 @@ namespace Rendering
             // 块定义体内的实体：把块捞回来，逐个核对写出去的那份。块体没东西也算过了对齐关。
             if (blocks != null)
             {
+                blockNames.Clear();
                 for (int bi = 0; bi < blocks.Count; bi++)
                 {
                     DxfExportBlock wroteBlock = blocks[bi];
@@ -95,7 +97,7 @@ namespace Rendering
                         continue;
                     }
                     string name = DxfWriter.SanitizeName(wroteBlock.Name);
-                    if (name.Length == 0)
+                    if (name.Length == 0 || !blockNames.Add(name))
                     {
                         continue;
                     }

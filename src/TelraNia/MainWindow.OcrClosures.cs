@@ -80,7 +80,8 @@ namespace TelraNia
             /// Walks edges steps from start, emitting each step's X and Y delta as "dx,dy;".
             /// Indices wrap by a single add or subtract of Count, so step must lie strictly between
             /// -Count and Count. For example, Count 5, start 4 and step 1 gives next 5, which wraps
-            /// to 0.
+            /// to 0 on a closed path. An open path stops there instead, so it can emit fewer than
+            /// edges entries.
             /// </summary>
             internal string BuildPath(int start, int step)
             {
@@ -91,12 +92,12 @@ namespace TelraNia
                 for (int i = 0; i < edges; i++)
                 {
                     int next = current + step;
+                    if (!closed && (next < 0 || next >= Count))
+                        break;
                     if (next >= Count)
                         next -= Count;
                     else if (next < 0)
                         next += Count;
-                    if (!closed && (next < 0 || next >= Count))
-                        break;
                     // Deltas are relative to the previous point, so the first point's absolute
                     // position is not part of the string.
                     sb.Append(MainWindow.ToTenthsRounded(XCoords[next] - XCoords[current])).Append(',')

@@ -78,7 +78,8 @@ namespace TelraNia.Tests
                 new DxfExportEntity { Kind = "TEXT", X = 3, Y = 4, TextHeight = 2.5, Text = " ⌀20 ±0.1\nx " },
             };
             entities[4].Points.AddRange(new double[] { 0, 0, 5, 0, 5, 5 });
-            var blocks = new List<DxfExportBlock> { block };
+            // The second block's name matches the first ignoring case after sanitizing.
+            var blocks = new List<DxfExportBlock> { block, new DxfExportBlock { Name = "ann sym" } };
 
             string text = DxfWriter.WriteDxf(entities, new List<string> { "Fill" }, 99, blocks);
 
@@ -86,6 +87,9 @@ namespace TelraNia.Tests
             DxfDocument back = DxfParser.ParseWithBlocks(text);
             Assert.Equal(UnitConversion.Millimeters, back.InsUnits);
             Assert.Equal("ANN_SYM", back.Entities[0].BlockName);
+            Assert.Single(back.Blocks);
+            // Each hatch boundary path closes with its own source-object count (97) before the next path.
+            Assert.Contains("\n97\n0\n92\n", text);
             Assert.Equal(360.0, back.FindBlock("ann_sym").Entities[0].HatchEdges[0].EndDeg);
             // Hatch edge angles are written in degrees, as DXF readers expect.
             Assert.Contains("\n51\n360\n", text);

@@ -248,6 +248,10 @@ namespace TelraNia.Tests
             using (PdfDocument doc = PdfReader.Open(Path.Combine(b, "_redact-summary.pdf"), PdfDocumentOpenMode.Import))
                 Assert.True(doc.PageCount >= 1);
 
+            // A reason naming two paths keeps both, each shortened on its own.
+            AuditRecord copyFailed = AuditRecord.Failed("x.pdf", "failed", @"copy C:\jobs\in\a.pdf to D:\out\b.pdf");
+            Assert.Contains("copy …/in/a.pdf to …/out/b.pdf", AuditRecord.BuildCsvWithOptions(new List<AuditRecord> { copyFailed }, options));
+
             // An empty batch is an error, not an empty success.
             Assert.False(AuditRecord.BuildVolumeSummaries(new List<AuditRecord>(), null, out folders, out err));
         }

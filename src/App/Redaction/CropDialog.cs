@@ -192,6 +192,8 @@ namespace App.Redaction
             _ok.Margin = new Thickness(0, 0, 8, 0);
             _ok.Click += delegate (object s, RoutedEventArgs e)
             {
+                // A change still waiting on the debounce is applied first, so OK takes what the controls show.
+                if (_rangeDebounce != null && _rangeDebounce.IsEnabled) RangeDebounce_Tick(null, EventArgs.Empty);
                 if (_plan == null || _plan.Error != null) { ShowError(); return; }
                 DialogResult = true;
             };
