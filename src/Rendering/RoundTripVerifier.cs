@@ -65,7 +65,7 @@ namespace Rendering
 
             // 块定义：名字非空的块数要对得上
             int expectedBlocks = 0;
-            HashSet<string> blockNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, DxfExportBlock> firstBlockByName = new Dictionary<string, DxfExportBlock>(StringComparer.OrdinalIgnoreCase);
             if (blocks != null)
             {
                 for (int i = 0; i < blocks.Count; i++)
@@ -74,7 +74,8 @@ namespace Rendering
                     // them, so a block whose name is null or empty is neither written nor
                     // expected. Blocks whose names match ignoring case after sanitizing get one
                     // BLOCK entry, the first one's, so only the first counts.
-                    if (blocks[i] != null && DxfWriter.SanitizeName(blocks[i].Name).Length > 0 && blockNames.Add(DxfWriter.SanitizeName(blocks[i].Name)))
+                    string name = blocks[i] == null ? "" : DxfWriter.SanitizeName(blocks[i].Name);
+                    if (name.Length > 0 && firstBlockByName.TryAdd(name, blocks[i]))
                     {
                         expectedBlocks++;
                     }
@@ -88,7 +89,6 @@ namespace Rendering
             // 块定义体内的实体：把块捞回来，逐个核对写出去的那份。块体没东西也算过了对齐关。
             if (blocks != null)
             {
-                blockNames.Clear();
                 for (int bi = 0; bi < blocks.Count; bi++)
                 {
                     DxfExportBlock wroteBlock = blocks[bi];
@@ -97,7 +97,8 @@ namespace Rendering
                         continue;
                     }
                     string name = DxfWriter.SanitizeName(wroteBlock.Name);
-                    if (name.Length == 0 || !blockNames.Add(name))
+                    // Only the first block of each name was written, so only it is checked.
+                    if (name.Length == 0 || firstBlockByName[name] != wroteBlock)
                     {
                         continue;
                     }
